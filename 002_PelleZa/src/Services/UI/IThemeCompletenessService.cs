@@ -1,0 +1,12 @@
+/*
+ * Produces a completeness report for a theme and lists the default color tokens.
+ */
+using PelleZa.Data.Models;
+
+namespace PelleZa.Services.UI;
+
+public interface IThemeCompletenessService
+{
+    ThemeCompletenessReport AnalyzeTheme(Theme theme);
+    IReadOnlySet<string> GetDefaultColorTokens();
+}

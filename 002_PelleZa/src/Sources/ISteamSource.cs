@@ -1,0 +1,16 @@
+/*
+ * Queries Workshop metadata as SteamData for one id or many. Because sources are IDisposable, each
+ * one should be disposed after use.
+ */
+using PelleZa.DataContracts;
+
+namespace PelleZa.Sources;
+
+/// <summary>
+/// A queryable source of Steam Workshop metadata.
+/// </summary>
+public interface ISteamSource : IDisposable
+{
+    Task<SteamData> QueryModDetailsAsync(IEnumerable<long> workshopIds, CancellationToken cancellationToken = default);
+    Task<SteamData> QueryModDetailsAsync(long workshopId, CancellationToken cancellationToken = default);
+}
