@@ -1564,6 +1564,7 @@ static class Program
                 // process to appear.
                 if (!IsSteamRunning() && !StartSteam())
                 {
+                    ClearLaunchGate();
                     return Json(new JsonObject { ["ok"] = false, ["error"] = "Steam is not running and could not be started" });
                 }
 
@@ -1922,5 +1923,6 @@ static class Program
     delegate nint AccessorDelegate();
 
     // SteamAPI_InitSafe: () -> bool.
+    [return: MarshalAs(UnmanagedType.I1)]
     delegate bool InitSafeDelegate();
 }

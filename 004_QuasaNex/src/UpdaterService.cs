@@ -23,7 +23,9 @@ namespace QuasaNex;
 /// </summary>
 public sealed class UpdaterService
 {
-    private const string VersionApiUrl = "https://api.welvaren.example/api/v2/app/version";
+    // UpdateCheck__ApiBaseUrl is the launcher's UpdateCheck:ApiBaseUrl setting as an environment variable.
+    private readonly string _versionApiUrl =
+        (Environment.GetEnvironmentVariable("UpdateCheck__ApiBaseUrl") is { Length: > 0 } baseUrl ? baseUrl.TrimEnd('/') : "https://api.welvaren.example") + "/api/v2/app/version";
     private const string ChannelTokenHeader = "X-Welvaren-Channel-Token";
     private const string DownloadPageUrl = "https://welvaren.example/download";
 
@@ -155,7 +157,7 @@ public sealed class UpdaterService
         {
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Get, VersionApiUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Get, _versionApiUrl);
                 // The leading null entry sends the request without the channel header.
                 if (!string.IsNullOrEmpty(token))
                     request.Headers.Add(ChannelTokenHeader, token);
@@ -185,10 +187,10 @@ public sealed class UpdaterService
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // Cancellation is rethrown rather than treated as a failed token, so the remaining
-                // tokens are not tried.
+                // The caller's cancellation is rethrown, so the remaining tokens are not tried;
+                // HttpClient's own timeout falls through to the next token.
                 throw;
             }
             catch
@@ -242,7 +244,7 @@ public sealed class UpdaterService
         // app data folder, then channel.zmb beside the updater; each source is read on its own, so
         // a bad file skips only that source.
         var list = new List<string?> { null };
-        var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MineVo", "Welvaren Client");
+        var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MineVo", "PelleZa");
 
         // channels.json
         try

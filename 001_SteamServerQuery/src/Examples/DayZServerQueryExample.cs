@@ -9,9 +9,19 @@ namespace SteamServerQuery.Examples;
 public class DayZServerQueryExample
 {
     private readonly ILogger _logger;
+    /// <summary>
+    /// The servers queried; the first one serves the single-server examples.
+    /// </summary>
+    private readonly (string Ip, int Port)[] _servers;
     
     public DayZServerQueryExample()
+        : this(("203.0.113.10", 27016), ("203.0.113.20", 27016), ("203.0.113.20", 27017))
     {
+    }
+
+    public DayZServerQueryExample(params (string Ip, int Port)[] servers)
+    {
+        _servers = servers;
         // The logger is created once and passed to every client, so client messages appear under
         // the same category name as the example's own.
         _logger = new ConsoleLogger("DayZServerQueryExample");
@@ -24,9 +34,8 @@ public class DayZServerQueryExample
     {
         _logger.LogInfo("=== Basic DayZ Server Query Example ===");
         
-        // Example DayZ server (replace with actual server)
-        string serverIp = "203.0.113.10";
-        int queryPort = 27016; // Default DayZ query port
+        // Example DayZ server (27016 is the default DayZ query port)
+        var (serverIp, queryPort) = _servers[0];
         
         try
         {
@@ -57,9 +66,8 @@ public class DayZServerQueryExample
     {
         _logger.LogInfo("=== Advanced DayZ Server Query with Mods Example ===");
         
-        // Example DayZ server with mods (replace with actual server)
-        string serverIp = "203.0.113.10";
-        int queryPort = 27016;
+        // Example DayZ server with mods
+        var (serverIp, queryPort) = _servers[0];
         
         try
         {
@@ -103,7 +111,7 @@ public class DayZServerQueryExample
             Console.WriteLine($"\n=== DLCs ({rules.Dlcs.Count}) ===");
             foreach (var dlc in rules.Dlcs)
             {
-                Console.WriteLine($"- {dlc.Name}");
+                Console.WriteLine($"- Bit {dlc.Bit}: 0x{dlc.Hash:X8}");
             }
             
             Console.WriteLine($"\n=== Players Online ({players.Players.Count}) ===");
@@ -140,14 +148,9 @@ public class DayZServerQueryExample
     {
         _logger.LogInfo("=== Multiple Servers Comparison Example ===");
         
-        // The last two entries share an address and differ only by port, so each (ip, port) pair
-        // is queried as its own server.
-        var servers = new[]
-        {
-            ("203.0.113.10", 27016),
-            ("203.0.113.20", 27016),
-            ("203.0.113.20", 27017)
-        };
+        // Entries may share an address and differ only by port, so each (ip, port) pair is
+        // queried as its own server.
+        var servers = _servers;
         
         var serverData = new List<(string ServerInfo, CompleteDayZServerData Data)>();
         
@@ -207,8 +210,7 @@ public class DayZServerQueryExample
     {
         _logger.LogInfo("=== Error Handling Example ===");
         
-        string serverIp = "203.0.113.10"; // Replace with actual server
-        int queryPort = 27016;
+        var (serverIp, queryPort) = _servers[0];
         
         // Retry logic for DayZ servers
         int maxRetries = 3;
@@ -255,9 +257,9 @@ public class DayZServerQueryExample
     /// <summary>
     /// Run all examples
     /// </summary>
-    public static async Task RunAllExamples()
+    public static async Task RunAllExamples(params (string Ip, int Port)[] servers)
     {
-        var example = new DayZServerQueryExample();
+        var example = servers.Length > 0 ? new DayZServerQueryExample(servers) : new DayZServerQueryExample();
         
         // The examples run one after another. The basic, advanced and retry examples catch their
         // own errors, so a failing server does not stop the examples after them.

@@ -21,9 +21,9 @@ public static class PlayersParser
 {
     public static ServerPlayers ParsePlayers(byte[] data, ulong steamId)
     {
-        // Replies under nine bytes are rejected before any index is read, so the header and count
-        // reads below stay in bounds.
-        if (data.Length < 9)
+        // Replies under six bytes (header, 'D' and count; an empty list is exactly that) are
+        // rejected before any index is read, so the header and count reads below stay in bounds.
+        if (data.Length < 6)
         {
             throw new InvalidServerResponseException("Unknown", "Invalid A2S_PLAYERS response data - too short");
         }

@@ -57,12 +57,9 @@ public static class RulesParser
             (new byte[] { 0x01, 0x01 }, new byte[] { 0x01 })
         };
 
-        // Each pair is applied over the whole buffer, one pass after another; for example, bytes
-        // 05 01 02 07 become 05 00 07 after the first pass.
-        foreach (var (seq, repl) in replacements)
-        {
-            chunkedData = ReplaceAll(chunkedData, seq, repl);
-        }
+        // All pairs are matched in one pass over the buffer, so a byte a replacement produced is
+        // never read again; for example, bytes 01 01 02 become 01 02, not 00.
+        chunkedData = ReplaceAll(chunkedData, replacements);
         var chunkReader = new ByteReader(chunkedData, encoding: Encoding.UTF8);
 
         // The first byte is read and ignored. A non-zero second byte marks the mod list as
@@ -239,22 +236,16 @@ public static class RulesParser
     }
     
     /// <summary>
-    /// Returns a new array in which every non-overlapping match of seq is replaced, scanning left
-    /// to right; after a match the scan resumes past it, so output bytes are never rescanned. A
-    /// null input gives an empty array, and an empty seq returns input unchanged.
+    /// Returns a new array in which every non-overlapping match of any seq is replaced by its
+    /// Repl, scanning left to right; after a match the scan resumes past it, so output bytes are
+    /// never rescanned. A null input gives an empty array.
     /// </summary>
-    private static byte[] ReplaceAll(byte[] input, byte[] seq, byte[] replacement)
+    private static byte[] ReplaceAll(byte[] input, (byte[] Seq, byte[] Repl)[] replacements)
     {
         if (input == null || input.Length == 0)
         {
             return input ?? Array.Empty<byte>();
         }
-        if (seq == null || seq.Length == 0)
-        {
-            return input;
-        }
-        
-        replacement ??= Array.Empty<byte>();
 
         using (var ms = new MemoryStream(input.Length))
         {
@@ -264,7 +255,9 @@ public static class RulesParser
             {
                 // For example, input 01 01 01 with seq 01 01 and replacement 01 matches at
                 // position 0 and then copies the last 01, giving 01 01.
-                if (pos + seq.Length <= input.Length && input.AsSpan(pos, seq.Length).SequenceEqual(seq))
+                var (seq, replacement) = Array.Find(replacements, r => r.Seq.Length > 0
+                    && pos + r.Seq.Length <= input.Length && input.AsSpan(pos, r.Seq.Length).SequenceEqual(r.Seq));
+                if (seq != null)
                 {
                     ms.Write(replacement, 0, replacement.Length);
                     pos += seq.Length;

@@ -1,11 +1,11 @@
 /*
- * Sends A2S info, rules and ping requests over UDP to one server address and returns each reply as
- * raw bytes for callers to parse. Info and ping go through SendRequestAsync, which opens a fresh
- * connected socket for each request, races the receive against a 10 second delay and passes the
- * datagram to NormalizeResponseAsync. Rules use their own socket, so every challenge round reuses
- * it. NormalizeResponseAsync returns single-datagram replies unchanged and hands split replies to
- * ReassembleMultiPacketAsync, which keeps reading from the same socket into an
- * A2SSplitPacket.Assembler. Timeouts surface as ServerQueryTimeoutException and other failures as
+ * Sends A2S info, rules, player and ping requests over UDP to one server address and returns each
+ * reply as raw bytes for callers to parse. Info and ping go through SendRequestAsync, which opens a
+ * fresh connected socket for each request, races the receive against a 10 second delay and passes
+ * the datagram to NormalizeResponseAsync. Rules and players each use their own socket, so every
+ * challenge round reuses it. NormalizeResponseAsync returns single-datagram replies unchanged and
+ * hands split replies to ReassembleMultiPacketAsync, which keeps reading from the same socket into
+ * an A2SSplitPacket.Assembler. Timeouts surface as ServerQueryTimeoutException and other failures as
  * ServerConnectionException.
  */
 using System;
@@ -98,9 +98,17 @@ public class A2SProtocol : IDisposable
     /// <summary>
     /// Get server rules using A2S_RULES query (with automatic challenge handling)
     /// </summary>
-    public async Task<byte[]> GetRulesAsync()
+    public Task<byte[]> GetRulesAsync() => GetWithChallengeAsync(A2S_RULES, 0u);
+
+    /// <summary>
+    /// Get server players using A2S_PLAYER query (challenge rounds as for rules, starting from
+    /// FF FF FF FF)
+    /// </summary>
+    public Task<byte[]> GetPlayersAsync() => GetWithChallengeAsync(A2S_PLAYER, 0xFFFFFFFFu);
+
+    private async Task<byte[]> GetWithChallengeAsync(byte requestType, uint challenge)
     {
-        // Create a new UDP client for rules query
+        // Create a new UDP client for the rules or players query
         using var udpClient = new UdpClient();
         // Unlike info, all challenge rounds share this one connected socket, so each retry's reply
         // arrives on the same local port.
@@ -111,10 +119,7 @@ public class A2SProtocol : IDisposable
             udpClient.Client.SendTimeout = DEFAULT_TIMEOUT;
             udpClient.Connect(serverAddress);
 
-            // Start with a zero challenge
-            var challenge = 0u;
-
-            return await GetRulesAsyncImpl(challenge, 0, udpClient);
+            return await GetRulesAsyncImpl(requestType, challenge, 0, udpClient);
         }
         catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut)
         {
@@ -134,15 +139,15 @@ public class A2SProtocol : IDisposable
     }
 
     /// <summary>
-    /// Sends FF FF FF FF 'V' followed by the four challenge bytes little-endian, a 9-byte datagram,
-    /// then awaits one reply bounded by the delay race. retries counts the challenge rounds already
+    /// Sends FF FF FF FF, the request type ('V' or 'U') and the four challenge bytes little-endian,
+    /// a 9-byte datagram, then awaits one reply bounded by the delay race. retries counts the challenge rounds already
     /// answered and recursion stops at five, so against a server that always challenges, six
     /// requests are sent and the last challenge reply is returned.
     /// </summary>
-    private async Task<byte[]> GetRulesAsyncImpl(uint challenge, int retries, UdpClient udpClient)
+    private async Task<byte[]> GetRulesAsyncImpl(byte requestType, uint challenge, int retries, UdpClient udpClient)
     {
-        // Build A2S_RULES request manually: \xFF\xFF\xFF\xFFV + challenge
-        var query = new List<byte> { A2S_RULES };
+        // Build the request manually: \xFF\xFF\xFF\xFF + type + challenge
+        var query = new List<byte> { requestType };
         var challengeBytes = new byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(challengeBytes, challenge);
         query.AddRange(challengeBytes);
@@ -192,7 +197,7 @@ public class A2SProtocol : IDisposable
             var newChallenge = BinaryPrimitives.ReadUInt32LittleEndian(receivedChallenge);
 
             // Retry with challenge
-            return await GetRulesAsyncImpl(newChallenge, retries + 1, udpClient);
+            return await GetRulesAsyncImpl(requestType, newChallenge, retries + 1, udpClient);
         }
 
         return response;
@@ -322,7 +327,7 @@ public class A2SProtocol : IDisposable
         // Check for split packet (0xFFFFFFFE)
         var header = BinaryPrimitives.ReadInt32LittleEndian(packet.AsSpan(0, 4));
 
-        if (header == -16777217) // 0xFFFFFFFE as signed int32
+        if (header == -2) // 0xFFFFFFFE as signed int32
         {
             // Split packet — reassemble on demand
             return await ReassembleMultiPacketAsync(packet, client).ConfigureAwait(false);
