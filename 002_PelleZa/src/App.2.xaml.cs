@@ -153,7 +153,7 @@ public partial class App : Application
                         }
 
                         // Export theme to custom themes folder first
-                        await themeImportExport.ExportThemeAsync(theme, overwrite: true);
+                        await themeImportExport.ExportThemeAsync(theme, overwriteExisting: true);
 
                         // Apply the theme
                         await themeService.ApplyCustomThemeAsync(theme);
@@ -424,10 +424,10 @@ public partial class App : Application
             var queryPort = parsed.QueryPort;
             var encodedPassword = parsed.EncodedPassword;
             // The version name is parsed case-insensitively. A null or unrecognized name falls
-            // back to `Stable` instead of failing.
+            // back to `Retail` instead of failing.
             var versionType = Enum.TryParse<DayZVersionType>(parsed.VersionType, true, out var parsedVersionType)
                 ? parsedVersionType
-                : DayZVersionType.Stable;
+                : DayZVersionType.Retail;
 
             var serverExportService = _serviceProvider?.GetService<ServerImportExportService>();
             // The password stays null when the link has none or the export service cannot be

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 namespace PelleZa.Data;
 
 /// <summary>
-/// Structured outcome of <see cref="AppDbContext.RunPendingSchemaUpgrades"/>. Startup uses this
+/// Structured outcome of <see cref="SchemaUpgrader.UpgradeAsync"/>. Startup uses this
 /// to distinguish plain schema count drift from user-visible partial upgrade failures.
 /// </summary>
 public sealed class SchemaUpgradeResult
@@ -34,7 +34,7 @@ public sealed class SchemaUpgradeResult
 }
 
 /// <summary>
-/// Thrown by <see cref="AppDbContext.RunPendingSchemaUpgrades"/> when the schema version
+/// Thrown by <see cref="SchemaUpgrader.UpgradeAsync"/> when the schema version
 /// recorded in the database doesn't match what this build expects to find at that point in
 /// the migration chain. Caller is responsible for surfacing this to the user.
 /// </summary>

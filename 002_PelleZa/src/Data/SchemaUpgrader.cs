@@ -1,5 +1,10 @@
+using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 
 namespace PelleZa.Data;
@@ -329,6 +334,12 @@ public sealed class SchemaUpgrader
                 cancellationToken).ConfigureAwait(false);
 
             await ExecAsync(connection, "CREATE INDEX IF NOT EXISTS IX_TranslationContributors_TranslationId ON TranslationContributors(TranslationId);", cancellationToken).ConfigureAwait(false);
+        }).ConfigureAwait(false);
+
+        // ---- AppMeta table (key/value bookkeeping such as the last full sync time) -------------
+        await StepAsync("create AppMeta table", strict, failed, async () =>
+        {
+            await ExecAsync(connection, "CREATE TABLE IF NOT EXISTS AppMeta (Key TEXT NOT NULL PRIMARY KEY, Value TEXT NOT NULL);", cancellationToken).ConfigureAwait(false);
         }).ConfigureAwait(false);
 
         // =========================================================================================

@@ -8,6 +8,10 @@
  * through the optional import/export service, and the contributor name is asked for only once per
  * window.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -796,10 +800,10 @@ public partial class TranslationEditorWindow : Window, INotifyPropertyChanged
 
         try
         {
-            // Passing overwrite: true asks the service to replace existing entries for that
+            // Passing overwriteExisting: true asks the service to replace existing entries for that
             // culture with the file's values. A failed result shows its error and stops before
             // anything is rebuilt.
-            var result = await _translationImportExport.ImportTranslationFromZmbAsync(open.FileName, overwrite: true);
+            var result = await _translationImportExport.ImportTranslationFromZmbAsync(open.FileName, overwriteExisting: true);
             if (!result.Success)
             {
                 Warn("Import failed: " + result.ErrorMessage);

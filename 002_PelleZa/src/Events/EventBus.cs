@@ -1,9 +1,13 @@
+using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using PelleZa.Configuration;
 using PelleZa.DataContracts;
-using PelleZa.Utils;
 
 namespace PelleZa.Events;
 

@@ -1,9 +1,11 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using PelleZa.Configuration;
 using PelleZa.DataContracts;
 using PelleZa.Sinks;
-using PelleZa.Utils;
 
 namespace PelleZa.Events;
 

@@ -1,4 +1,6 @@
-using PelleZa.Utils;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace PelleZa.Events;
 

@@ -2,6 +2,7 @@
  * Turns a language tag or name into a short English display name. Tags are looked up in .NET
  * culture data, and anything else falls back to title-casing the input.
  */
+using System;
 using System.Globalization;
 
 namespace PelleZa.Helpers;

@@ -108,7 +108,7 @@ public sealed class OverlayController
     /// Used by ApplyCurrentSettings to reload the offline template while an offline session runs.
     /// </summary>
     private int _offlineProfileId;
-    private string? _rebootBaseTime;       // local HH:mm or null
+    private string? _rebootBaseTime;       // UTC HH:mm or null
     private int? _rebootIntervalMinutes;   // null/0 = no recurring reboot
 
     // Live preview mode (settings page opened). True while the user is actively editing

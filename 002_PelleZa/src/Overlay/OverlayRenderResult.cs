@@ -2,6 +2,8 @@
  * Carries the output of one template render: the final text, the token names the renderer did not
  * recognise, and the pieces that make up the text.
  */
+using System.Collections.Generic;
+
 namespace PelleZa.Overlay;
 
 /// <summary>Result of rendering a template. `Text` is the shipped display string.</summary>

@@ -7,6 +7,8 @@
  * SetTriStateAsync or SetNullableIntAsync, which persist and then raise Changed so listeners can
  * reload; an empty string is the shared marker for "no override here".
  */
+using System;
+using System.Threading.Tasks;
 using System.Globalization;
 using PelleZa.Services;
 

@@ -5,6 +5,10 @@
  * validates and de-duplicates a token, then WriteTokens saves the whole list and refreshes the
  * cache.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;

@@ -14,6 +14,7 @@ namespace PelleZa.Services
     public class DatabaseInitializationService : IDatabaseInitializationService, IDisposable
     {
         private readonly IDbContextFactory<WelvarenDbContext> _contextFactory;
+        private readonly SchemaUpgrader _schemaUpgrader;
 
         private readonly ILogger<DatabaseInitializationService> _logger;
         private readonly SemaphoreSlim _initializationSemaphore = new(1, 1);
@@ -22,9 +23,11 @@ namespace PelleZa.Services
 
         public DatabaseInitializationService(
              IDbContextFactory<WelvarenDbContext> contextFactory,
+            SchemaUpgrader schemaUpgrader,
             ILogger<DatabaseInitializationService> logger)
         {
             _contextFactory = contextFactory ?? throw new ArgumentNullException(nameof(contextFactory));
+            _schemaUpgrader = schemaUpgrader ?? throw new ArgumentNullException(nameof(schemaUpgrader));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }
 
@@ -83,6 +86,11 @@ namespace PelleZa.Services
                 // files only get here.
                 await EnsureSchemaAsync(context, cancellationToken).ConfigureAwait(false);
 
+                // Brings the live file up to the upgrader's current schema and stamps
+                // PRAGMA user_version, so an export of it carries its real schema version.
+                var upgrade = await _schemaUpgrader.UpgradeAsync(context.Database.GetDbConnection(), false, cancellationToken).ConfigureAwait(false);
+                _fastHashMigrationApplied |= upgrade.FastHashColumnAdded;
+
                 // Ensure critical rows exist
                 await EnsureDefaultDataAsync(context, cancellationToken).ConfigureAwait(false);
 
@@ -134,13 +142,13 @@ namespace PelleZa.Services
                 {
                     // Group 2 must exist before the preset servers below, which all set GroupId =
                     // 2.
-                    _logger.LogInformation("Creating Cedar Peak server group...");
+                    _logger.LogInformation("Creating Pine Ridge server group...");
                     var now = DateTime.UtcNow;
-                    context.ServerGroups.Add(new ServerGroup { Id = 2, GroupName = "Cedar Peak", CreatedAt = now, UpdatedAt = now });
+                    context.ServerGroups.Add(new ServerGroup { Id = 2, GroupName = "Pine Ridge", CreatedAt = now, UpdatedAt = now });
                     // Saved right away, so group 2 is in the database before the servers that
                     // reference it are added.
                     await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-                    _logger.LogInformation("Cedar Peak server group created successfully.");
+                    _logger.LogInformation("Pine Ridge server group created successfully.");
                 }
 
                 // Default settings
@@ -460,9 +468,9 @@ namespace PelleZa.Services
                           );", cancellationToken).ConfigureAwait(false);
 
                 // One row per profile and workshop item. Adding the same mod twice to a profile
-                // violates this index.
+                // violates this index; local mods (WorkshopId 0 or below) are left out of it.
                 await context.Database.ExecuteSqlRawAsync(@"CREATE UNIQUE INDEX IF NOT EXISTS UX_LocalLaunchProfileMods_Profile_Workshop
-                          ON LocalLaunchProfileMods(LocalLaunchProfileId, WorkshopId);", cancellationToken).ConfigureAwait(false);
+                          ON LocalLaunchProfileMods(LocalLaunchProfileId, WorkshopId) WHERE WorkshopId > 0;", cancellationToken).ConfigureAwait(false);
                 // Supports reading a profile's mods in SortOrder order.
                 await context.Database.ExecuteSqlRawAsync(@"CREATE INDEX IF NOT EXISTS IX_LocalLaunchProfileMods_Profile_SortOrder
                           ON LocalLaunchProfileMods(LocalLaunchProfileId, SortOrder);", cancellationToken).ConfigureAwait(false);

@@ -81,7 +81,7 @@ namespace PelleZa.Services
         /// Parses Steam's StateFlags for the DayZ app and reports whether an update is
         /// pending, running, or absent.
         /// </summary>
-        public Task<UpdateStatus> CheckUpdateStatusAsync(DayZVersionType versionType)
+        public async Task<UpdateStatus> CheckUpdateStatusAsync(DayZVersionType versionType)
         {
             // Any failure, including an unreadable manifest file, is logged and reported as None,
             // so callers cannot tell an error from an up-to-date game.
@@ -92,14 +92,21 @@ namespace PelleZa.Services
                 if (manifestPath == null)
                 {
                     _logger.LogDebug("No Steam manifest for DayZ {VersionType} (app {AppId})", versionType, appId);
-                    return Task.FromResult(UpdateStatus.None);
+                    // Without a manifest, a Steam session that reports the app as not installed
+                    // means its install is pending.
+                    if (_steamworksService.GetAppsInterface() != IntPtr.Zero && !await IsAppInstalledAsync(appId))
+                    {
+                        _logger.LogInformation("DayZ {VersionType} is not installed, update may be pending", versionType);
+                        return UpdateStatus.Pending;
+                    }
+                    return UpdateStatus.None;
                 }
 
                 int? stateFlags = ReadStateFlags(manifestPath);
                 if (stateFlags == null)
                 {
                     _logger.LogDebug("Could not read StateFlags from {Manifest}", manifestPath);
-                    return Task.FromResult(UpdateStatus.None);
+                    return UpdateStatus.None;
                 }
 
                 int flags = stateFlags.Value;
@@ -114,7 +121,7 @@ namespace PelleZa.Services
                 {
                     _logger.LogInformation("DayZ {VersionType} update in progress (StateFlags {Flags})",
                         versionType, flags);
-                    return Task.FromResult(UpdateStatus.InProgress);
+                    return UpdateStatus.InProgress;
                 }
 
                 int pending = StateUpdateRequired | StateFilesMissing | StateFilesCorrupt;
@@ -122,15 +129,46 @@ namespace PelleZa.Services
                 {
                     _logger.LogInformation("DayZ {VersionType} has an update waiting (StateFlags {Flags})",
                         versionType, flags);
-                    return Task.FromResult(UpdateStatus.Pending);
+                    return UpdateStatus.Pending;
                 }
 
-                return Task.FromResult(UpdateStatus.None);
+                return UpdateStatus.None;
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error checking update status for DayZ {VersionType}", versionType);
-                return Task.FromResult(UpdateStatus.None);
+                return UpdateStatus.None;
+            }
+        }
+
+        /// <summary>
+        /// Check if a Steam app is installed
+        /// </summary>
+        /// <param name="appId">Steam application ID</param>
+        /// <returns>True if installed, false otherwise</returns>
+        private async Task<bool> IsAppInstalledAsync(uint appId)
+        {
+            try
+            {
+                if (!await _steamworksService.InitializeAsync())
+                {
+                    return false;
+                }
+
+                var appsInterface = _steamworksService.GetAppsInterface();
+                if (appsInterface == IntPtr.Zero)
+                {
+                    return false;
+                }
+
+                // Any failure on the way (no init, no interface, exception) answers false, so callers
+                // cannot tell "not installed" from "could not check".
+                return SteamworksNative.ISteamApps_BIsAppInstalled(appsInterface, appId);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error checking if app {AppId} is installed", appId);
+                return false;
             }
         }
 

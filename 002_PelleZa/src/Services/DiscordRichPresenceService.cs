@@ -8,6 +8,7 @@
  * already-completed task.
  */
 using DiscordRPC;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Threading.Tasks;
@@ -37,8 +38,8 @@ public class DiscordRichPresenceService : IDisposable
     /// </summary>
     private readonly ILocalizationService? _localizationService;
 
-    // Discord Application ID for DayZ Launcher
-    private const string ApplicationId = "YOUR_DISCORD_APPLICATION_ID";
+    // Discord Application ID for DayZ Launcher, from the configuration key Discord:ApplicationId
+    private readonly string _applicationId;
 
     // Cache last presence so we can restore after connect/reconnect
     private RichPresence? _lastPresence;
@@ -75,10 +76,11 @@ public class DiscordRichPresenceService : IDisposable
     /// <summary>
     /// A null logger throws here; a null localization service is allowed.
     /// </summary>
-    public DiscordRichPresenceService(ILogger<DiscordRichPresenceService> logger, ILocalizationService? localizationService = null)
+    public DiscordRichPresenceService(ILogger<DiscordRichPresenceService> logger, ILocalizationService? localizationService = null, IConfiguration? configuration = null)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _localizationService = localizationService;
+        _applicationId = (configuration?.GetSection("Discord")["ApplicationId"] ?? "").Trim();
     }
 
     /// <summary>
@@ -92,7 +94,7 @@ public class DiscordRichPresenceService : IDisposable
 
         try
         {
-            _client = new DiscordRpcClient(ApplicationId);
+            _client = new DiscordRpcClient(_applicationId);
 
             // Once connected, re-sends the cached _lastPresence, so an update made before the
             // connection existed still shows up.

@@ -7,6 +7,7 @@
  * recorded, UpdateFromWorkshopProgress ignores later progress, though SetState and SetError can
  * still change the state.
  */
+using System;
 using PelleZa.Data.DTOs;
 
 namespace PelleZa.Services;

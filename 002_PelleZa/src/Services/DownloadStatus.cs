@@ -2,6 +2,7 @@
  * A plain mutable record of one workshop download's progress, byte counts, speed, elapsed time and
  * outcome, with flags derived from the state for finished and successful.
  */
+using System;
 using PelleZa.Data.DTOs;
 
 namespace PelleZa.Services;

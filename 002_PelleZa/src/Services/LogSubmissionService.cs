@@ -4,6 +4,8 @@
  * install ID, secret, assembly version and OS name. Status codes and exceptions become
  * LogSubmitResult values instead of being thrown.
  */
+using System;
+using System.Threading.Tasks;
 using System.IO;
 using System.Net;
 using System.Net.Http;

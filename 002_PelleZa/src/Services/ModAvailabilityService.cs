@@ -9,6 +9,12 @@
  * ModAvailabilityResult derives its counts and summary text from those lists and the availability
  * flag.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;
@@ -422,6 +428,39 @@ public class ModAvailabilityService : IModAvailabilityService
             return modInfo;
         }
 
+        // Check for known server exceptions (null hash vs valid hash for same timestamp)
+        var isKnownException = false;
+        // When hashToCheck is 0 there is no real local hash to compare, so the exception lookup
+        // is skipped. A failing lookup is logged and treated as "not an exception".
+        if (_hashExceptionService != null && hashToCheck > 0)
+        {
+            try
+            {
+                isKnownException = await _hashExceptionService.IsKnownExceptionAsync(
+                    serverMod.ServerId,
+                    serverMod.WorkshopId,
+                    serverMod.ModHash,
+                    hashToCheck);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Failed to check hash exception for Server {ServerId}, Mod {WorkshopId}", serverMod.ServerId, serverMod.WorkshopId);
+            }
+        }
+
+        // A known exception overrides the update flags and a size mismatch. The mod is treated as
+        // ready even though the hashes differ.
+        if (isKnownException)
+        {
+            _logger.LogInformation("Mod {ModName} ({WorkshopId}): Hash mismatch but known exception - marking as Available (server bug)",
+                serverMod.Name, serverMod.WorkshopId);
+
+            modInfo.Reason = $"Mod '{serverMod.Name}' is installed and up-to-date. Server reports a different hash, but this is a known server-side bug.";
+            modInfo.Status = ModAvailabilityStatus.Available;
+            modInfo.InstalledModHash = hashToCheck.ToString();
+            return modInfo;
+        }
+
         // No backup available with correct hash.
         // Only a Steam NeedsUpdate state (or local update/size flags) forces NeedsUpdate.
         // UpToDate from Steam means the hash mismatch is a stale A2S cache issue - treat as Available.
@@ -493,6 +532,26 @@ public class ModAvailabilityService : IModAvailabilityService
 
         return modInfo;
     }
+}
+
+public interface IModAvailabilityService
+{
+    /// <summary>
+    /// Failures come back as a ModError result rather than an exception.
+    /// </summary>
+    Task<Result<ModAvailabilityResult, ModError>> CheckModAvailabilityAsync(Server server, CancellationToken cancellationToken = default);
+}
+
+/// <summary>
+/// AvailableFromBackup means the mod can be restored from a backup instead of downloaded.
+/// </summary>
+public enum ModAvailabilityStatus
+{
+    Available,
+    NeedsDownload,
+    NeedsUpdate,
+    AvailableFromBackup,
+    NotAvailable
 }
 
 /// <summary>

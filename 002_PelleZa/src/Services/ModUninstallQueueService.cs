@@ -8,6 +8,11 @@
  * dictionary only when the loop discards it or its processing finishes. Dispose stops the loop by
  * cancelling the shared token.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data.DTOs;

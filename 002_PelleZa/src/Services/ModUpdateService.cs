@@ -9,6 +9,10 @@
  * keep going. IsSteamApiAvailableAsync checks reachability through the helper under Wine and
  * through the process list otherwise.
  */
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using PelleZa.Data.DTOs;
 using PelleZa.Services.Contracts;

@@ -10,7 +10,6 @@
  */
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using PelleZa.Core;
 using PelleZa.Data.Entities;
 using PelleZa.Services.Contracts;
 using PelleZa.Services.Launcher;

@@ -6,7 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
-using PelleZa.Data.Models;
+using PelleZa.Data.DTOs;
+using PelleZa.Database;
 
 namespace PelleZa.Services
 {
@@ -50,7 +51,7 @@ namespace PelleZa.Services
             dataGrid.SelectionUnit = DataGridSelectionUnit.FullRow;
         }
 
-        public void BatchUpdateServers(System.Collections.ObjectModel.ObservableCollection<ServerData> servers, IEnumerable<ServerData> newServers, bool clearFirst = false)
+        public void BatchUpdateServers(System.Collections.ObjectModel.ObservableCollection<ServerDisplayDto> servers, IEnumerable<ServerDisplayDto> newServers, bool clearFirst = false)
         {
             // Serializes batches from different threads, so one batch's clear-and-add sequence is
             // never interleaved with another's.
@@ -97,7 +98,7 @@ namespace PelleZa.Services
             }
         }
 
-        public void BatchUpdateMods(System.Collections.ObjectModel.ObservableCollection<ModData> mods, IEnumerable<ModData> newMods, bool clearFirst = false)
+        public void BatchUpdateMods(System.Collections.ObjectModel.ObservableCollection<ModDisplayDto> mods, IEnumerable<ModDisplayDto> newMods, bool clearFirst = false)
         {
             // Shares the lock with server batches, so mod and server updates also run one at a
             // time.
@@ -130,9 +131,9 @@ namespace PelleZa.Services
         /// Progress reports the running total, e.g. 50 and then 100 for two full batches. On an
         /// exception the servers gathered so far are returned.
         /// </summary>
-        public async Task<IEnumerable<ServerData>> LoadServersLazyAsync(Func<Task<IEnumerable<ServerData>>> loadFunction, int batchSize = 50, IProgress<int> progress = null)
+        public async Task<IEnumerable<ServerDisplayDto>> LoadServersLazyAsync(Func<Task<IEnumerable<ServerDisplayDto>>> loadFunction, int batchSize = 50, IProgress<int> progress = null)
         {
-            var allServers = new List<ServerData>();
+            var allServers = new List<ServerDisplayDto>();
             var offset = 0;
             var totalLoaded = 0;
 
@@ -200,7 +201,7 @@ namespace PelleZa.Services
             return await _dispatcher.InvokeAsync(func, DispatcherPriority.Background);
         }
 
-        public void OptimizeMemoryUsage(System.Collections.ObjectModel.ObservableCollection<ServerData> servers, int maxItems = 1000)
+        public void OptimizeMemoryUsage(System.Collections.ObjectModel.ObservableCollection<ServerDisplayDto> servers, int maxItems = 1000)
         {
             // Trims only when the count exceeds maxItems, removing non-favorites with the oldest
             // LastSeen first. For example, 1,200 items with a maximum of 1,000 removes 200.
@@ -221,7 +222,7 @@ namespace PelleZa.Services
             }
         }
 
-        public static void ClearUnusedData(System.Collections.ObjectModel.ObservableCollection<ServerData> servers)
+        public static void ClearUnusedData(System.Collections.ObjectModel.ObservableCollection<ServerDisplayDto> servers)
         {
             // Clear old mod data for offline servers
             foreach (var server in servers.Where(s => !s.IsOnline))
@@ -251,7 +252,7 @@ namespace PelleZa.Services
             _metrics.UpdateDuration = duration;
         }
 
-        public static IEnumerable<ServerData> FilterServersOptimized(IEnumerable<ServerData> servers, string searchText, bool favoritesOnly = false)
+        public static IEnumerable<ServerDisplayDto> FilterServersOptimized(IEnumerable<ServerDisplayDto> servers, string searchText, bool favoritesOnly = false)
         {
             // With no search text and no favorites filter, the input sequence is returned
             // unchanged. Otherwise the filters are deferred and run only when the result is

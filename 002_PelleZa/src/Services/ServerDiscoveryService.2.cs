@@ -4,7 +4,7 @@
  * without one, through names spelled exactly like the JSON fields. Two converters let the
  * add-server response accept true/false given as JSON booleans, numbers or strings. Listing items
  * arrive as ServerApiItem entries inside AllServersResponse, while AddServerResult,
- * DiscoveredServer and the export types are plain holders with no logic of their own.
+ * DiscoveredServerListing and the export types are plain holders with no logic of their own.
  */
 using System;
 using System.Collections.Generic;
@@ -279,7 +279,7 @@ namespace PelleZa.Services
     /// <summary>
     /// Model for discovered server information
     /// </summary>
-    public class DiscoveredServer
+    public class DiscoveredServerListing
     {
         public string ServerIp { get; set; } = string.Empty;
         public int ServerPort { get; set; }

@@ -7,10 +7,15 @@
  * Except for blank input, every failure comes back as a result with Success false instead of an
  * exception.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
@@ -55,8 +60,8 @@ public class ServerDiscoveryService
         // of failing with a NullReferenceException.
         _httpClient = httpClientFactory?.CreateClient("steam-api") ?? throw new ArgumentNullException(nameof(httpClientFactory));
         // Request paths built in QueryServerListAsync are relative and resolve against this base
-        // address.
-        _httpClient.BaseAddress = new Uri(SteamApiBaseUrl);
+        // address: Steam's, unless the "steam-api" client was given another (SteamWebApi:BaseUrl).
+        _httpClient.BaseAddress ??= new Uri(SteamApiBaseUrl);
         _httpClient.Timeout = TimeSpan.FromSeconds(30); // Steam API can be slow
     }
 
@@ -360,7 +365,7 @@ public class ServerDiscoveryService
             IsPasswordProtected = false, // Steam API doesn't provide password info
             IsSecure = server.Secure,
             IsDedicated = server.Dedicated,
-            Mods = new List<ServerMod>() // Steam API doesn't provide mod info in this endpoint
+            Mods = new List<PelleZa.Models.ServerMod>() // Steam API doesn't provide mod info in this endpoint
         };
     }
     /// <summary>

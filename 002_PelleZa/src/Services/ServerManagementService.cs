@@ -1143,7 +1143,7 @@ namespace PelleZa.Services
         /// Converts a local clock time to UTC using the offset in force on the day of saving.
         /// Example: "06:30" in a zone two hours ahead of UTC becomes "04:30".
         /// </summary>
-        private static string? ConvertLocalTimeToUtcBase(string? rebootBaseTimeLocal)
+        internal static string? ConvertLocalTimeToUtcBase(string? rebootBaseTimeLocal)
         {
             if (string.IsNullOrWhiteSpace(rebootBaseTimeLocal)) return null;
             // Parsing trims the input and uses the invariant culture. A value TimeSpan cannot

@@ -7,6 +7,10 @@
  * server's reported hash changes. Every call does its query and save inside one
  * IDatabaseContextRunner.ExecuteAsync callback.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;

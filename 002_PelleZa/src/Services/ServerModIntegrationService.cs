@@ -7,6 +7,10 @@
  * failed workshop lookup falls back to server-reported names, a mod that fails conversion is
  * dropped, and a failed load yields an empty list.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;

@@ -9,6 +9,9 @@
  * restarts it with an immediate check. TryStartSteamAsync launches the client by helper, registry,
  * known paths or protocol, while a separate download lock gates CanPerformSteamOperations.
  */
+using System.Threading;
+using System.Threading.Tasks;
+using System;
 using Microsoft.Extensions.Logging;
 using System.IO;
 using PelleZa.Services;

@@ -7,6 +7,11 @@
  * read. On success the row's hash, sizes, name and pinned version are saved, and ModChangeNotifier
  * is told.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.IO;
 using Microsoft.EntityFrameworkCore;
@@ -493,10 +498,9 @@ public class SteamWorkshopDownloader : ISteamWorkshopDownloader
             // Create backup
             var backupResult = await _backupManager.CreateBackupAsync(
                 workshopId: (long)session.WorkshopId,
-                modDirectory: installPath,
-                hash: currentHash,
-                description: "Pre-update backup",
-                isAutomatic: false);
+                sourcePath: installPath,
+                modHash: currentHash,
+                reason: "Pre-update backup");
 
             // A failed result whose message contains "disabled" (in any case) is logged as
             // information; any other failure is a warning. Neither case throws.

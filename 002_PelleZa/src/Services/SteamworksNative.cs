@@ -7,6 +7,7 @@
  * functions, and the finished result is copied into the matching struct below using its
  * k_iCallback id.
  */
+using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -254,7 +255,7 @@ namespace PelleZa.Services
             /// Passed as iCallbackExpected, so GetAPICallResult rejects a completed call whose
             /// result is of another type.
             /// </summary>
-            public const int k_iCallback = 1309;
+            public const int k_iCallback = 1313;
             public EResult m_eResult;
             public ulong m_nPublishedFileId;
         }

@@ -3,7 +3,9 @@
  * after one interval and then at every interval. Creating a timer under an existing name disposes
  * and replaces the old one, and after Dispose new timers are ignored.
  */
+using System;
 using System.Collections.Concurrent;
+using System.Threading;
 using Microsoft.Extensions.Logging;
 
 namespace PelleZa.Services;

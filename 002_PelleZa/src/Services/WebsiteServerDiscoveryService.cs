@@ -665,7 +665,7 @@ public partial class WebsiteServerDiscoveryService
                     using var exportResponse = await GetDiscoveryExportAsync("/api/v2/discovery/export", steamId, cancellationToken).ConfigureAwait(false);
                     if (exportResponse.IsSuccessStatusCode)
                     {
-                        var export = await exportResponse.Content.ReadFromJsonAsync<ExportData>(cancellationToken).ConfigureAwait(false);
+                        var export = await exportResponse.Content.ReadFromJsonAsync<ServerDiscoveryExport>(cancellationToken).ConfigureAwait(false);
                         if (export?.Servers != null && export.Servers.Count > 0)
                         {
                         using var context = _contextFactory.CreateDbContext();

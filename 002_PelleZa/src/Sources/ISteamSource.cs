@@ -2,6 +2,10 @@
  * Queries Workshop metadata as SteamData for one id or many. Because sources are IDisposable, each
  * one should be disposed after use.
  */
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using PelleZa.DataContracts;
 
 namespace PelleZa.Sources;

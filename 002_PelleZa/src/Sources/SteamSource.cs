@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;

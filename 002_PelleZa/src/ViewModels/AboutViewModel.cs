@@ -7,6 +7,9 @@
  * state setters call CommandManager.InvalidateRequerySuggested so the commands' CanExecute checks
  * run again. All user-facing text goes through Localize, which falls back to built-in English.
  */
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
@@ -18,6 +21,7 @@ using Microsoft.Extensions.Logging;
 using PelleZa.Dialogs;
 using PelleZa.Services;
 using PelleZa.Services.Localization;
+using PelleZa.Commands;
 
 namespace PelleZa.ViewModels;
 

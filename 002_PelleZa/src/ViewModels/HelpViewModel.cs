@@ -11,6 +11,7 @@ using System.Windows.Input;
 using Microsoft.Extensions.Logging;
 using PelleZa.Services.Help;
 using PelleZa.Services.Localization;
+using PelleZa.Commands;
 
 namespace PelleZa.ViewModels
 {

@@ -1549,7 +1549,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
                                 SelectedDayZProfileOption = _defaultOption;
                             }
 
-                            SelectedProfileTargetOption = override_.ProfileTarget == Data.Enums.ProfileTarget.AllProfiles
+                            SelectedProfileTargetOption = override_.ProfileTarget == Data.Entities.ProfileTarget.AllProfiles
                                 ? _allProfilesOption
                                 : _thisServerOption;
                         }
@@ -2299,12 +2299,11 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
                 dayZVersion,
                 orderedMods,
                 extraArgs,
-                customProfileName: null,
-                skipAutoFix: false,
+                profilePathOverride: null,
                 serverId: localServerId,
-                localProfileId: profile.Id,
-                profileName: profile.Name,
-                launchAsDiag: profile.IsDiagnostics && IsDiagnosticsAvailable);
+                localLaunchProfileId: profile.Id,
+                localLaunchProfileName: profile.Name,
+                diagnostics: profile.IsDiagnostics && IsDiagnosticsAvailable);
             var preLaunchMs = launchTimer.ElapsedMilliseconds;
             _logger.LogInformation(
                 "Launch timing: our pre-launch work took {PreLaunchMs} ms for local profile {ProfileName}.",

@@ -1978,7 +1978,7 @@ namespace PelleZa.ViewModels
                     // the new countdown appears immediately, without waiting for the next poll
                     // cycle (which only refreshes targets for servers marked for polling).
                     var overlayController = _serviceProvider.GetService<PelleZa.Overlay.OverlayController>();
-                    overlayController?.UpdateRebootSchedule(updatedServer.Id, baseTime, freqMinutes);
+                    overlayController?.UpdateRebootSchedule(updatedServer.Id, ServerManagementService.ConvertLocalTimeToUtcBase(baseTime), freqMinutes);
 
                     var contextFactory = _serviceProvider.GetRequiredService<IDbContextFactory<WelvarenDbContext>>();
                     // One context serves all the direct writes that follow. Each block saves at

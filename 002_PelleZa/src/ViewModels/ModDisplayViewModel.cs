@@ -2404,8 +2404,7 @@ public class ModDisplayViewModel : INotifyPropertyChanged
             mod.WorkshopId,
             mod.InstallationPath,
             mod.ModHash,
-            Localize("ModDisplay_BackupReason_PreUpdate", "Pre-update backup"),
-            isAutomatic: false);
+            Localize("ModDisplay_BackupReason_PreUpdate", "Pre-update backup"));
 
         // A failed backup aborts the update unless its message contains "disabled", ignoring case,
         // in which case the update continues without one. Example: "Backups are disabled"

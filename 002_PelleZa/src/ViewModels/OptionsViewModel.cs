@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using PelleZa.Services;
+using PelleZa.Commands;
 
 namespace PelleZa.ViewModels;
 

@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging;
 using PelleZa.Services;
 using PelleZa.Services.Localization;
 using PelleZa.Services.UI;
+using PelleZa.Commands;
 
 namespace PelleZa.ViewModels;
 
@@ -1391,7 +1392,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
             var culture = new System.Globalization.CultureInfo(cultureCode);
             
             // Try a common resource key
-            var testValue = resourceManager.GetString("ServerList_Button_Add", culture);
+            var testValue = resourceManager.GetString("Common_Button_AddServer", culture);
             var hasResx = testValue != null;
             
             if (hasResx)

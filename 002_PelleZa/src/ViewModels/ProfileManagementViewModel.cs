@@ -24,6 +24,7 @@ using PelleZa.Database;
 using PelleZa.Dialogs;
 using PelleZa.Services;
 using PelleZa.Services.Localization;
+using PelleZa.Commands;
 
 namespace PelleZa.ViewModels;
 

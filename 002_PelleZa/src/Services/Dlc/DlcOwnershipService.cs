@@ -5,6 +5,11 @@
  * delay. Entries with no result become Unknown, and any unrecognised bits add one placeholder
  * entry.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 
 namespace PelleZa.Services.Dlc;

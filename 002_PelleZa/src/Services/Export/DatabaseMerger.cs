@@ -7,6 +7,11 @@
  * filled, so parents must be merged before their children. Other helpers rebase stored file paths
  * by their prefix, make sure one account stays active, and list foreign key violations.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 
 using Microsoft.Extensions.Logging;
@@ -186,6 +191,88 @@ public sealed class DatabaseMerger
         await using var conn = await OpenAsync(targetDatabasePath, stagedDatabasePath, cancellationToken)
             .ConfigureAwait(false);
 
+        // The merge itself runs and is rolled back, so a child's foreign keys are compared through
+        // the ids its parents get, and the counts are the ones MergeAsync then reports.
+        await BeginMergeAsync(conn, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            return await MergeTablesAsync(conn, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            await ExecAsync(conn, "ROLLBACK;", CancellationToken.None).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Merges the staged database into the target in one transaction: every table in
+    /// <see cref="Specs"/> order, then machine-bound paths re-rooted from
+    /// <paramref name="sourceRoot"/> to <paramref name="targetRoot"/> and one account kept active.
+    /// A failure, or a foreign key left dangling, rolls the whole merge back.
+    /// </summary>
+    /// <exception cref="MergeException">The merge failed; the target is unchanged.</exception>
+    public async Task<IReadOnlyList<TableMergeStat>> MergeAsync(
+        string targetDatabasePath,
+        string stagedDatabasePath,
+        string sourceRoot,
+        string targetRoot,
+        CancellationToken cancellationToken = default)
+    {
+        await using var conn = await OpenAsync(targetDatabasePath, stagedDatabasePath, cancellationToken)
+            .ConfigureAwait(false);
+
+        await BeginMergeAsync(conn, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var stats = await MergeTablesAsync(conn, cancellationToken).ConfigureAwait(false);
+            await RebasePathsAsync(conn, sourceRoot, targetRoot, cancellationToken).ConfigureAwait(false);
+            await EnsureOneActiveSteamAccountAsync(conn, cancellationToken).ConfigureAwait(false);
+
+            var violations = await ForeignKeyViolationsAsync(conn, cancellationToken).ConfigureAwait(false);
+            if (violations.Count > 0)
+            {
+                throw new MergeException(
+                    "The imported data has references that could not be resolved (" + string.Join(", ", violations) +
+                    "). Nothing has been imported.");
+            }
+
+            await ExecAsync(conn, "COMMIT;", cancellationToken).ConfigureAwait(false);
+            _logger.LogInformation("Merged {Tables} tables from {Staged}.", stats.Count, stagedDatabasePath);
+            return stats;
+        }
+        catch (Exception ex)
+        {
+            await ExecAsync(conn, "ROLLBACK;", CancellationToken.None).ConfigureAwait(false);
+            if (ex is SqliteException)
+            {
+                throw new MergeException("The imported data could not be merged. Nothing has been imported.", ex);
+            }
+
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Opens the merge transaction with one empty map table per <see cref="MergeSpec.MapName"/>.
+    /// Foreign keys are checked once at the end (see <see cref="ForeignKeyViolationsAsync"/>).
+    /// </summary>
+    private static async Task BeginMergeAsync(SqliteConnection conn, CancellationToken cancellationToken)
+    {
+        await ExecAsync(conn, "PRAGMA foreign_keys=OFF;", cancellationToken).ConfigureAwait(false);
+        await ExecAsync(conn, "BEGIN;", cancellationToken).ConfigureAwait(false);
+        foreach (var map in Specs.Select(s => s.MapName).OfType<string>())
+        {
+            await ExecAsync(conn, $"CREATE TEMP TABLE {map} (old INTEGER PRIMARY KEY, new INTEGER);", cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Counts each table's incoming, new and existing rows, then merges it, in parent-before-child
+    /// order.
+    /// </summary>
+    private async Task<List<TableMergeStat>> MergeTablesAsync(SqliteConnection conn, CancellationToken cancellationToken)
+    {
         var stats = new List<TableMergeStat>();
         foreach (var spec in Specs)
         {
@@ -206,17 +293,21 @@ public sealed class DatabaseMerger
                 $"SELECT COUNT(*) FROM src.\"{spec.Table}\" s WHERE 1=1{filter};",
                 cancellationToken).ConfigureAwait(false);
 
-            // IS rather than = makes NULL key parts match each other, so a Settings row with a
-            // NULL SteamAccountId counts as existing when the target has the same key with NULL.
+            // Key parts are compared as MergeTableAsync compares them, foreign keys translated
+            // through the maps of the tables merged before. IS rather than = makes NULL key parts
+            // match each other, so a Settings row with a NULL SteamAccountId counts as existing
+            // when the target has the same key with NULL.
             var existing = await ScalarAsync(conn,
                 $"SELECT COUNT(*) FROM src.\"{spec.Table}\" s\n" +
                 $"WHERE EXISTS (\n   SELECT 1 FROM main.\"{spec.Table}\" m\n" +
-                $"   WHERE {string.Join(" AND ", spec.Key.Select(k => $"m.\"{k}\" IS s.\"{k}\""))}\n){filter};",
+                $"   WHERE {string.Join(" AND ", spec.Key.Select(k => $"m.\"{k}\" IS {SrcExpr(spec, k)}"))}\n){filter};",
                 cancellationToken).ConfigureAwait(false);
 
             // New rows are the difference between the two counts; for example, 10 incoming rows of
             // which 7 match on key are reported as 3 new and 7 refreshed.
             stats.Add(new TableMergeStat(spec.Table, incoming, incoming - existing, existing));
+
+            await MergeTableAsync(conn, spec, cancellationToken).ConfigureAwait(false);
         }
 
         return stats;

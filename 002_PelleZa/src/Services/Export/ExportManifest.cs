@@ -5,6 +5,8 @@
  * merge. Properties missing from the JSON keep their initial values: zero, an empty string or an
  * empty dictionary.
  */
+using System;
+using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 namespace PelleZa.Services.Export;

@@ -5,6 +5,9 @@
  * text from that topic's stored path. Both methods catch every failure, log it and return an empty
  * result rather than throwing.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 using Microsoft.Extensions.Logging;

@@ -2,6 +2,8 @@
  * Static events let any screen request a help topic or tour; without subscribers a request does
  * nothing.
  */
+using System;
+
 namespace PelleZa.Services.Help
 {
     public static class HelpNavigator

@@ -8,12 +8,17 @@
  * queries on Win32_Process, either to match an address or profile path or to pull out a -connect
  * target. Every Process object fetched is disposed before its method returns.
  */
+using System.Linq;
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Management;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using PelleZa.Shared;
 

@@ -5,6 +5,8 @@
  * capped at MaxLength. QuoteIfNeeded restores the quotes that Tokenize strips, so the joined
  * result splits back into the same arguments.
  */
+using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Text;
 

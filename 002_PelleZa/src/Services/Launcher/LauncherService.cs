@@ -7,6 +7,10 @@
  * in-memory Server is shared state: the refresh writes the database and ReloadServerFromDbAsync
  * copies the result back before junctions and arguments are built.
  */
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -2,6 +2,7 @@
  * A LauncherException subtype whose constructors pass the message and optional inner exception to
  * the base.
  */
+using System;
 namespace PelleZa.Services.Launcher;
 
 public class ModHashMismatchException : LauncherException

@@ -9,6 +9,12 @@
  * folder at the drive root and returns those shorter paths, or the long junction paths when that
  * cannot be done.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;

@@ -2,6 +2,7 @@
  * Another LauncherException subtype; both constructors hand the message and any inner exception to
  * the base.
  */
+using System;
 namespace PelleZa.Services.Launcher;
 
 public class ModVerificationException : LauncherException

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using PelleZa.Data.Models;
 
 namespace PelleZa.Services.Localization;

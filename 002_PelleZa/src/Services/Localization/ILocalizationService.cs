@@ -2,6 +2,9 @@
  * Looks up localized strings by key, optionally formatted with arguments, for the current culture,
  * and exposes an event for culture changes.
  */
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Globalization;
 
 namespace PelleZa.Services.Localization;

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Globalization;
 
 namespace PelleZa.Services.Localization;

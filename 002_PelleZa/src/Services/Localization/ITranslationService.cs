@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace PelleZa.Services.Localization
 {
     /// <summary>

@@ -4,6 +4,10 @@
  * The search and code lookups both read through that cache, while GetLanguagesAsync resolves
  * caller-supplied codes on every call without touching it.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data.Models;
 
@@ -39,10 +43,10 @@ public class LanguageInfoService : ILanguageInfoService
                 {
                     var culture = System.Globalization.CultureInfo.GetCultureInfo(code);
                     languages.Add(new LanguageInfo(
-                        Code: culture.Name,
-                        EnglishName: culture.EnglishName,
-                        NativeName: culture.NativeName,
-                        Culture: culture
+                        code: culture.Name,
+                        englishName: culture.EnglishName,
+                        nativeName: culture.NativeName,
+                        cultureInfo: culture
                     ));
                 }
                 catch (Exception ex)
@@ -119,10 +123,10 @@ public class LanguageInfoService : ILanguageInfoService
             {
                 var culture = System.Globalization.CultureInfo.GetCultureInfo(code);
                 var langInfo = new LanguageInfo(
-                    Code: culture.Name,
-                    EnglishName: culture.EnglishName,
-                    NativeName: culture.NativeName,
-                    Culture: culture
+                    code: culture.Name,
+                    englishName: culture.EnglishName,
+                    nativeName: culture.NativeName,
+                    cultureInfo: culture
                 );
                 languages.Add(langInfo);
             }

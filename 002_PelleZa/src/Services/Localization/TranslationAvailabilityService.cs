@@ -5,6 +5,10 @@
  * and logs a warning, so callers never see a throw from them. FilterCulturesWithTranslationsAsync
  * runs the combined check for each culture and returns the ones that pass, sorted by English name.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Globalization;
 using System.IO;
 using System.Resources;

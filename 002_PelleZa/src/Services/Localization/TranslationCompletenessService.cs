@@ -5,6 +5,11 @@
  * Set differences then give the missing and extra keys, which go into a report with the counts
  * behind the completion percentage.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Globalization;
 using System.Resources;
 using System.Text.Json;

@@ -1,6 +1,8 @@
 /*
  * One asynchronous, cancellable lookup that returns a ModOwnership value for a single Workshop id.
  */
+using System.Threading;
+using System.Threading.Tasks;
 using PelleZa.DataContracts;
 
 namespace PelleZa.Services.Steam;

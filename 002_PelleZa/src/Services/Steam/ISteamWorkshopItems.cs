@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Threading.Tasks;
 namespace PelleZa.Services.Steam;
 
 /// <summary>

@@ -6,6 +6,10 @@
  * confirmed. ModRemovalResult turns each outcome into two separate permissions, so deleting files
  * is allowed only after a confirmed unsubscribe or an orphan verdict.
  */
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 
 namespace PelleZa.Services.Steam;

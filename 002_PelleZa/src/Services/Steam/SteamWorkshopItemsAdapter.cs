@@ -3,6 +3,9 @@
  * with null kept as unknown. Unsubscribe is forwarded as is, and callback pumping runs
  * synchronously behind an already completed task.
  */
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 
 namespace PelleZa.Services.Steam;

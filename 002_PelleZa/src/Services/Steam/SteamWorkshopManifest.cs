@@ -5,6 +5,9 @@
  * scanner, not a full key-value parser: header lines switch a section state, and only id-shaped
  * lines inside a tracked section are kept.
  */
+using System;
+using System.Linq;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;

@@ -8,6 +8,12 @@
  * InstalledMods rows. Apart from the injected services, all state lives in the database, so each
  * call reads fresh from the database, Steam and disk.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using PelleZa.Database;
 using PelleZa.Data;

@@ -5,6 +5,10 @@
  * absent from that union, largest first. OrphanReport carries the result and derives the total
  * size and whether cleanup may proceed.
  */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Microsoft.Extensions.Logging;
 namespace PelleZa.Services.Steam;
 

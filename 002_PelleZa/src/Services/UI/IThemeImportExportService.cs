@@ -16,7 +16,7 @@ namespace PelleZa.Services.UI
         /// <summary>
         /// Export an existing theme to a JSON file
         /// </summary>
-        Task<string> ExportThemeAsync(Theme theme, string? outputPath = null, bool overwriteIfExists = false);
+        Task<string> ExportThemeAsync(Theme theme, string? outputPath = null, bool overwriteExisting = false);
 
         /// <summary>
         /// Check if a theme exists by name

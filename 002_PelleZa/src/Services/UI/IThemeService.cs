@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using PelleZa.Data.Models;
 
@@ -31,7 +33,7 @@ namespace PelleZa.Services.UI
         /// <summary>
         /// Get the current theme and accent information
         /// </summary>
-        Task<(string? ThemeName, string? AccentName, bool IsOledBlack, Theme? CustomTheme)> GetCurrentThemeAsync();
+        Task<(string? ThemeName, string? AccentName, bool IsCustomTheme, Theme? CustomTheme)> GetCurrentThemeAsync();
 
         /// <summary>
         /// Get all available themes including custom themes

@@ -338,7 +338,7 @@ namespace PelleZa.Services.UI
         /// <summary>
         /// Gets the currently applied theme and accent
         /// </summary>
-        public async Task<(string ThemeName, string AccentName, bool IsCustom, Theme? CustomTheme)> GetCurrentThemeAsync()
+        public async Task<(string ThemeName, string AccentName, bool IsCustomTheme, Theme? CustomTheme)> GetCurrentThemeAsync()
         {
             // In-memory custom state wins; both fields must be set, which only
             // ApplyCustomThemeAsync does.

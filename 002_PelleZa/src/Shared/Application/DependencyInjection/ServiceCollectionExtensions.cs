@@ -265,8 +265,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<PelleZa.Services.Export.DatabaseMerger>();
         services.AddSingleton<PelleZa.Services.Export.EnvironmentImportService>();
 
-        // Register database services
-        services.AddScoped<IDatabaseInitializationService, DatabaseInitializationService>();
+        // Register database services. One instance for the app, so the state App sets at start-up
+        // is what MainViewModelNew reads.
+        services.AddSingleton<IDatabaseInitializationService, DatabaseInitializationService>();
         // One transaction manager is created per scope, so services resolved in the same scope
         // share it.
         services.AddScoped<ITransactionManager, TransactionManager>();
@@ -288,6 +289,8 @@ public static class ServiceCollectionExtensions
             // JSON are a few MiB at most; a 64 MiB ceiling stops a malicious or
             // misbehaving endpoint from ballooning memory via HttpClient.GetStringAsync.
             client.MaxResponseContentBufferSize = 64L * 1024 * 1024;
+            // The server list is asked of Steam's Web API unless SteamWebApi:BaseUrl names another host.
+            if (!string.IsNullOrWhiteSpace(configuration["SteamWebApi:BaseUrl"])) client.BaseAddress = new Uri(configuration["SteamWebApi:BaseUrl"]!);
         });
 
         // Register HttpClient for Steam Workshop API (BaseAddress only; the Steam Web API key

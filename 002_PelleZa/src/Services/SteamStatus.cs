@@ -1,0 +1,8 @@
+namespace PelleZa.Services;
+
+public enum SteamStatus
+{
+    Unknown,
+    Offline,
+    Online,
+}
