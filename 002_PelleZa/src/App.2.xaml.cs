@@ -15,7 +15,7 @@ using PelleZa.Services.Contracts;
 using PelleZa.Services.Localization;
 using PelleZa.Services.UI;
 using PelleZa.ViewModels;
-using MessageBox = PelleZa.Services.ThemedMessageBox;
+using MessageBox = PelleZa.Dialogs.StyledMessageDialog;
 
 namespace PelleZa;
 
@@ -346,7 +346,7 @@ public partial class App : Application
                     var (type, version, data) = importService.ParseExportFile(json);
                     // The deconstructed type, version and data go unchanged to the handler that
                     // performs the actual profile import.
-                    await HandleLegacyZmbFileAsync(type, version, data);
+                    await HandleImportAsync(type, data, version);
                 }
             }
             else
@@ -365,7 +365,7 @@ public partial class App : Application
                 }
 
                 var (type, version, data) = importService.ParseExportFile(json);
-                await HandleLegacyZmbFileAsync(type, version, data);
+                await HandleImportAsync(type, data, version);
             }
         }
         catch (Exception ex)
@@ -509,11 +509,11 @@ public partial class App : Application
                         if (serverListControl?.DataContext is MainViewModelNew viewModel)
                         {
                             // Entries are matched by the stored profile `Id`, not by address.
-                            var serverDisplay = viewModel.Servers.FirstOrDefault(s => s.ServerId == existingServer.Id);
+                            var serverDisplay = viewModel.Servers.FirstOrDefault(s => s.Id == existingServer.Id);
                             if (serverDisplay != null)
                             {
                                 await Application.Current.Dispatcher.InvokeAsync(
-                                    async () => await viewModel.LaunchServerCommand.ExecuteAsync(serverDisplay),
+                                    async () => await viewModel.LaunchServerAsync(serverDisplay),
                                     System.Windows.Threading.DispatcherPriority.Normal);
                             }
                             else
@@ -524,10 +524,10 @@ public partial class App : Application
                                 await Application.Current.Dispatcher.InvokeAsync(async () =>
                                 {
                                     await viewModel.LoadServersAsync();
-                                    var server = viewModel.Servers.FirstOrDefault(s => s.ServerId == existingServer.Id);
+                                    var server = viewModel.Servers.FirstOrDefault(s => s.Id == existingServer.Id);
                                     if (server != null)
                                     {
-                                        await viewModel.LaunchServerCommand.ExecuteAsync(server);
+                                        await viewModel.LaunchServerAsync(server);
                                     }
                                 }, System.Windows.Threading.DispatcherPriority.Normal);
                             }

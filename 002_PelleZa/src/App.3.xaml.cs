@@ -330,7 +330,7 @@ public partial class App : System.Windows.Application
 
             // Starting the host also starts any hosted services registered in the container, and
             // this happens before the database is initialised.
-            await _host.StartAsync().ConfigureAwait(false);
+            await _host.StartAsync();
             startupTimer.Mark("host");
 
             var dbLogger = _serviceProvider.GetRequiredService<ILogger<App>>();
@@ -338,7 +338,7 @@ public partial class App : System.Windows.Application
             // fast-hash branch runs only when initialisation succeeded and that migration was
             // applied in this run. Its notice is queued on the UI dispatcher, and the population
             // runs in the background without being awaited.
-            if (!await InitializeDatabaseAsync(dbLogger).ConfigureAwait(false))
+            if (!await InitializeDatabaseAsync(dbLogger))
             {
                 DialogHelper.ShowMessage(
                     "Message_DatabaseInitializationFailed",
@@ -375,9 +375,9 @@ public partial class App : System.Windows.Application
                 // For example, UserSet "TRUE" with level "debug" gives Debug, because the parse
                 // ignores case. UserSet "false" with "Trace", or any value that does not parse,
                 // gives Information.
-                var logLevelUserSetValue = await settingsService.GetSettingAsync("LogLevel.UserSet", "false").ConfigureAwait(false);
+                var logLevelUserSetValue = await settingsService.GetSettingAsync("LogLevel.UserSet", "false");
                 var logLevelUserSet = string.Equals(logLevelUserSetValue, "true", StringComparison.OrdinalIgnoreCase);
-                var savedLogLevel = await settingsService.GetSettingAsync("Logging.LogLevel", "Information").ConfigureAwait(false);
+                var savedLogLevel = await settingsService.GetSettingAsync("Logging.LogLevel", "Information");
                 if (logLevelUserSet && Enum.TryParse<Microsoft.Extensions.Logging.LogLevel>(savedLogLevel, true, out var userLogLevel))
                 {
                     LoggingLevelSwitch.CurrentLevel = userLogLevel;
@@ -637,7 +637,7 @@ public partial class App : System.Windows.Application
                         {
                             if (senderObj is System.Windows.Window loadedWindow)
                             {
-                                windowPlacement.Attach(loadedWindow, null);
+                                windowPlacement.Attach(loadedWindow);
                             }
                         }));
                 }
@@ -782,6 +782,13 @@ public partial class App : System.Windows.Application
                     }
                 }
 
+                if (_pendingProtocolHandlerUnregister)
+                {
+                    var protocolHandler = _serviceProvider.GetService<UrlProtocolHandlerService>();
+                    logger.LogInformation("Unregister zmb:// link handler returned: {Success}", protocolHandler?.Unregister() ?? false);
+                    _pendingProtocolHandlerUnregister = false;
+                }
+
                 _pendingFileAssociationRegister = false;
                 _pendingFileAssociationUnregister = false;
                 logger.LogInformation("=== File association command handling complete ===");
@@ -809,12 +816,12 @@ public partial class App : System.Windows.Application
             // the main window has finished loading. The tasks that are returned are not awaited.
             if (filePath != null)
             {
-                Current.Dispatcher.InvokeAsync(() => HandleStartupFileAsync(filePath), DispatcherPriority.Loaded);
+                Current.Dispatcher.InvokeAsync(() => HandleZmbFileAsync(filePath), DispatcherPriority.Loaded);
             }
 
             if (urlToHandle != null)
             {
-                Current.Dispatcher.InvokeAsync(() => HandleProtocolUrlAsync(urlToHandle), DispatcherPriority.Loaded);
+                Current.Dispatcher.InvokeAsync(() => HandleZmbUrlAsync(urlToHandle), DispatcherPriority.Loaded);
             }
         }
         catch (Exception ex)

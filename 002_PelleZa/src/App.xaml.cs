@@ -90,7 +90,7 @@ namespace PelleZa
                     pingService.Dispose();
                 }
 
-                var dbMonitoringService = _serviceProvider?.GetService<DatabaseMonitoringService>();
+                var dbMonitoringService = _serviceProvider?.GetService<IDatabaseMonitoringService>();
                 if (dbMonitoringService != null)
                 {
                     dbMonitoringService.Dispose();

@@ -379,7 +379,7 @@ namespace PelleZa
                     // Disposing first means a second Loaded does not leave two placement hooks on
                     // the window.
                     _windowPlacementSubscription?.Dispose();
-                    _windowPlacementSubscription = placementService.Attach(this, "MainWindow");
+                    _windowPlacementSubscription = placementService.Attach(this);
                 }
                 catch (Exception placementEx)
                 {

@@ -4,7 +4,7 @@
  * heading, quote, fence, unordered list, ordered list, table, then paragraph. Each block branch
  * consumes all of its lines before the loop moves on. Block text passes through
  * ProcessInlineMarkdown, which turns emphasis, code, links and images into Run and
- * InlineUIContainer elements. Rules, headers, quotes, code blocks, inline code and raw image
+ * InlineUIContainer elements (Hyperlinks too, outside the editor). Rules, headers, quotes, code blocks, inline code and raw image
  * fallbacks carry string Tags so the resulting elements can be recognised later.
  */
 using System;
@@ -32,9 +32,16 @@ internal class MarkdownEditorParser
     private readonly string _markdown;
     private readonly List<string> _lines;
 
-    public MarkdownEditorParser(string markdown)
+    /// <summary>
+    /// False when the document is only shown (server info, help): links then become Hyperlinks the
+    /// host window opens through Hyperlink.RequestNavigate.
+    /// </summary>
+    private readonly bool _forEditor;
+
+    public MarkdownEditorParser(string markdown, bool forEditor = true)
     {
         _markdown = markdown;
+        _forEditor = forEditor;
         // "\r\n" is listed first, so a Windows line ending splits once instead of producing an
         // extra empty line. Empty entries are kept because blank lines become empty paragraphs.
         _lines = new List<string>(markdown.Split(["\r\n", "\r", "\n"], System.StringSplitOptions.None));
@@ -513,8 +520,9 @@ internal class MarkdownEditorParser
             // Link: [text](url)
             if (i < text.Length && text[i] == '[')
             {
-                // When a link matches, it becomes a plain Run of its unprocessed text and the URL
-                // is not kept; for example, "[docs](a.md)" yields the Run "docs".
+                // When a link matches, it becomes a Run of its unprocessed text; for example,
+                // "[docs](a.md)" yields the Run "docs". Outside the editor an http(s) URL makes it
+                // a Hyperlink to that URL.
                 int linkTextEnd = text.IndexOf(']', i);
                 if (linkTextEnd > i)
                 {
@@ -526,7 +534,12 @@ internal class MarkdownEditorParser
                         if (linkUrlEnd > linkUrlStart)
                         {
                             FlushBuf();
-                            inlines.Add(new Run(linkText));
+                            string linkUrl = text.Substring(linkUrlStart + 1, linkUrlEnd - linkUrlStart - 1);
+                            if (!_forEditor && Uri.TryCreate(linkUrl, UriKind.Absolute, out var linkUri)
+                                && (linkUri.Scheme == Uri.UriSchemeHttps || linkUri.Scheme == Uri.UriSchemeHttp))
+                                inlines.Add(new Hyperlink(new Run(linkText)) { NavigateUri = linkUri });
+                            else
+                                inlines.Add(new Run(linkText));
                             i = linkUrlEnd + 1;
                             continue;
                         }

@@ -1,6 +1,6 @@
 /*
  * A WPF value converter that builds a new dark-themed FlowDocument from a bound markdown string.
- * Non-empty text is handed to MarkdownParser together with a flag taken from the binding
+ * Non-empty text is handed to MarkdownEditorParser together with a flag taken from the binding
  * parameter. Converting back is not supported.
  */
 using System;
@@ -37,7 +37,7 @@ public class MarkdownToFlowDocumentConverter : IValueConverter
         // Only a boxed true sets the flag; a string parameter such as "True" written in XAML gives
         // false.
         bool forEditor = parameter is bool b && b;
-        var parser = new MarkdownParser(markdown, forEditor);
+        var parser = new MarkdownEditorParser(markdown, forEditor);
         parser.Parse(document);
         return document;
     }

@@ -459,7 +459,7 @@ public partial class FirstTimeSetupDialog : Window, INotifyPropertyChanged
     /// A passing check gets a filled circle with no border and a check icon in the success brush;
     /// otherwise the outlined empty circle the XAML starts with is restored and the icon hidden.
     /// </summary>
-    private void SetCheck(Border circle, Icon icon, System.Windows.Controls.TextBlock desc, bool ok, string text)
+    private void SetCheck(System.Windows.Controls.Border circle, Icon icon, System.Windows.Controls.TextBlock desc, bool ok, string text)
     {
         desc.Text = text;
 

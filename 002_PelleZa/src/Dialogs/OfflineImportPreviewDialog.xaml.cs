@@ -86,8 +86,8 @@ public partial class OfflineImportPreviewDialog : Window, INotifyPropertyChanged
             // A mod with a path is local and is labelled with its name, or the file name of its
             // path when the name is null; otherwise it shows its workshop ID until the lookup
             // runs.
-            if (!string.IsNullOrEmpty(mod.Path))
-                Mods.Add($"[Local] {mod.Name ?? Path.GetFileName(mod.Path)}");
+            if (!string.IsNullOrEmpty(mod.LocalModPath))
+                Mods.Add($"[Local] {mod.LocalModDisplayName ?? Path.GetFileName(mod.LocalModPath)}");
             else
                 Mods.Add(string.Format(Localize("Message_OfflineImport_ModWorkshopId_Format", "Workshop ID: {0}"), mod.WorkshopId));
         }
@@ -131,7 +131,7 @@ public partial class OfflineImportPreviewDialog : Window, INotifyPropertyChanged
     /// </summary>
     private void Cancel_Click(object sender, RoutedEventArgs e) { SelectedAction = ImportAction.Cancel; DialogResult = false; Close(); }
 
-    private async Task LoadModNamesAsync(List<(long WorkshopId, bool IsDisabled, string? Path, string? Name)> mods)
+    private async Task LoadModNamesAsync(List<(long WorkshopId, bool IsBase, string? LocalModPath, string? LocalModDisplayName)> mods)
     {
         // Without a factory or with no mods, the placeholder list from the constructor stays as it
         // is.
@@ -156,8 +156,8 @@ public partial class OfflineImportPreviewDialog : Window, INotifyPropertyChanged
             Mods.Clear();
             foreach (var mod in mods)
             {
-                if (!string.IsNullOrEmpty(mod.Path))
-                    Mods.Add($"[Local] {mod.Name ?? Path.GetFileName(mod.Path)}");
+                if (!string.IsNullOrEmpty(mod.LocalModPath))
+                    Mods.Add($"[Local] {mod.LocalModDisplayName ?? Path.GetFileName(mod.LocalModPath)}");
                 else
                 {
                     // For example, ID 123 installed with SteamName "Trader" shows "Trader", while

@@ -94,9 +94,13 @@ public partial class TranslationEditorWindow : Window, INotifyPropertyChanged
     /// </summary>
     private const double ProgressBarMax = 220.0;
 
-    public TranslationEditorWindow()
+    /// <summary>Culture to open on (the language picked in Preferences); null opens the app's current one.</summary>
+    private readonly string? _requestedCode;
+
+    public TranslationEditorWindow(string? culture = null)
     {
         InitializeComponent();
+        _requestedCode = culture;
 
         // Services come from the app's provider only when the current application is App.
         // Otherwise they stay null and the dependent actions show "Translation service is
@@ -401,7 +405,7 @@ public partial class TranslationEditorWindow : Window, INotifyPropertyChanged
 
     private string ChooseInitialLanguage()
     {
-        var current = _localizationService?.CurrentCulture?.Name;
+        var current = _requestedCode ?? _localizationService?.CurrentCulture?.Name;
         // The app's current culture wins unless it is the source language or is not in the picker.
         // Editing the source would leave nothing to translate.
         if (!string.IsNullOrWhiteSpace(current) &&

@@ -31,7 +31,7 @@ public sealed class DataMixer : IDataMixer, IDisposable
     private readonly DayZQueryService _queryService;
     private readonly DataMixerConfiguration _config;
     private readonly ConcurrentDictionary<ServerEndpoint, ServerData> _cache = new();
-    private readonly ConcurrentDictionary<ServerEndpoint, Task<ServerData>> _inFlight = new();
+    private readonly Dictionary<ServerEndpoint, Task<ServerData>> _inFlight = new();
     private readonly ConcurrentDictionary<ServerEndpoint, BreakerState> _breakers = new();
     private readonly Timer _cleanupTimer;
 
@@ -120,17 +120,29 @@ public sealed class DataMixer : IDataMixer, IDisposable
     /// </summary>
     private Task<ServerData> QueryAsync(ServerEndpoint endpoint)
     {
-        return _inFlight.GetOrAdd(endpoint, e => Task.Run(async () =>
+        lock (_inFlight)
         {
-            try
+            if (!_inFlight.TryGetValue(endpoint, out var running))
             {
-                return await QueryAndStoreAsync(e).ConfigureAwait(false);
+                running = Task.Run(async () =>
+                {
+                    try
+                    {
+                        return await QueryAndStoreAsync(endpoint).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        lock (_inFlight)
+                        {
+                            _inFlight.Remove(endpoint);
+                        }
+                    }
+                });
+                _inFlight[endpoint] = running;
             }
-            finally
-            {
-                _inFlight.TryRemove(e, out _);
-            }
-        }));
+
+            return running;
+        }
     }
 
     private async Task<ServerData> QueryAndStoreAsync(ServerEndpoint endpoint)

@@ -1,9 +1,10 @@
 /*
  * The launcher's one door to Steam. On Windows it holds its own Steamworks session through
  * SteamworksNative (steam_api64, manual callback dispatch, call results polled through ISteamUtils).
- * Elsewhere every call goes as one command to the GarsaFen helper through SteamHelperClient, which
- * holds the Steamworks session on the Linux side. Item state, install info, subscriptions and DLC
- * ownership are read the same way on both paths and mapped to the shapes the callers use.
+ * On Linux and under Wine every call goes as one command to the GarsaFen helper through
+ * SteamHelperClient, which holds the Steamworks session on the Linux side. Item state, install info,
+ * subscriptions and DLC ownership are read the same way on both paths and mapped to the shapes the
+ * callers use.
  */
 using System;
 using System.Collections.Generic;
@@ -19,6 +20,7 @@ using PelleZa.Data.DTOs;
 using PelleZa.Services.Contracts;
 using PelleZa.Services.Dlc;
 using PelleZa.Services.Steam;
+using PelleZa.Shared;
 using static PelleZa.Services.SteamworksNative;
 
 namespace PelleZa.Services;
@@ -45,8 +47,8 @@ public sealed class CustomSteamworksService : IWorkshopService, IDisposable
         _helper = helper ?? throw new ArgumentNullException(nameof(helper));
     }
 
-    /// <summary>Native Steamworks is used on Windows; elsewhere the GarsaFen helper carries each call.</summary>
-    private static bool UseHelper => !OperatingSystem.IsWindows();
+    /// <summary>Native Steamworks is used on Windows; on Linux and under Wine the GarsaFen helper carries each call.</summary>
+    private static bool UseHelper => !OperatingSystem.IsWindows() || WineHost.IsWine;
 
     public bool IsInitialized { get; private set; }
 
@@ -470,7 +472,11 @@ public sealed class CustomSteamworksService : IWorkshopService, IDisposable
         if (!await InitializeAsync().ConfigureAwait(false))
             return null;
         if (UseHelper)
-            return await _helper.GetInstallInfoAsync(workshopId).ConfigureAwait(false);
+        {
+            // The helper reports the folder as the Linux side sees it.
+            var info = await _helper.GetInstallInfoAsync(workshopId).ConfigureAwait(false);
+            return info is { } i ? (WineHost.TranslateSteamConfigPath(i.Folder), i.SizeOnDisk) : null;
+        }
 
         var folder = new StringBuilder(1024);
         return ISteamUGC_GetItemInstallInfo(_ugc, workshopId, out ulong size, folder, (uint)folder.Capacity, out _)

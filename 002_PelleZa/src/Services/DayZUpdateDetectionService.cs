@@ -2,7 +2,8 @@
  * Reports whether a Steam-installed DayZ edition has an update pending or running, reports live
  * download progress, and hands installing an update over to the Steam client. Status comes from
  * the StateFlags value in the edition's app manifest, which DayZVersionService finds across the
- * Steam library folders. Progress comes from the Steamworks apps interface obtained through
+ * Steam library folders; with no manifest, an app the Steam session reports as not installed has
+ * its install pending. Progress comes from the Steamworks apps interface obtained through
  * CustomSteamworksService. MonitorUpdateProgressAsync polls GetUpdateProgressAsync until the
  * download stops or is cancelled, and passes each snapshot to a callback. The status and progress
  * methods log their failures and return a neutral result instead of throwing.

@@ -5,8 +5,8 @@
  * moment the loop takes it until UpdateSingleServerNameAsync releases it in its finally block, so
  * at most twenty run at once. A per-minute counter, shared under _lock, also caps starts at twenty
  * per clock minute. Hitting that cap pauses the loop for a minute and drops that server from the
- * cycle. A name that differs after trimming and cutting to 127 characters is written onto the
- * server object.
+ * cycle. A name that differs after trimming and cutting to 127 characters is saved on the
+ * discovered server, stamping its UpdatedDate, and on the saved servers that use its name.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -221,20 +221,10 @@ namespace PelleZa.Services
         {
             try
             {
-                // Resolves the query service from the application's service provider at call time;
-                // if the App or its provider is missing, the server is skipped and the finally
-                // block still releases the slot.
-                var queryService = ((App)System.Windows.Application.Current)?.ServiceProvider?.GetService(typeof(DayZQueryService)) as DayZQueryService;
-                if (queryService == null)
-                {
-                    _logger.LogWarning("DayZQueryService not available for Discover server name update");
-                    return;
-                }
-
                 // Query the server with timeout
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)); // Discover servers might be slower, allow 10s
                 // The token cancels after ten seconds and bounds how long the resolution may take.
-                var (resolvedPort, serverData) = await queryService.TryResolveQueryPortAsync(server.ServerIp, server.ServerPort, cts.Token);
+                var (resolvedPort, serverData) = await _queryService.TryResolveQueryPortAsync(server.ServerIp, server.ServerPort, cts.Token);
 
                 // A response counts only when it exists and carries no ErrorType; otherwise the
                 // server is left unchanged.
@@ -259,19 +249,31 @@ namespace PelleZa.Services
                                 server.FriendlyName, server.FriendlyName?.Length ?? 0,
                                 newName, newName.Length);
 
-                            // Update name directly in memory
                             server.FriendlyName = newName;
                             // LastNameUpdateAttempt is stamped only when the name actually
                             // changed.
                             server.LastNameUpdateAttempt = DateTime.UtcNow;
+                            // The stored UpdatedDate is what the four-hour filter reads, so it is
+                            // stamped with the new name; saved servers that use the Discover name
+                            // follow it.
+                            await _database.ExecuteAsync(async db =>
+                            {
+                                var row = await db.DiscoveredServers.FirstOrDefaultAsync(d => d.Id == server.Id);
+                                if (row == null) return;
+                                row.FriendlyName = newName;
+                                row.UpdatedDate = server.LastNameUpdateAttempt.Value;
+                                foreach (var saved in await db.Servers.Where(s => s.DiscoveredServerId == server.Id && s.UseDiscoverName).ToListAsync())
+                                    saved.Name = newName;
+                                await db.SaveChangesAsync();
+                            });
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                // Any failure, including a failed cast of Application.Current to App, is logged
-                // with the address and not rethrown, so one server cannot end the cycle.
+                // Any failure is logged with the address and not rethrown, so one server cannot
+                // end the cycle.
                 _logger.LogWarning(ex, "Failed to update Discover server name for {Ip}:{Port}", 
                     server.ServerIp, server.ServerPort);
             }

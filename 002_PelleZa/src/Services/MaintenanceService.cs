@@ -7,7 +7,6 @@
  */
 using System.IO;
 using Microsoft.Extensions.Logging;
-using PelleZa.Shared.Application.Infrastructure;
 
 namespace PelleZa.Services;
 

@@ -5,7 +5,8 @@
  * CheckIndividualModAvailabilityAsync on each and files the returned status into the lists of a
  * ModAvailabilityResult. The per-mod check first tries a cheap stored-hash and timestamp match. If
  * that fails, it rehashes the folder, compares its size with the Steam file size, asks the
- * workshop service for its update state and looks up a backup with the exact required hash.
+ * workshop service for its update state and looks up a backup with the exact required hash; a
+ * mismatch recorded as a known hash exception for the server counts as available.
  * ModAvailabilityResult derives its counts and summary text from those lists and the availability
  * flag.
  */

@@ -9,7 +9,7 @@ namespace PelleZa.Services;
 /// </summary>
 public class OfflineImportAdditionalData
 {
-    public List<(long WorkshopId, bool IsEnabled, string? Title, string? ModDirectoryName)> Mods { get; set; } = [];
+    public List<(long WorkshopId, bool IsBase, string? LocalModPath, string? LocalModDisplayName)> Mods { get; set; } = [];
 
     public List<OfflineChildImportData>? Children { get; set; }
 }
@@ -28,5 +28,5 @@ public class OfflineChildImportData
 
     public string? ExtraArgs { get; set; } = string.Empty;
 
-    public List<(long WorkshopId, bool IsEnabled, string? Title, string? ModDirectoryName)> Mods { get; set; } = [];
+    public List<(long WorkshopId, bool IsBase, string? LocalModPath, string? LocalModDisplayName)> Mods { get; set; } = [];
 }

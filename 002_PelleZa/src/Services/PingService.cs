@@ -7,11 +7,6 @@
  * that address, whether it is a success, a failed status or an exception. After Dispose, periodic
  * starts and batch runs return at once, but MeasurePingAsync itself still runs.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using Microsoft.Extensions.Logging;

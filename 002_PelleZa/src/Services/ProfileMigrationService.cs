@@ -7,6 +7,7 @@
  * actually moved. Move and cache errors are logged rather than thrown, so a failed move still lets
  * paths be normalized and the flag be set.
  */
+using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Database;

@@ -3,6 +3,8 @@
  * otherwise a fixed folder under local application data is used. Each account ID gets its own
  * Default profile folder under Profiles.
  */
+using System.IO;
+
 namespace PelleZa.Services;
 
 /// <summary>

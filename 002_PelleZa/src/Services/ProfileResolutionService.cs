@@ -8,6 +8,7 @@
  * "Default". Relative paths are joined to ProfilePaths.ProfilesRoot by ResolveProfilePathAsync,
  * which EnsureProfileDirectoryExistsAsync calls before it creates the folder.
  */
+using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;

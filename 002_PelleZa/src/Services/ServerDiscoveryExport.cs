@@ -1,15 +1,11 @@
 /*
- * The discovery website's server export (/api/v2/discovery/export and its full and update
- * variants): every listed server with its details and mods. Times are Unix milliseconds.
+ * A server of the discovery website's export (/api/v2/discovery/export and its full and update
+ * variants; ServerDiscoveryExport in ServerDiscoveryService.2.cs): its details and mods. Times are
+ * Unix milliseconds.
  */
 using System.Collections.Generic;
 
 namespace PelleZa.Services;
-
-public class ServerDiscoveryExport
-{
-    public List<ServerExportItem>? Servers { get; set; } = new();
-}
 
 public class ServerExportItem
 {
@@ -41,13 +37,4 @@ public class ServerExportItem
     public long? RebootTimeUtc { get; set; }
     public int? RebootIntervalMinutes { get; set; }
     public List<ModExportItem>? Mods { get; set; }
-}
-
-/// <summary>
-/// A mod of an exported server: workshop id and name.
-/// </summary>
-public class ModExportItem
-{
-    public long Id { get; set; }
-    public string? Name { get; set; }
 }

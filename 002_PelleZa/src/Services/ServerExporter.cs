@@ -6,10 +6,6 @@
  * the same object, because GenerateJsonAsync accepts only a ServerExportRecord payload. Both
  * methods finish synchronously and return completed tasks.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using PelleZa.Data.Entities;
 using PelleZa.Services.Contracts;
 

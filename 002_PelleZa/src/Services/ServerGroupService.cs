@@ -6,10 +6,6 @@
  * methods insert it as "Default" when it is missing, and deletion refuses it outright.
  * GetServerGroupUsageAsync reports the server and override ids that would block a deletion.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;

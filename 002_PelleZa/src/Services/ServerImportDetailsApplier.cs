@@ -5,9 +5,6 @@
  * earlier save only for a new group. Every failure is logged and dropped, so the caller never sees
  * it.
  */
-using System;
-using System.Linq;
-using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data.Entities;

@@ -7,10 +7,6 @@
  * failed workshop lookup falls back to server-reported names, a mod that fails conversion is
  * dropped, and a failed load yields an empty list.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;
@@ -277,8 +273,8 @@ public class ServerModIntegrationService
             // outside this try block.
             var displayDtos = await ConvertServerModsToDisplayDtosAsync(serverMods, serverId);
             
-            // Sort by priority and name
-            return displayDtos.OrderBy(dto => dto.Priority).ThenBy(dto => dto.DisplayName);
+            // Sort by status (mods that need action first) and name
+            return displayDtos.OrderBy(dto => dto.StatusSortRank).ThenBy(dto => dto.DisplayName);
         }
         catch (Exception ex)
         {

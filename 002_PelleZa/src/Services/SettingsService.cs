@@ -7,11 +7,6 @@
  * instances and updates the cache only after the save succeeds. The setup flag, the layout-reset
  * flag and the JSON list of workshop ids are built on these primitives.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;

@@ -6,6 +6,10 @@
  * the caller, from settings, or from the account's Steam ID. The two create paths log and rethrow,
  * while lookups and updates log and then return null, an empty list or false.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelleZa.Data;

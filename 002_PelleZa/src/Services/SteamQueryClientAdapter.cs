@@ -2,7 +2,6 @@
  * Forwards server-info queries, rules queries and disposal unchanged to the wrapped
  * SteamServerQueryClient, so callers depend only on IServerQueryClient.
  */
-using System.Threading.Tasks;
 using SteamServerQuery;
 using SteamServerQuery.Models;
 

@@ -144,7 +144,7 @@ public partial class WebsiteServerDiscoveryService
 
         // The row is loaded again by the website ID instead of reusing byAddress, which was
         // tracked under its old ID. FirstAsync throws if no row exists under the new ID.
-        await RekeyDiscoveredServerAsync(context, byAddress.Id, websiteId, cancellationToken).ConfigureAwait(false);
+        await MigrateSavedServersToListingAsync(byAddress.Id, websiteId, context, cancellationToken).ConfigureAwait(false);
         return await context.DiscoveredServers
             .FirstAsync(s => s.Id == websiteId, cancellationToken)
             .ConfigureAwait(false);
@@ -256,7 +256,7 @@ public partial class WebsiteServerDiscoveryService
     /// Gets the authenticated user's Steam ID and client secret.
     /// Returns null if either is not available.
     /// </summary>
-    private (ulong steamId, string clientSecret)? GetAuthenticatedCredentials(ulong? providedSteamId = null)
+    private (ulong SteamId, string ClientSecret)? GetAuthenticatedCredentials(ulong? providedSteamId = null)
     {
         // Get Steam ID - use provided one or try to get from Steamworks service
         ulong steamId = providedSteamId ?? 0;
@@ -672,7 +672,7 @@ public partial class WebsiteServerDiscoveryService
             var initUrl = new StringBuilder();
             initUrl.Append(_websiteBaseUrl);
             initUrl.Append("/api/auth/steam/client-init?client_secret=");
-            initUrl.Append(Uri.EscapeDataString(credentials.Value.clientSecret));
+            initUrl.Append(Uri.EscapeDataString(credentials.Value.ClientSecret));
             if (!string.IsNullOrWhiteSpace(installHash))
             {
                 initUrl.Append("&client_install_id_hash=");
@@ -694,7 +694,7 @@ public partial class WebsiteServerDiscoveryService
             // finishes.
             await OpenInBrowserAsync(initResponse.AuthUrl).ConfigureAwait(false);
 
-            var statusUrl = $"{_websiteBaseUrl}{ClientAuthStatusPath}?token={Uri.EscapeDataString(initResponse.Token)}&client_secret={Uri.EscapeDataString(credentials.Value.clientSecret)}";
+            var statusUrl = $"{_websiteBaseUrl}{ClientAuthStatusPath}?token={Uri.EscapeDataString(initResponse.Token)}&client_secret={Uri.EscapeDataString(credentials.Value.ClientSecret)}";
             // Thirty polls two seconds apart give the user about a minute to finish signing in.
             const int maxAttempts = 30;
             var attempt = 0;
@@ -853,8 +853,8 @@ public partial class WebsiteServerDiscoveryService
                 // For example, "/x?since=5" gets "&steam_id=…" while "/x" gets "?steam_id=…".
                 var separator = pathAndQuery.Contains('?') ? "&" : "?";
                 var signed = _websiteBaseUrl + pathAndQuery
-                    + $"{separator}steam_id={Uri.EscapeDataString(credentials.Value.steamId.ToString())}"
-                    + $"&client_secret={Uri.EscapeDataString(credentials.Value.clientSecret)}"
+                    + $"{separator}steam_id={Uri.EscapeDataString(credentials.Value.SteamId.ToString())}"
+                    + $"&client_secret={Uri.EscapeDataString(credentials.Value.ClientSecret)}"
                     + $"&client_install_id_hash={Uri.EscapeDataString(installHash)}";
 
                 return await _httpClient.GetAsync(signed, cancellationToken).ConfigureAwait(false);

@@ -8,6 +8,7 @@
  * also edits the local database, and list creation records a quota in LastCreateListLimit.
  */
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Http.Headers;
 using System.Text.Json;

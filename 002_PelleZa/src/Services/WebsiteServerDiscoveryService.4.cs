@@ -27,7 +27,7 @@ public partial class WebsiteServerDiscoveryService
     /// Every failure path yields false: a zero ID, no stored credentials, a non-success status, an
     /// unreadable body or an exception. Only a body whose Eligible is true grants access.
     /// </summary>
-    private async Task<bool> IsAdminAsync(ulong steamId, CancellationToken cancellationToken)
+    public async Task<bool> IsEligibleForAdminAuthAsync(ulong steamId, CancellationToken cancellationToken = default)
     {
         if (steamId == 0)
             return false;
@@ -42,7 +42,7 @@ public partial class WebsiteServerDiscoveryService
             string url =
                 $"{_websiteBaseUrl}/api/v2/discovery/client/auth-eligibility" +
                 $"?steam_id={Uri.EscapeDataString(steamId.ToString())}" +
-                $"&client_secret={Uri.EscapeDataString(creds.Value.clientSecret)}";
+                $"&client_secret={Uri.EscapeDataString(creds.Value.ClientSecret)}";
 
             // The second secret and the install hash are optional query parameters, appended only
             // when they hold non-blank text.

@@ -13,7 +13,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Welvaren.Proto.Mms;
 using PelleZa.Helpers;
 
 namespace PelleZa.Services
@@ -33,7 +32,7 @@ namespace PelleZa.Services
                 var response = await GetAuthenticatedAsync(
                     $"/api/v2/discovery/lists/client/search?q={Uri.EscapeDataString(q)}",
                     steamId,
-                    sendEmpty: false,
+                    allowPrompt: false,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
 
                 // A non-success status returns empty without logging, so callers cannot tell a

@@ -424,7 +424,7 @@ public partial class WebsiteServerDiscoveryService
             _logger.LogInformation("Database now contains {Count} discovered servers", finalServerCount);
 
             // Runs last, after every save, on the same context.
-            await ResyncLinkedSavedServersAsync(context, cancellationToken).ConfigureAwait(false);
+            await ResyncLinkedSavedServersFromDiscoveryAsync(context, cancellationToken).ConfigureAwait(false);
 
             return true;
         }

@@ -1,9 +1,7 @@
 /*
  * Keeps a local database table of discovered servers in step with the website's discovery API.
- * SyncDiscoveredServersAsync drives the process and tries three sources in turn. First it tries
- * the signed-in all-servers list, which it maps, purges against and upserts through
- * SaveAllServersToDatabaseAsync. Next, when a full sync is due, it imports the export inside a
- * transaction, and last it runs an incremental upsert from the servers/all list.
+ * The signed-in all-servers list is mapped, purged against and upserted through
+ * SaveAllServersToDatabaseAsync (SyncDiscoveredServersAsync, the export sync, is in the .6 part).
  * GetAllServersFromApiAsync and TryGetAllServersFromApiAsync fetch the signed-in list without
  * writing it and refresh the shared server-group id cache as they go. Each database method opens
  * its own short-lived context from the factory, and almost every public method logs and swallows
@@ -42,15 +40,14 @@ public partial class WebsiteServerDiscoveryService
     private const string ClientAuthStatusPath = "/api/v2/discovery/client/auth-status";
     private const string ClientAuthSettingPrefix = "DiscoverClientAuthToken";
     /// <summary>
-    /// Version number stamped through SetDiscoveryDataVersionAsync after successful syncs; the
-    /// result of NeedsDataVersionMigrationAsync can force a full sync in
-    /// SyncDiscoveredServersAsync.
+    /// Version number RecordFullSyncAsync stamps in settings after a full sync; an older stored
+    /// version makes GetFullSyncReasonAsync force a full sync in SyncDiscoveredServersAsync.
     /// </summary>
     internal const int DiscoveryDataVersion = 3;
     private const string DataVersionKey = "Discovery.DataVersion";
     /// <summary>
-    /// AppMeta key whose value is set to the current UTC time in round-trip "O" format after the
-    /// signed-in sync path runs.
+    /// Settings key whose value RecordFullSyncAsync sets to the current UTC time in round-trip
+    /// "O" format after a full sync.
     /// </summary>
     private const string LastFullSyncKey = "Discovery.LastFullSyncUtc";
     /// <summary>
@@ -150,7 +147,7 @@ public partial class WebsiteServerDiscoveryService
             var response = await GetAuthenticatedAsync(
                 "/api/v2/discovery/servers/client/all",
                 credentials.Value.SteamId,
-                retryOnUnauthorized: false,
+                allowPrompt: false,
                 cancellationToken);
             if (!response.IsSuccessStatusCode)
             {
@@ -265,7 +262,7 @@ public partial class WebsiteServerDiscoveryService
             var response = await GetAuthenticatedAsync(
                 "/api/v2/discovery/servers/client/all",
                 credentials.Value.SteamId,
-                retryOnUnauthorized: false,
+                allowPrompt: false,
                 cancellationToken);
             // A non-success status is reported as failure without reading the body.
             if (!response.IsSuccessStatusCode)
@@ -561,243 +558,6 @@ public partial class WebsiteServerDiscoveryService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to update local discovered server map for server {ServerId}", discoveredServerId);
-        }
-    }
-
-    /// <summary>
-    /// Performs full sync (export) or incremental sync. Clears local data and imports from API.
-    /// </summary>
-    public async Task<bool> SyncDiscoveredServersAsync(bool forceFullSync = false, ulong? steamId = null, CancellationToken cancellationToken = default)
-    {
-        // Tries three sources in order and returns after the first one that writes data. The order
-        // is the signed-in list (purge plus upsert), then the export import when a full sync is
-        // due, then the incremental list. For example, with credentials and a successful signed-in
-        // reply, the export is never downloaded, even with forceFullSync set.
-        try
-        {
-            var isNewExport = await IsNewExportAvailableAsync(steamId, cancellationToken).ConfigureAwait(false);
-            var needsMigrationSync = await NeedsDataVersionMigrationAsync(cancellationToken).ConfigureAwait(false);
-            // Any of the three reasons selects the export path. IsNewExportAvailableAsync returns
-            // false on its own failures, so in that case only forceFullSync or the data-version
-            // check can select it.
-            var needsFullSync = forceFullSync || needsMigrationSync || isNewExport;
-
-            var authenticatedCredentials = GetAuthenticatedCredentials(steamId);
-            if (authenticatedCredentials != null)
-            {
-                var allServersUrl = AppendSteamId("/api/v2/discovery/servers/client/all", authenticatedCredentials.Value.SteamId);
-                // A failed status falls back below, but an exception thrown by this request goes
-                // straight to the outer catch and returns false without trying the export.
-                var response = await GetAuthenticatedAsync(allServersUrl, authenticatedCredentials.Value.SteamId, retryOnUnauthorized: false, cancellationToken).ConfigureAwait(false);
-                if (response.IsSuccessStatusCode)
-                {
-                    var jsonContent = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
-                    var allServersResponse = JsonSerializer.Deserialize<AllServersResponse>(jsonContent, new JsonSerializerOptions
-                    {
-                        PropertyNameCaseInsensitive = true,
-                        PreferredObjectCreationHandling = System.Text.Json.Serialization.JsonObjectCreationHandling.Populate
-                    });
-
-                    // A successful reply without a servers array falls through to the export and
-                    // incremental paths with no log message.
-                    if (allServersResponse?.Servers != null)
-                    {
-                        // Maps through MapApiItemToDiscoveredServer rather than the inline mapping
-                        // above, and this path does not refresh the group-id cache.
-                        var authoritativeServers = allServersResponse.Servers.Select(dto => MapApiItemToDiscoveredServer(dto)).ToList();
-                        // Purge runs before the save and also when the list is empty, so an empty
-                        // but successful reply removes every stored row; purge failures are only
-                        // logged.
-                        await PurgeDiscoveredServersNotInListAsync(authoritativeServers, cancellationToken).ConfigureAwait(false);
-
-                        var success = await SaveAllServersToDatabaseAsync(authoritativeServers, cancellationToken).ConfigureAwait(false);
-                        // The purge and the save each opened and disposed their own context, so
-                        // the follow-up steps get a new one.
-                        using (var context = _contextFactory.CreateDbContext())
-                        {
-                            await ResyncLinkedSavedServersAsync(context, cancellationToken).ConfigureAwait(false);
-                            // The data version is stamped only when the save succeeded and the
-                            // reply listed at least one server.
-                            if (success && allServersResponse.Servers.Count > 0)
-                            {
-                                await SetDiscoveryDataVersionAsync(context, DiscoveryDataVersion, cancellationToken).ConfigureAwait(false);
-                            }
-
-                            // The last-sync marker is upserted, added on first run and overwritten
-                            // afterwards, whether or not the save succeeded.
-                            var syncMeta = await context.AppMeta
-                                .FirstOrDefaultAsync(m => m.Key == LastFullSyncKey, cancellationToken)
-                                .ConfigureAwait(false);
-                            if (syncMeta == null)
-                            {
-                                context.AppMeta.Add(new AppMeta
-                                {
-                                    Key = LastFullSyncKey,
-                                    Value = DateTime.UtcNow.ToString("O")
-                                });
-                            }
-                            else
-                            {
-                                syncMeta.Value = DateTime.UtcNow.ToString("O");
-                            }
-                            await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-                        }
-
-                        _logger.LogInformation("Synced {Count} servers from authenticated API", allServersResponse.Servers.Count);
-                        // Returns the save result even though the purge and marker steps have
-                        // already run.
-                        return success;
-                    }
-                }
-                else
-                {
-                    _logger.LogWarning("Authenticated all-servers request failed ({StatusCode}). Falling back to export endpoints.", response.StatusCode);
-                }
-            }
-
-            if (needsFullSync)
-            {
-                // Full sync: clear and import
-                try
-                {
-                    // Exceptions in this block are logged and fall through to the incremental
-                    // sync. A non-success status or an empty export also falls through, silently.
-                    using var exportResponse = await GetDiscoveryExportAsync("/api/v2/discovery/export", steamId, cancellationToken).ConfigureAwait(false);
-                    if (exportResponse.IsSuccessStatusCode)
-                    {
-                        var export = await exportResponse.Content.ReadFromJsonAsync<ServerDiscoveryExport>(cancellationToken).ConfigureAwait(false);
-                        if (export?.Servers != null && export.Servers.Count > 0)
-                        {
-                        using var context = _contextFactory.CreateDbContext();
-                        // The delete and the inserts share one transaction. If anything throws
-                        // before CommitAsync, disposing the transaction rolls it back and the old
-                        // rows remain.
-                        using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
-
-                        // Clear existing data
-                        context.DiscoveredServers.RemoveRange(context.DiscoveredServers);
-                        // The delete is saved first, inside the transaction, so the table is empty
-                        // before any export row is added.
-                        await context.SaveChangesAsync(cancellationToken);
-
-                            // Import servers (same mapping as API path; prevents broken Verified/HasAI flags on free/local export).
-                            foreach (var dto in export.Servers)
-                            {
-                                // Export items go through MapExportItemToDiscoveredServer; this
-                                // path runs neither a purge nor a mod replacement.
-                                var server = MapExportItemToDiscoveredServer(dto);
-                                context.DiscoveredServers.Add(server);
-                            }
-
-                        await context.SaveChangesAsync(cancellationToken);
-                        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-
-                        // After the commit the import is permanent; the version stamp and linked
-                        // resync below reuse the context but run outside the transaction.
-                        await transaction.CommitAsync(cancellationToken);
-
-                            _logger.LogInformation("Imported {Count} servers from export", export.Servers.Count);
-                            await SetDiscoveryDataVersionAsync(context, DiscoveryDataVersion, cancellationToken).ConfigureAwait(false);
-                            await ResyncLinkedSavedServersAsync(context, cancellationToken).ConfigureAwait(false);
-                            return true;
-                        }
-                    }
-                }
-                catch (Exception exportEx)
-                {
-                    _logger.LogWarning(exportEx, "Export import failed (e.g. server/regions column mismatch); falling back to incremental API.");
-                }
-            }
-
-            // Incremental sync: fetch servers from API
-            {
-                // On this incremental path a non-success status throws here, and the outer catch
-                // returns false.
-                var response = await GetDiscoveryApiAsync("/api/v2/discovery/servers/all", steamId, cancellationToken: cancellationToken).ConfigureAwait(false);
-                response.EnsureSuccessStatusCode();
-
-                var apiResponse = await response.Content.ReadFromJsonAsync<ApiServerListResponse>(cancellationToken).ConfigureAwait(false);
-                // A null body or missing list reaches the final return false without writing
-                // anything.
-                if (apiResponse?.Servers != null)
-                {
-                    using var context = _contextFactory.CreateDbContext();
-
-                    var added = 0;
-                    var updated = 0;
-
-                    foreach (var serverDto in apiResponse.Servers)
-                    {
-                        // This path neither purges rows missing from the reply nor replaces mods.
-                        var existing = await FindLocalDiscoveredServerAsync(context, serverDto.Id, serverDto.ServerIp, serverDto.ServerPort, cancellationToken).ConfigureAwait(false);
-
-                        if (existing == null)
-                        {
-                            // New server
-                                var server = MapApiItemToDiscoveredServer(serverDto);
-                                context.DiscoveredServers.Add(server);
-                            added++;
-                        }
-                        else
-                        {
-                            // Update existing
-                                existing.ServerIp = serverDto.ServerIp;
-                                // Unlike SaveAllServersToDatabaseAsync, this update also sets
-                                // IsRoleplay, WipeDate, Map and RequiredDlcFlags. It leaves
-                                // QueryPort, CountryCode, the mod summary, IsCurrentUserEditor and
-                                // ClientGroup as stored.
-                                existing.ServerPort = serverDto.ServerPort;
-                                existing.FriendlyName = serverDto.FriendlyName;
-                                existing.AboutText = serverDto.AboutText ?? "";
-                                existing.WebsiteUrl = serverDto.WebsiteUrl ?? "";
-                                existing.DiscordInvite = serverDto.DiscordInvite ?? "";
-                                existing.ServerType = serverDto.ServerType ?? "PvE";
-                                existing.HasAiEncounters = serverDto.HasAiEncounters;
-                                existing.IsRoleplay = serverDto.IsRoleplay;
-                                existing.WipeDate = serverDto.WipeDate.HasValue ? DateTimeOffset.FromUnixTimeMilliseconds(serverDto.WipeDate.Value).UtcDateTime : null;
-                                existing.Language = serverDto.Language ?? "English";
-                                existing.Map = serverDto.Map ?? "DeepWaters";
-                                // Same as API path: preserve existing map when API sends empty (export data can also be empty).
-                                if (!string.IsNullOrWhiteSpace(serverDto.MapName))
-                                    existing.MapName = (serverDto.MapName ?? string.Empty).Trim();
-                                existing.ServerGroup = serverDto.ServerGroup ?? "";
-                                existing.IsVerified = serverDto.IsVerified;
-                                existing.IsLive = serverDto.IsLive;
-                                existing.RequiredDlcFlags = serverDto.DlcFlags;
-                                // AddedDate and UpdatedDate replace the stored values outright,
-                                // including any UpdatedDate set by the local edit methods.
-                                existing.AddedDate = DateTimeOffset.FromUnixTimeMilliseconds(serverDto.AddedDate).UtcDateTime;
-                                existing.UpdatedDate = DateTimeOffset.FromUnixTimeMilliseconds(serverDto.UpdatedDate).UtcDateTime;
-                                existing.VerifiedAt = serverDto.VerifiedAt.HasValue ? DateTimeOffset.FromUnixTimeMilliseconds(serverDto.VerifiedAt.Value).UtcDateTime : null;
-                                existing.LastSyncedAt = DateTime.UtcNow;
-                                existing.AddedBySteamId = serverDto.AddedBySteamId;
-                                existing.OwnerSteamId = serverDto.OwnerSteamId;
-                                existing.RebootTimeUtc = serverDto.RebootTimeUtc.HasValue ? DateTimeOffset.FromUnixTimeMilliseconds(serverDto.RebootTimeUtc.Value).UtcDateTime : null;
-                                existing.RebootIntervalMinutes = serverDto.RebootIntervalMinutes;
-                            updated++;
-                        }
-                    }
-                    // All inserts and updates go out in one save; the version stamp and linked
-                    // resync follow on the same context.
-                    await context.SaveChangesAsync(cancellationToken);
-                    await SetDiscoveryDataVersionAsync(context, DiscoveryDataVersion, cancellationToken).ConfigureAwait(false);
-                    await ResyncLinkedSavedServersAsync(context, cancellationToken).ConfigureAwait(false);
-
-                    _logger.LogInformation("Synced {Added} new servers, updated {Updated} existing servers", added, updated);
-                    return true;
-                }
-            }
-
-            // Reached when the signed-in path, the export and the incremental list all produced
-            // nothing to write.
-            return false;
-        }
-        catch (Exception ex)
-        {
-            // This catch also covers cancellation and incremental HTTP failures, so the method
-            // reports every failure as false.
-            _logger.LogError(ex, "Failed to sync discovered servers");
-            return false;
         }
     }
 

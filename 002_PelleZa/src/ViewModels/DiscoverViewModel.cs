@@ -531,7 +531,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
                     {
                         // If the admin API call fails, it falls back to the standard sync for this
                         // Steam ID and then reads whatever the database holds.
-                        syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceUpdate: false, steamId: steamId);
+                        syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceFullSync: false, steamId: steamId);
                         servers = await _discoveryService.GetDiscoveredServersFromDatabaseAsync();
                     }
                     else
@@ -547,7 +547,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
                 {
                     // Admin flag set but no usable ID: this path runs an anonymous, non-forced
                     // sync.
-                    syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceUpdate: false);
+                    syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceFullSync: false);
                     servers = await _discoveryService.GetDiscoveredServersFromDatabaseAsync();
                 }
             }
@@ -1084,7 +1084,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
                     if (!success)
                     {
                         _logger.LogWarning("TryGetAllServersFromApiAsync failed, falling back to standard sync");
-                        syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceUpdate: false, steamId: steamId);
+                        syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceFullSync: false, steamId: steamId);
                         servers = await _discoveryService.GetDiscoveredServersFromDatabaseAsync();
                     }
                     else
@@ -1102,7 +1102,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
                 else
                 {
                     // Admin flag set but no usable ID: a plain sync with no Steam ID.
-                    syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceUpdate: false);
+                    syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceFullSync: false);
                     servers = await _discoveryService.GetDiscoveredServersFromDatabaseAsync();
                 }
             }
@@ -1111,7 +1111,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
                 // Non-admins always run a normal sync here, unlike BackgroundRefreshAsync, which
                 // first asks whether a new export exists. A zero ID is sent as null.
                 ulong steamId = GetEffectiveSteamId();
-                syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceUpdate: false, steamId: steamId == 0 ? null : steamId);
+                syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceFullSync: false, steamId: steamId == 0 ? null : steamId);
                 if (!syncSuccess)
                 {
                     _logger.LogWarning("Sync failed, loading from database anyway");
@@ -2037,7 +2037,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
             // Force update - bypass timestamp check
             ulong steamId = GetEffectiveSteamId();
             // A zero Steam ID is sent as null, so the sync runs anonymously.
-            var syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceUpdate: true, steamId: steamId == 0 ? null : steamId);
+            var syncSuccess = await _discoveryService.SyncDiscoveredServersAsync(forceFullSync: true, steamId: steamId == 0 ? null : steamId);
             
             // Add delay before reload
             await Task.Delay(500);

@@ -1591,7 +1591,7 @@ namespace PelleZa.ViewModels
 
                 // The service drives the pass and calls both callbacks. Any exception it throws
                 // lands in the catch below, which clears every row's flag.
-                await _serverManagementService.RefreshServersByIdsAsync(serverIds, progressCallback: reportProgress, onServerDataFetched: onServerDataFetched);
+                await _serverManagementService.RefreshServersByIdsAsync(serverIds, progressCallback: reportProgress, serverUpdatedCallback: onServerDataFetched);
 
                 StatusMessage = string.Format(Localize("Status_RefreshComplete", "Refresh complete. {0} servers updated."), serverCount);
                 

@@ -1031,4 +1031,76 @@ namespace PelleZa.ViewModels
             return !string.IsNullOrWhiteSpace(value) && value != key ? value : fallback;
         }
     }
+
+    /// <summary>
+    /// Read-only wrapper around one target's scan result, plus the item currently selected in its file
+    /// list.
+    /// </summary>
+    public class MaintenanceScanResultViewModel : INotifyPropertyChanged
+    {
+        private readonly MaintenanceScanResult _scan;
+        private string? _selectedItem;
+
+        public MaintenanceScanResultViewModel(MaintenanceScanResult scan)
+        {
+            _scan = scan;
+        }
+
+        public string TargetName => _scan.TargetName;
+        public string RootPath => _scan.RootPath;
+        public int FileCount => _scan.FileCount;
+        public long TotalBytes => _scan.TotalBytes;
+        public string TotalBytesFormatted => FormatBytes(_scan.TotalBytes);
+        /// <summary>
+        /// Each read builds a new collection from the scan. Edits to it never reach the underlying
+        /// result.
+        /// </summary>
+        public ObservableCollection<string> Items => new(_scan.Files);
+        public ObservableCollection<string> Errors => new(_scan.Errors);
+
+        public string? SelectedItem
+        {
+            get => _selectedItem;
+            set => SetProperty(ref _selectedItem, value);
+        }
+
+        /// <summary>
+        /// Returns the same scan result instance given to the constructor. Cleanup therefore acts on
+        /// the file list from that scan.
+        /// </summary>
+        public MaintenanceScanResult ToScanResult() => _scan;
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value)) return false;
+            field = value;
+            OnPropertyChanged(propertyName);
+            return true;
+        }
+
+        private static string FormatBytes(long bytes)
+        {
+            const long KB = 1024;
+            const long MB = 1024 * 1024;
+            const long GB = 1024 * 1024 * 1024;
+
+            if (bytes >= GB)
+                return $"{bytes / (double)GB:0.##} GB";
+
+            if (bytes >= MB)
+                return $"{bytes / (double)MB:0.##} MB";
+
+            if (bytes >= KB)
+                return $"{bytes / (double)KB:0.##} KB";
+
+            return $"{bytes} B";
+        }
+    }
 }

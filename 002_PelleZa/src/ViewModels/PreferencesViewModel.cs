@@ -890,7 +890,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
             // Null is passed to the editor when no installed language is selected.
             var select = SelectedInstalledLanguage?.Name;
 
-            var dialog = new Dialogs.LanguageEditorDialog(select)
+            var dialog = new Dialogs.TranslationEditorWindow(select)
             {
                 Owner = System.Windows.Application.Current.MainWindow
             };

@@ -1,4 +1,3 @@
-using PelleZa.Commands;
 using PelleZa.Database;
 using Xunit;
 
@@ -20,22 +19,5 @@ public class CoreTypesTests
         Assert.InRange(time.TotalMinutes, 0, 1);
         Assert.StartsWith("00:0", row.CurrentServerTimeText);
         Assert.Equal("Chernarusplus", row.MapNameCapitalized);
-    }
-
-    [Fact]
-    public async Task Async_command_cannot_start_again_while_running_and_survives_a_failure()
-    {
-        var gate = new TaskCompletionSource();
-        var runs = 0;
-        var command = new AsyncRelayCommand(async () => { runs++; await gate.Task; throw new InvalidOperationException(); });
-
-        command.Execute(null);
-        Assert.False(command.CanExecute(null));
-        command.Execute(null);
-        Assert.Equal(1, runs);
-
-        gate.SetResult();
-        await Task.Delay(50);
-        Assert.True(command.CanExecute(null));
     }
 }

@@ -7,8 +7,6 @@
  * of the EF Core table and live only for the session. DiscoveredServerMod rows attach to a server
  * through DiscoveredServerId.
  */
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

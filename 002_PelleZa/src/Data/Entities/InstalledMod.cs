@@ -7,8 +7,6 @@
  * sorts as text in time order, and a local time passed in is stamped as though it were already
  * UTC.
  */
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 

@@ -6,8 +6,6 @@
  * SetProperty only on a real change. The navigation properties and Mods are plain auto-properties
  * and raise nothing, so views bound to them do not refresh when they are replaced.
  */
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -1,6 +1,7 @@
 /*
  * Holds plain data classes that describe a mod, keyed by workshop ID, and a typed operation on it.
  */
+using System;
 namespace PelleZa.Services.Contracts;
 
 public class ModUpdateRequest

@@ -17,5 +17,15 @@ namespace PelleZa.Services.Contracts
         MessageBoxResult ShowWarning(string message, string title, MessageBoxButton buttons = MessageBoxButton.OK);
         MessageBoxResult ShowError(string message, string title, MessageBoxButton buttons = MessageBoxButton.OK);
         MessageBoxResult ShowConfirmation(string message, string title, MessageBoxButton buttons);
+
+        /// <summary>An information box with a plain title.</summary>
+        void ShowInfo(string message) => ShowMessage(message, "Information");
+
+        /// <summary>
+        /// A confirmation made of an intro, a description and a link; true when the user takes
+        /// the primary choice.
+        /// </summary>
+        bool ShowComposite(string title, string intro, string description, string primaryText, string continueText, string linkText, string linkTarget)
+            => ShowConfirmation($"{intro}\n\n{description}\n\n{linkText}: {linkTarget}\n\n{primaryText}?", title);
     }
 }

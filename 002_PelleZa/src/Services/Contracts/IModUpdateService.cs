@@ -6,6 +6,10 @@
  * returns true on success. The enums say which action an operation takes and whether an item needs
  * updating.
  */
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using PelleZa.Data.DTOs;
 using PelleZa.Models;
 

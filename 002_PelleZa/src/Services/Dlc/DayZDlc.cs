@@ -4,10 +4,6 @@
  * names with all unknown bits collapsed into one entry, and Badge joins those names into one
  * formatted string.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace PelleZa.Services.Dlc;
 
 /// <summary>

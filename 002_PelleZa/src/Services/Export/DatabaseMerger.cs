@@ -7,11 +7,6 @@
  * filled, so parents must be merged before their children. Other helpers rebase stored file paths
  * by their prefix, make sure one account stays active, and list foreign key violations.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 
 using Microsoft.Extensions.Logging;

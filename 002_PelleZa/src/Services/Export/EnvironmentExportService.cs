@@ -8,10 +8,6 @@
  * before the manifest is finished, because the schema version and counts are read from the cleaned
  * copy.
  */
-using System;
-using System.Collections.Generic;
-using System.Threading;
-using System.Threading.Tasks;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;

@@ -8,11 +8,7 @@
  * the optional progress sink, and a failure during preparation deletes the staging directory
  * before rethrowing.
  */
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Threading.Tasks;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;

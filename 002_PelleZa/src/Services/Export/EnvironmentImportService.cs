@@ -4,8 +4,6 @@
  * preview together. Disposing the plan deletes that directory, so it must stay undisposed while
  * DatabasePath is still being read.
  */
-using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace PelleZa.Services.Export;

@@ -5,8 +5,6 @@
  * merge. Properties missing from the JSON keep their initial values: zero, an empty string or an
  * empty dictionary.
  */
-using System;
-using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 namespace PelleZa.Services.Export;

@@ -1,8 +1,6 @@
 /*
  * Immutable records for import progress and the merge outcome with backup location.
  */
-using System.Collections.Generic;
-
 namespace PelleZa.Services.Export;
 
 public sealed record ImportProgress(string Stage, int Percent);

@@ -3,10 +3,6 @@
  * prefixes. IsMachineLocal answers for a single key in C#, and SqlPredicate renders the same lists
  * as a SQL condition.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace PelleZa.Services.Export;
 
 /// <summary>

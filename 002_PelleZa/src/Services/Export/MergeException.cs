@@ -1,8 +1,6 @@
 /*
  * Holds the exception type for merge failures and a record of per-table merge counts.
  */
-using System;
-
 namespace PelleZa.Services.Export
 {
     public sealed class MergeException : Exception

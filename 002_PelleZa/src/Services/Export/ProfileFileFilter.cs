@@ -3,9 +3,7 @@
  * its segments names a generated-output folder or when its extension marks a log or dump file, and
  * is kept otherwise.
  */
-using System;
 using System.IO;
-using System.Linq;
 
 namespace PelleZa.Services.Export;
 

@@ -3,7 +3,6 @@
  * application data. The other paths are recomputed from Root on each access, and nothing here
  * creates directories.
  */
-using System;
 using System.IO;
 
 namespace PelleZa.Services.Export;

@@ -25,7 +25,6 @@ using PelleZa.Data.Enums;
 using PelleZa.Shared.Application.Errors;
 using PelleZa.Shared.Application.Logging;
 using PelleZa.Shared.Application.Results;
-using PelleZa.Shared.Application.Services;
 using PelleZa.Services.Contracts;
 using PelleZa.Dialogs;
 using PelleZa.Services.Dlc;
