@@ -22,7 +22,7 @@ using PelleZa.Services.Launcher;
 
 namespace PelleZa;
 
-public partial class App
+public partial class App : System.Windows.Application
 {
     /// <summary>True when the WELVAREN_DISABLE list names the subsystem (any letter case).</summary>
     internal static bool SubsystemDisabled(string name) => _disabledSubsystems.Contains(name);

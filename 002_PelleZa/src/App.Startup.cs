@@ -23,13 +23,13 @@ using PelleZa.Shared;
 
 namespace PelleZa;
 
-public partial class App
+public partial class App : System.Windows.Application
 {
     /// <summary>Written by the running copy once it has shown its window for another launch.</summary>
     private const string ActivationAckFileName = "activate.ack";
 
     /// <summary>Nesting limit for the untrusted JSON of a .zmb file.</summary>
-    private const int MaxJsonDepth = 32;
+    private const int MaxJsonDepth = 64;
 
     /// <summary>Longest server password a zmb:// link may carry.</summary>
     private const int MaxPasswordLength = 256;
@@ -171,7 +171,7 @@ public partial class App
             .Where(name => Fonts.SystemFontFamilies.Any(f => f.Source.Equals(name, StringComparison.OrdinalIgnoreCase)))
             .ToList();
         if (installed.Count > 0)
-            Resources["App.FontFamily"] = new FontFamily(string.Join(", ", installed));
+            this.Resources["App.FontFamily"] = new FontFamily(string.Join(", ", installed));
     }
 
     /// <summary>

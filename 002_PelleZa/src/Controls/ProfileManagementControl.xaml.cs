@@ -25,8 +25,8 @@ public partial class ProfileManagementControl : UserControl
     }
 
     /// <summary>
-    /// Loaded can fire more than once, so the guard resolves the view model only once; if
-    /// resolution fails, every name handler returns early.
+    /// Loaded can fire more than once, so the guard resolves the view model (and lists the names)
+    /// only once; if resolution fails, every name handler returns early.
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -35,7 +35,10 @@ public partial class ProfileManagementControl : UserControl
 
         _names = (System.Windows.Application.Current as App)?.ServiceProvider?.GetService(typeof(SettingsViewModel)) as SettingsViewModel;
         if (_names != null)
+        {
             NamesHost.DataContext = _names;
+            _ = _names.LoadPlayerNamesAsync();
+        }
     }
 
     private void DeleteName_Click(object sender, RoutedEventArgs e)

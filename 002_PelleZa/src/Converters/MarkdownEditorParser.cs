@@ -4,8 +4,9 @@
  * heading, quote, fence, unordered list, ordered list, table, then paragraph. Each block branch
  * consumes all of its lines before the loop moves on. Block text passes through
  * ProcessInlineMarkdown, which turns emphasis, code, links and images into Run and
- * InlineUIContainer elements (Hyperlinks too, outside the editor). Rules, headers, quotes, code blocks, inline code and raw image
- * fallbacks carry string Tags so the resulting elements can be recognised later.
+ * InlineUIContainer elements (and http links into Hyperlinks outside the editor). Rules, headers,
+ * quotes, code blocks, inline code and raw image fallbacks carry string Tags so the resulting
+ * elements can be recognised later.
  */
 using System;
 using System.Collections.Generic;

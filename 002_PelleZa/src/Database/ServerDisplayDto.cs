@@ -41,7 +41,7 @@ public class ServerDisplayDto : INotifyPropertyChanged
     public bool AllowNameOverride { get; set => SetProperty(ref field, value); }
     public bool UseDiscoverName { get; set => SetProperty(ref field, value); }
     public string WebsiteUrl { get; set => SetProperty(ref field, value); } = string.Empty;
-    public string DiscordInvite { get; set => SetProperty(ref field, value, nameof(DiscordUrl)); } = string.Empty;
+    public string DiscordInvite { get; set => SetProperty(ref field, value); } = string.Empty;
     public string AboutText { get; set => SetProperty(ref field, value); } = string.Empty;
     public string ServerVersion { get; set => SetProperty(ref field, value); } = string.Empty;
     public string Environment { get; set => SetProperty(ref field, value); } = string.Empty;
@@ -64,10 +64,6 @@ public class ServerDisplayDto : INotifyPropertyChanged
     public List<Models.ServerMod> Mods { get; set => SetProperty(ref field, value); } = new();
 
     public int ServerId => Id;
-    /// <summary>
-    /// The Discord invite as the details panel links it.
-    /// </summary>
-    public string DiscordUrl => DiscordInvite;
     public string ServerName => Name;
     /// <summary>
     /// The name, or "ip:port" for a row that has no name yet.

@@ -1,6 +1,6 @@
 /*
  * Tells DayZ's own DayZ.cfg apart from other files of that name under a profile's Users folder:
- * DayZ always writes its config version and the fullscreen resolution keys.
+ * DayZ always writes the fullscreen resolution keys this service reads.
  */
 using System;
 using System.IO;
@@ -14,8 +14,7 @@ public sealed partial class DayZVideoConfigService
         try
         {
             var text = File.ReadAllText(path);
-            return ReadInt(text, "version") is not null
-                && ReadInt(text, "Resolution_W") is not null
+            return ReadInt(text, "Resolution_W") is not null
                 && ReadInt(text, "Resolution_H") is not null;
         }
         catch (Exception)

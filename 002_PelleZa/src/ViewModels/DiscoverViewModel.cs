@@ -560,7 +560,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
                 ulong steamId = GetEffectiveSteamId();
                 if (await _discoveryService.IsNewExportAvailableAsync(steamId == 0 ? null : steamId) || !hasCache)
                 {
-                    // forceUpdate is !hasCache: an empty cache forces a full sync, and otherwise a
+                    // forceFullSync is !hasCache: an empty cache forces a full sync, and otherwise a
                     // normal sync runs because a new export was reported. For example, on a first
                     // run with 0 cached servers the sync is forced even if no new export is
                     // flagged.
@@ -1613,7 +1613,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
                 discoveredServer.AboutText,
                 false, // Don't start monitoring immediately
                 discoveredServerId: discoveredServer.Id, // Discover's server ID
-                initialServerData: prefetchedData); // Pass the query data we already fetched
+                prefetchedServerData: prefetchedData); // Pass the query data we already fetched
             
             // A null result means the server was not added, which is reported below as the server
             // already existing.

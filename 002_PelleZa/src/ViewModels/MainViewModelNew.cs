@@ -1005,7 +1005,7 @@ namespace PelleZa.ViewModels
             StatusMessage = string.Format(Localize("Status_AddingServer", "Adding server {0}:{1}..."), ipAddress, gamePort);
             try
             {
-                var newServer = await _serverManagementService.AddServerAsync(ipAddress, gamePort, queryPort, serverName, allowNameOverride, dayZVersionType, discoveredServerId: null, discoveredServerInfoId: null, discoveredServerName: null, useDiscoverName: useDiscoverName);
+                var newServer = await _serverManagementService.AddServerAsync(ipAddress, gamePort, queryPort, serverName, allowNameOverride, dayZVersionType, discoveredServerId: null, useDiscoverName: useDiscoverName);
 
                 if (newServer != null)
                 {
@@ -1861,7 +1861,7 @@ namespace PelleZa.ViewModels
                     addDialog.SelectedServerGroupId,
                     string.IsNullOrWhiteSpace(addDialog.RebootTimeLocal) ? null : addDialog.RebootTimeLocal.Trim(),
                     string.IsNullOrWhiteSpace(addDialog.RebootIntervalMinutes) ? null : addDialog.RebootIntervalMinutes.Trim(),
-                    authSteamId: steamId);
+                    steamId: steamId);
 
                 // Verified and unverified additions both count as success and differ only in the
                 // message shown.

@@ -27,6 +27,8 @@ public class PreferencesViewModel : INotifyPropertyChanged
     private readonly PelleZa.Services.UI.IThemeService _themeService;
     private readonly PelleZa.Services.UI.IThemeImportExportService _themeImportExport;
     private readonly SettingsService _settingsService;
+    private readonly GameResolutionService _gameResolution;
+    private readonly DisplayModeService _displayModes;
     public PreferencesViewModel(
         ILogger<PreferencesViewModel> logger,
         PelleZa.Services.Localization.ILocalizationService localizationService,
@@ -34,7 +36,9 @@ public class PreferencesViewModel : INotifyPropertyChanged
         PelleZa.Services.Localization.ITranslationImportExportService translationImportExport,
         PelleZa.Services.UI.IThemeService themeService,
         PelleZa.Services.UI.IThemeImportExportService themeImportExport,
-        SettingsService settingsService)
+        SettingsService settingsService,
+        GameResolutionService gameResolution,
+        DisplayModeService displayModes)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         _localizationService = localizationService ?? throw new ArgumentNullException(nameof(localizationService));
@@ -43,6 +47,8 @@ public class PreferencesViewModel : INotifyPropertyChanged
         _themeService = themeService ?? throw new ArgumentNullException(nameof(themeService));
         _themeImportExport = themeImportExport ?? throw new ArgumentNullException(nameof(themeImportExport));
         _settingsService = settingsService ?? throw new ArgumentNullException(nameof(settingsService));
+        _gameResolution = gameResolution ?? throw new ArgumentNullException(nameof(gameResolution));
+        _displayModes = displayModes ?? throw new ArgumentNullException(nameof(displayModes));
         
         ApplyLanguageCommand = new RelayCommand(async () => await ApplyLanguageAsync(), () => true);
         ApplyLanguageAndLocaleCommand = new RelayCommand(async () => await ApplyLanguageAndLocaleAsync(), () => true);
@@ -183,6 +189,11 @@ public class PreferencesViewModel : INotifyPropertyChanged
             // The custom theme object is assigned as returned by the service and is not looked up
             // in AvailableCustomThemes. The theme-changed handler instead matches by Name.
             SelectedCustomTheme = currentTheme.CustomTheme;
+
+            // Game resolution: the field is set directly so loading does not save it back.
+            AvailableResolutions = _displayModes.GetOfferable();
+            _selectedResolution = await _gameResolution.GetChosenAsync();
+            OnPropertyChanged(nameof(SelectedResolution));
         }
         catch (Exception ex)
         {
@@ -548,6 +559,43 @@ public class PreferencesViewModel : INotifyPropertyChanged
     {
         get => _selectedCustomTheme;
         set => SetProperty(ref _selectedCustomTheme, value);
+    }
+
+    /// <summary>
+    /// Resolutions the game-resolution picker offers: the display's modes that DayZ supports.
+    /// </summary>
+    private IReadOnlyList<DisplayMode> _availableResolutions = Array.Empty<DisplayMode>();
+    public IReadOnlyList<DisplayMode> AvailableResolutions
+    {
+        get => _availableResolutions;
+        private set => SetProperty(ref _availableResolutions, value);
+    }
+
+    /// <summary>
+    /// Resolution written to the profile at launch; null uses the display's current mode. A
+    /// change is saved at once.
+    /// </summary>
+    private DisplayMode? _selectedResolution;
+    public DisplayMode? SelectedResolution
+    {
+        get => _selectedResolution;
+        set
+        {
+            if (SetProperty(ref _selectedResolution, value))
+                _ = SaveResolutionAsync(value);
+        }
+    }
+
+    private async Task SaveResolutionAsync(DisplayMode? mode)
+    {
+        try
+        {
+            await _gameResolution.SetChosenAsync(mode);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to save the game resolution");
+        }
     }
 
     /// <summary>

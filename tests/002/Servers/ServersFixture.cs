@@ -4,6 +4,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PelleZa.Data;
 using PelleZa.Database;
+using PelleZa.Mixers;
 using PelleZa.Services;
 using PelleZa.Shared.Application.Security;
 using Tests.ServerQuery;
@@ -43,7 +44,15 @@ public sealed class ServersFixture : IDisposable
             .AddScoped<ValidationService>()
             .AddScoped<SecurityService>()
             .AddSingleton<SchemaUpgrader>()
-            .AddSingleton<IDatabaseInitializationService, DatabaseInitializationService>();
+            .AddSingleton<IDatabaseInitializationService, DatabaseInitializationService>()
+            .AddScoped<DayZQueryService>()
+            .AddSingleton<IDataMixer, DataMixer>()
+            .AddSingleton<IConcurrencyLimiter, ConcurrencyLimiter>()
+            .AddSingleton<ITransactionManager, TransactionManager>()
+            .AddScoped<SettingsService>()
+            .AddSingleton<ServerChangeNotifier>()
+            .AddScoped<ServerModHashExceptionService>()
+            .AddScoped<ServerManagementService>();
         services.AddPooledDbContextFactory<WelvarenDbContext>(o => o.UseSqlite($"Data Source={_dbFile};Pooling=False"));
         services.AddHttpClient("steam-api", client => client.BaseAddress = new Uri(configuration["SteamWebApi:BaseUrl"]!));
         Services = services.BuildServiceProvider();
