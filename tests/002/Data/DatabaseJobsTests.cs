@@ -1,19 +1,20 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PelleZa.Data;
 using PelleZa.Data.Entities;
 using PelleZa.Database;
 using PelleZa.Services;
 using PelleZa.Services.Export;
+using PelleZa.Shared.Application.DependencyInjection;
 using Xunit;
 
 namespace Tests.PelleZa.Data;
 
 /// <summary>
-/// The database jobs on a real SQLite file in a temp folder, through the services registered as
-/// AddDatabaseModule registers them (that file is not in the build yet, so its database part is
-/// repeated here).
+/// The database jobs on a real SQLite file in a temp folder, through the services the program's
+/// AddDatabaseModule and AddProfilesModule register.
 /// </summary>
 public sealed class DatabaseJobsTests : IDisposable
 {
@@ -25,20 +26,13 @@ public sealed class DatabaseJobsTests : IDisposable
         Directory.CreateDirectory(root);
         _roots.Add(root);
 
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<SqlitePragmaInterceptor>();
-        services.AddPooledDbContextFactory<WelvarenDbContext>((sp, options) => options
-            .UseSqlite($"Data Source={Path.Combine(root, "welvaren.db")}")
-            .AddInterceptors(sp.GetRequiredService<SqlitePragmaInterceptor>()));
-        services.AddSingleton<SchemaUpgrader>();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Database:connectionString"] = $"Data Source={Path.Combine(root, "welvaren.db")}",
+        }).Build();
+        var services = new ServiceCollection().AddLogging();
+        services.AddDatabaseModule(configuration).AddProfilesModule();
         services.AddSingleton(new WelvarenPaths(root));
-        services.AddSingleton<EnvironmentExportService>();
-        services.AddSingleton<DatabaseMerger>();
-        services.AddSingleton<EnvironmentImportService>();
-        services.AddSingleton<IDatabaseInitializationService, DatabaseInitializationService>();
-        services.AddSingleton<IDatabaseContextRunner, DatabaseContextRunner>();
-        services.AddScoped<SettingsService>();
         return (services.BuildServiceProvider(), root);
     }
 
