@@ -1,7 +1,8 @@
 /*
  * The Discover tab. On its first show it resolves DiscoverViewModel from the app's service provider
  * as its DataContext; every time it is shown it calls the view model's LoadAsync, which re-checks
- * the admin role, shows the cached directory and starts a background sync.
+ * the admin role, shows the cached directory and starts a background sync. Choosing a list in the
+ * list filter has the view model take that list's server ids.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -39,5 +40,11 @@ public partial class DiscoverControl : UserControl
         {
             (services?.GetService(typeof(ILogger<DiscoverControl>)) as ILogger)?.LogError(ex, "Loading the Discover tab failed");
         }
+    }
+
+    private async void ListFilter_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (DataContext is DiscoverViewModel vm)
+            await vm.ApplySelectedListAsync();
     }
 }

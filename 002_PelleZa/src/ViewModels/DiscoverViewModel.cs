@@ -221,6 +221,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
         SignInToDiscoveryCommand = new AsyncRelayCommand(SignInToDiscoveryAsync,
             () => DiscoveryAuthRequired,
             _logger);
+        ShowServerListsCommand = new AsyncRelayCommand(ShowServerListsAsync, logger: _logger);
     }
 
     public System.Collections.ObjectModel.ObservableCollection<DiscoveredServer> DiscoveredServers { get; }
@@ -340,6 +341,44 @@ public class DiscoverViewModel : INotifyPropertyChanged
         ApplyFilters();
     }
 
+    /// <summary>
+    /// Choices of the type, language, group and map filters: the All label, then each value the
+    /// loaded servers carry (for groups both group fields, as ApplyFilters matches either).
+    /// SyncDiscoveredServers raises them again after each merge.
+    /// </summary>
+    public List<string> ServerTypeOptions => FilterOptions(s => [s.ServerType]);
+    public List<string> LanguageOptions => FilterOptions(s => [s.Language]);
+    public List<string> GroupOptions => FilterOptions(s => [s.ServerGroup, s.ClientGroup]);
+    public List<string> MapOptions => FilterOptions(s => [s.MapName]);
+
+    private List<string> FilterOptions(Func<DiscoveredServer, string?[]> values) =>
+        [_allFilterLabel, .. DiscoveredServers.SelectMany(values).Where(v => !string.IsNullOrWhiteSpace(v)).Select(v => v!.Trim())
+            .Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase)];
+
+    /// <summary>
+    /// Choices of the list filter: an All entry, then the signed-in user's lists. LoadServerListsAsync
+    /// merges them in by ListId, so the list chosen in SelectedListId stays chosen across reloads.
+    /// </summary>
+    public System.Collections.ObjectModel.ObservableCollection<WebsiteServerDiscoveryService.DiscoverServerListInfo> ServerLists { get; } = new();
+
+    public async Task LoadServerListsAsync()
+    {
+        ulong steamId = GetEffectiveSteamId();
+        var lists = steamId == 0 ? null : await _discoveryService.GetClientServerListsAsync(steamId);
+        var all = new WebsiteServerDiscoveryService.DiscoverServerListInfo { ListId = _allFilterLabel, ListName = _allFilterLabel };
+        PelleZa.Helpers.CollectionSyncHelper.SyncByKey(ServerLists, [all, .. lists ?? []], l => l.ListId, (_, _) => { });
+    }
+
+    /// <summary>
+    /// Called once SelectedListId has changed: takes the ids of the chosen list through the
+    /// discovery service and hands them to SetActiveListServerIds; the All entry lifts the filter.
+    /// </summary>
+    public async Task ApplySelectedListAsync()
+    {
+        var entries = IsAllFilter(SelectedListId) ? null : await _discoveryService.GetServerListEntriesAsync(SelectedListId, GetEffectiveSteamId());
+        SetActiveListServerIds(entries?.ServerIds?.ToHashSet());
+    }
+
     public bool ShowVerifiedOnly
     {
         get => _showVerifiedOnly;
@@ -381,6 +420,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
     public ICommand ViewBlacklistCommand { get; }
     public ICommand RemoveBlacklistItemCommand { get; }
     public ICommand SignInToDiscoveryCommand { get; }
+    public ICommand ShowServerListsCommand { get; }
 
     public bool HasAdminPermissions
     {
@@ -608,7 +648,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
     /// <summary>
     /// Call order matters. The admin check fills _currentSteamId and the role flags first, so the
     /// cached list is filtered and enabled correctly. Then the cached list is shown, then a
-    /// background sync is queued, and then the poll timer is started.
+    /// background sync is queued, the poll timer is started, and the list filter's lists are loaded.
     /// </summary>
     public async Task LoadAsync()
     {
@@ -668,6 +708,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
         // Runs after the background refresh is queued. The timer's first tick comes one interval
         // later, and repeated LoadAsync calls return early inside EnsureAutoPollStarted.
         EnsureAutoPollStarted();
+        await LoadServerListsAsync();
     }
 
     /// <summary>
@@ -1311,6 +1352,9 @@ public class DiscoverViewModel : INotifyPropertyChanged
             servers,
             s => s.Id,
             UpdateDiscoveredServer); // Use ID as key for DiscoveredServer
+        // The filters offer the values the merged servers carry.
+        foreach (var options in new[] { nameof(ServerTypeOptions), nameof(LanguageOptions), nameof(GroupOptions), nameof(MapOptions) })
+            OnPropertyChanged(options);
         // Fire-and-forget: the merge does not wait for the local servers query.
         // MarkAddedFlagsAsync catches its own errors.
         _ = MarkAddedFlagsAsync();
@@ -2549,6 +2593,31 @@ public class DiscoverViewModel : INotifyPropertyChanged
         {
             IsLoading = false;
         }
+    }
+
+    /// <summary>
+    /// Opens the shared server lists dialog for the signed-in account, then reloads the list
+    /// filter's choices, as lists may have been created, subscribed to or deleted there.
+    /// </summary>
+    private async Task ShowServerListsAsync()
+    {
+        ulong steamId = GetEffectiveSteamId();
+        if (steamId == 0)
+        {
+            _dialogService.ShowError("Message_SteamIdUnavailable", "Title_SteamError");
+            return;
+        }
+
+        if (!await EnsureDiscoveryClientAuthAsync(steamId))
+        {
+            return;
+        }
+
+        new Dialogs.DiscoverServerListsDialog(_discoveryService, steamId, HasAdminPermissions)
+        {
+            Owner = System.Windows.Application.Current.MainWindow
+        }.ShowDialog();
+        await LoadServerListsAsync();
     }
 
     /// <summary>

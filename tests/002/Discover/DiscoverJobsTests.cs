@@ -2,11 +2,14 @@ using System.Diagnostics;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using PelleZa.Data;
 using PelleZa.Data.Entities;
 using PelleZa.Database;
+using PelleZa.Mixers;
 using PelleZa.Services;
 using PelleZa.Shared.Application.Security;
+using PelleZa.ViewModels;
 using Tests.ServerQuery;
 using Xunit;
 
@@ -45,6 +48,13 @@ public sealed class DiscoverJobsTests : IDisposable
             .AddSingleton<IDatabaseContextRunner, DatabaseContextRunner>()
             .AddScoped<SettingsService>()
             .AddScoped<WebsiteServerDiscoveryService>()
+            // ServerManagementService and what it takes, for DiscoverViewModel.
+            .AddScoped<DayZQueryService>()
+            .AddSingleton<IDataMixer, DataMixer>()
+            .AddSingleton<IConcurrencyLimiter, ConcurrencyLimiter>()
+            .AddSingleton<ITransactionManager, TransactionManager>()
+            .AddSingleton<ServerChangeNotifier>()
+            .AddScoped<ServerManagementService>()
             .AddSingleton<SchemaUpgrader>()
             .AddSingleton<IDatabaseInitializationService, DatabaseInitializationService>();
         services.AddPooledDbContextFactory<WelvarenDbContext>(o => o.UseSqlite($"Data Source={_dbFile};Pooling=False"));
@@ -155,6 +165,25 @@ public sealed class DiscoverJobsTests : IDisposable
         Assert.Equal([101, 102, 103, (int)draft.ServerId!.Value], stored.Select(s => s.Id).Order());
         Assert.Equal(Player.ToString(), stored.Single(s => s.FriendlyName == "Draft").OwnerSteamId);
         Assert.Equal(2, (await Discovery.GetDiscoveredServerModsAsync(101)).Count);
+    }
+
+    [Fact]
+    public async Task The_list_filter_narrows_the_discovered_servers_to_the_ids_of_the_chosen_list()
+    {
+        await SignInAsync(Player);
+        var listId = await Discovery.CreateServerListAsync("Evenings", Player);
+        Assert.True(await Discovery.ToggleServerInListAsync(listId!, 103, Player));
+        Assert.True(await Discovery.SyncDiscoveredServersAsync());
+        var scope = _services.CreateScope().ServiceProvider;
+        var vm = new DiscoverViewModel(NullLogger<DiscoverViewModel>.Instance, scope.GetRequiredService<WebsiteServerDiscoveryService>(),
+            scope.GetRequiredService<ServerManagementService>(), new WpfDialogService(null));
+        foreach (var server in await Discovery.GetDiscoveredServersFromDatabaseAsync())
+            vm.DiscoveredServers.Add(server);
+
+        // As ApplySelectedListAsync does for the signed-in account once a list is chosen.
+        vm.SelectedListId = Assert.Single((await Discovery.GetClientServerListsAsync(Player))!).ListId;
+        vm.SetActiveListServerIds((await Discovery.GetServerListEntriesAsync(vm.SelectedListId, Player))?.ServerIds?.ToHashSet());
+        Assert.Equal([103], vm.FilteredServers.Select(s => s.Id));
     }
 
     [Fact]
