@@ -5,12 +5,14 @@ variable UpdateCheck__ApiBaseUrl=http://127.0.0.1:<port>).
 
 usage: version_server.py RELEASES_JSON [PORT]
   Listens on 127.0.0.1:PORT (none or 0: a free port) and prints the port as its first line.
-  RELEASES_JSON is a list of {"version": "1.3.0", "track": "release", "token": "..."} (token
-  optional), read again on each request, so releases can be added while it runs.
+  RELEASES_JSON is a list of {"version": "1.3.0", "track": "release", "token": "...",
+  "package_type": "squirrel"} (token and package_type optional), read again on each request,
+  so releases can be added while it runs.
 
 GET /api/v2/app/version   the newest release whose token is the X-Welvaren-Channel-Token header
                           (no header: the releases without a token), as
-                          {"version": ..., "releases_url": ".../feed/<version>/RELEASES", "track": ...};
+                          {"version": ..., "releases_url": ".../feed/<version>/RELEASES", "track": ...,
+                          "package_type": ... ("squirrel" when the release names none)};
                           404 when there is none.
 GET /feed/<version>/RELEASES  the Squirrel RELEASES line of that release; no package is served,
                           so the line names an empty one (the stand-in Update.exe reads the version).
@@ -41,7 +43,8 @@ class Handler(BaseHTTPRequestHandler):
             if seen:
                 best = max(seen, key=version_key)
                 feed = f"http://{self.headers['Host']}/feed/{best['version']}/RELEASES"
-                body = {"version": best["version"], "releases_url": feed, "track": best.get("track", "release")}
+                body = {"version": best["version"], "releases_url": feed, "track": best.get("track", "release"),
+                        "package_type": best.get("package_type", "squirrel")}
                 return self.reply(200, "application/json", json.dumps(body))
         parts = path.split("/")
         if len(parts) == 4 and parts[1] == "feed" and parts[3] == "RELEASES":

@@ -45,7 +45,7 @@ public sealed class UpdateCheckTests : IDisposable
     }
 
     [Fact]
-    public async Task Update_check_finds_the_newer_release_of_a_channel_token_and_none_when_current()
+    public async Task Update_check_finds_the_newer_release_of_a_channel_token_and_none_when_current_and_applies_it()
     {
         var appData = LocalAppData.UseFresh();
         var config = new ConfigurationBuilder()
@@ -72,5 +72,12 @@ public sealed class UpdateCheckTests : IDisposable
         Assert.True(await checker.CheckForUpdateAsync());
         Assert.Equal("1.1.0", checker.LatestVersionInfo!.Version);
         Assert.Equal("Beta", checker.ChannelVersions.Single(c => c.IsNewerThanCurrent).TrackDisplay);
+
+        // About's "Update now": Update.exe lays out the new build (the test host is not PelleZa.exe, so nothing is started).
+        string install = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelleZa");
+        Directory.CreateDirectory(install);
+        File.Copy(Path.Combine(global::Tests.QuasaNex.VersionServer.Stubs, "update-exe", "Update.exe"), Path.Combine(install, "Update.exe"));
+        await checker.DownloadAndScheduleUpdateAsync();
+        Assert.True(Directory.Exists(Path.Combine(install, "app-1.1.0")));
     }
 }

@@ -36,6 +36,7 @@ public sealed class SteamJobsTests : IAsyncLifetime
     private readonly Dictionary<long, DateTime> _steamUpdated = [];
     private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
     private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+    private readonly string _cwd = Environment.CurrentDirectory;
     private Running? _steam;
     private ServiceProvider _sp = null!;
 
@@ -51,6 +52,8 @@ public sealed class SteamJobsTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("HOME", _install.Home);
         Environment.SetEnvironmentVariable("STEAM_ROOT", _install.SteamRoot);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(_install.Root, "bin") + ":" + _path);
+        // The launcher runs from a folder other than the helper's (the helper's steam_appid.txt lies in its own).
+        Environment.CurrentDirectory = _root;
 
         var services = new ServiceCollection();
         services.AddLogging();
@@ -96,6 +99,7 @@ public sealed class SteamJobsTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("HOME", _home);
         Environment.SetEnvironmentVariable("PATH", _path);
         Environment.SetEnvironmentVariable("STEAM_ROOT", null);
+        Environment.CurrentDirectory = _cwd;
         _install.Dispose();
         Directory.Delete(_root, recursive: true);
     }

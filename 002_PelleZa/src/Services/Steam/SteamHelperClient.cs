@@ -195,6 +195,8 @@ public sealed class SteamHelperClient : IDisposable
                 psi.ArgumentList.Add("--port-file");
                 psi.ArgumentList.Add(portFileWindows);
             }
+            // The helper writes steam_appid.txt in its own folder; the Steam library reads it from the working folder.
+            psi.WorkingDirectory = Path.GetDirectoryName(File.ResolveLinkTarget(windowsPath, true)?.FullName ?? windowsPath);
 
             using (Process? process = Process.Start(psi))
             {
