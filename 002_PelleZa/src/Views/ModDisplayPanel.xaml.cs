@@ -1,10 +1,12 @@
 /*
  * Hosts a read-only, multi-select grid of mods, mirrors the grid's selection into the view model,
- * and opens a details dialog or the mod's install folder on request. When the panel loads it binds
- * a view model if none is set, then looks up the current Steam user's account id, because that id
- * scopes every settings read and write. Next it restores the saved column layout and wires up sort
- * tracking. Column and sort changes start short DispatcherTimers, and their Tick handlers write
- * JSON under "Mods.ColumnsLayout" and "Mods.Sort" through SettingsService.
+ * and opens a details dialog or the mod's install folder on request. A right-click on a row opens
+ * ModContextMenu, whose actions run the view model's commands, and a header click sorts through
+ * the view model's SetSortCommand. When the panel loads it binds a view model if none is set, then
+ * looks up the current Steam user's account id, because that id scopes every settings read and
+ * write. Next it restores the saved column layout and wires up sort tracking. Column and sort
+ * changes start short DispatcherTimers, and their Tick handlers write JSON under
+ * "Mods.ColumnsLayout" and "Mods.Sort" through SettingsService.
  */
 using System;
 using System.Collections.Generic;
@@ -20,6 +22,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using PelleZa.Controls;
 using PelleZa.Data.DTOs;
 using PelleZa.Services;
 using PelleZa.Services.Localization;
@@ -49,6 +52,11 @@ public partial class ModDisplayPanel : UserControl
     private DispatcherTimer? _columnLayoutSaveDebounce;
     private bool _sortInitialized;
     private DispatcherTimer? _sortSaveDebounce;
+    /// <summary>
+    /// Created once in the constructor and reused for every right-click, so its ModActionRequested
+    /// subscription is attached only once.
+    /// </summary>
+    private ModContextMenu? _contextMenu;
 
     /// <summary>
     /// Holds one sort description; a list of these is serialized as the "Mods.Sort" value.
@@ -75,6 +83,7 @@ public partial class ModDisplayPanel : UserControl
     public ModDisplayPanel()
     {
         InitializeComponent();
+        InitializeContextMenu();
         
         try
         {
@@ -113,6 +122,10 @@ public partial class ModDisplayPanel : UserControl
             {
                 ModsDataGrid.SelectionChanged += OnDataGridSelectionChanged;
             }
+
+            // Registered with handledEventsToo, so a left click anywhere in the panel hides the
+            // context menu even when the grid has already handled it.
+            AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler((_, _) => _contextMenu?.Hide()), true);
 
             // The account id must be known before the layout and sort steps, which read and write
             // settings under it.
@@ -281,6 +294,29 @@ public partial class ModDisplayPanel : UserControl
         ModsDataGrid.Loaded += async (_, _) => await ApplySavedSortAsync().ConfigureAwait(false);
 
         await ApplySavedSortAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The view model re-applies its own sort to FilteredMods on every reload, so a header click
+    /// goes through SetSortCommand (name, status, size or date; clicking the active column flips the
+    /// direction) instead of the grid's own sort, and the header arrow follows the view model.
+    /// </summary>
+    private void ModsDataGrid_Sorting(object sender, DataGridSortingEventArgs e)
+    {
+        if (DataContext is not ModDisplayViewModel vm)
+            return;
+
+        e.Handled = true;
+        vm.SetSortCommand.Execute(GetColumnSortMember(e.Column) switch
+        {
+            nameof(ModDisplayDto.StatusSortRank) => "status",
+            nameof(ModDisplayDto.FileSizeBytes) => "size",
+            nameof(ModDisplayDto.LastUpdatedDate) => "date",
+            _ => "name",
+        });
+        foreach (var column in ModsDataGrid.Columns)
+            column.SortDirection = null;
+        e.Column.SortDirection = vm.SortAscending ? ListSortDirection.Ascending : ListSortDirection.Descending;
     }
 
     private async Task ApplySavedSortAsync()
@@ -478,13 +514,114 @@ public partial class ModDisplayPanel : UserControl
         }
     }
     
+    /// <summary>
+    /// Handled in the Preview phase, before the grid's own right-click processing, so the hit row
+    /// and the current multi-selection are read before anything changes. Right-clicks on headers or
+    /// empty space pass through unchanged.
+    /// </summary>
+    private void ModsDataGrid_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        try
+        {
+            if (FindAncestorRow(e.OriginalSource as DependencyObject)?.Item is not ModDisplayDto mod)
+                return;
+
+            // Falls back to the container when the DataContext has not been set yet, for example
+            // when a right-click arrives before Loaded.
+            var viewModel = DataContext as ModDisplayViewModel
+                ?? ((App)Application.Current).ServiceProvider?.GetRequiredService<ModDisplayViewModel>();
+            if (viewModel == null)
+                return;
+
+            // Right-clicking outside a multi-selection collapses it to that one mod (SelectionChanged
+            // resyncs SelectedMods before the menu shows); right-clicking inside it opens the bulk
+            // menu; anything else opens the single-mod menu.
+            bool hasMultipleSelection = ModsDataGrid.SelectedItems.Count > 1;
+            bool isRightClickedModSelected = ModsDataGrid.SelectedItems.Contains(mod);
+            if (hasMultipleSelection && !isRightClickedModSelected)
+            {
+                ModsDataGrid.SelectedItems.Clear();
+                ModsDataGrid.SelectedItem = mod;
+            }
+
+            _contextMenu?.Show(mod, viewModel, e.GetPosition(this), hasMultipleSelection && isRightClickedModSelected);
+            e.Handled = true;
+        }
+        catch (Exception)
+        {
+            // Silently handle context menu errors to avoid breaking the UI
+        }
+    }
+
+    private void InitializeContextMenu()
+    {
+        _contextMenu = new ModContextMenu();
+        _contextMenu.ModActionRequested += OnModActionRequested;
+    }
+
+    /// <summary>
+    /// The menu is hidden before the action runs, so a dialog opened by a command does not appear
+    /// with the menu still on screen. The bulk actions take no parameter and act on the view
+    /// model's SelectedMods.
+    /// </summary>
+    private void OnModActionRequested(object? sender, ModActionEventArgs e)
+    {
+        _contextMenu?.Hide();
+
+        try
+        {
+            var viewModel = e.ViewModel;
+            switch (e.Action)
+            {
+                case ModAction.OpenInSteamWorkshop:
+                    viewModel.OpenInSteamWorkshopCommand.Execute(e.Mod);
+                    break;
+                case ModAction.OpenFolder:
+                    OpenModFolder(e.Mod);
+                    break;
+                case ModAction.Uninstall:
+                    viewModel.UninstallModCommand.Execute(e.Mod);
+                    break;
+                case ModAction.Update:
+                    viewModel.UpdateModCommand.Execute(e.Mod);
+                    break;
+                case ModAction.RefreshStatus:
+                    viewModel.RefreshModStatusCommand.Execute(e.Mod);
+                    break;
+                // Both enum values route to the fast batch uninstall of the selection.
+                case ModAction.BulkUninstall:
+                case ModAction.BatchUninstall:
+                    viewModel.BatchUninstallCommand.Execute(null);
+                    break;
+                case ModAction.BulkValidate:
+                    viewModel.BulkValidateCommand.Execute(null);
+                    break;
+                case ModAction.BulkReinstall:
+                    viewModel.BulkReinstallCommand.Execute(null);
+                    break;
+                case ModAction.ShowServerUsage:
+                    viewModel.ShowServerUsageCommand.Execute(e.Mod);
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            DialogHelper.ShowError(
+                $"A critical error occurred while executing the action.\n\nError: {ex.Message}",
+                Localize("Title_CriticalError", "Critical Error"));
+        }
+    }
+
     private void OpenFolder_Click(object sender, RoutedEventArgs e)
     {
         // Resolve the mod from the triggering button's DataContext,
         // falling back to the view model's selected mod.
-        var mod = (sender as FrameworkElement)?.DataContext as ModDisplayDto
-            ?? (DataContext as ModDisplayViewModel)?.SelectedMod;
+        OpenModFolder((sender as FrameworkElement)?.DataContext as ModDisplayDto
+            ?? (DataContext as ModDisplayViewModel)?.SelectedMod);
+    }
 
+    private void OpenModFolder(ModDisplayDto? mod)
+    {
         try
         {
             // Both null and an empty path, as well as a folder that no longer exists, lead to the
