@@ -1,7 +1,8 @@
 /*
- * Code-behind for the settings view. When it loads, it starts a background refresh of the backup
- * size, watches the settings view model's add-group flag to show or hide the inline new-group
- * panel, and gives the preferences sections their own resolved view model. The view model flag,
+ * Code-behind for the settings view. When its SettingsViewModel arrives (the window sets it after
+ * the control has loaded), it starts a background refresh of the backup size and watches the
+ * view model's add-group flag to show or hide the inline new-group panel; when it loads, it gives
+ * the preferences sections their own resolved view model. The view model flag,
  * the server group combo box handler and the textbox key handler all set the panel's visibility. A
  * sentinel group with Id -1 opens the panel and Escape closes it. Buttons open three modal dialogs
  * owned by the hosting window, and leaving the display name field saves it asynchronously.
@@ -30,11 +31,12 @@ public partial class SettingsControl : UserControl
     {
         InitializeComponent();
         Loaded += SettingsControl_Loaded;
+        DataContextChanged += SettingsControl_DataContextChanged;
     }
 
-    private void SettingsControl_Loaded(object sender, RoutedEventArgs e)
+    private void SettingsControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
-        if (DataContext is SettingsViewModel viewModel)
+        if (e.NewValue is SettingsViewModel viewModel)
         {
             // Runs the refresh on a thread-pool thread without awaiting it, so loading is not held
             // up and its exceptions are not observed here.
@@ -59,7 +61,10 @@ public partial class SettingsControl : UserControl
                 }
             };
         }
+    }
 
+    private void SettingsControl_Loaded(object sender, RoutedEventArgs e)
+    {
         // PreferencesViewModel carries the language, appearance, overlay and
         // game resolution properties. Resolve it from the service provider and
         // assign it as the DataContext of those sections.

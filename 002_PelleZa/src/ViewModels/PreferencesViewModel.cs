@@ -186,9 +186,9 @@ public class PreferencesViewModel : INotifyPropertyChanged
             SelectedTheme = currentTheme.ThemeName;
             SelectedAccent = currentTheme.AccentName;
             IsCustomTheme = currentTheme.IsCustomTheme;
-            // The custom theme object is assigned as returned by the service and is not looked up
-            // in AvailableCustomThemes. The theme-changed handler instead matches by Name.
-            SelectedCustomTheme = currentTheme.CustomTheme;
+            // Matched by Name in AvailableCustomThemes, as the theme-changed handler does, so the
+            // custom theme list shows the active theme as picked.
+            SelectedCustomTheme = AvailableCustomThemes.FirstOrDefault(t => t.Name == currentTheme.CustomTheme?.Name);
 
             // Game resolution: the field is set directly so loading does not save it back.
             AvailableResolutions = _displayModes.GetOfferable();

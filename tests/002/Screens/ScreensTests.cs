@@ -86,6 +86,20 @@ public sealed class ScreensTests : IDisposable
         Assert.Equal("Bandit", Assert.Single(vm.PlayerNames).Name);
     }
 
+    [Fact]
+    public async Task Settings_shows_the_size_of_the_mod_backups()
+    {
+        await using var sp = await MachineAsync();
+        var mod = Directory.CreateDirectory(Path.Combine(_root, "mod")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(mod, "a.pbo"), new byte[1536]);
+        Assert.True((await sp.GetRequiredService<ModBackupManager>().CreateBackupAsync(1, mod, 0xBEEF, copyInsteadOfMove: true)).Success);
+        var vm = sp.GetRequiredService<SettingsViewModel>();
+
+        await vm.RefreshBackupSizeAsync();
+
+        Assert.Equal("1.5 KB", vm.BackupSizeText);
+    }
+
     private sealed class Downloader : ISteamWorkshopDownloader
     {
         public async Task<WorkshopDownloadResult> DownloadOrUpdateAsync(ulong workshopId, string itemName, string? installPath = null,
