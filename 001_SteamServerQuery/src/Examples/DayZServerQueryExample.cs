@@ -188,8 +188,8 @@ public class DayZServerQueryExample
         {
             // Mods are matched by WorkshopId but reported by Name.
             var firstServerMods = serverData[0].Data.Rules.Mods.Select(m => m.WorkshopId).ToHashSet();
-            var commonMods = serverData.Skip(1)
-                .SelectMany(s => s.Data.Rules.Mods)
+            var commonMods = serverData[0].Data.Rules.Mods
+                .Where(m => serverData.Skip(1).All(s => s.Data.Rules.Mods.Any(o => o.WorkshopId == m.WorkshopId)))
                 .Where(m => firstServerMods.Contains(m.WorkshopId))
                 .Select(m => m.Name)
                 .Distinct()
