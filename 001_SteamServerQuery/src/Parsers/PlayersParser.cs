@@ -14,9 +14,8 @@ public static class PlayersParser
     /// </summary>
     public static ServerPlayers ParsePlayers(byte[] data, ulong steamId)
     {
-        // Nine bytes is the shortest reply this accepts: 4 header bytes, 'D', count, and three
-        // more for a first entry.
-        if (data.Length < 9)
+        // Six bytes is the shortest reply this accepts: 4 header bytes, 'D' and count.
+        if (data.Length < 6)
         {
             throw new InvalidServerResponseException("Unknown", "Invalid A2S_PLAYERS response data - too short");
         }
@@ -48,8 +47,12 @@ public static class PlayersParser
             {
                 Index = data[offset++],
                 Name = ReadString(data, ref offset),
-                Score = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(offset))
+                Score = offset + 8 <= data.Length ? BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(offset)) : 0
             };
+            if (offset + 8 > data.Length)
+            {
+                break;
+            }
             offset += 4;
 
             // BitConverter uses machine byte order while Score is read explicitly little-endian;
