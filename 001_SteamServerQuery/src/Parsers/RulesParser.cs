@@ -43,10 +43,29 @@ public static class RulesParser
             (new byte[] { (byte)'\u0001', (byte)'\u0003' }, new byte[] { 0xFF }), // escaped 0xFF
             (new byte[] { (byte)'\u0001', (byte)'\u0001' }, new byte[] { 0x01 })  // escaped 0x01
         };
-        // Each pattern is a separate full pass over the output of the previous one, in list order.
-        // Reordering the list can change the decoded bytes.
-        foreach (var (pattern, replacement) in tokens)
-            assembled = ReplaceAll(assembled, pattern, replacement);
+        // All patterns are matched in one left-to-right pass, so decoded bytes are never rescanned.
+        // At most one pattern can match at any position, so list order does not change the result.
+        using (var ms = new MemoryStream(assembled.Length))
+        {
+            for (var i = 0; i < assembled.Length;)
+            {
+                var matched = false;
+                foreach (var (pattern, replacement) in tokens)
+                {
+                    if (i + pattern.Length <= assembled.Length &&
+                        assembled.AsSpan(i, pattern.Length).SequenceEqual(pattern))
+                    {
+                        ms.Write(replacement, 0, replacement.Length);
+                        i += pattern.Length;
+                        matched = true;
+                        break;
+                    }
+                }
+                if (!matched)
+                    ms.WriteByte(assembled[i++]);
+            }
+            assembled = ms.ToArray();
+        }
 
         // Now drive ByteReader over the clean DayZ blob
         var dz = new ByteReader(assembled, "<", Encoding.UTF8);
