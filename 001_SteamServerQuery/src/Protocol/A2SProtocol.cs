@@ -169,9 +169,11 @@ public class A2SProtocol : IDisposable
         
         try
         {
-            // IPAddress.Parse accepts only a literal address; a host name throws FormatException,
-            // which the catch-all below wraps as a connection error.
-            var endpoint = new IPEndPoint(IPAddress.Parse(_host), _port);
+            // A literal address is used as is; a host name is resolved to its first IPv4 address.
+            var address = IPAddress.TryParse(_host, out var literal)
+                ? literal
+                : (await Dns.GetHostAddressesAsync(_host)).First(a => a.AddressFamily == AddressFamily.InterNetwork);
+            var endpoint = new IPEndPoint(address, _port);
             
             // Set timeout directly on the UDP client's socket
             tempClient.Client.ReceiveTimeout = DEFAULT_TIMEOUT;
@@ -243,12 +245,12 @@ public class A2SProtocol : IDisposable
         fragments[firstFragment.FragmentId] = firstFragment;
         var receivedCount = 1;
         var messageId = firstFragment.MessageId;
+        using var fragmentTimeout = new CancellationTokenSource(DEFAULT_TIMEOUT);
 
         while (receivedCount < fragments.Length)
         {
-            // These receives take no cancellation token, so a lost fragment can wait indefinitely
-            // despite the outer timeout.
-            var result = await client.ReceiveAsync().ConfigureAwait(false);
+            // These receives share one timeout, so a lost fragment ends the query as a timeout.
+            var result = await client.ReceiveAsync(fragmentTimeout.Token).ConfigureAwait(false);
 
             var packet = result.Buffer;
             if (packet.Length < 5)
@@ -314,9 +316,9 @@ public class A2SProtocol : IDisposable
 
         var payload = data.Slice(8);
 
-        // Bit 0x8000 of the message id flags a compressed reply, which is rejected rather than
+        // The top bit of the message id flags a compressed reply, which is rejected rather than
         // decoded.
-        if ((messageId & 0x8000u) != 0)
+        if ((messageId & 0x80000000u) != 0)
             throw new NotImplementedException("Compressed A2S fragments are not supported.");
 
         return new A2SFragment(messageId, fragmentCount, fragmentId, mtu, payload.ToArray());
