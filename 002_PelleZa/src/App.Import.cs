@@ -141,9 +141,9 @@ public partial class App
                     if ((mainWindow.FindName("LocalLaunchControl") as LocalLaunchControl)?.DataContext is LocalLaunchViewModel viewModel)
                     {
                         // This queues LoadProfilesAsync on the UI thread at Normal priority. The
-                        // awaited value is the DispatcherOperation's result, which is the Task
-                        // returned by LoadProfilesAsync.
-                        await Current.Dispatcher.InvokeAsync<Task>(
+                        // DispatcherOperation's result is the Task returned by LoadProfilesAsync,
+                        // which is awaited too.
+                        await await Current.Dispatcher.InvokeAsync<Task>(
                             async () => await viewModel.LoadProfilesAsync(),
                             DispatcherPriority.Normal);
                     }
@@ -152,7 +152,7 @@ public partial class App
                         var viewModelFromService = _serviceProvider?.GetService<LocalLaunchViewModel>();
                         if (viewModelFromService != null)
                         {
-                            await Current.Dispatcher.InvokeAsync<Task>(
+                            await await Current.Dispatcher.InvokeAsync<Task>(
                                 async () => await viewModelFromService.LoadProfilesAsync(),
                                 DispatcherPriority.Normal);
                         }
@@ -264,7 +264,7 @@ public partial class App
                 if (Current.MainWindow is MainWindow window
                     && (window.FindName("ServerListControl") as ServerListControl)?.DataContext is MainViewModelNew viewModel)
                 {
-                    await Current.Dispatcher.InvokeAsync<Task>(
+                    await await Current.Dispatcher.InvokeAsync<Task>(
                         async () => await viewModel.LoadServersAsync(),
                         DispatcherPriority.Normal);
                 }
