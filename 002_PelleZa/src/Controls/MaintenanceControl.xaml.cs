@@ -103,8 +103,9 @@ namespace PelleZa.Controls
                 Clipboard.SetText(latest.FullName);
                 SetStatus($"Copied path to latest log: {latest.Name}");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SetStatus($"Could not copy log path: {ex.Message}");
             }
         }
 
