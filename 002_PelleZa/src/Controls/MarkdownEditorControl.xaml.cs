@@ -256,6 +256,11 @@ public partial class MarkdownEditorControl : UserControl
         para.FontSize = 14;
         para.FontWeight = FontWeights.Normal;
         para.Margin = new Thickness(0);
+        para.ClearValue(Block.BorderThicknessProperty);
+        para.ClearValue(Block.PaddingProperty);
+        para.ClearValue(TextElement.BackgroundProperty);
+        para.ClearValue(TextElement.ForegroundProperty);
+        para.ClearValue(TextElement.FontFamilyProperty);
 
         if (styleTag == "p")
             return;
@@ -447,7 +452,10 @@ public partial class MarkdownEditorControl : UserControl
                 FindResource("App.FontFamily") as FontFamily ?? new FontFamily("Segoe UI"));
             // Only this branch touches the Tag: adding code marks it by font and background alone,
             // while removal clears any "code" Tag as well.
-            sel.ApplyPropertyValue(FrameworkContentElement.TagProperty, null);
+            for (var p = sel.Start; p != null && p.CompareTo(sel.End) < 0;
+                 p = p.GetNextContextPosition(LogicalDirection.Forward))
+                if (p.Parent is Run r && r.Tag as string == "code")
+                    r.ClearValue(FrameworkContentElement.TagProperty);
             sel.ApplyPropertyValue(TextElement.BackgroundProperty, null);
             sel.ApplyPropertyValue(TextElement.ForegroundProperty,
                 FindResource("TextBrush") as Brush ?? Brushes.White);
