@@ -74,8 +74,10 @@ public partial class ModContextMenu : UserControl {
 			// visible.
 			var popupSize = DesiredSize;
 
-			// Get mouse position relative to window
-			var mousePos = System.Windows.Input.Mouse.GetPosition(window);
+			// Get mouse position in screen coordinates
+			var mousePos = window.PointToScreen(System.Windows.Input.Mouse.GetPosition(window));
+			var source = PresentationSource.FromVisual(window);
+			if (source?.CompositionTarget != null) mousePos = source.CompositionTarget.TransformFromDevice.Transform(mousePos);
 
 			// Calculate screen position
 			// Try to use window's monitor work area via WindowPlacementService if available
@@ -121,8 +123,8 @@ public partial class ModContextMenu : UserControl {
 				screenY = screenTop;
 			}
 
-			_popup.HorizontalOffset = screenX;
-			_popup.VerticalOffset = screenY;
+			_popup.HorizontalOffset = screenX - desiredX;
+			_popup.VerticalOffset = screenY - desiredY;
 		}
 
 		_popup.IsOpen = true;
