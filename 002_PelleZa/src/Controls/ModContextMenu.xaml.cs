@@ -134,6 +134,16 @@ namespace PelleZa.Controls
                     }
                     catch { }
 
+                    // Express the work area relative to the owner so it matches the mouse position
+                    // and the popup offsets.
+                    var origin = owner.PointToScreen(new Point(0, 0));
+                    var source = PresentationSource.FromVisual(owner);
+                    if (source?.CompositionTarget != null)
+                    {
+                        origin = source.CompositionTarget.TransformFromDevice.Transform(origin);
+                    }
+                    wa.Offset(-origin.X, -origin.Y);
+
                     // Worked example for the right clamp: with a work area ending at 1920, a menu
                     // 220 wide and the mouse at X 1800, 1800 + 220 = 2020 exceeds 1912, so x
                     // becomes 1920 - 220 - 8 = 1692.
@@ -397,8 +407,11 @@ namespace PelleZa.Controls
         protected override void OnLostFocus(RoutedEventArgs e)
         {
             base.OnLostFocus(e);
-            // Closes the menu as soon as focus leaves the control.
-            Hide();
+            // Closes the menu as soon as focus leaves the control and its buttons.
+            if (!IsKeyboardFocusWithin)
+            {
+                Hide();
+            }
         }
 
         protected override void OnMouseLeave(MouseEventArgs e)
