@@ -14,22 +14,42 @@ public partial class ServerDetailsControl : UserControl
         InitializeComponent();
 
         Loaded += ServerDetailsControl_Loaded;
+        Unloaded += ServerDetailsControl_Unloaded;
+    }
+
+    private System.ComponentModel.INotifyPropertyChanged _subscribedViewModel;
+
+    private void ServerDetailsControl_Unloaded(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_subscribedViewModel != null)
+        {
+            _subscribedViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+            _subscribedViewModel = null;
+        }
+    }
+
+    private void ViewModel_PropertyChanged(object s, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        // Also matches nested names such as "SelectedServer.AboutText", so a change to the
+        // selected server's properties re-renders the description.
+        if (args.PropertyName == "SelectedServer" || args.PropertyName?.StartsWith("SelectedServer.") == true)
+        {
+            UpdateAboutText();
+        }
     }
 
     private void ServerDetailsControl_Loaded(object sender, System.Windows.RoutedEventArgs e)
     {
         UpdateAboutText();
+        if (_subscribedViewModel != null)
+        {
+            _subscribedViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+            _subscribedViewModel = null;
+        }
         if (DataContext is System.ComponentModel.INotifyPropertyChanged vm)
         {
-            vm.PropertyChanged += (s, args) =>
-            {
-                // Also matches nested names such as "SelectedServer.AboutText", so a change to the
-                // selected server's properties re-renders the description.
-                if (args.PropertyName == "SelectedServer" || args.PropertyName?.StartsWith("SelectedServer.") == true)
-                {
-                    UpdateAboutText();
-                }
-            };
+            vm.PropertyChanged += ViewModel_PropertyChanged;
+            _subscribedViewModel = vm;
         }
     }
 
