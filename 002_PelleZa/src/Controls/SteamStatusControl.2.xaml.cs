@@ -152,7 +152,7 @@ public partial class SteamStatusControl : UserControl
                     LockReasonText.Visibility = Visibility.Collapsed;
                 }
                 ActionButton.Visibility = Visibility.Collapsed;
-                SteamUsernameText.Visibility = Visibility.Collapsed;
+                SteamUsernameText.Visibility = string.IsNullOrEmpty(SteamUsernameText.Text) ? Visibility.Collapsed : Visibility.Visible;
                 break;
 
             case SteamStatus.Unknown:
@@ -326,6 +326,10 @@ public partial class SteamStatusControl : UserControl
             {
                 _logger?.LogWarning(ex, "Error killing Steam process");
             }
+            finally
+            {
+                process.Dispose();
+            }
         }
 
         // A fixed 2 s pause comes before relaunching.
@@ -338,7 +342,7 @@ public partial class SteamStatusControl : UserControl
             {
                 FileName = steamPath,
                 UseShellExecute = true
-            });
+            })?.Dispose();
         }
         else
         {
