@@ -31,7 +31,7 @@ namespace PelleZa.Controls
         /// Cancelled when the control unloads. Only the open-ended start wait observes its token,
         /// so a switch still in flight at unload stops at that wait instead of polling forever.
         /// </summary>
-        private readonly System.Threading.CancellationTokenSource _lifetime = new();
+        private System.Threading.CancellationTokenSource _lifetime = new();
 
         public SteamStatusControl()
         {
@@ -43,6 +43,15 @@ namespace PelleZa.Controls
             {
                 try { _lifetime.Cancel(); }
                 catch (ObjectDisposedException) { /* token source already released */ }
+            };
+            // A control loaded again after an unload gets a fresh token source.
+            Loaded += (_, _) =>
+            {
+                if (_lifetime.IsCancellationRequested)
+                {
+                    _lifetime.Dispose();
+                    _lifetime = new();
+                }
             };
         }
 
@@ -238,7 +247,7 @@ namespace PelleZa.Controls
                         LockReasonText.Visibility = Visibility.Collapsed;
                     }
                     ActionButton.Visibility = Visibility.Collapsed;
-                    SteamUsernameText.Visibility = Visibility.Collapsed;
+                    SteamUsernameText.Visibility = Visibility.Visible;
                     break;
                 default:
                     StatusText.Text = Localize("Status_SteamStatus_Checking", "Checking Steam status...");
