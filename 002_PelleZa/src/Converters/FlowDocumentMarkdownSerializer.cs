@@ -166,7 +166,7 @@ public static class FlowDocumentMarkdownSerializer
                 var cols = new System.Collections.Generic.List<string>();
                 foreach (var cell in row.Cells)
                 {
-                    cols.Add(ExtractPlainText(cell));
+                    cols.Add(ExtractPlainText(cell).Replace("|", "\\|").Replace("\r\n", " ").Replace("\n", " "));
                 }
                 rows.Add(cols);
             }
@@ -269,8 +269,12 @@ public static class FlowDocumentMarkdownSerializer
             return "`" + run.Text + "`";
         }
 
-        // Only one wrapper is applied, checked in this order: bold and italic together, bold,
-        // italic, then strikethrough.
+        // Strikethrough is applied first when combined with emphasis; the emphasis wrapper is then
+        // chosen in this order: bold and italic together, bold, italic.
+        if (isStrikethrough && (isBold || isItalic))
+        {
+            text = $"~~{text}~~";
+        }
         if (isBold && isItalic)
         {
             return $"***{text}***";
