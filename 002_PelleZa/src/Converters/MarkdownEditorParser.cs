@@ -266,14 +266,24 @@ internal class MarkdownEditorParser
     private System.Windows.Documents.List CreateList(List<EditorListItem> items)
     {
         var list = new System.Windows.Documents.List();
+        var levels = new Stack<(System.Windows.Documents.List Owner, int Indent)>();
+        levels.Push((list, items.Count > 0 ? items[0].Indent : 0));
         foreach (var item in items)
         {
+            while (levels.Count > 1 && item.Indent < levels.Peek().Indent)
+                levels.Pop();
+            if (item.Indent > levels.Peek().Indent && levels.Peek().Owner.ListItems.LastListItem != null)
+            {
+                var subList = new System.Windows.Documents.List { MarkerStyle = item.IsOrdered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc };
+                levels.Peek().Owner.ListItems.LastListItem.Blocks.Add(subList);
+                levels.Push((subList, item.Indent));
+            }
             var listItem = new ListItem();
             var paragraph = new Paragraph();
             foreach (var inline in item.Text)
                 paragraph.Inlines.Add(inline);
             listItem.Blocks.Add(paragraph);
-            list.ListItems.Add(listItem);
+            levels.Peek().Owner.ListItems.Add(listItem);
         }
         // The marker style is chosen from the first item only, and an empty list gets Disc.
         if (items.Count > 0 && items[0].IsOrdered)
