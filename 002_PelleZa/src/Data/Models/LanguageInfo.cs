@@ -169,10 +169,11 @@ public class LanguageInfo : INotifyPropertyChanged
         // Also check if English name contains any key words
         foreach (var kvp in languageVariants)
         {
-            // Each key and each first variant is matched anywhere inside the English name, so
-            // "Dutch" pulls in the nl list. A two-letter key can also match part of an unrelated
-            // name: "Croatian" contains "ro" and so gains the Romanian variants.
-            if (englishName.Contains(kvp.Key, StringComparison.OrdinalIgnoreCase) ||
+            // Each key is matched only as a whole word of the English name, and each first variant
+            // anywhere inside it, so "Dutch" pulls in the nl list while "Croatian" does not gain
+            // the Romanian variants through "ro".
+            if (englishName.Split(new[] { ' ', '(', ')', ',', '-' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Any(word => string.Equals(word, kvp.Key, StringComparison.OrdinalIgnoreCase)) ||
                 englishName.Contains(kvp.Value[0], StringComparison.OrdinalIgnoreCase))
             {
                 variants.AddRange(kvp.Value);
