@@ -101,6 +101,8 @@ public sealed class SchemaUpgrader
         // Captured by the InstalledMods step's lambda and set only when that step actually adds
         // the FastHash column, so the caller learns that existing rows have no fast hash yet.
         bool fastHashAdded = false;
+        // Set only when the LoadOrder step adds the column, so the reversal below runs once.
+        bool loadOrderAdded = false;
 
         // Every additive step below is independently wrapped, so a busy/locked statement in one does not
         // prevent the rest from being attempted on the same startup.  Non-strict mode deliberately does
@@ -431,6 +433,7 @@ public sealed class SchemaUpgrader
             if (await AddColumnAsync(connection, "ServerMods", "LoadOrder", "INTEGER NOT NULL DEFAULT 0", cancellationToken).ConfigureAwait(false))
             {
                 await ExecAsync(connection, "UPDATE ServerMods SET LoadOrder = Id;", cancellationToken).ConfigureAwait(false);
+                loadOrderAdded = true;
             }
         }).ConfigureAwait(false);
 
@@ -438,8 +441,8 @@ public sealed class SchemaUpgrader
         // LoadOrder values are flipped.
         await StepAsync("ServerMods.LoadOrder: correct A2S reversal", strict, failed, async () =>
         {
-            // Guarded so this no-ops on a database without the column.
-            if (await ColumnExistsAsync(connection, "ServerMods", "LoadOrder", cancellationToken).ConfigureAwait(false))
+            // Guarded so this runs only on the run that added and seeded the column.
+            if (loadOrderAdded && await ColumnExistsAsync(connection, "ServerMods", "LoadOrder", cancellationToken).ConfigureAwait(false))
             {
                 // Negation reverses the sort order without renumbering. Continuing the example, 4,
                 // 9 and 12 become -4, -9 and -12, so ascending LoadOrder now lists Id 12 first.
