@@ -59,6 +59,7 @@ public partial class DesignGalleryWindow : Window
 
     private void OnContentRenderedCapture(object? sender, EventArgs e)
     {
+        var exitCode = 0;
         try
         {
             Root.UpdateLayout();
@@ -77,15 +78,17 @@ public partial class DesignGalleryWindow : Window
                 encoder.Save(fs);
             }
         }
-        catch
+        catch (Exception ex)
         {
             // Captura de design
+            Console.Error.WriteLine($"Gallery capture to '{_capturePath}' failed: {ex}");
+            exitCode = 1;
         }
         finally
         {
             // Runs after a save, a zero size or any exception, so capture mode always ends the
             // application.
-            Application.Current.Shutdown();
+            Application.Current.Shutdown(exitCode);
         }
     }
 
