@@ -351,6 +351,8 @@ namespace PelleZa.Dialogs
             }
         }
 
+        private bool _isCreatingGroup;
+
         /// <summary>
         /// Text of the inline new-group box. It is cleared when the box is opened, when it is
         /// cancelled and after a group is created.
@@ -419,6 +421,9 @@ namespace PelleZa.Dialogs
         /// </summary>
         private async Task CreateGroupAsync()
         {
+            if (_isCreatingGroup)
+                return;
+
             var name = (NewGroupName ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(name))
             {
@@ -434,6 +439,7 @@ namespace PelleZa.Dialogs
 
             try
             {
+                _isCreatingGroup = true;
                 if (CreateGroupButton != null)
                 {
                     // Disabled while the request is pending so a second click cannot send a
@@ -464,6 +470,7 @@ namespace PelleZa.Dialogs
             }
             finally
             {
+                _isCreatingGroup = false;
                 if (CreateGroupButton != null)
                 {
                     CreateGroupButton.IsEnabled = true;
