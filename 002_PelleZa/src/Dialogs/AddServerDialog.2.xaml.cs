@@ -37,6 +37,7 @@ public partial class AddServerDialog : Window, INotifyPropertyChanged
     private readonly ServerDiscoveryService _serverDiscoveryService;
     private readonly PelleZa.Mixers.IDataMixer _dataMixer;
     private readonly ILocalizationService? _localizationService;
+    private bool _isDiscovering;
 
     public string ServerAddress { get; set; } = string.Empty;
     public string ServerName { get; set; } = string.Empty;
@@ -355,6 +356,9 @@ public partial class AddServerDialog : Window, INotifyPropertyChanged
     /// </summary>
     private async void Add_Click(object sender, RoutedEventArgs e)
     {
+        if (_isDiscovering)
+            return;
+
         // Everything after this works on the sanitized text, so input that sanitizes to blank is
         // rejected as empty below.
         ServerAddress = _securityService.SanitizeInput(ServerAddress)!;
@@ -431,6 +435,7 @@ public partial class AddServerDialog : Window, INotifyPropertyChanged
         var button = sender as Button;
         var originalContent = button?.Content?.ToString();
         var originalEnabled = button?.IsEnabled ?? true;
+        _isDiscovering = true;
         
         try
         {
@@ -555,6 +560,7 @@ public partial class AddServerDialog : Window, INotifyPropertyChanged
         }
         finally
         {
+            _isDiscovering = false;
             if (button != null)
             {
                 button.IsEnabled = originalEnabled;
@@ -761,8 +767,9 @@ public partial class AddServerDialog : Window, INotifyPropertyChanged
             SelectedServerGroupOption = serverGroup.GroupName;
             
             // Also add to DayZ profile options and profile target options
-            DayZProfileOptions.Insert(DayZProfileOptions.Count - 1, serverGroup.GroupName);
-            ProfileTargetOptions.Insert(ProfileTargetOptions.Count - 1, serverGroup.GroupName);
+            DayZProfileOptions.Add(serverGroup.GroupName);
+            ProfileTargetOptions.Add(serverGroup.GroupName);
+            ModFixBehaviorTargetOptions.Add(serverGroup.GroupName);
             
             // Hide the input panel
             NewGroupInputPanel.Visibility = Visibility.Collapsed;
