@@ -114,7 +114,7 @@ public partial class AddServerDialog : Window
 
     private void ServerAddressTextBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && AddServerButton.IsEnabled)
         {
             // Passes AddServerButton as sender so Add_Click finds the button and shows and
             // restores its loading state, the same as for a real click.
