@@ -142,6 +142,10 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
         }
         catch
         {
+            DialogHelper.ShowMessage(
+                Localize("Dialog_DiscoverServerLists_LoadFailed", "Could not load your server lists."),
+                Localize("Dialog_DiscoverServerLists_Title", "Server Lists"),
+                MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -247,6 +251,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
         }
         catch
         {
+            DialogHelper.ShowWarning("Dialog_DiscoverServerLists_SubscribeFailed", "Dialog_DiscoverServerLists_Title");
         }
     }
 
@@ -290,6 +295,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
         }
         catch
         {
+            DialogHelper.ShowWarning("Dialog_DiscoverServerLists_CreateWarning", "Dialog_DiscoverServerLists_Title");
         }
     }
 
@@ -305,6 +311,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
             if (!CanEditSelected)
                 return;
 
+            var listId = Selected.ListId;
             var name = (RenameListName ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(name))
                 return;
@@ -312,7 +319,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
             if (!await EnsureDiscoveryClientAuthAsync())
                 return;
 
-            var ok = await _discoveryService.UpdateServerListNameAsync(Selected.ListId, name, _steamId);
+            var ok = await _discoveryService.UpdateServerListNameAsync(listId, name, _steamId);
             if (!ok)
             {
                 DialogHelper.ShowWarning("Dialog_DiscoverServerLists_RenameFailed", "Dialog_DiscoverServerLists_Title");
@@ -323,6 +330,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
         }
         catch
         {
+            DialogHelper.ShowWarning("Dialog_DiscoverServerLists_RenameFailed", "Dialog_DiscoverServerLists_Title");
         }
     }
 
@@ -339,6 +347,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
             // The confirmation comes before the sign-in check, so cancelling never brings up a
             // sign-in prompt. Example: a list shown as "EU Servers" gives "Delete list 'EU
             // Servers'?" followed by the entries warning.
+            var listId = Selected.ListId;
             var msg = string.Format(
                 Localize("Dialog_DiscoverServerLists_DeleteConfirm_Format", "Delete list '{0}'?\n\nThis will remove the list and all its entries."),
                 Selected.DisplayName);
@@ -350,7 +359,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
             if (!await EnsureDiscoveryClientAuthAsync())
                 return;
 
-            var ok = await _discoveryService.DeleteServerListAsync(Selected.ListId, _steamId);
+            var ok = await _discoveryService.DeleteServerListAsync(listId, _steamId);
             if (!ok)
             {
                 DialogHelper.ShowWarning("Dialog_DiscoverServerLists_DeleteFailed", "Dialog_DiscoverServerLists_Title");
@@ -361,6 +370,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
         }
         catch
         {
+            DialogHelper.ShowWarning("Dialog_DiscoverServerLists_DeleteFailed", "Dialog_DiscoverServerLists_Title");
         }
     }
 
@@ -377,11 +387,12 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
             // Unlike rename, an empty result is not rejected here and goes to the service as an
             // empty string.
             var alias = (AliasToSet ?? string.Empty).Trim();
+            var listId = Selected.ListId;
 
             if (!await EnsureDiscoveryClientAuthAsync())
                 return;
 
-            var ok = await _discoveryService.SetServerListAliasAsync(Selected.ListId, alias, _steamId);
+            var ok = await _discoveryService.SetServerListAliasAsync(listId, alias, _steamId);
             if (!ok)
             {
                 DialogHelper.ShowWarning("Dialog_DiscoverServerLists_SetAliasFailed", "Dialog_DiscoverServerLists_Title");
@@ -392,6 +403,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
         }
         catch
         {
+            DialogHelper.ShowWarning("Dialog_DiscoverServerLists_SetAliasFailed", "Dialog_DiscoverServerLists_Title");
         }
     }
 
@@ -403,10 +415,11 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
             if (Selected == null)
                 return;
 
+            var listId = Selected.ListId;
             if (!await EnsureDiscoveryClientAuthAsync())
                 return;
 
-            var ok = await _discoveryService.UnsubscribeFromServerListAsync(Selected.ListId, _steamId);
+            var ok = await _discoveryService.UnsubscribeFromServerListAsync(listId, _steamId);
             if (!ok)
             {
                 DialogHelper.ShowWarning("Dialog_DiscoverServerLists_UnsubscribeFailed", "Dialog_DiscoverServerLists_Title");
@@ -417,6 +430,7 @@ public partial class DiscoverServerListsDialog : Window, System.ComponentModel.I
         }
         catch
         {
+            DialogHelper.ShowWarning("Dialog_DiscoverServerLists_UnsubscribeFailed", "Dialog_DiscoverServerLists_Title");
         }
     }
 
