@@ -80,7 +80,7 @@ namespace PelleZa.Dialogs
         }
 
         public System.Collections.ObjectModel.ObservableCollection<string> ProfileTargetOptions { get; } = new();
-        private string _selectedProfileTargetOption = "This Server";
+        private string _selectedProfileTargetOption = "This Profile";
         public string SelectedProfileTargetOption
         {
             get => _selectedProfileTargetOption;
@@ -285,14 +285,14 @@ namespace PelleZa.Dialogs
                                     SelectedDayZProfileOption = "Default";
                                 
                                 // AllServers is shown as "All Profiles". Every other target is
-                                // shown as "This Server".
-                                SelectedProfileTargetOption = override_.ProfileTarget == ProfileTarget.AllServers ? "All Profiles" : "This Server";
+                                // shown as "This Profile".
+                                SelectedProfileTargetOption = override_.ProfileTarget == ProfileTarget.AllServers ? "All Profiles" : "This Profile";
                             }
                             else
                             {
                                 SelectedPlayerNameOption = "Default";
                                 SelectedDayZProfileOption = "Default";
-                                SelectedProfileTargetOption = "This Server";
+                                SelectedProfileTargetOption = "This Profile";
                             }
                         });
                     }
