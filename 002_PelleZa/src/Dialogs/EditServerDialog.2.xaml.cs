@@ -1007,10 +1007,10 @@ public partial class EditServerDialog : Window, INotifyPropertyChanged
             SelectedServerGroupOption = serverGroup.GroupName;
             
             // Also add to DayZ Profile options so it can be used as a DayZ Profile override
-            DayZProfileOptions.Insert(DayZProfileOptions.Count - 1, serverGroup.GroupName);
+            DayZProfileOptions.Add(serverGroup.GroupName);
             
             // Also add to Profile Target options so it can be used as a target
-            ProfileTargetOptions.Insert(ProfileTargetOptions.Count - 1, serverGroup.GroupName);
+            ProfileTargetOptions.Add(serverGroup.GroupName);
             NewGroupInputPanel.Visibility = Visibility.Collapsed;
             
             _logger.LogInformation("Created new server group: {GroupName}", serverGroup.GroupName);
