@@ -83,7 +83,7 @@ public partial class OfflineImportPreviewDialog : Window, INotifyPropertyChanged
         var additionalData = importData.AdditionalData as OfflineImportAdditionalData;
         // Missing or foreign additional data yields an empty list, giving ModCount "0" and an
         // empty mod list.
-        var mods = additionalData?.Mods ?? new List<(long WorkshopId, bool IsEnabled)>();
+        var mods = additionalData?.Mods.Select(m => (m.WorkshopId, m.IsBase)).ToList() ?? new List<(long WorkshopId, bool IsEnabled)>();
         
         ModCount = mods.Count.ToString();
         
