@@ -313,8 +313,8 @@ public partial class ServerDetailsDialog : Window, INotifyPropertyChanged
         var modsWithoutNames = server.Mods.Where(m => m.WorkshopId > 0 && string.IsNullOrWhiteSpace(m.Name)).Select(m => (long)m.WorkshopId).ToList();
         if (modsWithoutNames.Count > 0)
         {
-            // LoadModNamesAsync clears Mods first, so the named rows added above are replaced by
-            // rows for the unnamed ids only.
+            // LoadModNamesAsync keeps the named rows added above and appends rows for the unnamed
+            // ids.
             _ = LoadModNamesAsync(modsWithoutNames);
         }
         else if (Mods.Count == 0)
@@ -348,7 +348,6 @@ public partial class ServerDetailsDialog : Window, INotifyPropertyChanged
     /// </summary>
     private async Task LoadModNamesAsync(List<long> workshopIds)
     {
-        Mods.Clear();
         ShowModsStatus = true;
         ModsStatusText = $"Loading {workshopIds.Count} mod name(s)...";
 
