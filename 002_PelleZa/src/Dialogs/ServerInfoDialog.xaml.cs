@@ -230,6 +230,14 @@ namespace PelleZa.Dialogs
 
         private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {
+            // Only web links are passed to the shell; any other scheme is ignored.
+            if (e.Uri == null || !e.Uri.IsAbsoluteUri ||
+                (e.Uri.Scheme != Uri.UriSchemeHttp && e.Uri.Scheme != Uri.UriSchemeHttps))
+            {
+                e.Handled = true;
+                return;
+            }
+
             try
             {
                 // UseShellExecute is required on .NET for a URL to open in the default browser;
