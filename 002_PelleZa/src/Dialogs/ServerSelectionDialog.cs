@@ -55,7 +55,7 @@ namespace PelleZa.Dialogs
                 if (SetProperty(ref _selectedServer, value))
                 {
                     OnPropertyChanged(nameof(HasSelection));
-                    if (value != null)
+                    if (value != null && !value.IsLoadingModStatus)
                     {
                         // Fire-and-forget: the setter cannot await, so the mod query runs in the
                         // background and reports through the view model's status fields.
@@ -107,15 +107,15 @@ namespace PelleZa.Dialogs
 
             if (Servers.Count > 0)
             {
-                // Assigning through the property fires the change notifications and starts one
-                // more query for the first server.
+                // Assigning through the property fires the change notifications; no second query
+                // starts while the first server's query is still running.
                 SelectedServer = Servers.First();
             }
         }
 
         /// <summary>
-        /// Runs once per server at load and again whenever that server becomes selected, so a
-        /// selected server is queried twice. Calls are fire-and-forget, so exceptions must be
+        /// Runs once per server at load and again whenever that server becomes selected while no
+        /// query for it is running. Calls are fire-and-forget, so exceptions must be
         /// caught here; the catch below turns them into a status message.
         /// </summary>
         private async Task LoadModStatusAsync(DiscoveredServerViewModel viewModel)
