@@ -19,7 +19,7 @@ public partial class StyledMessageDialog : Window, INotifyPropertyChanged
     private bool _showCancelButton = false;
     /// <summary>
     /// Closing the window without a button, such as with the title-bar close button, leaves this at
-    /// OK, so Show returns OK in that case too.
+    /// its starting value: Cancel when a Cancel button is shown, otherwise OK.
     /// </summary>
     private MessageBoxResult _result = MessageBoxResult.OK;
     private ILocalizationService? _localizationService;
@@ -223,7 +223,7 @@ public partial class StyledMessageDialog : Window, INotifyPropertyChanged
         try
         {
             // Setting an owner that has not been shown yet throws, so the catch falls back to the
-            // active window and then to any open window. A null MainWindow does not throw and
+            // active window and then to any visible window. A null MainWindow does not throw and
             // leaves the dialog without an owner.
             dialog.Owner = System.Windows.Application.Current.MainWindow;
         }
@@ -231,7 +231,7 @@ public partial class StyledMessageDialog : Window, INotifyPropertyChanged
         {
             // If MainWindow is not set, try to find the current active window
             dialog.Owner = System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
-                          ?? System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault();
+                          ?? System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w != dialog && w.IsVisible);
         }
 
         // Set topmost to ensure dialog appears on top
@@ -258,6 +258,7 @@ public partial class StyledMessageDialog : Window, INotifyPropertyChanged
                 dialog.ShowYesButton = false;
                 dialog.ShowNoButton = false;
                 dialog.ShowCancelButton = true;
+                dialog._result = MessageBoxResult.Cancel;
                 break;
             case MessageBoxButton.YesNo:
                 dialog.ShowOkButton = false;
@@ -270,6 +271,7 @@ public partial class StyledMessageDialog : Window, INotifyPropertyChanged
                 dialog.ShowYesButton = true;
                 dialog.ShowNoButton = true;
                 dialog.ShowCancelButton = true;
+                dialog._result = MessageBoxResult.Cancel;
                 break;
         }
 
