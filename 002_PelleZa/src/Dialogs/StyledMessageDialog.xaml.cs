@@ -159,7 +159,7 @@ namespace PelleZa.Dialogs
                 double top;
                 
                 // If dialog has an owner, center it on the owner window
-                if (dialog.Owner != null)
+                if (dialog.Owner != null && dialog.Owner.WindowState != WindowState.Maximized)
                 {
                     // Example: an owner at Left 1800 with Width 800 and a dialog 400 wide gives
                     // left = 1800 + (800 - 400) / 2 = 2000.
@@ -168,7 +168,7 @@ namespace PelleZa.Dialogs
                 }
                 else
                 {
-                    // No owner, center on work area
+                    // No owner, or a maximized owner that fills the work area, center on work area
                     left = workArea.Left + (workArea.Width - dialog.ActualWidth) / 2;
                     top = workArea.Top + (workArea.Height - dialog.ActualHeight) / 2;
                 }
