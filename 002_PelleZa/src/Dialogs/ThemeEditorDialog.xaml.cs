@@ -63,6 +63,11 @@ public partial class ThemeEditorDialog : Window, INotifyPropertyChanged
     /// from it.
     /// </summary>
     private readonly Dictionary<string, System.Windows.Media.SolidColorBrush> _originalBrushes = new();
+    /// <summary>
+    /// Resource values seen before the first preview write for keys with no snapshot above; a null
+    /// value means the key had no resource.
+    /// </summary>
+    private readonly Dictionary<string, object?> _previewedResources = new();
 
     /// <summary>
     /// Predefined label and category metadata for the known color tokens.
@@ -507,7 +512,7 @@ public partial class ThemeEditorDialog : Window, INotifyPropertyChanged
                 DisplayName = token.DisplayName,
                 Category = token.Category,
                 ColorValue = token.ColorValue,
-                PreviewBrush = token.PreviewBrush,
+                PreviewBrush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(token.ColorValue)),
                 IsMissing = false
             });
 
@@ -642,6 +647,8 @@ public partial class ThemeEditorDialog : Window, INotifyPropertyChanged
             brush.Freeze();
             
             // Use Application.Current.Resources to override the entire chain (including System.* keys)
+            if (!_originalBrushes.ContainsKey(key) && !_previewedResources.ContainsKey(key))
+                _previewedResources[key] = System.Windows.Application.Current.Resources[key];
             System.Windows.Application.Current.Resources[key] = brush;
         }
         catch
@@ -660,6 +667,13 @@ public partial class ThemeEditorDialog : Window, INotifyPropertyChanged
         foreach (var kvp in _originalBrushes.ToList())
         {
             System.Windows.Application.Current.Resources[kvp.Key] = kvp.Value.Clone();
+        }
+        foreach (var kvp in _previewedResources.ToList())
+        {
+            if (kvp.Value == null)
+                System.Windows.Application.Current.Resources.Remove(kvp.Key);
+            else
+                System.Windows.Application.Current.Resources[kvp.Key] = kvp.Value;
         }
     }
 
@@ -848,7 +862,7 @@ public partial class ThemeEditorDialog : Window, INotifyPropertyChanged
     {
         // Revert temporary brushes to original values
         RevertTemporaryBrushes();
-        // Only the captured original brushes are restored above; theme fields and the backdrop
+        // Only previewed brushes are restored or removed above; theme fields and the backdrop
         // override set while editing are not rolled back.
         DialogResult = false;
         Close();
