@@ -74,6 +74,7 @@ public partial class TranslationEditorWindow : Window, INotifyPropertyChanged
     /// and export paths read it.
     /// </summary>
     private string _currentLanguageCode = string.Empty;
+    private int _selectRequest;
     private string _currentLanguageName = "—";
     private string _currentLanguagePercent = "—";
     private string _progressText = "—";
@@ -431,9 +432,9 @@ public partial class TranslationEditorWindow : Window, INotifyPropertyChanged
     {
         if (string.IsNullOrWhiteSpace(code)) return;
 
-        // The code is recorded before any await, so save and export see the new language even
-        // while its saved file is still loading.
-        _currentLanguageCode = code;
+        // The code is recorded only once the rows are rebuilt, so save and export keep the
+        // language whose rows are shown while the new saved file is still loading.
+        var request = ++_selectRequest;
         var isAuto = code.Equals(AutoCode, StringComparison.OrdinalIgnoreCase);
         var isSource = code.Equals(SourceCode, StringComparison.OrdinalIgnoreCase);
 
@@ -460,6 +461,10 @@ public partial class TranslationEditorWindow : Window, INotifyPropertyChanged
                 _logger?.LogWarning(ex, "Failed to load existing translations for {Code}", code);
             }
         }
+
+        // A newer selection made while this one was loading takes precedence.
+        if (request != _selectRequest) return;
+        _currentLanguageCode = code;
 
         // Detach old listeners before clearing the rows.
         foreach (var row in _rows)
