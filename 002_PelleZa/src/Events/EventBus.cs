@@ -26,6 +26,7 @@ public class EventBus : IEventBus, IDisposable
     /// </summary>
     private readonly ConcurrentDictionary<Type, List<IEventSubscription>> _subscriptions;
     private readonly SemaphoreSlim _publishSemaphore;
+    private readonly object _subscriptionsLock = new object();
     /// <summary>
     /// Fires every CleanupInterval starting one interval after construction, on a thread-pool
     /// thread, so it can run at the same time as Subscribe and Unsubscribe.
@@ -118,16 +119,18 @@ public class EventBus : IEventBus, IDisposable
         var subscription = new EventSubscription<T>(handler, _config.SubscriptionTimeout);
         var eventType = typeof(T);
 
-        // A new list is allocated on every call even when the key already exists, and the update
-        // delegate can run more than once under contention, which would add the same subscription
-        // twice.
-        _subscriptions.AddOrUpdate(eventType, 
-            new List<IEventSubscription> { subscription },
-            (key, existing) =>
-            {
-                existing.Add(subscription);
-                return existing;
-            });
+        // A new list is allocated on every call even when the key already exists; list changes
+        // are made under _subscriptionsLock.
+        lock (_subscriptionsLock)
+        {
+            _subscriptions.AddOrUpdate(eventType, 
+                new List<IEventSubscription> { subscription },
+                (key, existing) =>
+                {
+                    existing.Add(subscription);
+                    return existing;
+                });
+        }
 
         return subscription;
     }
@@ -165,6 +168,7 @@ public class EventBus : IEventBus, IDisposable
         }
 
         var eventType = subscription.EventType;
+        lock (_subscriptionsLock)
         if (_subscriptions.TryGetValue(eventType, out var subscriptions))
         {
             if (subscriptions.Remove(subscription))
@@ -217,6 +221,7 @@ public class EventBus : IEventBus, IDisposable
 
     private void CleanupExpiredSubscriptions(object? state)
     {
+        lock (_subscriptionsLock)
         try
         {
             var removedCount = 0;
