@@ -23,6 +23,7 @@ public partial class MainWindow : MetroWindow
     private SteamStatusService _steamStatusService = null!;
     private SteamAccountService _steamAccountService = null!;
     private IDisposable? _windowPlacementSubscription;
+    private bool _closeConfirmed;
 
     // Simple constructor that works with the App's startup process
     public MainWindow(
@@ -264,7 +265,7 @@ public partial class MainWindow : MetroWindow
             bool uninstallIsActive = uninstallQueue?.HasActiveOperations() ?? false;
             bool fixIsActive = fixQueue?.HasActiveOperations() ?? false;
             
-            if (uninstallIsActive || fixIsActive)
+            if (!_closeConfirmed && (uninstallIsActive || fixIsActive))
             {
                 var queueCount = uninstallQueue?.GetQueueSize() ?? 0;
                 var activeCount = uninstallQueue?.GetActiveOperationCount() ?? 0;
@@ -292,15 +293,15 @@ public partial class MainWindow : MetroWindow
                         e.Cancel = true;
                         // Closing is cancelled first, and this task later calls Close() again. It
                         // is not awaited: OnClosing cannot be async, and the task catches its own
-                        // exceptions. The repeated Close() runs OnClosing again, so the warning
-                        // shows again if the queues still report activity.
+                        // exceptions. The repeated Close() runs OnClosing again, but the warning
+                        // is skipped because the close was already confirmed.
                         WaitForOperationsAndCloseAsync();
                         break;
                     case ShutdownWarningDialog.ShutdownOption.JustQuit:
                         _logger.LogInformation("User chose to complete current operations before closing (abandoning remaining queue)");
                         e.Cancel = true;
-                        // This also re-enters OnClosing through Close(). Queued items that never
-                        // started can still count as active there and bring the dialog back.
+                        // This also re-enters OnClosing through Close(), where the confirmed
+                        // close skips the warning even if queued items remain.
                         WaitForCurrentOperationsAndCloseAsync();
                         break;
                     case ShutdownWarningDialog.ShutdownOption.Cancel:
@@ -359,13 +360,13 @@ public partial class MainWindow : MetroWindow
             }
 
             // Close the window on UI thread
-            await Dispatcher.InvokeAsync(() => Close());
+            await Dispatcher.InvokeAsync(() => { _closeConfirmed = true; Close(); });
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error waiting for operations to complete");
             // Close anyway if there's an error
-            await Dispatcher.InvokeAsync(() => Close());
+            await Dispatcher.InvokeAsync(() => { _closeConfirmed = true; Close(); });
         }
     }
 
@@ -405,13 +406,13 @@ public partial class MainWindow : MetroWindow
             }
 
             // Close the window on UI thread
-            await Dispatcher.InvokeAsync(() => Close());
+            await Dispatcher.InvokeAsync(() => { _closeConfirmed = true; Close(); });
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error waiting for current operations to complete");
             // Close anyway if there's an error
-            await Dispatcher.InvokeAsync(() => Close());
+            await Dispatcher.InvokeAsync(() => { _closeConfirmed = true; Close(); });
         }
     }
 
@@ -437,8 +438,9 @@ public partial class MainWindow : MetroWindow
                             await settingsViewModel.LoadServerGroupsAsync();
                             await settingsViewModel.LoadPlayerNamesAsync();
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            _logger.LogError(ex, "Error loading settings data on Settings tab activation");
                         }
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 }
