@@ -266,6 +266,8 @@ public sealed class OverlayController
             _dto.PlayerCount = 0;
             _dto.MaxPlayers = 0;
             _dto.MapName = string.Empty;
+            _dto.TimeAcceleration = 0;
+            _dto.NightTimeAcceleration = 0;
         }
         // Both metrics go back to -1, so the {ping} and {query} segments drop until the first
         // probe of this session completes.
@@ -435,6 +437,8 @@ public sealed class OverlayController
                         _logger.LogDebug(ex, "Overlay: failed to load settings for preview");
                     }
                 }
+                // Preview may have been turned off while the settings were loading.
+                if (!_previewMode) return;
                 // Builds the window, or re-applies style and placement to the one already open.
                 EnsureWindowShown();
             });
