@@ -537,10 +537,10 @@ public sealed class OverlaySettingsService
             : DefaultStyle.Position;
         double offsetX = double.TryParse(offsetXRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out double ox)
             ? ox
-            : 0;
+            : DefaultStyle.OffsetX;
         double offsetY = double.TryParse(offsetYRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out double oy)
             ? oy
-            : 0;
+            : DefaultStyle.OffsetY;
 
         // Colour strings are not parsed here; only a blank value is replaced by the default hex,
         // and any other text reaches the consumer as stored.
