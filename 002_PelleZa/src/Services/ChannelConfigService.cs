@@ -80,7 +80,7 @@ public class ChannelConfigService
             return;
         }
 
-        var current = ReadTokens();
+        var current = new List<string>(ReadTokens());
         // The comparison is case-sensitive, so "Main" and "main" are kept as separate tokens.
         if (current.Contains(trimmed))
         {
