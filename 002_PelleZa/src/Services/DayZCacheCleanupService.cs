@@ -126,13 +126,13 @@ public class DayZCacheCleanupService
                 if (!string.IsNullOrEmpty(installPath) && Directory.Exists(installPath))
                 {
                     // On a case-insensitive file system "cache" and "Cache" name the same folder,
-                    // so it can be listed twice for one install.
+                    // so a path already listed is skipped.
                     var possibleCacheFolders = new[] { "cache", "Cache", "DataCache" };
                     
                     foreach (var cacheFolderName in possibleCacheFolders)
                     {
                         var cachePath = Path.Combine(installPath, cacheFolderName);
-                        if (Directory.Exists(cachePath))
+                        if (Directory.Exists(cachePath) && !cacheDirs.Any(c => c.Path.Equals(cachePath, StringComparison.OrdinalIgnoreCase)))
                         {
                             var size = await GetDirectorySizeAsync(cachePath);
                             if (size > 0)
@@ -293,7 +293,7 @@ public class DayZCacheCleanupService
                 foreach (var cacheFolderName in cacheFolders)
                 {
                     var cachePath = Path.Combine(topLevelDir, cacheFolderName);
-                    if (Directory.Exists(cachePath))
+                    if (Directory.Exists(cachePath) && !cacheDirs.Any(c => c.Path.Equals(cachePath, StringComparison.OrdinalIgnoreCase)))
                     {
                         _logger.LogDebug("Found cache directory: {CachePath}", cachePath);
                         if (cacheFolderName.Equals("BattlEye", StringComparison.OrdinalIgnoreCase))
@@ -352,7 +352,7 @@ public class DayZCacheCleanupService
                     foreach (var cacheFolderName in cacheFolders)
                     {
                         var cachePath = Path.Combine(nestedDir, cacheFolderName);
-                        if (Directory.Exists(cachePath))
+                        if (Directory.Exists(cachePath) && !cacheDirs.Any(c => c.Path.Equals(cachePath, StringComparison.OrdinalIgnoreCase)))
                         {
                             _logger.LogDebug("Found cache directory: {CachePath}", cachePath);
                             long size;
