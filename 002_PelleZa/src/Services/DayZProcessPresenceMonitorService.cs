@@ -127,6 +127,10 @@ public sealed class DayZProcessPresenceMonitorService : IDisposable
         catch (OperationCanceledException)
         {
         }
+        catch (ObjectDisposedException)
+        {
+            // Dispose ran while a tick was in flight; the loop ends here.
+        }
     }
 
     /// <summary>
