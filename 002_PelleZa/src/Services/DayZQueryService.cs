@@ -284,7 +284,7 @@ public class DayZQueryService : IDisposable
                 var completeData = new SteamServerQuery.CompleteDayZServerData
                 {
                     DayZServerInfo = info,
-                    Rules = rules,
+                    Rules = modListAvailable ? rules : null,
                     Players = new SteamServerQuery.Models.ServerPlayers
                     {
                         SteamId = info.SteamId
@@ -1237,7 +1237,7 @@ public class DayZQueryService : IDisposable
             if (rules != null)
             {
                 // Rules-based DLC data replaces the NeedDlc taken from A2S_INFO whenever a rules
-                // object exists, including the empty one FetchRulesAsync returns after giving up.
+                // object exists; after a failed rules fetch no rules object is passed in.
                 serverData.RequiredDlcFlags = rules.DlcFlags;
                 serverData.NeedDlc = rules.DlcFlags != 0;
                 serverData.Metadata["CreatorDlcNames"] = rules.CreatorDlcs.Select(dlc => dlc.Name).ToArray();
