@@ -268,9 +268,15 @@ public class DiscordRichPresenceService : IDisposable
             {
                 // Presence is cleared before disposing so the profile does not keep showing the
                 // launcher after exit.
-                _client.ClearPresence();
-                _client.Dispose();
-                _client = null;
+                try
+                {
+                    _client.ClearPresence();
+                }
+                finally
+                {
+                    _client.Dispose();
+                    _client = null;
+                }
             }
 
             _isInitialized = false;
