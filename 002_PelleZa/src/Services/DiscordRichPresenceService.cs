@@ -72,6 +72,10 @@ public class DiscordRichPresenceService : IDisposable
     private bool _sessionEnablePresence = true;
     private bool _sessionShowPlaying = true;
     private bool _sessionShowServer = true;
+    private int _sessionModCount;
+    private DateTime? _playStartUtc;
+    private string? _playStartIpPort;
+    private readonly object _presenceLock = new object();
 
     /// <summary>
     /// A null logger throws here; a null localization service is allowed.
@@ -100,22 +104,25 @@ public class DiscordRichPresenceService : IDisposable
             // connection existed still shows up.
             _client.OnReady += (sender, e) =>
             {
-                _isConnected = true;
-                _logger.LogDebug("Discord Rich Presence connected successfully");
+                lock (_presenceLock)
+                {
+                    _isConnected = true;
+                    _logger.LogDebug("Discord Rich Presence connected successfully");
 
-                // Apply last known presence after connection is ready
-                try
-                {
-                    if (_lastPresence != null)
+                    // Apply last known presence after connection is ready
+                    try
                     {
-                        _client.SetPresence(_lastPresence);
-                        _pendingPresence = null;
-                        _logger.LogDebug("Discord Rich Presence applied after connection ready");
+                        if (_lastPresence != null)
+                        {
+                            _client.SetPresence(_lastPresence);
+                            _pendingPresence = null;
+                            _logger.LogDebug("Discord Rich Presence applied after connection ready");
+                        }
                     }
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogWarning(ex, "Failed to apply Discord Rich Presence on ready");
+                    catch (Exception ex)
+                    {
+                        _logger.LogWarning(ex, "Failed to apply Discord Rich Presence on ready");
+                    }
                 }
             };
 
@@ -189,15 +196,19 @@ public class DiscordRichPresenceService : IDisposable
                 var playerInfo = showServer
                     ? FormatServerDetails(ipPort, playerCount, modCount)
                     : Localize("DiscordRichPresence_BrowsingServers", "Browsing servers");
-                // The start timestamp is set to now on every call, including throttled
-                // player-count updates, so the elapsed time shown restarts with each update.
+                _sessionModCount = modCount;
+                // The start timestamp is kept across playing updates on the same server, including
+                // throttled player-count updates, until the session ends or a non-playing presence
+                // is built.
+                _playStartUtc = ipPort == _playStartIpPort ? _playStartUtc : null;
+                _playStartIpPort = ipPort;
                 presence = new RichPresence
                 {
                     Details = details,
                     State = playerInfo,
                     Timestamps = new Timestamps
                     {
-                        Start = DateTime.UtcNow
+                        Start = _playStartUtc ??= DateTime.UtcNow
                     },
                     Assets = new Assets
                     {
@@ -210,6 +221,7 @@ public class DiscordRichPresenceService : IDisposable
             }
             else
             {
+                _playStartUtc = null;
                 presence = new RichPresence
                 {
                     Details = Localize("DiscordRichPresence_InApp", "In PelleZa"),
@@ -225,24 +237,27 @@ public class DiscordRichPresenceService : IDisposable
             }
 
             // Cache last presence for restoring after connect/reconnect (single source of truth)
-            _lastPresence = presence;
-            // Time and count are recorded on every successful build, so the throttle also counts
-            // updates made by callers other than the throttled path.
-            _lastUpdateUtc = DateTime.UtcNow;
-            _lastPlayerCount = playerCount;
+            lock (_presenceLock)
+            {
+                _lastPresence = presence;
+                // Time and count are recorded on every successful build, so the throttle also counts
+                // updates made by callers other than the throttled path.
+                _lastUpdateUtc = DateTime.UtcNow;
+                _lastPlayerCount = playerCount;
 
-            // When not connected, the presence is kept so the OnReady handler can send it.
-            if (_isConnected)
-            {
-                _client.SetPresence(presence);
-                _pendingPresence = null;
-                _logger.LogDebug("Discord Rich Presence updated: {ServerName}", serverName);
-            }
-            else
-            {
-                // If the pipe isn't connected yet, store it and apply on OnReady
-                _pendingPresence = presence;
-                _logger.LogDebug("Discord Rich Presence queued (not connected yet): {ServerName}", serverName);
+                // When not connected, the presence is kept so the OnReady handler can send it.
+                if (_isConnected)
+                {
+                    _client.SetPresence(presence);
+                    _pendingPresence = null;
+                    _logger.LogDebug("Discord Rich Presence updated: {ServerName}", serverName);
+                }
+                else
+                {
+                    // If the pipe isn't connected yet, store it and apply on OnReady
+                    _pendingPresence = presence;
+                    _logger.LogDebug("Discord Rich Presence queued (not connected yet): {ServerName}", serverName);
+                }
             }
         }
         catch (Exception ex)
@@ -281,6 +296,8 @@ public class DiscordRichPresenceService : IDisposable
         _activeServerName = string.Empty;
         _activeServerIpPort = string.Empty;
         _lastPlayerCount = null;
+        _playStartUtc = null;
+        _sessionModCount = 0;
     }
 
     /// <summary>
@@ -310,11 +327,11 @@ public class DiscordRichPresenceService : IDisposable
         if (now - _lastUpdateUtc < MinPresenceUpdateInterval)
             return;
 
-        // Passes modCount 0, so a three-value server format shows 0 mods here.
+        // Passes the mod count from the last playing update, so a three-value server format keeps it.
         await UpdatePresenceAsync(
             serverName: _activeServerName,
             ipPort: _activeServerIpPort,
-            modCount: 0,
+            modCount: _sessionModCount,
             playerCount: playerCount,
             isPlaying: true,
             enableDiscordPresence: _sessionEnablePresence,
@@ -494,8 +511,8 @@ public class DiscordRichPresenceService : IDisposable
             // Fallback to legacy format with mod count and player count
             try
             {
-                // With "{0} | {1} mods | {2} players", this gives "host:port | 0 mods | 40
-                // players" when called from the throttled path.
+                // With "{0} | {1} mods | {2} players", this gives "host:port | 12 mods | 40
+                // players" for 12 mods and 40 players.
                 return string.Format(format, ipPort, modCount, playerCount);
             }
             catch
