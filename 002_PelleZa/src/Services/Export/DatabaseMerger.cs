@@ -460,12 +460,13 @@ public sealed class DatabaseMerger
                     $"UPDATE main.\"{table}\"\n" +
                     $"SET \"{column}\" = $target || substr(\"{column}\", length($source) + 1)\n" +
                     $"WHERE \"{column}\" IS NOT NULL\n" +
-                    $"  AND \"{column}\" LIKE $sourcePrefix;";
+                    $"  AND \"{column}\" LIKE $sourcePrefix ESCAPE '^';";
                 // The roots are bound as parameters rather than spliced into the SQL, so quotes or
                 // other special characters in a path cannot change the statement.
                 AddParameter(cmd, "$target", targetRoot);
                 AddParameter(cmd, "$source", sourceRoot);
-                AddParameter(cmd, "$sourcePrefix", sourceRoot + "%");
+                AddParameter(cmd, "$sourcePrefix",
+                    sourceRoot.Replace("^", "^^").Replace("%", "^%").Replace("_", "^_") + "%");
 
                 await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -561,6 +562,11 @@ public sealed class DatabaseMerger
             cmd.Parameters.AddWithValue("$staged", stagedDatabasePath);
             await cmd.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             return conn;
+        }
+        catch
+        {
+            await conn.DisposeAsync().ConfigureAwait(false);
+            throw;
         }
         finally
         {
