@@ -88,7 +88,7 @@ public class FileAssociationService
         try
         {
             // Looks for the icon beside the executable first, then one directory up; if neither
-            // exists, the path beside the executable is still returned.
+            // exists, the executable path is returned instead.
             var exeDir = Path.GetDirectoryName(GetExecutablePath()) ?? string.Empty;
             var iconPath = Path.Combine(exeDir, "Welvaren.ico");
             
@@ -106,7 +106,7 @@ public class FileAssociationService
                 }
             }
             
-            return iconPath;
+            return File.Exists(iconPath) ? iconPath : GetExecutablePath();
         }
         catch (Exception ex)
         {
@@ -460,6 +460,11 @@ public class FileAssociationService
             catch (UnauthorizedAccessException)
             {
                 // Access denied returns false at once, before the file type key is attempted.
+                _logger.LogWarning("Access denied when unregistering file association. Admin privileges may be required.");
+                return false;
+            }
+            catch (System.Security.SecurityException)
+            {
                 _logger.LogWarning("Access denied when unregistering file association. Admin privileges may be required.");
                 return false;
             }
