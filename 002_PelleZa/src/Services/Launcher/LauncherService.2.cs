@@ -1440,7 +1440,7 @@ public class LauncherService : ILauncherService
 
         // Append raw extra args last (e.g., -filePatching -doLogs -scriptDebug)
         if (!string.IsNullOrWhiteSpace(extraArgsRaw))
-            args.Add(extraArgsRaw.Trim());
+            args.AddRange(extraArgsRaw.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
 
         return args;
     }
@@ -1974,9 +1974,9 @@ public class LauncherService : ILauncherService
                 {
                     // Check if Workshop ID is in the path name
                     var dirName = Path.GetFileName(dir);
-                    // A junction whose folder name contains "-<id>" matches before its target is
-                    // checked. Example: id 1559212036 matches "@Mod-1559212036".
-                    if (dirName.Contains($"-{workshopId}", StringComparison.OrdinalIgnoreCase))
+                    // A junction whose folder name contains "-<id>" not followed by another digit
+                    // matches before its target is checked. Example: id 1559212036 matches "@Mod-1559212036".
+                    if (System.Text.RegularExpressions.Regex.IsMatch(dirName, $"-{workshopId}(?!\\d)"))
                     {
                         return dir;
                     }
