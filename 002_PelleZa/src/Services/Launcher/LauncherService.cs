@@ -147,7 +147,7 @@ public class LauncherService : ILauncherService
         try
         {
             // Step 0: Check for existing DayZ instance
-            var cancelForExistingInstance = await CheckForExistingDayZInstanceAsync(cancellationToken).ConfigureAwait(false);
+            var cancelForExistingInstance = await CheckForExistingDayZInstanceAsync(cancellationToken);
             // True means the user declined to start a second client; a failed detection returns
             // false inside the check, so the launch continues rather than blocking on an error.
             if (cancelForExistingInstance)
