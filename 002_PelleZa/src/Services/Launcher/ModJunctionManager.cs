@@ -246,9 +246,9 @@ public class ModJunctionManager
         if (!Directory.Exists(junctionBasePath))
         {
             _logger.LogWarning("!Workshop directory does not exist, no junctions available");
-            // Returns an empty list without building the short-path mirror, so the caller gets no
-            // mod paths at all when the folder is absent.
-            return modPaths;
+            // The folder is recreated so the links below are made again instead of returning no
+            // mod paths.
+            EnsureJunctionRootExists(junctionBasePath);
         }
 
         using var context = _contextFactory.CreateDbContext();
