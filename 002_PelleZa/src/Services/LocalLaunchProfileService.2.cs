@@ -507,7 +507,8 @@ public class LocalLaunchProfileService
         {
             try
             {
-                var root = JsonDocument.Parse(input).RootElement;
+                using var document = JsonDocument.Parse(input);
+                var root = document.RootElement;
                 _ = root.TryGetProperty("version", out var _);
 
                 var name = root.TryGetProperty("name", out var n) ? n.GetString() ?? "Imported Local Profile" : "Imported Local Profile";
@@ -547,7 +548,7 @@ public class LocalLaunchProfileService
                             continue;
                         }
 
-                        var isBase = mod.TryGetProperty("isBase", out var isBaseProp) && isBaseProp.GetBoolean();
+                        var isBase = mod.TryGetProperty("isBase", out var isBaseProp) && isBaseProp.ValueKind == JsonValueKind.True;
                         mods.Add((workshopId, isBase));
                     }
                 }
