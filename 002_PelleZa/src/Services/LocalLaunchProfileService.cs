@@ -642,7 +642,8 @@ public class LocalLaunchProfileService
         CancellationToken cancellationToken = default)
     {
         // Resolves the profile's local server in three steps. First it uses the server already
-        // linked through ServerId, renamed to "Local: " plus profileName if needed. Failing that,
+        // linked through ServerId, if it is a local entry that no profile but its own children
+        // links to, renamed to "Local: " plus profileName if needed. Failing that,
         // it links a local row that already has that name. Failing both, it creates a new row and
         // links it. If no profile has profileId, a server is still found or created, but nothing
         // is linked.
@@ -653,7 +654,10 @@ public class LocalLaunchProfileService
         if (profile?.ServerId is not null)
         {
             var existing = await db.Servers.FirstOrDefaultAsync(s => s.Id == profile.ServerId.Value, cancellationToken);
-            if (existing is not null)
+            if (existing is not null &&
+                existing.IpAddress == "127.0.0.1" &&
+                existing.GamePort == 0 &&
+                !await db.LocalLaunchProfiles.AnyAsync(p => p.Id != profileId && p.ParentTemplateId != profileId && p.ServerId == existing.Id, cancellationToken))
             {
                 // The expected name is built from the profileName argument, not from the stored
                 // profile's name, so the caller's value decides the rename.
@@ -742,7 +746,8 @@ public class LocalLaunchProfileService
                 // Missing keys fall back to defaults: name "Imported Local Profile", branch
                 // "Retail", mode "fixed", empty extra args and no profile path. Malformed JSON is
                 // rethrown as ArgumentException with the parser's message.
-                var root = JsonDocument.Parse(input).RootElement;
+                using var document = JsonDocument.Parse(input);
+                var root = document.RootElement;
 
                 var version = root.TryGetProperty("version", out var v)
                     ? v.GetString()
