@@ -168,7 +168,7 @@ public class LocaleService : ILocaleService
         // come from the locale.
         return _use24HourClock
             ? time.ToString("HH:mm:ss", _currentLocale)
-            : time.ToString("T", _currentLocale);
+            : time.ToString("h:mm:ss tt", _currentLocale);
     }
 
     /// <summary>
