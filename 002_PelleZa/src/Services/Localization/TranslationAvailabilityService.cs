@@ -188,9 +188,23 @@ public class TranslationAvailabilityService : ITranslationAvailabilityService
             // false.
             var culture = new CultureInfo(cultureCode);
             // One fixed key is probed for the whole resource set; the culture counts as translated
-            // when it yields non-blank text.
-            var value = _resourceManager.GetString("Common_Button_AddServer", culture);
-            return Task.FromResult(!string.IsNullOrWhiteSpace(value));
+            // when its own resources, or those of a parent other than the invariant culture, yield
+            // non-blank text. The invariant resources are the en-GB source text, so en-GB counts.
+            if (culture.Name == "en-GB")
+            {
+                return Task.FromResult(true);
+            }
+
+            for (var current = culture; !current.Equals(CultureInfo.InvariantCulture); current = current.Parent)
+            {
+                var value = _resourceManager.GetResourceSet(current, true, false)?.GetString("Common_Button_AddServer");
+                if (!string.IsNullOrWhiteSpace(value))
+                {
+                    return Task.FromResult(true);
+                }
+            }
+
+            return Task.FromResult(false);
         }
         catch (Exception ex)
         {
