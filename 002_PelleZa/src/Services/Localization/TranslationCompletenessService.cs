@@ -53,8 +53,8 @@ public class TranslationCompletenessService : ITranslationCompletenessService
         var missingKeys = defaultKeys.Except(providedKeysCanonical).OrderBy(k => k).ToList();
         var extraKeys = providedKeysCanonical.Except(defaultKeys).OrderBy(k => k).ToList();
 
-        // ProvidedKeys includes extras: with 10 default keys, 8 of them supplied plus 1 extra, it
-        // is 9 and CompletionPercentage is 90. If the default keys fail to load, TotalKeys is 0,
+        // ProvidedKeys counts only default keys supplied: with 10 default keys, 8 of them supplied
+        // plus 1 extra, it is 8 and CompletionPercentage is 80. If the default keys fail to load, TotalKeys is 0,
         // IsComplete is true and every supplied key is extra.
         return new TranslationCompletenessReport
         {
@@ -62,7 +62,7 @@ public class TranslationCompletenessService : ITranslationCompletenessService
             IsComplete = missingKeys.Count == 0,
             MissingKeys = missingKeys,
             TotalKeys = defaultKeys.Count,
-            ProvidedKeys = providedKeysCanonical.Count,
+            ProvidedKeys = defaultKeys.Count - missingKeys.Count,
             ExtraKeys = extraKeys
         };
     }
