@@ -155,7 +155,7 @@ public class TranslationValidationService : ITranslationValidationService
         try
         {
             // Check for valid UTF-8
-            var text = System.Text.Encoding.UTF8.GetString(data);
+            var text = new System.Text.UTF8Encoding(false, true).GetString(data);
             
             // Check for BOM
             if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
