@@ -191,6 +191,7 @@ public class MaintenanceService
             }
 
             var searchOption = target.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var seenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var pattern in target.Patterns)
             {
@@ -198,6 +199,9 @@ public class MaintenanceService
                 // loop and is recorded by the outer catch, keeping whatever was counted so far.
                 foreach (var file in Directory.EnumerateFiles(target.RootPath, pattern, searchOption))
                 {
+                    if (!seenFiles.Add(file))
+                        continue;
+
                     try
                     {
                         var info = new FileInfo(file);
