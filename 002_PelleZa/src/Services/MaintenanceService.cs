@@ -206,12 +206,18 @@ public class MaintenanceService
                 ? FastModHashCalculator.RecurseSkipSymlinks
                 : new EnumerationOptions { RecurseSubdirectories = false, AttributesToSkip = FileAttributes.None };
 
+            var seenFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var pattern in target.Patterns)
             {
                 // Enumeration is lazy. An error raised mid-enumeration lands in the outer catch,
                 // and entries already collected stay in the result.
                 foreach (var filePath in Directory.EnumerateFiles(target.RootPath, pattern, options))
                 {
+                    if (!seenFiles.Add(filePath))
+                    {
+                        continue;
+                    }
+
                     try
                     {
                         var fileInfo = new FileInfo(filePath);
@@ -280,13 +286,20 @@ public class MaintenanceService
 
         // Lists every directory and filters by its name alone. Patterns therefore match the folder
         // name, never the full path.
+        var matchedDirectories = new List<string>();
         foreach (var directoryPath in Directory.EnumerateDirectories(root, "*", options))
         {
+            if (matchedDirectories.Any(m => directoryPath.StartsWith(m + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+            {
+                continue;
+            }
+
             var directoryName = Path.GetFileName(directoryPath) ?? string.Empty;
             foreach (var pattern in patterns)
             {
                 if (WildcardMatch(directoryName, pattern))
                 {
+                    matchedDirectories.Add(directoryPath);
                     yield return directoryPath;
                     // The break makes a directory matching several patterns appear only once.
                     break;
