@@ -58,10 +58,12 @@ public class ModBackupManager(
 
             Directory.CreateDirectory(backupDir);
 
-            // A folder with at least one file anywhere below it counts as an existing backup, and
-            // success is returned without copying or adding a database record. An empty folder,
-            // for example one left by an earlier failed copy, is filled again.
-            if (Directory.Exists(backupDir) && Directory.GetFiles(backupDir, "*", SearchOption.AllDirectories).Length > 0)
+            // A folder with at least one file anywhere below it and a record for this mod and hash
+            // counts as an existing backup, and success is returned without copying or adding a
+            // database record. A folder without a record, for example one left by an earlier
+            // failed copy, is filled again.
+            var existingRecord = await FindBackupByHashAsync(workshopId, modHash);
+            if (existingRecord != null && Directory.Exists(backupDir) && Directory.GetFiles(backupDir, "*", SearchOption.AllDirectories).Length > 0)
             {
                 _logger.LogInformation("Backup already exists for mod {WorkshopId} with hash {Hash}", workshopId, modHash);
                 return BackupResult.CreateSuccess(backupDir);
@@ -632,8 +634,8 @@ public class ModBackupManager(
                 try
                 {
                     // Every folder at every depth is listed, including the per-mod parent folders.
-                    // Those parents never match a record's path, so they are judged by the same
-                    // empty and age rules as the others.
+                    // Folders inside or above a recorded backup are skipped; the rest are judged
+                    // by the empty and age rules.
                     var backupDirs = Directory.GetDirectories(_backupSettings.BackupDirectory, "*", SearchOption.AllDirectories);
                     
                     await _database.ExecuteAsync(async db =>
@@ -665,7 +667,11 @@ public class ModBackupManager(
                             {
                                 var normalizedDir = Path.GetFullPath(backupDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                                 
-                                if (!validPaths.Contains(normalizedDir))
+                                var isInsideOrAboveBackup = validPaths.Any(p =>
+                                    p!.StartsWith(normalizedDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                                    normalizedDir.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                                
+                                if (!validPaths.Contains(normalizedDir) && !isInsideOrAboveBackup)
                                 {
                                     // Check if directory is completely empty AND old enough (not a backup in progress)
                                     try
@@ -773,7 +779,8 @@ public class ModBackupManager(
             {
                 // Paths are filtered in memory with a case-insensitive prefix match. A sibling
                 // such as "C:\Backups2" also matches an old folder of "C:\Backups", and
-                // GetRelativePath then turns that path into one that starts with "..".
+                // GetRelativePath then turns that path into one that starts with "..", so such
+                // backups are skipped below.
                 var backups = (await db.ModBackups.ToListAsync())
                     .Where(b => b.BackupPath.StartsWith(oldDirectory, StringComparison.OrdinalIgnoreCase))
                     .ToList();
@@ -789,6 +796,10 @@ public class ModBackupManager(
                         }
 
                         var relativePath = Path.GetRelativePath(oldDirectory, backup.BackupPath);
+                        if (relativePath == ".." || relativePath.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relativePath))
+                        {
+                            continue;
+                        }
                         var newBackupPath = Path.Combine(newDirectory, relativePath);
                         var newParentDir = Path.GetDirectoryName(newBackupPath);
                         
@@ -799,6 +810,14 @@ public class ModBackupManager(
 
                         // Anything already at the target is deleted first, because Directory.Move
                         // fails when the destination exists.
+                        if (string.Equals(
+                                Path.GetFullPath(newBackupPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                                Path.GetFullPath(backup.BackupPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                                StringComparison.OrdinalIgnoreCase))
+                        {
+                            continue;
+                        }
+
                         if (Directory.Exists(newBackupPath))
                         {
                             Directory.Delete(newBackupPath, true);
