@@ -213,7 +213,14 @@ namespace PelleZa.Services
             }
             finally
             {
-                _scanSemaphore.Release();
+                try
+                {
+                    _scanSemaphore.Release();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The service was disposed while this scan was running
+                }
             }
         }
 
@@ -414,7 +421,7 @@ namespace PelleZa.Services
 
                 // Check if this is a mod directory
                 bool isModDirectory = eventType == ModScanEventType.Deleted 
-                    ? Path.GetFileName(e.FullPath).StartsWith("@") // For deleted dirs, just check name
+                    ? long.TryParse(Path.GetFileName(e.FullPath), out _) // For deleted dirs, just check name
                     : IsModDirectory(e.FullPath);
 
                 if (isModDirectory)
@@ -482,8 +489,8 @@ namespace PelleZa.Services
 
         private static bool IsModDirectory(string path)
         {
-            // Mods are directories starting with @
-            return Directory.Exists(path) && Path.GetFileName(path).StartsWith("@");
+            // Mods are directories with numeric names
+            return Directory.Exists(path) && long.TryParse(Path.GetFileName(path), out _);
         }
         
         private async Task<string> ExtractModNameFromMetaCppAsync(string modDirectoryPath)
@@ -525,7 +532,7 @@ namespace PelleZa.Services
                 _cancellationTokenSource.Cancel();
                 StopAllMonitoring();
                 // Disposing the semaphore while a scan still holds a slot makes that scan's
-                // Release throw ObjectDisposedException.
+                // Release throw ObjectDisposedException, which the scan ignores.
                 _scanSemaphore?.Dispose();
                 _cancellationTokenSource.Dispose();
                 
