@@ -97,10 +97,15 @@ public class ModUninstallQueueService : IDisposable
             Status = ModUninstallStatus.Queued
         };
 
-        // Enqueue comes before the dictionary insert. The loop can dequeue the request in between,
-        // but it only removes the entry once the work ends, after the insert.
+        // The dictionary insert comes before Enqueue, so the loop never sees a request whose entry
+        // is missing. TryAdd fails if another caller queued the same mod meanwhile.
+        if (!_activeRequests.TryAdd(mod.WorkshopId, request))
+        {
+            _logger.LogWarning("Mod {ModName} (ID: {WorkshopId}) is already queued or being uninstalled", 
+                mod.DisplayName, mod.WorkshopId);
+            return false;
+        }
         _uninstallQueue.Enqueue(request);
-        _activeRequests[mod.WorkshopId] = request;
 
         _logger.LogInformation("Queued mod {ModName} (ID: {WorkshopId}) for uninstall. Queue size: {QueueSize}", 
             mod.DisplayName, mod.WorkshopId, _uninstallQueue.Count);
@@ -165,6 +170,7 @@ public class ModUninstallQueueService : IDisposable
         {
             // Only a Queued request can be cancelled. The request stays in the queue, and the loop
             // drops it and removes its id when it reaches it.
+            lock (request)
             if (request.Status == ModUninstallStatus.Queued)
             {
                 request.Status = ModUninstallStatus.Cancelled;
@@ -200,8 +206,8 @@ public class ModUninstallQueueService : IDisposable
             {
                 if (_uninstallQueue.TryDequeue(out var request))
                 {
-                    // Cancelled requests are skipped and removed from the dictionary here; this is
-                    // the only place a cancelled id is freed for queueing again.
+                    // Cancelled requests are skipped and removed from the dictionary here or after
+                    // the slot wait below; only the loop frees a cancelled id for queueing again.
                     if (request.Status == ModUninstallStatus.Cancelled)
                     {
                         _activeRequests.TryRemove(request.WorkshopId, out _);
@@ -211,6 +217,23 @@ public class ModUninstallQueueService : IDisposable
                     // Blocks the loop until the previous uninstall releases the slot, which keeps
                     // processing in queue order one at a time.
                     await _processingSemaphore.WaitAsync(_cancellationTokenSource.Token);
+
+                    bool cancelledWhileWaiting;
+                    lock (request)
+                    {
+                        cancelledWhileWaiting = request.Status == ModUninstallStatus.Cancelled;
+                        if (!cancelledWhileWaiting)
+                        {
+                            request.Status = ModUninstallStatus.Processing;
+                        }
+                    }
+
+                    if (cancelledWhileWaiting)
+                    {
+                        _activeRequests.TryRemove(request.WorkshopId, out _);
+                        _processingSemaphore.Release();
+                        continue;
+                    }
                     
                     // Fire-and-forget: the loop goes on to the next dequeue while this runs.
                     // Exceptions are caught inside ProcessUninstallRequestAsync, and the finally
