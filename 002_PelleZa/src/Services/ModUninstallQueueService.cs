@@ -139,11 +139,16 @@ public class ModUninstallQueueService : IDisposable
             Status = ModUninstallStatus.Queued
         };
 
-        // Add to queue and tracking
+        // Add to tracking and queue
+        // TryAdd adds the entry that GetModStatus, CancelModUninstall and the
+        // duplicate check above all read, before the loop can see the request.
+        if (!_activeRequests.TryAdd(mod.WorkshopId, request))
+        {
+            _logger.LogWarning("Mod {ModName} (ID: {WorkshopId}) is already queued or being uninstalled",
+                mod.DisplayName, mod.WorkshopId);
+            return false;
+        }
         _uninstallQueue.Enqueue(request);
-        // Indexer assignment adds the entry that GetModStatus, CancelModUninstall and the
-        // duplicate check above all read.
-        _activeRequests[mod.WorkshopId] = request;
 
         _logger.LogInformation("Queued mod {ModName} (ID: {WorkshopId}) for uninstall. Queue size: {QueueSize}",
             mod.DisplayName, mod.WorkshopId, _uninstallQueue.Count);
@@ -213,14 +218,13 @@ public class ModUninstallQueueService : IDisposable
     /// <returns>True if cancelled, false if not found or already processing</returns>
     public bool CancelModUninstall(long workshopId)
     {
-        // Only a request still in the Queued state can be cancelled. It is only marked here; the
-        // loop removes it from the dictionary when it dequeues it, so GetModStatus reports
+        // Only a request still in the Queued state can be cancelled. It is only marked here; it
+        // is removed from the dictionary when the loop reaches it, so GetModStatus reports
         // Cancelled until then.
         if (_activeRequests.TryGetValue(workshopId, out var request))
         {
-            if (request.Status == ModUninstallStatus.Queued)
+            if (TryMarkCancelled(request))
             {
-                request.Status = ModUninstallStatus.Cancelled;
                 request.CompletedAt = DateTime.UtcNow;
 
                 _logger.LogInformation("Cancelled uninstall for mod {ModName} (ID: {WorkshopId})",
@@ -241,6 +245,19 @@ public class ModUninstallQueueService : IDisposable
     #endregion
 
     #region Private Methods
+
+    /// <summary>
+    /// Moves a request from Queued to Cancelled under the request's lock
+    /// </summary>
+    private static bool TryMarkCancelled(ModUninstallRequest request)
+    {
+        lock (request)
+        {
+            if (request.Status != ModUninstallStatus.Queued) return false;
+            request.Status = ModUninstallStatus.Cancelled;
+            return true;
+        }
+    }
 
     /// <summary>
     /// Background task that processes the uninstall queue
@@ -322,8 +339,15 @@ public class ModUninstallQueueService : IDisposable
 
         try
         {
-            // Update status to processing
-            request.Status = ModUninstallStatus.Processing;
+            // Update status to processing, unless cancelled while waiting for the slot
+            lock (request)
+            {
+                if (request.Status == ModUninstallStatus.Cancelled)
+                {
+                    return;
+                }
+                request.Status = ModUninstallStatus.Processing;
+            }
             request.StartedAt = DateTime.UtcNow;
             // Processing and Deleting are raised back to back with no work between them. Handlers
             // run on this task's thread-pool thread, not on the thread that queued the request.
