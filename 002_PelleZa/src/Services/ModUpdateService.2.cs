@@ -450,6 +450,10 @@ public sealed class ModUpdateService : IModUpdateService
         {
             // Check if Steam is actually running
             var steamProcesses = System.Diagnostics.Process.GetProcessesByName("Steam");
+            foreach (var steamProcess in steamProcesses)
+            {
+                steamProcess.Dispose();
+            }
             // Looks for a process named "Steam". A running client started under another process
             // name reads as not running.
             if (steamProcesses.Length == 0)
