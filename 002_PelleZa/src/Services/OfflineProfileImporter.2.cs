@@ -238,16 +238,16 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
 
         // Check if mods are identical (compare ModDbId + IsBase pairs)
         var existingMods = await _profileService.GetModsAsync(sameName.Id);
-        // The comparison ignores load order. Existing mods are ordered by SortOrder here but
-        // re-sorted by WorkshopId below, and imported pairs are sorted by ModDbId. So
-        // [(5,true),(3,false)] and [(3,false),(5,true)] count as identical.
+        // The comparison respects load order. Existing mods are ordered by SortOrder here and
+        // imported pairs keep the SortOrder order they were parsed in. So
+        // [(5,true),(3,false)] and [(3,false),(5,true)] count as different.
         var existingModPairs = existingMods
             .OrderBy(m => m.SortOrder)
             .Select(m => (m.WorkshopId, m.IsBase))
             .ToList();
 
-        // Normalize imported mod pairs (ensure they're sorted the same way)
-        var normalizedImportedModPairs = importedModPairs.OrderBy(m => m.ModDbId).ToList();
+        // Imported mod pairs are already in load order
+        var normalizedImportedModPairs = importedModPairs.ToList();
 
         // Check if profile settings and mods are identical
         var isIdentical = sameName.IsTemplate == profile.IsTemplate &&
@@ -255,7 +255,7 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
                          sameName.ParentTemplateId == profile.ParentTemplateId &&
                          (sameName.ExtraArgs ?? string.Empty) == (profile.ExtraArgs ?? string.Empty)
                          && existingModPairs.Count == normalizedImportedModPairs.Count
-                         && existingModPairs.OrderBy(m => m.WorkshopId).SequenceEqual(normalizedImportedModPairs);
+                         && existingModPairs.SequenceEqual(normalizedImportedModPairs);
 
         return new DuplicateCheckResult<LocalLaunchProfile>
         {
