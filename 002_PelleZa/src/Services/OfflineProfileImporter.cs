@@ -56,7 +56,7 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
         if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("data", out var profileData) && profileData.ValueKind == JsonValueKind.Object)
             profileElement = profileData;
         if (profileElement.ValueKind != JsonValueKind.Object)
-            profileElement = default;
+            profileElement = EmptyObject();
 
         // Missing or non-string fields fall back to defaults: "Imported Local Profile", the Retail
         // branch and "fixed" mode. ExtraArgs stays null here and is passed on to sanitising as
@@ -177,18 +177,20 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
                         {
                             foreach (var modElement in childModsJson.EnumerateArray())
                             {
+                                if (modElement.ValueKind != JsonValueKind.Object) continue;
+
                                 long? workshopId = null;
                                 var isBase       = true;
                                 var sortOrder    = 0;
 
-                                if (modElement.TryGetProperty("workshopId", out var wsIdProp) && wsIdProp.TryGetInt64(out var wsId))
+                                if (modElement.TryGetProperty("workshopId", out var wsIdProp) && wsIdProp.ValueKind == JsonValueKind.Number && wsIdProp.TryGetInt64(out var wsId))
                                     workshopId = wsId;
-                                else if (modElement.TryGetProperty("WorkshopId", out var wsIdProp2) && wsIdProp2.TryGetInt64(out var wsId2))
+                                else if (modElement.TryGetProperty("WorkshopId", out var wsIdProp2) && wsIdProp2.ValueKind == JsonValueKind.Number && wsIdProp2.TryGetInt64(out var wsId2))
                                     workshopId = wsId2;
 
-                                if (modElement.TryGetProperty("isBase", out var isBaseProp))
+                                if (modElement.TryGetProperty("isBase", out var isBaseProp) && isBaseProp.ValueKind is JsonValueKind.True or JsonValueKind.False)
                                     isBase = isBaseProp.GetBoolean();
-                                else if (modElement.TryGetProperty("IsBase", out var isBaseProp2))
+                                else if (modElement.TryGetProperty("IsBase", out var isBaseProp2) && isBaseProp2.ValueKind is JsonValueKind.True or JsonValueKind.False)
                                     isBase = isBaseProp2.GetBoolean();
 
                                 if (modElement.TryGetProperty("sortOrder", out var sortOrderProp) && sortOrderProp.ValueKind == JsonValueKind.Number)
@@ -548,6 +550,15 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
         }
 
         return created;
+    }
+
+    /// <summary>
+    /// A standalone empty JSON object, so property lookups return nothing instead of throwing.
+    /// </summary>
+    private static JsonElement EmptyObject()
+    {
+        using var doc = JsonDocument.Parse("{}");
+        return doc.RootElement.Clone();
     }
 
     /// <summary>
