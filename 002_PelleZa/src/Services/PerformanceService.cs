@@ -55,27 +55,29 @@ namespace PelleZa.Services
         {
             // Serializes batches from different threads, so one batch's clear-and-add sequence is
             // never interleaved with another's.
-            lock (_updateLock)
             {
                 // Exceptions are logged and not rethrown; a batch that fails midway leaves the
                 // items it already added in the collection.
                 try
                 {
-                    // Invoke is synchronous, so the caller waits, still holding the lock, until
-                    // the UI thread has applied the whole batch. An ObservableCollection bound to
+                    // Invoke is synchronous, so the caller waits until the UI thread has applied
+                    // the whole batch; the lock is taken there. An ObservableCollection bound to
                     // a grid must be changed on its owning thread.
                     _dispatcher.Invoke(() =>
                     {
-                        // With clearFirst the collection ends up holding exactly the new items;
-                        // otherwise they are appended and duplicates are kept.
-                        if (clearFirst)
+                        lock (_updateLock)
                         {
-                            servers.Clear();
-                        }
+                            // With clearFirst the collection ends up holding exactly the new items;
+                            // otherwise they are appended and duplicates are kept.
+                            if (clearFirst)
+                            {
+                                servers.Clear();
+                            }
 
-                        foreach (var server in newServers)
-                        {
-                            servers.Add(server);
+                            foreach (var server in newServers)
+                            {
+                                servers.Add(server);
+                            }
                         }
                     });
                 }
@@ -102,20 +104,22 @@ namespace PelleZa.Services
         {
             // Shares the lock with server batches, so mod and server updates also run one at a
             // time.
-            lock (_updateLock)
             {
                 try
                 {
                     _dispatcher.Invoke(() =>
                     {
-                        if (clearFirst)
+                        lock (_updateLock)
                         {
-                            mods.Clear();
-                        }
+                            if (clearFirst)
+                            {
+                                mods.Clear();
+                            }
 
-                        foreach (var mod in newMods)
-                        {
-                            mods.Add(mod);
+                            foreach (var mod in newMods)
+                            {
+                                mods.Add(mod);
+                            }
                         }
                     });
                 }
