@@ -204,7 +204,7 @@ public class ProfileImportExportService
 
         try
         {
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             return JsonSerializer.Serialize(doc, new JsonSerializerOptions { WriteIndented = true });
         }
         catch (JsonException ex)
@@ -235,7 +235,7 @@ public class ProfileImportExportService
 
         try
         {
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
             // Version 2.0 is wrapped, just ensure it has all required fields
