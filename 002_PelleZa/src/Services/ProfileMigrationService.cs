@@ -270,8 +270,8 @@ public class ProfileMigrationService
     }
 
     /// <summary>
-    /// Chooses the path to store. An empty path, or an absolute path inside the old Documents
-    /// folder, becomes the account's default relative path. An absolute path inside ProfilesRoot
+    /// Chooses the path to store. An empty path, or an absolute path equal to or inside the old
+    /// Documents folder, becomes the account's default relative path. An absolute path inside ProfilesRoot
     /// becomes relative to it. Anything else, including any relative path, is kept. Example:
     /// ProfilesRoot\123\Custom becomes 123\Custom.
     /// </summary>
@@ -286,7 +286,12 @@ public class ProfileMigrationService
 
         if (Path.IsPathRooted(profilePath))
         {
-            if (!string.IsNullOrWhiteSpace(documentsDayZ) && IsUnderPath(profilePath, documentsDayZ))
+            if (!string.IsNullOrWhiteSpace(documentsDayZ)
+                && (IsUnderPath(profilePath, documentsDayZ)
+                    || string.Equals(
+                        Path.GetFullPath(profilePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                        Path.GetFullPath(documentsDayZ).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                        StringComparison.OrdinalIgnoreCase)))
             {
                 return relativeDefault;
             }
