@@ -100,6 +100,10 @@ public class ProfileResolutionService
 
                     var playerName = await ResolvePlayerNameAsync(serverOverride, steamAccountProfile, steamAccountId);
                     var profilePath = ResolveProfilePath(serverOverride, steamAccountProfile, server);
+                    if (string.IsNullOrWhiteSpace(profilePath) && steamAccountProfile.SteamAccount != null)
+                    {
+                        profilePath = ProfilePaths.GetDefaultProfileRelative(steamAccountProfile.SteamAccount.SteamId);
+                    }
 
                     var result = new ResolvedProfileSettings
                     {
