@@ -271,7 +271,7 @@ public class ServerDiscoveryService
                 
         _logger.LogInformation("Calling Steam API with filter {Filter}", filter);
                 
-        var response = await _httpClient.GetAsync(apiUrl, cancellationToken).ConfigureAwait(false);
+        using var response = await _httpClient.GetAsync(apiUrl, cancellationToken).ConfigureAwait(false);
         // A non-success status throws HttpRequestException here, which GetServersAtAddressAsync
         // logs as an HTTP error.
         response.EnsureSuccessStatusCode();
