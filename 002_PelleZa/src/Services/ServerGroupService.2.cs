@@ -335,9 +335,9 @@ public class ServerGroupService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error getting server group usage for ID {Id}", groupId);
-            // On any failure this returns zero counts and empty lists. A caller cannot tell a
-            // failed lookup from a group nobody uses.
-            return (0, new List<int>(), 0, new List<int>());
+            // On any failure the error is logged and rethrown, so a failed lookup is never
+            // reported as a group nobody uses.
+            throw;
         }
     }
 }
