@@ -125,9 +125,10 @@ public class ServerImportExportService
         // Local time with dashes instead of colons keeps the name valid on Windows, for example
         // "2024-05-01_13-07-09".
         var timestamp = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-        // The IP and port are not sanitized. An IPv6 address containing ':' would make the file
-        // name invalid on Windows.
-        return $"{safeName}_{ipAddress}_{gamePort}_{timestamp}.zmb";
+        // Colons in the IP (IPv6) are replaced with underscores so the file name stays valid on
+        // Windows.
+        var safeIp = ipAddress?.Replace(':', '_');
+        return $"{safeName}_{safeIp}_{gamePort}_{timestamp}.zmb";
     }
 
     /// <summary>
