@@ -127,7 +127,8 @@ public class ServerImportExportService
         // Uses local time, with hyphens instead of colons in the time part. The result has the
         // form name_ip_port_stamp.zmb.
         var timestamp = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-        return $"{safeName}_{ipAddress}_{gamePort}_{timestamp}.zmb";
+        var safeIp = string.Join("_", (ipAddress ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
+        return $"{safeName}_{safeIp}_{gamePort}_{timestamp}.zmb";
     }
 
     /// <summary>
