@@ -141,8 +141,8 @@ public class ServerManagementService
 
                 // Only a reply with a non-empty server name is treated as online. Anything else,
                 // including a mixer exception, produces the offline placeholder below. The
-                // websiteUrl, discordInvite and aboutText arguments are stored only in that
-                // placeholder branch.
+                // websiteUrl, discordInvite and aboutText arguments are stored in both
+                // branches.
                 if (serverData != null && !string.IsNullOrEmpty(serverData.ServerName))
                 {
                     // Server is online, use query data
@@ -190,6 +190,10 @@ public class ServerManagementService
                         IsPassworded = serverData.PasswordProtected,
                         Visibility = serverData.PasswordProtected ? (byte)1 : (byte)0,
                         HasBattleEye = serverData.BattlEyeProtected,
+                        // Enrichment from DiscoverDayZ (WebsiteUrl, DiscordInvite, AboutText)
+                        WebsiteUrl = websiteUrl ?? string.Empty,
+                        DiscordInvite = discordInvite ?? string.Empty,
+                        AboutText = aboutText ?? string.Empty,
                     };
 
                     if (serverData.Mods != null && serverData.Mods.Any())
