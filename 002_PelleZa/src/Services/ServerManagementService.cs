@@ -405,6 +405,7 @@ namespace PelleZa.Services
                 }
 
                 // Update server information
+                var previousUpdatedAt = server.UpdatedAt;
                 server.UpdatedAt = DateTime.UtcNow;
                 // Both timestamps are set before the snapshot is checked, so even a null or
                 // nameless result is recorded as a query attempt.
@@ -440,7 +441,7 @@ namespace PelleZa.Services
                     if (serverData.Ping >= 0)
                     {
                         // Only update if current ping is invalid (<= 0) or if this is a fresh query (UpdatedAt is old)
-                        if (server.PingMs <= 0 || server.UpdatedAt < DateTime.UtcNow.AddMinutes(-1))
+                        if (server.PingMs <= 0 || previousUpdatedAt < DateTime.UtcNow.AddMinutes(-1))
                         {
                             // The PingMs <= 0 test covers both the -1 failure marker and a
                             // never-measured zero. A negative ping from this response never
