@@ -183,14 +183,15 @@ public class ServerModIntegrationService
         displayDto.IsMissing = false;
         // Every flag is reset before the branches below set one, so the DTO's starting values
         // never leak into the status. IsMismatched, HasUpdate and IsDownloading always remain
-        // false after this method.
+        // false after this method, except IsMismatched, which is set when the hashes differ.
         displayDto.IsMismatched = false;
         displayDto.IsOutdated = false;
         displayDto.HasUpdate = false;
         displayDto.IsDownloading = false;
 
         // There are three outcomes: not installed gives Missing, installed with a zero ModHash
-        // gives Unknown, and installed with a nonzero hash is judged by timestamps.
+        // gives Unknown, and installed with a nonzero hash is judged against the required hash,
+        // then by timestamps.
         if (!displayDto.IsInstalled)
         {
             displayDto.IsMissing = true;
@@ -198,11 +199,16 @@ public class ServerModIntegrationService
         }
         else if (displayDto.ModHash != 0)
         {
-            // No hash comparison happens here, so a hash mismatch is never surfaced here.
+            // A local hash that differs from the server's required hash is surfaced as mismatched.
             var steamUpdated = displayDto.SteamLastUpdated;
             var localFilesWrittenAt = displayDto.DirectoryLastWriteTime;
-            // If either timestamp is absent, the mod is reported UpToDate, not Outdated.
-            if (steamUpdated.HasValue && localFilesWrittenAt.HasValue)
+            // If either timestamp is absent and the hash matches, the mod is reported UpToDate.
+            if (displayDto.RequiredModHash != 0 && displayDto.ModHash != displayDto.RequiredModHash)
+            {
+                displayDto.IsMismatched = true;
+                displayDto.SyncStatus = ModSyncStatus.Outdated;
+            }
+            else if (steamUpdated.HasValue && localFilesWrittenAt.HasValue)
             {
                 // SpecifyKind relabels the workshop timestamp as UTC without shifting its value.
                 var steamUpdatedUtc = DateTime.SpecifyKind(steamUpdated.Value, DateTimeKind.Utc);
