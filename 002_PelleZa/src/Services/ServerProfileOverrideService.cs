@@ -283,7 +283,7 @@ namespace PelleZa.Services
                     {
                         // Check if a player name with this name already exists
                         var existingPlayerName = await db.PlayerNames
-                            .FirstOrDefaultAsync(p => p.Name == name);
+                            .FirstOrDefaultAsync(p => p.Name == name.Trim());
 
                         if (existingPlayerName != null)
                         {
@@ -483,10 +483,10 @@ namespace PelleZa.Services
 
                         // Get the text of the player name being deleted for username-only overrides
                         var playerNameText = playerName.Name;
-                        // Stays null when no migration ID is given or the ID matches no row. The
-                        // loops below treat both cases as clearing.
+                        // Stays null when no migration ID is given, the ID matches no row or it is
+                        // this name's own ID. The loops below treat these cases as clearing.
                         string? newPlayerNameText = null;
-                        if (migrateToPlayerNameId.HasValue)
+                        if (migrateToPlayerNameId.HasValue && migrateToPlayerNameId.Value != id)
                         {
                             var newPlayerName = await db.PlayerNames.FirstOrDefaultAsync(p => p.Id == migrateToPlayerNameId.Value);
                             if (newPlayerName != null)
@@ -498,10 +498,10 @@ namespace PelleZa.Services
                         // Update any existing server overrides that reference this player name
                         var serverOverridesById = await db.ServerProfileOverrides.Where(o => o.PlayerNameId == id).ToListAsync();
                         // Overrides linked by ID keep their username text unchanged; only the link
-                        // moves to the migration target, or is cleared when none is given.
+                        // moves to the migration target, or is cleared when none is found.
                         foreach (var serverOverride in serverOverridesById)
                         {
-                            serverOverride.PlayerNameId = migrateToPlayerNameId; // Migrate to new player name or clear if null
+                            serverOverride.PlayerNameId = newPlayerNameText != null ? migrateToPlayerNameId : null; // Migrate to new player name or clear if none found
                             serverOverride.UpdatedAt = DateTime.UtcNow;
                         }
 
