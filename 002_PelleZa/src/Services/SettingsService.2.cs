@@ -280,7 +280,7 @@ public class SettingsService(IDatabaseContextRunner databaseRunner, ILogger<Sett
 
         // This read-modify-write is not atomic. Two overlapping calls can each save a list without
         // the other's ID.
-        var current = await GetUnsubscribedWorkshopIdsAsync();
+        var current = await LoadUnsubscribedWorkshopIdsForUpdateAsync();
         // The setting is not written when the ID is already present, so repeated calls leave the
         // database untouched.
         if (!current.Add(workshopId)) return; // já estava presente
@@ -306,4 +306,26 @@ public class SettingsService(IDatabaseContextRunner databaseRunner, ILogger<Sett
 
     private static string GetCacheKey(string key, int? steamAccountId)
         => $"{steamAccountId?.ToString() ?? "global"}::{key}";
+
+    private async Task<HashSet<long>> LoadUnsubscribedWorkshopIdsForUpdateAsync()
+    {
+        var setting = await _databaseRunner.ExecuteAsync(async context =>
+        {
+            return await context.Settings
+                .AsNoTracking()
+                .FirstOrDefaultAsync(s => s.Key == UnsubscribedWorkshopIdsKey && s.SteamAccountId == null);
+        });
+
+        if (setting is null) return [];
+
+        try
+        {
+            var ids = System.Text.Json.JsonSerializer.Deserialize<List<long>>(setting.Value) ?? [];
+            return ids.Where(x => x > 0).ToHashSet();
+        }
+        catch
+        {
+            return [];
+        }
+    }
 }
