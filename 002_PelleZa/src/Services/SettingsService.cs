@@ -40,6 +40,10 @@ public class SettingsService
     /// run one at a time; reads and deletes do not take it.
     /// </summary>
     private static readonly SemaphoreSlim WriteLock = new(1, 1);
+    /// <summary>
+    /// Static, so adding and removing unsubscribed workshop ids read and save the list one at a time.
+    /// </summary>
+    private static readonly SemaphoreSlim UnsubscribedIdsLock = new(1, 1);
 
     /// <summary>
     /// Initializes a new instance of the SettingsService.
@@ -279,6 +283,10 @@ public class SettingsService
 
             // Update cache after successful database operation
             _settingsCache[GetCacheKey(key, steamAccountId)] = value;
+            if (!steamAccountId.HasValue)
+            {
+                RemoveAccountCacheEntries(key);
+            }
             _logger.LogInformation("Setting '{Key}' updated to '{Value}' (SteamAccountId={SteamAccountId})", key, value, steamAccountId?.ToString() ?? "null");
         }
         catch (Exception ex)
@@ -406,6 +414,10 @@ public class SettingsService
             foreach (var key in keyList)
             {
                 _settingsCache.Remove(GetCacheKey(key, steamAccountId));
+                if (!steamAccountId.HasValue)
+                {
+                    RemoveAccountCacheEntries(key);
+                }
             }
         }
         catch (Exception ex)
@@ -458,6 +470,10 @@ public class SettingsService
             foreach (var key in removedKeys)
             {
                 _settingsCache.Remove(GetCacheKey(key, steamAccountId));
+                if (!steamAccountId.HasValue)
+                {
+                    RemoveAccountCacheEntries(key);
+                }
             }
         }
         catch (Exception ex)
@@ -503,17 +519,25 @@ public class SettingsService
             return;
         }
 
-        var removed = await GetUnsubscribedWorkshopIdsAsync();
-        // HashSet.Add returns false when the id is already present, so duplicates cause no write.
-        if (!removed.Add(workshopId))
+        await UnsubscribedIdsLock.WaitAsync();
+        try
         {
-            return;
-        }
+            var removed = await GetUnsubscribedWorkshopIdsAsync();
+            // HashSet.Add returns false when the id is already present, so duplicates cause no write.
+            if (!removed.Add(workshopId))
+            {
+                return;
+            }
 
-        // Sorted before saving so the stored text does not depend on insertion order: adding 7 to
-        // {9, 3} stores [3,7,9].
-        var serialized = JsonSerializer.Serialize(removed.OrderBy(x => x).ToList());
-        await SetSettingAsync(UnsubscribedWorkshopIdsKey, serialized, "JSON array of unsubscribed Steam Workshop IDs (global)");
+            // Sorted before saving so the stored text does not depend on insertion order: adding 7 to
+            // {9, 3} stores [3,7,9].
+            var serialized = JsonSerializer.Serialize(removed.OrderBy(x => x).ToList());
+            await SetSettingAsync(UnsubscribedWorkshopIdsKey, serialized, "JSON array of unsubscribed Steam Workshop IDs (global)");
+        }
+        finally
+        {
+            UnsubscribedIdsLock.Release();
+        }
     }
 
     /// <summary>
@@ -526,16 +550,39 @@ public class SettingsService
             return;
         }
 
-        var removed = await GetUnsubscribedWorkshopIdsAsync();
-        // Nothing is written if the id was not in the list.
-        if (!removed.Remove(workshopId))
+        await UnsubscribedIdsLock.WaitAsync();
+        try
         {
-            return;
-        }
+            var removed = await GetUnsubscribedWorkshopIdsAsync();
+            // Nothing is written if the id was not in the list.
+            if (!removed.Remove(workshopId))
+            {
+                return;
+            }
 
-        // Sorted the same way as when adding, so removing 7 from [3,7,9] stores [3,9].
-        var serialized = JsonSerializer.Serialize(removed.OrderBy(x => x).ToList());
-        await SetSettingAsync(UnsubscribedWorkshopIdsKey, serialized, "JSON array of unsubscribed Steam Workshop IDs (global)");
+            // Sorted the same way as when adding, so removing 7 from [3,7,9] stores [3,9].
+            var serialized = JsonSerializer.Serialize(removed.OrderBy(x => x).ToList());
+            await SetSettingAsync(UnsubscribedWorkshopIdsKey, serialized, "JSON array of unsubscribed Steam Workshop IDs (global)");
+        }
+        finally
+        {
+            UnsubscribedIdsLock.Release();
+        }
+    }
+
+    /// <summary>
+    /// Drops account-scoped cache entries for the key so they are read again after the global value changes.
+    /// </summary>
+    private void RemoveAccountCacheEntries(string key)
+    {
+        var suffix = "::" + key;
+        var stale = _settingsCache.Keys
+            .Where(k => k.EndsWith(suffix, StringComparison.Ordinal) && !k.StartsWith("global::", StringComparison.Ordinal))
+            .ToList();
+        foreach (var cacheKey in stale)
+        {
+            _settingsCache.Remove(cacheKey);
+        }
     }
 
     /// <summary>
