@@ -609,6 +609,11 @@ public sealed class SteamHelperClient : IDisposable
                     if (File.Exists(markerPath) &&
                         string.Equals(File.ReadAllText(markerPath).Trim(), remoteTag, StringComparison.Ordinal))
                     {
+                        if (int.TryParse(SafeRead(helperWindowsPath + ".helper.port"), out int oldPort) && oldPort > 0)
+                        {
+                            _port = oldPort;
+                            await ShutdownAsync(cancellationToken).ConfigureAwait(false);
+                        }
                         TryDelete(helperWindowsPath + ".helper.port");
                         _logger.LogInformation("Steam helper updated to {Tag}", remoteTag);
                         return;
@@ -667,6 +672,10 @@ public sealed class SteamHelperClient : IDisposable
             catch (System.Net.Http.HttpRequestException ex)
             {
                 _logger.LogDebug(ex, "Channel helper lookup failed; trying the next channel");
+            }
+            catch (OperationCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                _logger.LogDebug(ex, "Channel helper lookup timed out; trying the next channel");
             }
         }
 
