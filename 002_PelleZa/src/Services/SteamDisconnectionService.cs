@@ -98,29 +98,48 @@ namespace PelleZa.Services
             // The caller awaits this completion source. It is completed only when exit drains the
             // queue, so the caller stays suspended for the whole disconnected period.
             var tcs = new TaskCompletionSource<T>();
+            var registration = default(CancellationTokenRegistration);
+            bool queued;
             
-            lock (_pendingSteamOperations)
+            lock (_lock)
             {
-                _pendingSteamOperations.Enqueue(async () =>
+                queued = _isDisconnected;
+                if (queued)
                 {
-                    try
+                    registration = _disconnectionCts.Token.Register(() => tcs.TrySetCanceled());
+                    _pendingSteamOperations.Enqueue(async () =>
                     {
-                        var result = await operation();
-                        tcs.SetResult(result);
-                    }
-                    catch (Exception ex)
-                    {
-                        // The operation's failure is passed to the caller through the completion
-                        // source. The catch in ProcessPendingSteamOperationsAsync therefore sees
-                        // only errors raised outside the operation itself.
-                        tcs.SetException(ex);
-                    }
-                });
+                        try
+                        {
+                            var result = await operation();
+                            tcs.TrySetResult(result);
+                        }
+                        catch (Exception ex)
+                        {
+                            // The operation's failure is passed to the caller through the completion
+                            // source. The catch in ProcessPendingSteamOperationsAsync therefore sees
+                            // only errors raised outside the operation itself.
+                            tcs.TrySetException(ex);
+                        }
+                    });
+                }
+            }
+
+            if (!queued)
+            {
+                return await operation();
             }
 
             _logger.LogDebug("Queued Steam operation for execution after reconnection");
 
-            return await tcs.Task;
+            try
+            {
+                return await tcs.Task;
+            }
+            finally
+            {
+                registration.Dispose();
+            }
         }
 
         /// <summary>
