@@ -396,6 +396,7 @@ namespace PelleZa.Services
                 {
                     _logger.LogInformation("Steam profile changed: ID {PreviousId} -> {NewId}, Username '{PreviousUsername}' -> '{NewUsername}'", 
                         previousSteamId, currentId, previousUsername ?? "null", currentUsername ?? "null");
+                    ProfileChanged?.Invoke(this, new SteamProfileChangedEventArgs(previousSteamId, currentId, previousUsername, currentUsername));
                 }
             }
             catch (Exception ex)
