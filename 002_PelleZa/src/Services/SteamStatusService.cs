@@ -37,6 +37,7 @@ namespace PelleZa.Services
         /// and callers on other threads read; the download-lock fields are not accessed under it.
         /// </summary>
         private readonly object _lock = new();
+        private int _checkInProgress;
 
         /// <summary>
         /// Changed only by LockDownloads and UnlockDownloads; _lockReason is empty whenever
@@ -459,6 +460,9 @@ namespace PelleZa.Services
         /// </summary>
         private async void CheckSteamStatus(object? state)
         {
+            if (Interlocked.Exchange(ref _checkInProgress, 1) != 0)
+                return;
+
             try
             {
                 _logger.LogDebug("SteamStatusService timer fired - checking Steam status");
@@ -551,6 +555,10 @@ namespace PelleZa.Services
                     }
                     StatusChanged?.Invoke(this, new SteamStatusChangedEventArgs(currentStatus, SteamStatus.Offline));
                 }
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _checkInProgress, 0);
             }
         }
 
@@ -695,6 +703,17 @@ namespace PelleZa.Services
                     // While disconnected, DetermineSteamStatusAsync would only report Offline, so
                     // ticks are stopped entirely.
                     _statusCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
+
+                    SteamStatus previousStatus;
+                    lock (_lock)
+                    {
+                        previousStatus = _status;
+                        _status = SteamStatus.Offline;
+                    }
+                    if (previousStatus != SteamStatus.Offline)
+                    {
+                        StatusChanged?.Invoke(this, new SteamStatusChangedEventArgs(previousStatus, SteamStatus.Offline));
+                    }
                 }
                 else
                 {
