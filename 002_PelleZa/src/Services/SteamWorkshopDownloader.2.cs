@@ -158,8 +158,8 @@ public class SteamWorkshopDownloader : ISteamWorkshopDownloader
             // Unsubscribe first if already subscribed
             await _workshopService.UnsubscribeFromWorkshopItemAsync(session.WorkshopId);
             // The pause gives Steam time to process the unsubscribe before the new subscribe
-            // request; it also makes cancellation take effect between the two calls.
-            await Task.Delay(500, cancellationToken); // Brief delay for Steam to process
+            // request; it is not cancellable so the subscribe always follows the unsubscribe.
+            await Task.Delay(500); // Brief delay for Steam to process
             
             // Then subscribe fresh to trigger update check
             await _workshopService.SubscribeToWorkshopItemAsync(session.WorkshopId);
@@ -336,10 +336,9 @@ public class SteamWorkshopDownloader : ISteamWorkshopDownloader
             var installedMod = await context.InstalledMods
                 .FirstOrDefaultAsync(im => im.WorkshopId == (long)workshopId);
             
-            // The stored database path is returned without checking that the directory still
-            // exists; only the Steam-reported path and the default paths are checked for
-            // existence.
-            if (installedMod != null && !string.IsNullOrEmpty(installedMod.InstallationPath))
+            // The stored database path is returned only if the directory still exists; otherwise
+            // the Steam-reported path and the default paths are tried.
+            if (installedMod != null && !string.IsNullOrEmpty(installedMod.InstallationPath) && Directory.Exists(installedMod.InstallationPath))
             {
                 return installedMod.InstallationPath;
             }
