@@ -88,6 +88,11 @@ public class ThemeService : IThemeService
                 if (!string.IsNullOrEmpty(customThemeName))
                 {
                     await LoadCustomThemeAsync(customThemeName);
+                    if (!_isCustomTheme)
+                    {
+                        // Custom theme file missing or unreadable, falling back to standard theme
+                        await ApplyThemeAsync("Dark", "Blue", false);
+                    }
                 }
                 else
                 {
