@@ -220,10 +220,10 @@ public sealed class WindowPlacementService
             var maxLeft = workArea.Right - w;
             var maxTop = workArea.Bottom - h;
 
-            // Max before Min means the left/top edge wins when the window is wider than the area:
-            // a 2000-wide window in a 0..1920 area gets Left = min(max(L,0), -80) = -80.
-            var newLeft = Math.Min(Math.Max(window.Left, workArea.Left), maxLeft);
-            var newTop = Math.Min(Math.Max(window.Top, workArea.Top), maxTop);
+            // Min before Max means the left/top edge wins when the window is wider than the area:
+            // a 2000-wide window in a 0..1920 area gets Left = max(min(L,-80), 0) = 0.
+            var newLeft = Math.Max(Math.Min(window.Left, maxLeft), workArea.Left);
+            var newTop = Math.Max(Math.Min(window.Top, maxTop), workArea.Top);
 
             // The half-pixel tolerance stops rounding noise from re-setting Left, which would
             // raise LocationChanged and clamp again.
