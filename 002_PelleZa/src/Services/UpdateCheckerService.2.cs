@@ -476,6 +476,11 @@ namespace PelleZa.Services
 
                     _logger.LogInformation("Installer launched via ShellExecuteEx (Process ID: {ProcessId}, Handle: {Handle})", 
                         processId, sei.hProcess);
+
+                    if (sei.hProcess != IntPtr.Zero)
+                    {
+                        CloseHandle(sei.hProcess);
+                    }
                     
                     // Give the installer a moment to start before we might shut down
                     await Task.Delay(1000);
@@ -632,5 +637,8 @@ namespace PelleZa.Services
         
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern uint GetProcessId(IntPtr hProcess);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
     }
 }
