@@ -278,7 +278,7 @@ public class UrlProtocolHandlerService
             {
                 // Key doesn't exist, that's fine
             }
-            catch (UnauthorizedAccessException)
+            catch (Exception denied) when (denied is UnauthorizedAccessException || denied is System.Security.SecurityException)
             {
                 _logger.LogWarning("Access denied when unregistering protocol handler. Admin privileges may be required.");
                 // Only access denial aborts. Other errors fall through so the HKCR cleanup below
@@ -296,10 +296,11 @@ public class UrlProtocolHandlerService
             {
                 try
                 {
-                    // Deleting through HKCR acts on the merged view. It may hit the HKLM copy when
-                    // no per-user key exists, which fails without admin rights and is then only
-                    // logged at debug level.
-                    Registry.ClassesRoot.DeleteSubKeyTree(ProtocolName, throwOnMissingSubKey: false);
+                    // Deleting through HKCR acts on the merged view. It is skipped while an HKLM
+                    // copy exists, so a per-user unregister never removes the machine-wide entry.
+                    using var machineKey = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Classes\{ProtocolName}");
+                    if (machineKey == null)
+                        Registry.ClassesRoot.DeleteSubKeyTree(ProtocolName, throwOnMissingSubKey: false);
                 }
                 catch (ArgumentException)
                 {
