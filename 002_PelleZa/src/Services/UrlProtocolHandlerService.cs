@@ -64,7 +64,7 @@ namespace PelleZa.Services
                     ?? Environment.ProcessPath
                     ?? AppContext.BaseDirectory;
 
-                if (string.IsNullOrEmpty(exePath))
+                if (string.IsNullOrEmpty(exePath) || Directory.Exists(exePath))
                 {
                     throw new InvalidOperationException("Could not determine executable path");
                 }
@@ -314,7 +314,12 @@ namespace PelleZa.Services
                                     // gives "C:\Program Files\App\app.exe" "%1"; the quotes keep
                                     // the path with spaces and the link each as one argument, and
                                     // the shell puts the link in place of %1.
-                                    string commandValue = $"\"{executablePath}\" \"%1\"";
+                                    string? entryAssemblyPath = System.Reflection.Assembly.GetEntryAssembly()?.Location;
+                                    bool hostedByRuntime = string.Equals(Path.GetFileNameWithoutExtension(executablePath), "dotnet", StringComparison.OrdinalIgnoreCase)
+                                        && !string.IsNullOrEmpty(entryAssemblyPath);
+                                    string commandValue = hostedByRuntime
+                                        ? $"\"{executablePath}\" \"{entryAssemblyPath}\" \"%1\""
+                                        : $"\"{executablePath}\" \"%1\"";
                                     commandKey.SetValue("", commandValue);
                                 }
                             }
@@ -389,6 +394,11 @@ namespace PelleZa.Services
                 {
                     // Denied access returns false before the HKCR cleanup and the shell refresh
                     // run.
+                    _logger.LogWarning("Access denied when unregistering protocol handler. Admin privileges may be required.");
+                    return false;
+                }
+                catch (System.Security.SecurityException)
+                {
                     _logger.LogWarning("Access denied when unregistering protocol handler. Admin privileges may be required.");
                     return false;
                 }
