@@ -809,6 +809,7 @@ public partial class WebsiteServerDiscoveryService
             await ClearClientAuthTokenAsync(steamId).ConfigureAwait(false);
             if (allowPrompt)
             {
+                response.Dispose();
                 response = await SendOnceAsync(forceRetry: true).ConfigureAwait(false);
             }
         }
