@@ -116,6 +116,16 @@ public partial class WebsiteServerDiscoveryService
         await context.Database
             .ExecuteSqlInterpolatedAsync($"UPDATE DiscoveredServers SET ID = {newId} WHERE ID = {oldId}", cancellationToken)
             .ConfigureAwait(false);
+
+        // Saved servers linked to oldId follow the row to newId.
+        var linkedServers = await context.Servers
+            .Where(s => s.DiscoveredServerId == oldId)
+            .ToListAsync(cancellationToken)
+            .ConfigureAwait(false);
+        foreach (var server in linkedServers)
+            server.DiscoveredServerId = newId;
+        if (linkedServers.Count > 0)
+            await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
