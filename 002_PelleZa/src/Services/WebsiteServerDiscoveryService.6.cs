@@ -56,7 +56,7 @@ public partial class WebsiteServerDiscoveryService
             // below, even though forceFullSync stays false.
             var lastTimestamp = await context.DiscoveredServers
                 .OrderByDescending(s => s.UpdatedDate)
-                .Select(s => (long?)((DateTimeOffset)s.UpdatedDate).ToUnixTimeMilliseconds())
+                .Select(s => (long?)new DateTimeOffset(DateTime.SpecifyKind(s.UpdatedDate, DateTimeKind.Utc)).ToUnixTimeMilliseconds())
                 .FirstOrDefaultAsync(cancellationToken);
 
             List<ServerExportItem>? servers = null;
