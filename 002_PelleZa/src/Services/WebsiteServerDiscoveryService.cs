@@ -380,8 +380,8 @@ public partial class WebsiteServerDiscoveryService
                         // Do NOT overwrite ClientGroup – it is persisted by UpdateLocalDiscoveredServerGroupAsync.
                         existing.ServerIp = server.ServerIp;
                         // Fields assigned unconditionally take the API value even when it is
-                        // empty. ClientGroup, IsRoleplay, WipeDate and RequiredDlcFlags are not
-                        // assigned, so an existing row keeps its stored values for them.
+                        // empty. ClientGroup is not assigned, so an existing row keeps its
+                        // stored value for it.
                         existing.ServerPort = server.ServerPort;
                         existing.FriendlyName = server.FriendlyName;
                         existing.AboutText = server.AboutText;
@@ -389,6 +389,9 @@ public partial class WebsiteServerDiscoveryService
                         existing.DiscordInvite = server.DiscordInvite;
                         existing.ServerType = server.ServerType;
                         existing.HasAiEncounters = server.HasAiEncounters;
+                        existing.IsRoleplay = server.IsRoleplay;
+                        existing.WipeDate = server.WipeDate;
+                        existing.RequiredDlcFlags = server.RequiredDlcFlags;
                         existing.Language = server.Language;
                         existing.ServerGroup = server.ServerGroup;
                         // A blank or whitespace map name from the API keeps the stored map; for
