@@ -61,7 +61,7 @@ public static class ZmbFormat
 
         // Only the integer part matters: "3.9" floors to 3 and passes, while "4" or "4.0" gives 4,
         // which is above MaxSupportedMajor and is reported as unsupported.
-        var major = (int)Math.Floor(numericVersion);
+        var major = Math.Floor(numericVersion);
         return major > MaxSupportedMajor
             ? (false, $"Unsupported .zmb format version: {formatVersion}")
             : (true, null);
