@@ -29,12 +29,14 @@ public static class OperationScopeFactory
 
     public static void CancelAllScopes()
     {
-        foreach (var scope in _activeScopes.Values)
+        foreach (var key in _activeScopes.Keys)
         {
-            scope.Cancel();
+            if (_activeScopes.TryRemove(key, out var scope))
+            {
+                scope.Cancel();
+            }
         }
-        // Cleared after cancelling, so a later GetOrCreateScope with the same name builds a fresh
+        // Each scope is removed as it is cancelled, so a later GetOrCreateScope with the same name builds a fresh
         // scope instead of reusing a cancelled one.
-        _activeScopes.Clear();
     }
 }
