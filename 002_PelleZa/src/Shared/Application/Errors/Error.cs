@@ -82,7 +82,7 @@ namespace PelleZa.Shared.Application.Errors
         /// <summary>
         /// Returns string representation of the error
         /// </summary>
-        public override string ToString()
+        public sealed override string ToString()
         {
             // Example: "DATABASE_ERROR: Failed to establish database connection".
             return $"{Code}: {Message}";
@@ -147,10 +147,25 @@ namespace PelleZa.Shared.Application.Errors
         public static DatabaseError ConnectionFailed(string connectionString)
         {
             // Critical severity; Context receives Operation "Connection" plus the given connection
-            // string exactly as passed.
+            // string with any password entry removed.
             var error = new DatabaseError("Connection", "Failed to establish database connection", ErrorSeverity.Critical);
-            error.WithContext("ConnectionString", connectionString);
+            error.WithContext("ConnectionString", RedactConnectionString(connectionString));
             return error;
+        }
+        
+        private static string RedactConnectionString(string connectionString)
+        {
+            try
+            {
+                var builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connectionString };
+                builder.Remove("Password");
+                builder.Remove("Pwd");
+                return builder.ConnectionString;
+            }
+            catch (ArgumentException)
+            {
+                return string.Empty;
+            }
         }
         
         /// <summary>
