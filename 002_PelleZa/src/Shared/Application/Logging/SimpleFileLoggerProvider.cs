@@ -127,6 +127,7 @@ namespace PelleZa.Shared.Application.Logging
         {
             try
             {
+                if (string.IsNullOrEmpty(logDirectory)) logDirectory = ".";
                 Directory.CreateDirectory(logDirectory);
 
                 var currentLog = Path.Combine(logDirectory, logFileName);
