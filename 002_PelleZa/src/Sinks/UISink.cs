@@ -343,6 +343,15 @@ namespace PelleZa.Sinks
 				// Dispatcher.Invoke blocks the caller until the UI thread runs this; if the UI
 				// thread is waiting on the update gate this deadlocks.
 				_ = _dispatcher.Invoke(() => _servers.Remove(oldestServer));
+				_dispatcher.Invoke(() =>
+				{
+					foreach (var mod in _mods.Where(m =>
+						m.ServerEndpoint.IpAddress == oldestServer.Endpoint.IpAddress &&
+						m.ServerEndpoint.QueryPort == oldestServer.Endpoint.QueryPort).ToList())
+					{
+						_ = _mods.Remove(mod);
+					}
+				});
 			}
 
 			// Create new server display item
@@ -440,7 +449,7 @@ namespace PelleZa.Sinks
 				TotalUpdates = _totalUpdates,
 				FailedUpdates = _failedUpdates,
 				LastUpdate = _lastUpdate,
-				UpdateSuccessRate = _totalUpdates > 0 ? ((_totalUpdates - _failedUpdates) / (double)_totalUpdates) * 100 : 100,
+				UpdateSuccessRate = (_totalUpdates + _failedUpdates) > 0 ? (_totalUpdates / (double)(_totalUpdates + _failedUpdates)) * 100 : 100,
 				AverageUpdateTime = _performanceStopwatch.ElapsedMilliseconds,
 				IsUpdating = _updateSemaphore.CurrentCount == 0
 			};
