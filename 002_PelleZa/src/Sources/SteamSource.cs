@@ -77,7 +77,8 @@ public class SteamSource(
 
                 return steamData;
             }
-            catch (Exception ex) when (ex is not SteamNetworkException && ex is not SteamApiException)
+            catch (Exception ex) when (ex is not SteamNetworkException && ex is not SteamApiException
+                && !(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
             {
                 throw new SteamUnexpectedException("Unexpected error querying Steam Workshop", ex);
             }
