@@ -51,7 +51,7 @@ public class AboutViewModel : INotifyPropertyChanged
         }
 
         // Load settings asynchronously
-        _ = Task.Run(async () => await LoadSettingsAsync());
+        var loadSettingsTask = Task.Run(async () => await LoadSettingsAsync());
 
         // Initialize commands
         CopyUpdateUrlCommand = new RelayCommand(
@@ -61,10 +61,10 @@ public class AboutViewModel : INotifyPropertyChanged
         // Start update checking
         if (_updateCheckerService != null)
         {
-            _ = Task.Run(async () => await RefreshUpdateInfoAsync());
+            _ = Task.Run(async () => { await loadSettingsTask; await RefreshUpdateInfoAsync(); });
 
-            // Polls every 30 seconds for the life of the app. This timer is never stopped, and the
-            // check runs whatever CheckForUpdates is set to.
+            // Polls every 30 seconds for the life of the app. This timer is never stopped; each
+            // check is skipped while CheckForUpdates is off.
             var updateRefreshTimer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(30)
@@ -121,7 +121,7 @@ public class AboutViewModel : INotifyPropertyChanged
             {
                 // Forces WPF to re-evaluate CanExecute so the copy command enables or disables
                 // when the URL appears or clears.
-                CommandManager.InvalidateRequerySuggested();
+                System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(CommandManager.InvalidateRequerySuggested));
             }
         }
     }
@@ -167,7 +167,7 @@ public class AboutViewModel : INotifyPropertyChanged
     /// </summary>
     private async Task RefreshUpdateInfoAsync()
     {
-        if (_updateCheckerService == null)
+        if (_updateCheckerService == null || !CheckForUpdates)
             return;
 
         try
