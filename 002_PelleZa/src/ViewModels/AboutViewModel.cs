@@ -110,7 +110,7 @@ public class AboutViewModel : INotifyPropertyChanged
         {
             // The refresh and the release-notes load run as independent tasks with no ordering
             // between them.
-            _ = Task.Run(async () => await RefreshUpdateInfoAsync());
+            _ = RefreshUpdateInfoAsync();
             _ = Task.Run(async () => await LoadWhatsNewAsync());
             // The Tick handler is attached only once, when the timer is created, so repeated
             // show/hide cycles do not stack up duplicate handlers.
@@ -404,9 +404,8 @@ public class AboutViewModel : INotifyPropertyChanged
         var v = Version;
         var channels = ChannelVersions;
         var defaultTrackKey = "About_Track_Retail";
-        // Called without a fallback, so if the Retail key does not resolve the track name is empty
-        // and the line ends in "()".
-        var defaultTrack = Localize(defaultTrackKey);
+        // If the Retail key does not resolve, the built-in English track name is used.
+        var defaultTrack = LocalizeTrack(defaultTrackKey);
 
         if (channels != null && channels.Count > 0 && !string.IsNullOrEmpty(v))
         {
@@ -415,13 +414,13 @@ public class AboutViewModel : INotifyPropertyChanged
             // (Beta)".
             var matching = channels.FirstOrDefault(c => string.Equals(c.Version?.Trim(), v.Trim(), StringComparison.OrdinalIgnoreCase));
             if (matching != null)
-                defaultTrack = Localize(TrackDisplayToTranslationKey(matching.TrackDisplay));
+                defaultTrack = LocalizeTrack(TrackDisplayToTranslationKey(matching.TrackDisplay));
             else
-                defaultTrack = Localize(defaultTrackKey);
+                defaultTrack = LocalizeTrack(defaultTrackKey);
         }
         else if (!string.IsNullOrEmpty(v))
         {
-            defaultTrack = Localize(defaultTrackKey);
+            defaultTrack = LocalizeTrack(defaultTrackKey);
         }
 
         RunningVersionLine = $"{Localize("About_RunningLabel", "Running: ")}{v} ({defaultTrack})";
@@ -436,7 +435,7 @@ public class AboutViewModel : INotifyPropertyChanged
         // test.
         var parts = channels
             .OrderBy(c => TrackDisplayOrder(c.TrackDisplay))
-            .Select(c => Localize(TrackDisplayToTranslationKey(c.TrackDisplay)) + ": " + c.Version);
+            .Select(c => LocalizeTrack(TrackDisplayToTranslationKey(c.TrackDisplay)) + ": " + c.Version);
         ChannelVersionsFormatted = string.Join(" · ", parts);
     }
 
@@ -513,6 +512,8 @@ public class AboutViewModel : INotifyPropertyChanged
         // fallback is returned, so a lookup that echoes the key back still shows English.
         return !string.IsNullOrWhiteSpace(resolved) && resolved != key ? resolved : fallback;
     }
+
+    private string LocalizeTrack(string key) => Localize(key, key.Substring("About_Track_".Length));
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
