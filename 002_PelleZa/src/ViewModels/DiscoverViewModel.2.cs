@@ -1196,6 +1196,8 @@ public class DiscoverViewModel : INotifyPropertyChanged
                         dialog.HasAiEncounters,
                         dialog.SelectedLanguage,
                         dialog.SelectedServerGroupId,
+                        string.IsNullOrWhiteSpace(dialog.RebootTimeLocal) ? null : dialog.RebootTimeLocal.Trim(),
+                        string.IsNullOrWhiteSpace(dialog.RebootIntervalMinutes) ? null : dialog.RebootIntervalMinutes.Trim(),
                         steamId: currentSteamId);
 
                     if (result.Success)
