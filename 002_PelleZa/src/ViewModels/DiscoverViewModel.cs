@@ -196,7 +196,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
             {
                 // Toggles the blacklist panel. Opening it loads entries; closing it leaves the
                 // last loaded items in BlacklistItems.
-                ShowBlacklist = !ShowBlacklist;
+                SetProperty(ref _showBlacklist, !_showBlacklist, nameof(ShowBlacklist));
                 if (ShowBlacklist)
                 {
                     await ViewBlacklistAsync();
@@ -1420,6 +1420,11 @@ public class DiscoverViewModel : INotifyPropertyChanged
         target.RebootTimeUtc = source.RebootTimeUtc;
         target.RebootIntervalMinutes = source.RebootIntervalMinutes;
         target.RequiredDlcFlags = source.RequiredDlcFlags;
+        target.ListNames = source.ListNames;
+        target.OwnerSteamId = source.OwnerSteamId;
+        target.IsCurrentUserEditor = source.IsCurrentUserEditor;
+        target.IsRoleplay = source.IsRoleplay;
+        target.WipeDate = source.WipeDate;
     }
 
     /// <summary>
@@ -1548,7 +1553,7 @@ public class DiscoverViewModel : INotifyPropertyChanged
         {
             return;
         }
-        await Application.Current.Dispatcher.InvokeAsync(async () =>
+        await await Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             foreach (var change in changes)
             {
