@@ -119,6 +119,8 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     private async Task SaveAndSwitchProfileAsync(LocalLaunchProfileListItem? newProfile)
     {
         await SaveSelectedProfileAsync();
+        if (HasUnsavedChanges)
+            return;
         HasUnsavedChanges = false;
         if (SetProperty(ref _selectedProfile, newProfile, nameof(SelectedProfile)))
         {
@@ -830,20 +832,22 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     /// programmatic assignments from the database never count as user edits.
     /// </summary>
     private bool _isLoadingProfile = false;
+    private int _loadVersion;
     
     private async Task LoadSelectedProfileAsync()
     {
         if (SelectedProfile is null)
             return;
 
+        var version = ++_loadVersion;
         try
         {
             // Set before the first await so that every property assignment during the load is
             // ignored by MarkAsModified. The finally block clears it even on failure or an early
-            // return.
+            // return, unless a newer load has started.
             _isLoadingProfile = true;
             var profile = await _profiles.GetByIdAsync(SelectedProfile.Id);
-            if (profile is null)
+            if (profile is null || version != _loadVersion)
                 return;
 
             // Unsubscribe from CollectionChanged during loading to prevent HasUnsavedChanges from being set
@@ -933,6 +937,8 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
             await LoadServerOverrideInfoAsync();
 
             var mods = await _profiles.GetModsAsync(profile.Id);
+            if (version != _loadVersion)
+                return;
             await PopulateProfileModsAsync(mods);
         }
         catch (Exception ex)
@@ -942,7 +948,8 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
         }
         finally
         {
-            _isLoadingProfile = false;
+            if (version == _loadVersion)
+                _isLoadingProfile = false;
         }
     }
 
@@ -954,6 +961,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     /// </summary>
     private async Task PopulateProfileModsAsync(List<LocalLaunchProfileMod> mods)
     {
+        var version = _loadVersion;
         // Load parent template mods if this is a child profile
         var parentMods = new List<LocalLaunchProfileMod>();
         if (SelectedProfile?.IsChild == true)
@@ -969,6 +977,8 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
             .AsNoTracking()
             .Where(m => allModIds.Contains(m.WorkshopId))
             .ToDictionaryAsync(m => m.WorkshopId, m => m.SteamName ?? m.WorkshopId.ToString());
+        if (version != _loadVersion)
+            return;
 
         Application.Current.Dispatcher.Invoke(() =>
         {
@@ -1115,9 +1125,10 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
         {
             var childCount = SelectedProfile.Children?.Count ?? 0;
             await _profiles.DeleteAsync(SelectedProfile.Id);
-            // Cleared first so the reload's auto-select picks the first remaining profile. Because
-            // the deleted profile is still the selection, this assignment can show the
+            // Cleared first so the reload's auto-select picks the first remaining profile. The
+            // deleted profile's pending edits are dropped first, so this assignment shows no
             // unsaved-changes prompt.
+            HasUnsavedChanges = false;
             SelectedProfile = null;
             ProfileMods.Clear();
             await LoadProfilesAsync();
@@ -1842,6 +1853,9 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
         ProfileMods.Clear();
         foreach (var item in sorted)
             ProfileMods.Add(item);
+
+        ProfileMods.CollectionChanged += OnProfileModsCollectionChanged;
+        MarkAsModified();
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
