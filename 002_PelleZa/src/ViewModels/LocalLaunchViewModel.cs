@@ -93,6 +93,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     /// while it is set, so filling the form is never counted as a user edit.
     /// </summary>
     private bool _isLoadingProfile;
+    private int _profileLoadVersion;
     /// <summary>
     /// Mode strings are not localized, unlike the option strings below. They are matched ordinally
     /// when looked up in ModeOptions and case-insensitively when a profile is saved.
@@ -842,6 +843,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
             // otherwise save the loaded values straight back.
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
+                if (SelectedProfile?.Id != profileId) return;
                 _overlayEnabled = enabled;
                 OnPropertyChanged(nameof(OverlayEnabled));
                 // A blank stored template is shown as the {localtime} default, matching the
@@ -1301,10 +1303,15 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
                 _logger.LogDebug("FilteredProfiles now contains {FilteredCount} items", FilteredProfiles.Count);
 
                 // Auto-selects only when nothing is selected, as on first load or after a delete
-                // cleared the selection. A non-null selection is left as it is.
+                // cleared the selection. A non-null selection is rebound to its new row by id.
                 if (FilteredProfiles.Count > 0 && SelectedProfile is null)
                 {
                     SelectedProfile = FilteredProfiles.FirstOrDefault();
+                }
+                else if (SelectedProfile is not null && Profiles.FirstOrDefault(p => p.Id == SelectedProfile.Id) is { } reloaded)
+                {
+                    _selectedProfile = reloaded;
+                    OnPropertyChanged(nameof(SelectedProfile));
                 }
             });
         }
@@ -1609,13 +1616,15 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
             return;
         }
 
+        var loadVersion = ++_profileLoadVersion;
         try
         {
             // Set before the first await, so every setter fired by this load sees it.
             _isLoadingProfile = true;
             var profile = await _profiles.GetByIdAsync(SelectedProfile.Id);
-            // Returning here still runs the finally block, which clears the loading flag.
-            if (profile is null)
+            // Returning here still runs the finally block, which clears the loading flag unless a
+            // newer load has started.
+            if (profile is null || loadVersion != _profileLoadVersion)
             {
                 return;
             }
@@ -1709,6 +1718,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
             await LoadServerOverrideInfoAsync();
 
             var mods = await _profiles.GetModsAsync(profile.Id);
+            if (loadVersion != _profileLoadVersion) return;
             await PopulateProfileModsAsync(mods);
         }
         catch (Exception ex)
@@ -1718,7 +1728,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
         }
         finally
         {
-            _isLoadingProfile = false;
+            if (loadVersion == _profileLoadVersion) _isLoadingProfile = false;
         }
     }
 
@@ -1729,6 +1739,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     /// </summary>
     private async Task PopulateProfileModsAsync(List<LocalLaunchProfileMod> mods)
     {
+        var loadVersion = _profileLoadVersion;
         List<LocalLaunchProfileMod> parentMods = new();
         // Only children read parent mods; for other profiles parentMods stays empty.
         if (SelectedProfile?.IsChild ?? false)
@@ -1742,6 +1753,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
         var installedNames = await db.InstalledMods.AsNoTracking()
             .Where(m => allModIds.Contains(m.WorkshopId))
             .ToDictionaryAsync(m => m.WorkshopId, m => m.SteamName ?? m.WorkshopId.ToString());
+        if (loadVersion != _profileLoadVersion) return;
 
         Application.Current.Dispatcher.Invoke(() =>
         {
@@ -1802,9 +1814,10 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
                         ProfileMods.Add(new LocalLaunchModItemViewModel
                         {
                             WorkshopId = parentMod.WorkshopId,
-                            DisplayName = installedNames.TryGetValue(parentMod.WorkshopId, out var steamName) ? steamName : parentMod.WorkshopId.ToString(),
+                            DisplayName = string.IsNullOrEmpty(parentMod.LocalModPath) ? (installedNames.TryGetValue(parentMod.WorkshopId, out var steamName) ? steamName : parentMod.WorkshopId.ToString()) : (parentMod.LocalModDisplayName ?? System.IO.Path.GetFileName(parentMod.LocalModPath) ?? parentMod.WorkshopId.ToString()),
                             IsBase = parentMod.IsBase,
-                            IsFromParent = true
+                            IsFromParent = true,
+                            LocalModPath = parentMod.LocalModPath
                         });
                     }
                 }
@@ -1820,10 +1833,11 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
                     ProfileMods.Add(new LocalLaunchModItemViewModel
                     {
                         WorkshopId = parentMod.WorkshopId,
-                        DisplayName = installedNames.TryGetValue(parentMod.WorkshopId, out var steamName) ? steamName : parentMod.WorkshopId.ToString(),
+                        DisplayName = string.IsNullOrEmpty(parentMod.LocalModPath) ? (installedNames.TryGetValue(parentMod.WorkshopId, out var steamName) ? steamName : parentMod.WorkshopId.ToString()) : (parentMod.LocalModDisplayName ?? System.IO.Path.GetFileName(parentMod.LocalModPath) ?? parentMod.WorkshopId.ToString()),
                         IsBase = parentMod.IsBase,
                         IsFromParent = true,
-                        IsChildProfile = isCurrentChild
+                        IsChildProfile = isCurrentChild,
+                        LocalModPath = parentMod.LocalModPath
                     });
                 }
             }
@@ -2952,8 +2966,8 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Sorts Base mods first, then by ModPriority, then by display name. The change handler stays
-    /// detached until the next PopulateProfileModsAsync re-attaches it.
+    /// Sorts Base mods first, then by ModPriority, then by display name. The change handler is
+    /// detached while the list is rebuilt.
     /// </summary>
     private void AutoOrder()
     {
@@ -2973,9 +2987,8 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
         // detached.
         ProfileMods.Clear();
         foreach (var m in sorted) ProfileMods.Add(m);
-
-        // Don't re-subscribe - we'll do it manually in populate method if needed
-        // (Save doesn't need change events, and re-subscribing then unsubscribing is awkward)
+        ProfileMods.CollectionChanged += OnProfileModsCollectionChanged;
+        MarkAsModified();
     }
 
     // Framework mods sort ahead of the mods that depend on them: CF first,
