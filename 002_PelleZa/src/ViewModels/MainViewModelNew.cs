@@ -1212,7 +1212,7 @@ namespace PelleZa.ViewModels
                                     // A server marked as suppressed is skipped, and the suppress
                                     // choice is saved before the update choice is applied. Only
                                     // the IP and game port change; the query port stays as stored.
-                                    await Application.Current.Dispatcher.InvokeAsync(async () =>
+                                    await await Application.Current.Dispatcher.InvokeAsync(async () =>
                                     {
                                         foreach (var change in addressChanges)
                                         {
@@ -2695,11 +2695,11 @@ namespace PelleZa.ViewModels
             {
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    var servers = Servers.Select(s => new PelleZa.Models.ServerInfo
+                    var servers = Application.Current.Dispatcher.Invoke(() => Servers.Select(s => new PelleZa.Models.ServerInfo
                     {
                         IpAddress = s.IpAddress,
                         Name = s.Name
-                    }).ToList();
+                    }).ToList());
 
                     if (servers.Count > 0)
                     {
@@ -2986,7 +2986,6 @@ namespace PelleZa.ViewModels
                             }
                             
                             LastA2SUpdate = DateTime.UtcNow;
-                            A2SUpdateCount++;
 
                             // The selected row gets the same updates again, followed by a change
                             // event for SelectedServer so bindings to the selection refresh.
@@ -3036,6 +3035,7 @@ namespace PelleZa.ViewModels
 
                             OnPropertyChanged(nameof(SortedServers));
                         });
+                        A2SUpdateCount++;
 
                         // The database writes run in the background, one row at a time. A failure
                         // is logged and the rows keep their new values.
@@ -3174,6 +3174,7 @@ namespace PelleZa.ViewModels
                 catch { }
                 _taskCoordinator.CancelAllTasks();
                 _serverClockTimer.Stop();
+                _serverRefreshCountdownTimer?.Stop();
 
                 _logger.LogInformation("MainViewModelNew disposed");
             }
