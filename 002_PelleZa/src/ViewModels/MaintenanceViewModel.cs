@@ -693,12 +693,19 @@ namespace PelleZa.ViewModels
             }
 
             var total = 0;
+            var errorCount = 0;
             // ToList iterates a copy, so the loop never enumerates the bound collection directly;
-            // only the deleted counts are added up.
+            // the deleted counts and error counts are added up.
             foreach (var r in Results.ToList())
             {
-                var (deleted, _) = _maintenance.Cleanup(r.ToScanResult());
+                var (deleted, errors) = _maintenance.Cleanup(r.ToScanResult());
                 total += deleted;
+                errorCount += errors.Count;
+            }
+
+            if (errorCount > 0)
+            {
+                _logger.LogWarning("Cleanup completed with {ErrorCount} errors", errorCount);
             }
 
             StatusMessage = string.Format(Localize("Status_Maintenance_DeletedItems_Format", "Deleted {0} item(s)."), total);
