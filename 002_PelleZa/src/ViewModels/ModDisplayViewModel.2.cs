@@ -583,10 +583,10 @@ namespace PelleZa.ViewModels
                 _logger.LogError(ex, "Error during mod scan and update process: {ErrorMessage}", ex.Message);
                 StatusMessage = "Error during mod scan.";
 
-                // Reset any mods that were stuck in validating state back to unknown
+                // Reset any mods that were stuck in scanning or validating state back to unknown
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    foreach (var mod in Mods.Where(m => m.SyncStatus == ModSyncStatus.Validating))
+                    foreach (var mod in Mods.Where(m => m.SyncStatus == ModSyncStatus.Validating || m.SyncStatus == ModSyncStatus.Scanning))
                     {
                         mod.SyncStatus = ModSyncStatus.Unknown;
                         mod.UpdateStatusMessage();
@@ -700,7 +700,8 @@ namespace PelleZa.ViewModels
             // field never matches, and blank or whitespace-only text applies no search.
             // FilteredMods receives the search result only; the status filter is applied later, to
             // the grouped view.
-            var filteredMods = Mods.AsEnumerable();
+            var modsSnapshot = await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => Mods.ToList());
+            var filteredMods = modsSnapshot.AsEnumerable();
 
             // Apply search filter
             if (!string.IsNullOrWhiteSpace(SearchText))
@@ -755,6 +756,12 @@ namespace PelleZa.ViewModels
                 // Categorize each mod
                 foreach (var mod in mods)
                 {
+                    // Mods queued for or in the middle of an update keep their status.
+                    if (mod.SyncStatus == ModSyncStatus.Queued || mod.SyncStatus == ModSyncStatus.Downloading)
+                    {
+                        continue;
+                    }
+
                     // Reset all status flags
                     mod.IsOutdated = false;
                     mod.IsUpToDate = false;
@@ -764,7 +771,7 @@ namespace PelleZa.ViewModels
                     // Precedence: an available update wins over server usage, server usage makes a
                     // mod UpToDate, and everything else is Unused. Use in an offline launch
                     // profile does not change the category; it only sets IsOfflineUsed on Unused
-                    // mods. SyncStatus is overwritten for every mod in the list.
+                    // mods. SyncStatus is overwritten for every other mod in the list.
                     if (mod.HasUpdate)
                     {
                         // Mod has an update available - it's outdated
@@ -1422,6 +1429,11 @@ namespace PelleZa.ViewModels
 
                         // Update this specific mod
                         await UpdateModAsync(mod);
+                        if (mod.SyncStatus == ModSyncStatus.Error)
+                        {
+                            failCount++;
+                            continue;
+                        }
                         successCount++;
 
                         _logger.LogInformation("Successfully reinstalled/updated mod {ModName} (ID: {WorkshopId})",
@@ -1597,7 +1609,7 @@ namespace PelleZa.ViewModels
             ModRefreshProgress = 0.0;
 
             // Start the update process on a background thread to avoid blocking the UI
-            _ = Task.Run(async () =>
+            var updateTask = Task.Run(async () =>
             {
                 try
                 {
@@ -1740,7 +1752,7 @@ namespace PelleZa.ViewModels
                     }
 
                     // Refresh the mod after update
-                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
+                    await await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                     {
                         try
                         {
@@ -1772,7 +1784,7 @@ namespace PelleZa.ViewModels
                 }
             });
 
-            return Task.CompletedTask;
+            return updateTask;
         }
 
         #endregion
@@ -1830,6 +1842,8 @@ namespace PelleZa.ViewModels
                     _bulkSteamService.ProgressChanged -= OnBulkOperationProgressChanged;
                     _bulkSteamService.OperationCompleted -= OnBulkOperationCompleted;
                 }
+
+                _modRefreshCountdownTimer?.Stop();
             }
             catch (Exception ex)
             {
