@@ -1275,11 +1275,12 @@ public class ModDisplayViewModel : INotifyPropertyChanged
         // Categorization runs over a snapshot list so its loops are not affected by Mods changing
         // during the awaits, while the DTOs are shared with Mods, so status changes land on the
         // displayed rows.
-        await CategorizeInstalledModsAsync(Mods.ToList());
+        var snapshot = await Application.Current.Dispatcher.InvokeAsync(() => Mods.ToList());
+        await CategorizeInstalledModsAsync(snapshot);
 
         // Filtering must come after categorization because the status filter reads the SyncStatus
         // values that pass just set.
-        var visible = FilterModsForDisplay(Mods);
+        var visible = FilterModsForDisplay(snapshot);
 
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
@@ -1333,6 +1334,19 @@ public class ModDisplayViewModel : INotifyPropertyChanged
 
             foreach (var mod in mods)
             {
+                // Rows in an in-flight state keep their status so the Queued and Downloading
+                // groups and the folder watcher still see it.
+                switch (mod.SyncStatus)
+                {
+                    case ModSyncStatus.Downloading:
+                    case ModSyncStatus.Installing:
+                    case ModSyncStatus.Queued:
+                    case ModSyncStatus.Unsubscribing:
+                    case ModSyncStatus.CleaningUp:
+                    case ModSyncStatus.BatchUninstallQueued:
+                        continue;
+                }
+
                 // Flags are cleared first so a mod that moved to another category does not keep
                 // its previous flag.
                 mod.IsOutdated = false;
@@ -2062,6 +2076,11 @@ public class ModDisplayViewModel : INotifyPropertyChanged
                     // RefreshModStatusAsync catches its own errors and marks that row Unknown, so
                     // the catch here only sees exceptions that escape it.
                     await RefreshModStatusAsync(mod);
+                    if (mod.SyncStatus == ModSyncStatus.Unknown)
+                    {
+                        failCount++;
+                        continue;
+                    }
                     successCount++;
                 }
                 catch (Exception ex)
@@ -2161,9 +2180,14 @@ public class ModDisplayViewModel : INotifyPropertyChanged
 
                         // Skip reloading for each item in batch, we'll reload at the end
                         await UpdateModCoreAsync(mod, skipReloadAfterUpdate: true);
-                        // A mod counts as successful when UpdateModCoreAsync returns without
-                        // throwing; its API and backup failure paths set the row to Error and
-                        // return normally.
+                        // A mod counts as successful only when UpdateModCoreAsync returns without
+                        // throwing and without leaving the row in Error; its API, backup and
+                        // download failure paths set Error and return normally.
+                        if (mod.SyncStatus == ModSyncStatus.Error)
+                        {
+                            failCount++;
+                            continue;
+                        }
                         successCount++;
                         _logger.LogInformation("Successfully reinstalled/updated mod {ModName} (ID: {WorkshopId})", mod.DisplayName, mod.WorkshopId);
                     }
@@ -2690,6 +2714,14 @@ public class ModDisplayViewModel : INotifyPropertyChanged
             {
                 _bulkSteamService.ProgressChanged -= OnBulkOperationProgressChanged;
                 _bulkSteamService.OperationCompleted -= OnBulkOperationCompleted;
+            }
+
+            _modRefreshCountdownTimer?.Stop();
+            _workshopWatchDebounce?.Stop();
+            if (_workshopWatcher != null)
+            {
+                _workshopWatcher.EnableRaisingEvents = false;
+                _workshopWatcher.Dispose();
             }
         }
         catch (Exception ex)
