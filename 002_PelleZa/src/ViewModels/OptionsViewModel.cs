@@ -64,8 +64,8 @@ public class OptionsViewModel : INotifyPropertyChanged
             NoSplash = bool.Parse(noSplashStr);
 
             var noPause = await _settingsService.GetSettingAsync("Launcher.NoPause", "");
-            // Nothing here clears Launcher.NoPause, so this branch runs again on every load while
-            // it holds a value. It also overwrites any saved mode with 1.
+            // Launcher.NoPause is emptied once migrated, so this branch runs only once. It
+            // overwrites any saved mode with 1.
             if (!string.IsNullOrEmpty(noPause))
             {
                 bool oldValue = bool.Parse(noPause);
@@ -75,6 +75,7 @@ public class OptionsViewModel : INotifyPropertyChanged
 
                 await _settingsService.SetSettingAsync("Launcher.NoPauseEnabled", oldValue.ToString(), "Enable No Pause option");
                 await _settingsService.SetSettingAsync("Launcher.NoPauseMode", "1", "No Pause mode: 0=Graphics only, 1=Graphics and Sound");
+                await _settingsService.SetSettingAsync("Launcher.NoPause", "", "");
                 _logger.LogInformation("Migrated Launcher.NoPause to Launcher.NoPauseEnabled and Launcher.NoPauseMode");
             }
             else
