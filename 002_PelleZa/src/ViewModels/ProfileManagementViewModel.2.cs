@@ -323,17 +323,18 @@ public class ProfileManagementViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>
-    /// This completes synchronously and returns an already finished task. It reads SteamAccounts on
-    /// the calling thread, while the selection itself is set through the dispatcher.
+    /// This completes synchronously and returns an already finished task. It copies SteamAccounts
+    /// through the dispatcher, and the selection itself is also set through the dispatcher.
     /// </summary>
     private Task TryAutoSelectCurrentAccountAsync()
     {
         try
         {
             var currentSteamId = _steamStatusService.CurrentSteamId;
-            if (currentSteamId > 0 && SelectedAccount == null && SteamAccounts.Any())
+            var accounts = Application.Current.Dispatcher.Invoke(() => SteamAccounts.ToList());
+            if (currentSteamId > 0 && SelectedAccount == null && accounts.Any())
             {
-                var currentAccount = SteamAccounts.FirstOrDefault(a => a.SteamId == currentSteamId);
+                var currentAccount = accounts.FirstOrDefault(a => a.SteamId == currentSteamId);
                 if (currentAccount != null)
                 {
                     Application.Current.Dispatcher.Invoke(() =>
