@@ -42,8 +42,8 @@ public partial class ModDisplayPanel : UserControl
     }
 
     /// <summary>
-    /// Loaded can fire more than once if the control is removed and re-added, and each run adds
-    /// another SelectionChanged and mouse handler.
+    /// Loaded can fire more than once if the control is removed and re-added, so each run removes
+    /// any earlier SelectionChanged and mouse handler before adding them again.
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -66,10 +66,12 @@ public partial class ModDisplayPanel : UserControl
             if (ModsDataGrid != null)
             {
                 // Connect the DataGrid selection changes to the ViewModel
+                ModsDataGrid.SelectionChanged -= OnDataGridSelectionChanged;
                 ModsDataGrid.SelectionChanged += OnDataGridSelectionChanged;
             }
             
             // Add global mouse click handler to hide context menu
+            RemoveHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnGlobalMouseLeftButtonDown));
             AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler(OnGlobalMouseLeftButtonDown), true);
         }
         catch (System.Exception ex)
