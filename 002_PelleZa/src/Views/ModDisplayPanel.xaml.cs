@@ -50,6 +50,7 @@ public partial class ModDisplayPanel : UserControl
     /// </summary>
     private bool _columnLayoutInitialized;
     private DispatcherTimer? _columnLayoutSaveDebounce;
+    private EventHandler? _columnValueChangedHandler;
     private bool _sortInitialized;
     private DispatcherTimer? _sortSaveDebounce;
     /// <summary>
@@ -102,6 +103,7 @@ public partial class ModDisplayPanel : UserControl
         
         // OnLoaded will attempt to resolve ViewModel from DI
         this.Loaded += OnLoaded;
+        this.Unloaded += (_, _) => SetColumnListeners(false);
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -187,7 +189,10 @@ public partial class ModDisplayPanel : UserControl
     private async Task InitializeColumnLayoutAsync()
     {
         if (_columnLayoutInitialized)
+        {
+            SetColumnListeners(true);
             return;
+        }
         if (_settingsService == null)
             return;
         _columnLayoutInitialized = true;
@@ -201,14 +206,14 @@ public partial class ModDisplayPanel : UserControl
             if (resetPending)
             {
                 await _settingsService.SetUiLayoutResetPendingAsync(false, _steamAccountId);
-                return;
             }
 
             var json = await _settingsService.GetSettingAsync("Mods.ColumnsLayout", "[]", _steamAccountId);
             // A "null" JSON value yields an empty list, which ApplyColumnLayout ignores; malformed
             // JSON throws and is swallowed below.
             var layout = JsonSerializer.Deserialize<List<DataGridColumnLayoutItem>>(json) ?? new();
-            ApplyColumnLayout(ModsDataGrid, layout);
+            if (!resetPending)
+                ApplyColumnLayout(ModsDataGrid, layout);
         }
         catch
         {
@@ -227,20 +232,39 @@ public partial class ModDisplayPanel : UserControl
         ModsDataGrid.ColumnReordered += (_, _) => _columnLayoutSaveDebounce.Start();
         ModsDataGrid.Loaded += (_, _) => _columnLayoutSaveDebounce.Start();
 
-        // Only the columns present at this point get width, visibility and order listeners.
+        // Only the columns present at this point (or at a later load) get width, visibility and
+        // order listeners.
+        _columnValueChangedHandler ??= (_, _) => _columnLayoutSaveDebounce!.Start();
         foreach (var column in ModsDataGrid.Columns)
         {
             DependencyPropertyDescriptor
                 .FromProperty(DataGridColumn.WidthProperty, typeof(DataGridColumn))
-                .AddValueChanged(column, (_, _) => _columnLayoutSaveDebounce.Start());
+                .AddValueChanged(column, _columnValueChangedHandler);
 
             DependencyPropertyDescriptor
                 .FromProperty(DataGridColumn.VisibilityProperty, typeof(DataGridColumn))
-                .AddValueChanged(column, (_, _) => _columnLayoutSaveDebounce.Start());
+                .AddValueChanged(column, _columnValueChangedHandler);
 
             DependencyPropertyDescriptor
                 .FromProperty(DataGridColumn.DisplayIndexProperty, typeof(DataGridColumn))
-                .AddValueChanged(column, (_, _) => _columnLayoutSaveDebounce.Start());
+                .AddValueChanged(column, _columnValueChangedHandler);
+        }
+    }
+
+    private void SetColumnListeners(bool attach)
+    {
+        if (_columnValueChangedHandler == null)
+            return;
+
+        foreach (var column in ModsDataGrid.Columns)
+        {
+            foreach (var property in new[] { DataGridColumn.WidthProperty, DataGridColumn.VisibilityProperty, DataGridColumn.DisplayIndexProperty })
+            {
+                var descriptor = DependencyPropertyDescriptor.FromProperty(property, typeof(DataGridColumn));
+                descriptor.RemoveValueChanged(column, _columnValueChangedHandler);
+                if (attach)
+                    descriptor.AddValueChanged(column, _columnValueChangedHandler);
+            }
         }
     }
 
