@@ -270,7 +270,7 @@ static class Program
         catch (Exception error)
         {
             Console.Error.WriteLine("[helper] no usable Steamworks interface: " + error.Message);
-            _ugc = nint.Zero;
+            ReleaseSession();
             return false;
         }
 
@@ -279,6 +279,7 @@ static class Program
         if (_ugc == nint.Zero)
         {
             Console.Error.WriteLine("[helper] no usable SteamUGC interface; serving Steam controls only");
+            ReleaseSession();
             return false;
         }
 
@@ -1196,6 +1197,11 @@ static class Program
             {
                 var psi = new ProcessStartInfo { FileName = file, UseShellExecute = false };
                 psi.ArgumentList.Add(arg);
+                foreach (string key in new[] { "SteamAppId", "SteamGameId", "SteamOverlayGameId", "SteamClientLaunch" })
+                {
+                    psi.Environment.Remove(key);
+                }
+
                 RestoreRealHome(psi);
 
                 using var process = Process.Start(psi);
@@ -1250,7 +1256,12 @@ static class Program
         {
             // The port file is overwritten on every start, so a reader always sees this process's
             // port.
-            Directory.CreateDirectory(Path.GetDirectoryName(portFile!)!);
+            string? portDirectory = Path.GetDirectoryName(portFile!);
+            if (!string.IsNullOrEmpty(portDirectory))
+            {
+                Directory.CreateDirectory(portDirectory);
+            }
+
             File.WriteAllText(portFile!, port.ToString(CultureInfo.InvariantCulture));
         }
 
@@ -1266,24 +1277,37 @@ static class Program
         // stops seeing DayZ as running.
         _idleTimer = new Timer(_ =>
         {
-            // No session is up, so there is nothing to release.
-            if (_ugc == nint.Zero)
+            // A command holding the lock is using Steamworks; try again on the next tick.
+            if (!Monitor.TryEnter(_steamLock))
             {
                 return;
             }
 
-            // Example: with the default 60 seconds and a check every 5 seconds, a session last
-            // used at T is released at the first tick at or after T+60, so by about T+65 at the
-            // latest.
-            TimeSpan idle = DateTime.UtcNow - _lastSteamworksUse;
-            if (idle.TotalSeconds < _idleSeconds)
+            try
             {
-                return;
-            }
+                // No session is up, so there is nothing to release.
+                if (_ugc == nint.Zero)
+                {
+                    return;
+                }
 
-            Console.Error.WriteLine($"[helper] no Steamworks use for {_idleSeconds}s; " +
-                "releasing the session so Steam stops seeing DayZ as running");
-            ReleaseSession();
+                // Example: with the default 60 seconds and a check every 5 seconds, a session last
+                // used at T is released at the first tick at or after T+60, so by about T+65 at the
+                // latest.
+                TimeSpan idle = DateTime.UtcNow - _lastSteamworksUse;
+                if (idle.TotalSeconds < _idleSeconds)
+                {
+                    return;
+                }
+
+                Console.Error.WriteLine($"[helper] no Steamworks use for {_idleSeconds}s; " +
+                    "releasing the session so Steam stops seeing DayZ as running");
+                ReleaseSession();
+            }
+            finally
+            {
+                Monitor.Exit(_steamLock);
+            }
         }, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
         // Starts the presence thread that fills the cached Steam and Flatpak flags read by
         // ReadSignedInAccount and the quick status path.
