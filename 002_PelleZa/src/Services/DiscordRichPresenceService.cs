@@ -459,9 +459,15 @@ public class DiscordRichPresenceService : IDisposable
         {
             if (_client != null)
             {
-                _client.ClearPresence();
-                _client.Dispose();
-                _client = null;
+                try
+                {
+                    _client.ClearPresence();
+                }
+                finally
+                {
+                    _client.Dispose();
+                    _client = null;
+                }
             }
             _isInitialized = false;
             _logger.LogDebug("Discord Rich Presence disposed");
