@@ -509,7 +509,7 @@ public class ModJunctionManager
                     continue;
 
                 var folderName = Path.GetFileName(junctionPath);
-                if (folderName.Contains($"-{workshopId}", StringComparison.OrdinalIgnoreCase))
+                if (System.Text.RegularExpressions.Regex.IsMatch(folderName, $"-{workshopId}(?!\\d)"))
                     return junctionPath;
 
                 try
