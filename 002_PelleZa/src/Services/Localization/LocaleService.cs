@@ -183,12 +183,12 @@ namespace PelleZa.Services.Localization
             
             if (_use24HourClock)
             {
-                // HH:mm ignores the culture's pattern, e.g. 14:05 stays 14:05, while the short
-                // pattern t gives 2:05 PM for en-US.
+                // HH:mm ignores the culture's pattern, e.g. 14:05 stays 14:05, while h:mm tt gives
+                // 2:05 PM for en-US.
                 return localTime.ToString("HH:mm", _currentLocale);
             }
             
-            return localTime.ToString("t", _currentLocale);
+            return localTime.ToString("h:mm tt", _currentLocale);
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace PelleZa.Services.Localization
             // en-US with the 24-hour clock off gives the short date, a space, then 2:05 PM.
             var timePart = _use24HourClock
                 ? localDateTime.ToString("HH:mm", _currentLocale)
-                : localDateTime.ToString("t", _currentLocale);
+                : localDateTime.ToString("h:mm tt", _currentLocale);
             return $"{datePart} {timePart}";
         }
 
