@@ -65,6 +65,23 @@ public sealed class OfflineJobsTests
     }
 
     [Fact]
+    public async Task A_child_gets_its_own_local_server_and_leaves_the_one_it_inherited_from_its_template()
+    {
+        using var m = new OfflineMachine();
+        var profiles = m.Get<LocalLaunchProfileService>();
+        var template = await profiles.CreateAsync("Base");
+        template.IsTemplate = true;
+        await profiles.UpdateAsync(template);
+        var templateServer = await profiles.GetOrCreateLocalLaunchServerAsync(template.Id, "Base");
+        var child = await profiles.CreateChildAsync(template.Id, "PvP");
+
+        var childServer = await profiles.GetOrCreateLocalLaunchServerAsync(child.Id, "PvP");
+
+        Assert.NotEqual(templateServer.Id, childServer.Id);
+        Assert.Equal("Local: Base", await m.Db(db => db.Servers.Where(s => s.Id == templateServer.Id).Select(s => s.Name).SingleAsync()));
+    }
+
+    [Fact]
     public void Maintenance_scan_finds_logs_dumps_and_caches_and_cleaning_removes_only_the_selected_target()
     {
         using var m = new OfflineMachine();
