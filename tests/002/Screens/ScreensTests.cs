@@ -100,6 +100,21 @@ public sealed class ScreensTests : IDisposable
         Assert.Equal("1.5 KB", vm.BackupSizeText);
     }
 
+    [Fact]
+    public async Task Moving_the_backups_to_their_own_folder_written_with_a_trailing_separator_keeps_them()
+    {
+        await using var sp = await MachineAsync();
+        var mod = Directory.CreateDirectory(Path.Combine(_root, "mod")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(mod, "a.pbo"), new byte[16]);
+        var backups = sp.GetRequiredService<ModBackupManager>();
+        var backup = (await backups.CreateBackupAsync(1, mod, 0xBEEF, copyInsteadOfMove: true)).BackupPath!;
+        var root = Path.Combine(_root, "Backups");
+
+        await backups.MoveBackupsToNewDirectoryAsync(root, root + Path.DirectorySeparatorChar);
+
+        Assert.True(File.Exists(Path.Combine(backup, "a.pbo")));
+    }
+
     private sealed class Downloader : ISteamWorkshopDownloader
     {
         public async Task<WorkshopDownloadResult> DownloadOrUpdateAsync(ulong workshopId, string itemName, string? installPath = null,
