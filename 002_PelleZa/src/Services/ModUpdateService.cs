@@ -549,7 +549,12 @@ public sealed class ModUpdateService : IModUpdateService
 
             // Outside Wine a process named Steam must exist; after that the answer is whether the
             // Workshop service reports itself initialized.
-            if (Process.GetProcessesByName("Steam").Length == 0)
+            var steamProcesses = Process.GetProcessesByName("Steam");
+            foreach (var steamProcess in steamProcesses)
+            {
+                steamProcess.Dispose();
+            }
+            if (steamProcesses.Length == 0)
             {
                 _logger.LogWarning("Steam is not running");
                 return false;
