@@ -239,7 +239,7 @@ public class ProfileImportExportService
         try
         {
             // Parses the text only to write the same content back out with indentation.
-            var jsonDoc = JsonDocument.Parse(json);
+            using var jsonDoc = JsonDocument.Parse(json);
             return JsonSerializer.Serialize(jsonDoc, new JsonSerializerOptions
             {
                 WriteIndented = true
@@ -280,7 +280,8 @@ public class ProfileImportExportService
         {
             // Versions other than 2.0 and 2.1 skip the block below and reach the final return with
             // the input unchanged.
-            var root = JsonDocument.Parse(json).RootElement;
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
 
             if (currentVersion == "2.0" || currentVersion == "2.1")
             {
