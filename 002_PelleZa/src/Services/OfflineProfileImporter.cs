@@ -309,21 +309,15 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
             .Select(m => (m.WorkshopId, m.IsBase, m.LocalModPath, m.LocalModDisplayName))
             .ToList();
 
-        // Both sides are sorted by WorkshopId before comparing, so the same mods in a different
-        // order still count as identical. Local mods all share WorkshopId 0 and keep their earlier
-        // relative order in that tie.
-        var importModsSorted = mods.OrderBy(m => m.WorkshopId).ToList();
-
         // Identity covers the template flag, branch, parent, ExtraArgs (with null treated as
-        // empty) and the mod set. Tuple equality compares paths and names case-sensitively. Name
-        // casing, IsDiagnostics and children are not compared.
+        // empty) and the mods in load order. Tuple equality compares paths and names
+        // case-sensitively. Name casing, IsDiagnostics and children are not compared.
         var isIdentical = existingProfile.IsTemplate == profile.IsTemplate &&
                          existingProfile.DayZVersionType == profile.DayZVersionType &&
                          existingProfile.ParentTemplateId == profile.ParentTemplateId &&
                          (existingProfile.ExtraArgs ?? string.Empty) == (profile.ExtraArgs ?? string.Empty) &&
-                         existingModsList.Count == importModsSorted.Count &&
-                         existingModsList.OrderBy(m => m.WorkshopId)
-                             .SequenceEqual(importModsSorted);
+                         existingModsList.Count == mods.Count &&
+                         existingModsList.SequenceEqual(mods);
 
         // Any name match counts as a duplicate. IsIdentical tells the caller whether importing
         // would change anything.
