@@ -192,7 +192,7 @@ public class ServerDiscoveryService
             // The key is masked here because the real URL carries it as a query parameter.
             _logger.LogInformation("Calling Steam API: {Url}", $"/IGameServersService/GetServerList/v1/?key=***&filter={Uri.EscapeDataString(filter)}");
 
-            var response = await _httpClient.GetAsync(url, cancellationToken);
+            using var response = await _httpClient.GetAsync(url, cancellationToken);
             response.EnsureSuccessStatusCode();
 
             var jsonResponse = await response.Content.ReadAsStringAsync(cancellationToken);
