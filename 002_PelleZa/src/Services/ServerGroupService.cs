@@ -379,10 +379,10 @@ public class ServerGroupService
         }
         catch (Exception ex)
         {
-            // Any failure is logged and returned as zero counts with empty lists instead of an
-            // exception, the same result an unused group gives.
+            // Any failure is logged and rethrown, so a failed lookup is never reported as a group
+            // nobody uses.
             _logger.LogError(ex, "Error getting server group usage for ID {Id}", groupId);
-            return (0, new List<int>(), 0, new List<int>());
+            throw;
         }
     }
 }
