@@ -232,6 +232,9 @@ namespace PelleZa.Services
                         IsPassworded = serverData.PasswordProtected,
                         Visibility = (byte)(serverData.PasswordProtected ? 1 : 0),
                         HasBattleEye = serverData.BattlEyeProtected,
+                        WebsiteUrl = websiteUrl ?? string.Empty,
+                        DiscordInvite = discordInvite ?? string.Empty,
+                        AboutText = aboutText ?? string.Empty,
                         DiscoveredServerId = discoveredServerId
                     };
 
@@ -310,8 +313,7 @@ namespace PelleZa.Services
 
                 // Both branches end here, and SaveChanges inserts the server together with the
                 // mods and rules attached to its collections. In the basic branch the name falls
-                // back to the bare ipAddress without a port. Only that branch stores websiteUrl,
-                // discordInvite and aboutText.
+                // back to the bare ipAddress without a port.
                 await db.Servers.AddAsync(newServer).ConfigureAwait(false);
                 await db.SaveChangesAsync().ConfigureAwait(false);
 
