@@ -82,6 +82,19 @@ public sealed class OfflineJobsTests
     }
 
     [Fact]
+    public async Task An_import_with_the_same_mods_in_another_load_order_is_not_identical()
+    {
+        using var m = new OfflineMachine();
+        var profiles = m.Get<LocalLaunchProfileService>();
+        var stored = await profiles.CreateAsync("Base");
+        await profiles.ReplaceModsAsync(stored.Id, [(101, false, null, null), (102, false, null, null)]);
+
+        var duplicate = await m.Get<OfflineProfileImporter>().CheckForDuplicatesAsync(stored,
+            new ImportContext { AdditionalData = new OfflineImportAdditionalData { Mods = [(102, false, null, null), (101, false, null, null)] } });
+        Assert.True(duplicate.IsDuplicate && !duplicate.IsIdentical);
+    }
+
+    [Fact]
     public void Maintenance_scan_finds_logs_dumps_and_caches_and_cleaning_removes_only_the_selected_target()
     {
         using var m = new OfflineMachine();
