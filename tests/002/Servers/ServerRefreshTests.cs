@@ -1,4 +1,6 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using PelleZa.Data;
 using PelleZa.DataContracts;
 using PelleZa.Mixers;
 using PelleZa.Services;
@@ -26,6 +28,20 @@ public class ServerRefreshTests(ServersFixture fixture) : IClassFixture<ServersF
         Assert.Equal(new[] { (1559212036L, 16909311u), (1564026768L, 2882400001u) }, saved.ServerMods.Select(m => (m.WorkshopId, m.ModHash)).OrderBy(m => m.Item1));
         Assert.True(saved.NeedDlc);
         Assert.Equal(2, saved.RequiredDlcFlags);
+    }
+
+    [Fact]
+    public async Task A_refresh_an_hour_after_the_last_update_stores_the_new_ping()
+    {
+        using var a2s = new A2SServer(Path.Combine(A2SServer.Stubs, "a2s-server", "sample.json"));
+        var servers = Get<ServerManagementService>();
+        var added = await servers.AddServerAsync("127.0.0.1", 2602, a2s.Port);
+        await using (var db = await fixture.Services.GetRequiredService<IDbContextFactory<WelvarenDbContext>>().CreateDbContextAsync())
+            await db.Servers.Where(s => s.Id == added.Id).ExecuteUpdateAsync(s => s.SetProperty(x => x.PingMs, 9999).SetProperty(x => x.UpdatedAt, DateTime.UtcNow.AddHours(-1)));
+
+        await servers.RefreshServerAsync(added.Id);
+
+        Assert.NotEqual(9999, (await servers.GetAllServersAsync()).Single(s => s.Id == added.Id).PingMs);
     }
 
     [Fact]
