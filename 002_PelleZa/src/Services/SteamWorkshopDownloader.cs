@@ -540,10 +540,10 @@ public class SteamWorkshopDownloader : ISteamWorkshopDownloader
             var installedMod = await context.InstalledMods
                 .FirstOrDefaultAsync(im => im.WorkshopId == (long)workshopId);
 
-            // The recorded path is returned without checking that it still exists, unlike the
-            // later candidates.
+            // The recorded path is returned only while it still exists, like the later candidates.
             if (installedMod != null &&
-                !string.IsNullOrEmpty(installedMod.InstallationPath))
+                !string.IsNullOrEmpty(installedMod.InstallationPath) &&
+                Directory.Exists(installedMod.InstallationPath))
             {
                 return installedMod.InstallationPath;
             }
