@@ -185,6 +185,26 @@ public sealed class SteamJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Download_records_where_Steam_installed_a_mod_whose_stored_folder_is_gone()
+    {
+        _steam = _install.StartSteam();
+        _steamUpdated[StandInMod] = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+        string gone = Path.Combine(_root, "moved", "1559212036");
+        await Db(db =>
+        {
+            db.InstalledMods.Add(new InstalledMod { WorkshopId = StandInMod, InstallationPath = gone, LastRefreshed = DateTime.UtcNow });
+            return db.SaveChangesAsync();
+        });
+
+        var result = await Get<ISteamWorkshopDownloader>().DownloadOrUpdateAsync((ulong)StandInMod, "Stand-in mod");
+
+        Assert.True(result.Success, result.ErrorMessage);
+        string folder = Path.Combine(Content, "1559212036");
+        Assert.Equal(folder, result.InstalledPath);
+        Assert.Equal(folder, (await Db(db => db.InstalledMods.SingleAsync(m => m.WorkshopId == StandInMod))).InstallationPath);
+    }
+
+    [Fact]
     public async Task Uninstall_through_the_queue_backs_up_unsubscribes_and_removes_the_folder()
     {
         _steam = _install.StartSteam();
