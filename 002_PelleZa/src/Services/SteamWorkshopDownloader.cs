@@ -264,10 +264,11 @@ public class SteamWorkshopDownloader : ISteamWorkshopDownloader
             // Poll until Steam confirms the unsubscribe (up to ~5s) rather than a blind delay.
             var unsubDeadline = DateTime.UtcNow.AddSeconds(5);
             // Polls every 250 ms for up to about 5 seconds. The loop ends early once Steam reports
-            // the item unsubscribed, and if it never does the subscribe below still runs.
+            // the item unsubscribed, and if it never does the subscribe below still runs. The wait
+            // is not cancellable, so a cancel cannot leave the item unsubscribed.
             while (DateTime.UtcNow < unsubDeadline)
             {
-                await Task.Delay(250, cancellationToken);
+                await Task.Delay(250);
                 if (!await _workshopService.IsWorkshopItemSubscribedAsync(session.WorkshopId)) break;
             }
             await _workshopService.SubscribeToWorkshopItemAsync(session.WorkshopId);
