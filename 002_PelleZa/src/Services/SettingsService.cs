@@ -523,6 +523,12 @@ public class SettingsService
         try
         {
             var removed = await GetUnsubscribedWorkshopIdsAsync();
+            // A failed read is not cached and gives an empty list; saving that would drop every
+            // stored id.
+            if (!_settingsCache.ContainsKey(GetCacheKey(UnsubscribedWorkshopIdsKey, null)))
+            {
+                throw new InvalidOperationException("Unsubscribed workshop ids could not be read");
+            }
             // HashSet.Add returns false when the id is already present, so duplicates cause no write.
             if (!removed.Add(workshopId))
             {
