@@ -172,8 +172,14 @@ namespace PelleZa.Services
             }
             else if (displayDto.ModHash != 0u)
             {
+                // A local hash that differs from the server's required hash is surfaced as mismatched.
+                if (displayDto.RequiredModHash != 0 && displayDto.ModHash != displayDto.RequiredModHash)
+                {
+                    displayDto.IsMismatched = true;
+                    displayDto.SyncStatus = ModSyncStatus.Outdated;
+                }
                 // Check if mod is outdated by comparing local files with Steam Workshop
-                if (displayDto.SteamLastUpdated != null && 
+                else if (displayDto.SteamLastUpdated != null && 
                     displayDto.DirectoryLastWriteTime != null)
                 {
                     // Convert local time to UTC (assume local files are in local time zone)
@@ -186,8 +192,7 @@ namespace PelleZa.Services
                     // Check if Steam version is newer than local files
                     if (steamUpdatedUtc > localWriteUtc)
                     {
-                        // Being outdated depends only on timestamps; ModHash and RequiredModHash
-                        // are never compared in this method.
+                        // Past the hash check, being outdated depends only on timestamps.
                         displayDto.IsOutdated = true;
                         displayDto.SyncStatus = ModSyncStatus.Outdated;
                     }
