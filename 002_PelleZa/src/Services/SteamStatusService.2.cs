@@ -19,6 +19,7 @@ namespace PelleZa.Services
     {
         private readonly ILogger<SteamStatusService> _logger;
         private readonly object _lock = new(); // Lock for thread safety
+        private int _checkInProgress;
         private readonly IWorkshopService _workshopService;
         private readonly SteamDetectionService _steamDetectionService;
         private readonly SteamAccountService _steamAccountService;
@@ -340,8 +341,11 @@ namespace PelleZa.Services
         private async void CheckSteamStatus(object? state)
         {
             // This is async void and runs as a timer callback, so everything is wrapped. An
-            // escaping exception would be unobserved and could end the process. Ticks can overlap:
-            // the timer fires every 2 seconds without waiting for a previous check to finish.
+            // escaping exception would be unobserved and could end the process. A tick that fires
+            // while a previous check is still running is skipped.
+            if (Interlocked.Exchange(ref _checkInProgress, 1) != 0)
+                return;
+
             try
             {
                 _logger.LogDebug("SteamStatusService timer fired - checking Steam status");
@@ -421,6 +425,10 @@ namespace PelleZa.Services
                     }
                     StatusChanged?.Invoke(this, new SteamStatusChangedEventArgs(currentStatus, newStatus));
                 }
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _checkInProgress, 0);
             }
         }
 
@@ -549,6 +557,17 @@ namespace PelleZa.Services
                     _logger.LogDebug("Pausing Steam status monitoring during disconnection");
                     // Pause the status check timer during disconnection
                     _statusCheckTimer.Change(-1, -1);
+
+                    SteamStatus previousStatus;
+                    lock (_lock)
+                    {
+                        previousStatus = _status;
+                        _status = SteamStatus.Offline;
+                    }
+                    if (previousStatus != SteamStatus.Offline)
+                    {
+                        StatusChanged?.Invoke(this, new SteamStatusChangedEventArgs(previousStatus, SteamStatus.Offline));
+                    }
                 }
                 else
                 {
