@@ -50,4 +50,14 @@ public sealed class IdentityTests
             return (r.PlayerName, r.ProfilePath);
         }
     }
+
+    [Fact]
+    public async Task A_player_name_typed_with_surrounding_spaces_is_the_saved_one()
+    {
+        using var m = new OfflineMachine();
+        var overrides = m.Get<ServerProfileOverrideService>();
+        var ghost = await overrides.CreatePlayerNameAsync("Ghost");
+
+        Assert.Equal(ghost!.Id, (await overrides.CreatePlayerNameAsync(" Ghost "))?.Id);
+    }
 }
