@@ -87,6 +87,7 @@ public sealed class SteamJobsTests : IAsyncLifetime
         services.AddScoped<ModSynchronizationService>();
         services.AddScoped<ModUninstallQueueService>();
         services.AddScoped<ModBackupManager>();
+        services.AddScoped<ServerModIntegrationService>();
         _sp = services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = false });
         Assert.True(await _sp.GetRequiredService<IDatabaseInitializationService>().InitializeAsync());
     }
@@ -282,6 +283,20 @@ public sealed class SteamJobsTests : IAsyncLifetime
         Assert.Equal(installed.ToString(), before.ModsToUpdate[0].InstalledModHash);
         Assert.Equal([100UL], after.ModsToDownload.Select(m => m.WorkshopId));
         Assert.Empty(after.ModsToUpdate);
+    }
+
+    [Fact]
+    public async Task Server_mod_list_marks_an_installed_mod_whose_hash_differs_from_the_server()
+    {
+        string mods = Directory.CreateDirectory(Path.Combine(_root, "mods")).FullName;
+        AddMod(mods, 102, "differs from the server");
+        await Get<ModSynchronizationService>().ScanLocalModsAsync(null, mods);
+        Server server = await AddServerAsync((102, 0xBADC0DE));
+
+        var mod = Assert.Single(await Get<ServerModIntegrationService>().GetModsForServerAsync(server.Id));
+
+        Assert.True(mod.IsMismatched);
+        Assert.Equal(ModSyncStatus.Outdated, mod.SyncStatus);
     }
 
     [Fact]
