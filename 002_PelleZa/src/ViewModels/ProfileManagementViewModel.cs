@@ -339,15 +339,16 @@ public class ProfileManagementViewModel : INotifyPropertyChanged, IDisposable {
     }
 
     /// <summary>
-    /// Runs synchronously and always returns a completed task. Only the selection assignment is
-    /// sent to the dispatcher.
+    /// Runs synchronously and always returns a completed task. SteamAccounts is copied and the
+    /// selection is assigned through the dispatcher.
     /// </summary>
     private Task TryAutoSelectCurrentAccountAsync() {
         try {
             var currentSteamId = _steamStatusService.CurrentSteamId;
 
-            if (currentSteamId > 0 && SelectedAccount == null && SteamAccounts.Any()) {
-                var currentAccount = SteamAccounts.FirstOrDefault(a => a.SteamId == currentSteamId);
+            var accounts = Application.Current.Dispatcher.Invoke(() => SteamAccounts.ToList());
+            if (currentSteamId > 0 && SelectedAccount == null && accounts.Any()) {
+                var currentAccount = accounts.FirstOrDefault(a => a.SteamId == currentSteamId);
                 if (currentAccount != null) {
                     Application.Current.Dispatcher.Invoke(() => {
                         SelectedAccount = currentAccount;
