@@ -51,6 +51,7 @@ public partial class ModDisplayPanel : UserControl
     private bool _columnLayoutInitialized;
     private DispatcherTimer? _columnLayoutSaveDebounce;
     private EventHandler? _columnValueChangedHandler;
+    private MouseButtonEventHandler? _hideContextMenuHandler;
     private bool _sortInitialized;
     private DispatcherTimer? _sortSaveDebounce;
     /// <summary>
@@ -122,12 +123,15 @@ public partial class ModDisplayPanel : UserControl
             // Attach selection handler to keep the view model's selected mods in sync
             if (ModsDataGrid != null)
             {
+                ModsDataGrid.SelectionChanged -= OnDataGridSelectionChanged;
                 ModsDataGrid.SelectionChanged += OnDataGridSelectionChanged;
             }
 
             // Registered with handledEventsToo, so a left click anywhere in the panel hides the
             // context menu even when the grid has already handled it.
-            AddHandler(MouseLeftButtonDownEvent, new MouseButtonEventHandler((_, _) => _contextMenu?.Hide()), true);
+            _hideContextMenuHandler ??= (_, _) => _contextMenu?.Hide();
+            RemoveHandler(MouseLeftButtonDownEvent, _hideContextMenuHandler);
+            AddHandler(MouseLeftButtonDownEvent, _hideContextMenuHandler, true);
 
             // The account id must be known before the layout and sort steps, which read and write
             // settings under it.
