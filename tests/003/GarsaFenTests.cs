@@ -65,14 +65,14 @@ public sealed class SteamInstall : IDisposable
     }
 
     /// <summary>Starts GarsaFen as the launcher does (the executable with --port-file) and waits for its port.</summary>
-    public Running StartHelper(bool steamOnPath = true)
+    public Running StartHelper(bool steamOnPath = true, bool barePortFile = false)
     {
         string portFile = Path.Combine(Root, "helper.port");
         File.Delete(portFile);
         var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "GarsaFen"))
         {
-            ArgumentList = { "--port-file", portFile },
-            WorkingDirectory = AppContext.BaseDirectory,
+            ArgumentList = { "--port-file", barePortFile ? Path.GetFileName(portFile) : portFile },
+            WorkingDirectory = barePortFile ? Root : AppContext.BaseDirectory,
             RedirectStandardOutput = true,
             Environment =
             {
@@ -103,6 +103,14 @@ public class GarsaFenTests(SteamInstall install) : IClassFixture<SteamInstall>
 
         Assert.True((bool)reply["ok"]!);
         Assert.Equal("tester", (string)reply["accountName"]!);
+    }
+
+    [Fact]
+    public void StartsWithAPortFileNamedWithoutADirectory()
+    {
+        using Running helper = install.StartHelper(barePortFile: true);
+
+        Assert.True((bool)helper.Ask("""{"id":1,"cmd":"ping"}""")["ok"]!);
     }
 
     [Fact]
