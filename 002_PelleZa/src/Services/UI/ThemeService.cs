@@ -156,10 +156,13 @@ namespace PelleZa.Services.UI
 
                     if (!string.IsNullOrEmpty(customThemeName))
                     {
-                        // LoadCustomThemeAsync returns quietly when the file is missing or loads
-                        // as null, in which case no theme is applied here and the settings are
-                        // left unchanged.
                         await LoadCustomThemeAsync(customThemeName);
+                        if (!_isCustomTheme)
+                        {
+                            // Custom theme file missing or unreadable, falling back to built-in
+                            // Dark/Blue without saving it.
+                            await ApplyThemeAsync("Dark", "Blue", false);
+                        }
                     }
                     else
                     {
