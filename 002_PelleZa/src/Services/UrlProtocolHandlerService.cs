@@ -411,10 +411,13 @@ namespace PelleZa.Services
 
                 if (!machineWide)
                 {
-                    // Also try to delete the key from HKCR
+                    // Also try to delete the key from HKCR. It is skipped while an HKLM copy
+                    // exists, so a per-user unregister never removes the machine-wide entry.
                     try 
                     {
-                       Registry.ClassesRoot.DeleteSubKeyTree(ProtocolName, false);
+                       using var machineKey = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\Classes\{ProtocolName}");
+                       if (machineKey == null)
+                           Registry.ClassesRoot.DeleteSubKeyTree(ProtocolName, false);
                     }
                     catch (ArgumentException) { }
                     catch (Exception ex)
