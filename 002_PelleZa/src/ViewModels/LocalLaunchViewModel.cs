@@ -80,7 +80,7 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     private bool _isLaunching;
     /// <summary>
     /// Set by MarkAsModified on the first edit. It is cleared after a save, after a profile's mods
-    /// finish populating, and before a save-and-switch. The profile-switch prompt reads it.
+    /// finish populating. The profile-switch prompt reads it.
     /// </summary>
     private bool _hasUnsavedChanges;
     /// <summary>
@@ -436,14 +436,15 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Saves the current profile, clears HasUnsavedChanges, then assigns the new selection directly
-    /// through SetProperty, bypassing the setter's prompt. The switch proceeds whether or not the
-    /// save wrote anything, for example after an empty-name message.
+    /// Saves the current profile, then assigns the new selection directly through SetProperty,
+    /// bypassing the setter's prompt. A save that leaves changes pending, for example after an
+    /// empty-name message, keeps the current profile.
     /// </summary>
     private async Task SaveAndSwitchProfileAsync(LocalLaunchProfileListItem? newProfile)
     {
         await SaveSelectedProfileAsync();
-        HasUnsavedChanges = false;
+        if (HasUnsavedChanges)
+            return;
         if (SetProperty(ref _selectedProfile, newProfile))
         {
             await LoadSelectedProfileAsync();
@@ -1934,7 +1935,9 @@ public class LocalLaunchViewModel : INotifyPropertyChanged
             // Deletion is by id; the child-count text relies on the row's Children captured above.
             await _profiles.DeleteAsync(SelectedProfile.Id);
             // Clearing the selection before the reload lets LoadProfilesAsync auto-select the
-            // first remaining row.
+            // first remaining row. The deleted profile's pending edits are dropped first, so no
+            // unsaved-changes prompt is shown.
+            HasUnsavedChanges = false;
             SelectedProfile = null;
             ProfileMods.Clear();
             // The reload also runs the orphan cleanup before rebuilding the list.
