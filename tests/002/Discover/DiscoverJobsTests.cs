@@ -168,6 +168,24 @@ public sealed class DiscoverJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_signed_in_refresh_carries_a_changed_roleplay_flag_and_wipe_date_to_the_stored_server()
+    {
+        await SignInAsync(Player);
+        var id = (int)(await Discovery.AddServerFromClientAsync("127.0.0.1", 2602, "Draft", null, "", "", "", "PvE",
+            false, false, null, "English", null, null, null, steamId: Player)).ServerId!.Value;
+        var (_, servers) = await Discovery.TryGetAllServersFromApiAsync(Player);
+        Assert.True(await Discovery.SaveAllServersToDatabaseAsync(servers));
+
+        var wipe = new DateTime(2027, 1, 15, 0, 0, 0, DateTimeKind.Utc);
+        Assert.True((await Discovery.UpdateServerFromClientAsync(id, null, null, null, null, null, null, null, true,
+            new DateTimeOffset(wipe).ToUnixTimeMilliseconds(), null, null, null, null, steamId: Player)).Success);
+        (_, servers) = await Discovery.TryGetAllServersFromApiAsync(Player);
+        Assert.True(await Discovery.SaveAllServersToDatabaseAsync(servers));
+        var stored = (await Discovery.GetDiscoveredServersFromDatabaseAsync()).Single(s => s.Id == id);
+        Assert.Equal((true, wipe), (stored.IsRoleplay, stored.WipeDate));
+    }
+
+    [Fact]
     public async Task The_list_filter_narrows_the_discovered_servers_to_the_ids_of_the_chosen_list()
     {
         await SignInAsync(Player);
