@@ -1616,8 +1616,8 @@ namespace PelleZa.Dialogs
                 var serverGroup = await _serverGroupService.CreateServerGroupAsync(trimmedName);
                 ServerGroupOptions.Insert(ServerGroupOptions.Count - 1, serverGroup.GroupName);
                 SelectedServerGroupOption = serverGroup.GroupName;
-                DayZProfileOptions.Insert(DayZProfileOptions.Count - 1, serverGroup.GroupName);
-                ProfileTargetOptions.Insert(ProfileTargetOptions.Count - 1, serverGroup.GroupName);
+                DayZProfileOptions.Add(serverGroup.GroupName);
+                ProfileTargetOptions.Add(serverGroup.GroupName);
                 NewGroupInputPanel.Visibility = Visibility.Collapsed;
                 _logger.LogInformation("Created new server group: {GroupName}", serverGroup.GroupName);
             }
