@@ -710,8 +710,8 @@ namespace PelleZa.Dialogs
                 // does not remove it.
                 var newGroup = await _serverGroupService.CreateServerGroupAsync(trimmedName);
 
-                // Position Count - 1 keeps the New Group label last in the server group list. The
-                // same position is used for the DayZ profile and target lists.
+                // Position Count - 1 keeps the New Group label last in the server group list; the
+                // DayZ profile and target lists have no such label, so the group goes at their end.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     // Insert before the "New Group..." entry
@@ -721,10 +721,10 @@ namespace PelleZa.Dialogs
                     SelectedServerGroupOption = newGroup.GroupName;
 
                     // Add to DayZ Profile options
-                    DayZProfileOptions.Insert(DayZProfileOptions.Count - 1, newGroup.GroupName);
+                    DayZProfileOptions.Add(newGroup.GroupName);
 
                     // Add to Profile Target options
-                    ProfileTargetOptions.Insert(ProfileTargetOptions.Count - 1, newGroup.GroupName);
+                    ProfileTargetOptions.Add(newGroup.GroupName);
 
                     NewGroupInputPanel.Visibility = Visibility.Collapsed;
                     NewGroupName = string.Empty;
