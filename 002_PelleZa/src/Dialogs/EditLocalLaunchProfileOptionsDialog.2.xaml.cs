@@ -529,8 +529,8 @@ namespace PelleZa.Dialogs
                     ServerGroupOptions.Insert(ServerGroupOptions.Count - 1, newGroup.GroupName);
                     SelectedServerGroupOption = newGroup.GroupName;
 
-                    DayZProfileOptions.Insert(DayZProfileOptions.Count - 1, newGroup.GroupName);
-                    ProfileTargetOptions.Insert(ProfileTargetOptions.Count - 1, newGroup.GroupName);
+                    DayZProfileOptions.Add(newGroup.GroupName);
+                    ProfileTargetOptions.Add(newGroup.GroupName);
 
                     NewGroupInputPanel.Visibility = Visibility.Collapsed;
                     NewGroupName = string.Empty;
