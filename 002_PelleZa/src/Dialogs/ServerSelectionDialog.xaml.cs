@@ -77,12 +77,13 @@ namespace PelleZa.Dialogs
             set
             {
                 // HasSelection is computed, so its change is announced by hand. Choosing a
-                // different non-null row starts a fresh mod query without awaiting it, while
-                // reassigning the same row does nothing because SetProperty reports no change.
+                // different non-null row starts a fresh mod query without awaiting it, unless one
+                // is still running for that row, while reassigning the same row does nothing
+                // because SetProperty reports no change.
                 if (SetProperty(ref _selectedServer, value))
                 {
                     OnPropertyChanged(nameof(HasSelection));
-                    if (value != null)
+                    if (value != null && !value.IsLoadingModStatus)
                     {
                         _ = LoadModStatusAsync(value);
                     }
