@@ -181,7 +181,7 @@ public partial class StyledMessageDialog : Window, INotifyPropertyChanged
             // Center the window
             double left, top;
             
-            if (dialog.Owner != null)
+            if (dialog.Owner != null && dialog.Owner.WindowState != WindowState.Maximized)
             {
                 // Center relative to owner window
                 left = dialog.Owner.Left + (dialog.Owner.Width - dialog.ActualWidth) / 2;
@@ -189,7 +189,7 @@ public partial class StyledMessageDialog : Window, INotifyPropertyChanged
             }
             else
             {
-                // Center on working area
+                // No owner, or a maximized owner that fills the working area: center on working area
                 left = workArea.Left + (workArea.Width - dialog.ActualWidth) / 2;
                 top = workArea.Top + (workArea.Height - dialog.ActualHeight) / 2;
             }
