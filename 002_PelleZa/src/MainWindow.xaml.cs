@@ -45,6 +45,7 @@ namespace PelleZa
         /// one, instead of attaching the window twice.
         /// </summary>
         private IDisposable? _windowPlacementSubscription;
+        private bool _closeConfirmed;
         private readonly ILocalizationService _localizationService;
 
         /// <summary>
@@ -650,7 +651,7 @@ namespace PelleZa
                 var hasFixOps = fixQueueService?.HasActiveOperations() ?? false;
                 
                 // When neither queue has work the dialog is skipped and the close goes ahead.
-                if (hasUninstallOps || hasFixOps)
+                if (!_closeConfirmed && (hasUninstallOps || hasFixOps))
                 {
                     var queueSize = uninstallQueueService?.GetQueueSize() ?? 0;
                     var activeCount = uninstallQueueService?.GetActiveOperationCount() ?? 0;
@@ -712,7 +713,7 @@ namespace PelleZa
         /// <summary>
         /// Polls both queues once a second until neither reports work, or until five minutes have
         /// passed, then closes the window whatever the result. The later Close goes through
-        /// OnClosing again, which shows the warning again if work is still left.
+        /// OnClosing again, which skips the warning because the close was confirmed.
         /// </summary>
         private async Task WaitForOperationsAndCloseAsync()
         {
@@ -752,12 +753,12 @@ namespace PelleZa
                 }
                 
                 // Close the window on the UI thread
-                Dispatcher.Invoke(() => Close());
+                Dispatcher.Invoke(() => { _closeConfirmed = true; Close(); });
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error waiting for operations to complete");
-                Dispatcher.Invoke(() => Close()); // Close anyway on error
+                Dispatcher.Invoke(() => { _closeConfirmed = true; Close(); }); // Close anyway on error
             }
         }
         
@@ -804,12 +805,12 @@ namespace PelleZa
                 }
                 
                 // Close the window on the UI thread
-                Dispatcher.Invoke(() => Close());
+                Dispatcher.Invoke(() => { _closeConfirmed = true; Close(); });
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error waiting for current operations to complete");
-                Dispatcher.Invoke(() => Close()); // Close anyway on error
+                Dispatcher.Invoke(() => { _closeConfirmed = true; Close(); }); // Close anyway on error
             }
         }
 
