@@ -1068,7 +1068,7 @@ namespace PelleZa
                 {
                     // Server groups and player names are reloaded every time Settings opens, at
                     // Background priority so the tab switch is drawn first; groups load before
-                    // names, and errors are ignored.
+                    // names, and errors are logged.
                     Application.Current.Dispatcher.BeginInvoke(new Action(async () =>
                     {
                         try
@@ -1076,9 +1076,9 @@ namespace PelleZa
                             await settingsViewModel.LoadServerGroupsAsync();
                             await settingsViewModel.LoadPlayerNamesAsync();
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
-                            // Suppress errors during startup reset
+                            _logger.LogError(ex, "Error loading settings data on Settings tab activation");
                         }
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 }
