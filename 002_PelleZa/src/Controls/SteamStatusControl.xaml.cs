@@ -200,7 +200,9 @@ namespace PelleZa.Controls
             // start wait polling instead of throwing.
             try
             {
-                return System.Diagnostics.Process.GetProcessesByName("steam").Length > 0;
+                var steamProcesses = System.Diagnostics.Process.GetProcessesByName("steam");
+                foreach (var process in steamProcesses) process.Dispose();
+                return steamProcesses.Length > 0;
             }
             catch
             {
@@ -507,6 +509,10 @@ namespace PelleZa.Controls
                     {
                         _logger?.LogWarning(ex, "Error killing Steam process");
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
                 }
 
                 // Wait a moment for Steam to fully shut down
@@ -538,7 +544,7 @@ namespace PelleZa.Controls
                 {
                     FileName = steamPath,
                     UseShellExecute = true
-                });
+                })?.Dispose();
             }
             else
             {
