@@ -622,11 +622,11 @@ internal class MarkdownEditorParser
     private static List<string> ParseTableRow(string line)
     {
         var cells = new List<string>();
-        var parts = line.Split('|');
+        var parts = Regex.Split(line, @"(?<!\\)\|");
         // The first and last split parts are the empty text outside the outer pipes and are
         // skipped; for example, "| a | b |" gives "a" and "b".
         for (int i = 1; i < parts.Length - 1; i++)
-            cells.Add(parts[i].Trim());
+            cells.Add(parts[i].Trim().Replace("\\|", "|"));
         return cells;
     }
     private static List<TextAlignment> ParseTableAlignment(string line)
