@@ -51,8 +51,8 @@ public class A2SProtocol : IDisposable
     private const int DEFAULT_TIMEOUT = 10000; // 10 seconds
 
     /// <summary>
-    /// Host must be an IP address literal, since every request parses it with IPAddress.Parse; a
-    /// host name fails there and is reported as ServerConnectionException.
+    /// Host may be an IP address literal or a host name, which every request resolves to its first
+    /// IPv4 address.
     /// </summary>
     public A2SProtocol(string host, int port)
     {
@@ -63,6 +63,11 @@ public class A2SProtocol : IDisposable
         _udpClient.Client.SendTimeout = DEFAULT_TIMEOUT;
         _udpClient.Client.Blocking = true;
     }
+
+    private async Task<IPAddress> ResolveHostAsync() =>
+        IPAddress.TryParse(_host, out var literal)
+            ? literal
+            : (await Dns.GetHostAddressesAsync(_host).ConfigureAwait(false)).First(a => a.AddressFamily == AddressFamily.InterNetwork);
 
     /// <summary>
     /// Get server info using A2S_INFO query
@@ -114,7 +119,7 @@ public class A2SProtocol : IDisposable
         // arrives on the same local port.
         try
         {
-            var serverAddress = new IPEndPoint(IPAddress.Parse(_host), _port);
+            var serverAddress = new IPEndPoint(await ResolveHostAsync(), _port);
             udpClient.Client.ReceiveTimeout = DEFAULT_TIMEOUT;
             udpClient.Client.SendTimeout = DEFAULT_TIMEOUT;
             udpClient.Connect(serverAddress);
@@ -259,7 +264,7 @@ public class A2SProtocol : IDisposable
         using var tempClient = new UdpClient();
         try
         {
-            var serverAddress = new IPEndPoint(IPAddress.Parse(_host), _port);
+            var serverAddress = new IPEndPoint(await ResolveHostAsync(), _port);
             tempClient.Client.ReceiveTimeout = DEFAULT_TIMEOUT;
             tempClient.Client.SendTimeout = DEFAULT_TIMEOUT;
             // Connect fixes the remote endpoint, so SendAsync needs no address and ReceiveAsync
