@@ -123,6 +123,13 @@ public class SteamServerQueryClientTests(Servers servers) : IClassFixture<Server
     }
 
     [Fact]
+    public async Task Host_name_is_resolved()
+    {
+        using var client = new SteamServerQueryClient("localhost", servers.Sample.Port);
+        Assert.Equal("Stand-in DayZ | Chernarus", (await client.GetDayZServerInfoAsync()).ServerName);
+    }
+
+    [Fact]
     public async Task Server_that_does_not_answer_times_out()
     {
         using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
