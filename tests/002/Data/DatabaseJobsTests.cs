@@ -99,6 +99,7 @@ public sealed class DatabaseJobsTests : IDisposable
         Assert.Equal(SchemaUpgrader.CurrentVersion, await ScalarAsync(root, "PRAGMA user_version;"));
         Assert.Equal(1, await ScalarAsync(root, "SELECT COUNT(*) FROM Servers WHERE Name = 'Old' AND WipeDate IS NULL;"));
         Assert.Equal(1, await ScalarAsync(root, "SELECT COUNT(*) FROM ServerMods;"));
+        Assert.Equal(1, await ScalarAsync(root, "SELECT LoadOrder FROM ServerMods;"));
         Assert.Equal(0, await ScalarAsync(root, "SELECT COUNT(*) FROM AppMeta;"));
         Assert.Equal("Dark", await sp.GetRequiredService<SettingsService>().GetSettingAsync("Theme"));
     }
