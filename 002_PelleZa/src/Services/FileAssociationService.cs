@@ -61,7 +61,7 @@ public class FileAssociationService
                          ?? System.Environment.ProcessPath 
                          ?? AppContext.BaseDirectory;
             
-            if (string.IsNullOrEmpty(exePath))
+            if (string.IsNullOrEmpty(exePath) || Directory.Exists(exePath))
             {
                 throw new InvalidOperationException("Could not determine executable path");
             }
@@ -380,7 +380,12 @@ public class FileAssociationService
                             }
                             
                             // Command to open Welvaren with the .zmb file
-                            var command = $"\"{exePath}\" \"%1\"";
+                            string? entryAssemblyPath = System.Reflection.Assembly.GetEntryAssembly()?.Location;
+                            bool hostedByRuntime = string.Equals(Path.GetFileNameWithoutExtension(exePath), "dotnet", StringComparison.OrdinalIgnoreCase)
+                                && !string.IsNullOrEmpty(entryAssemblyPath);
+                            var command = hostedByRuntime
+                                ? $"\"{exePath}\" \"{entryAssemblyPath}\" \"%1\""
+                                : $"\"{exePath}\" \"%1\"";
                             commandKey.SetValue("", command);
                         }
                     }
