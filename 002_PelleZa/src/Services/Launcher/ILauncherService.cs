@@ -54,7 +54,6 @@ namespace PelleZa.Services.Launcher
 
         /// <summary>
         /// Prepare server mods in parallel with launch process
-        /// Phase 3.3: Mod Management Integration
         /// </summary>
         Task<bool> PrepareServerModsAsync(Server server, CancellationToken cancellationToken = default);
 
