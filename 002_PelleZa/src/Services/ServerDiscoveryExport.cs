@@ -1,6 +1,6 @@
 /*
  * A server of the discovery website's export (/api/v2/discovery/export and its full and update
- * variants; ServerDiscoveryExport in ServerDiscoveryService.2.cs): its details and mods. Times are
+ * variants; ServerDiscoveryExport in ServerDiscoveryModels.cs): its details and mods. Times are
  * Unix milliseconds.
  */
 using System.Collections.Generic;
