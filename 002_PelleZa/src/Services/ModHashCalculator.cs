@@ -28,7 +28,7 @@ public struct ModHashes
 /// </summary>
 public static class ModHashCalculator
 {
-    private static readonly string[] HashishedDirs = ["dta", "addons", "bin"];
+    private static readonly string[] HashedDirectories = ["dta", "addons", "bin"];
     private static readonly ArrayComparer<byte> ByteArrayComparer = new();
     private static int _eboLogCount;
 
@@ -133,7 +133,7 @@ public static class ModHashCalculator
         {
             // Each 20-byte file hash is written as 40 lowercase hex ASCII bytes before the SHA1
             // pass.
-            var encodedHash = Reencode(hash);
+            var encodedHash = ToLowerHexAscii(hash);
             stream.Write(encodedHash, 0, encodedHash.Length);
         }
 
@@ -150,7 +150,7 @@ public static class ModHashCalculator
     {
         // Only the dta, addons and bin subfolders count, and missing ones are skipped. A mod with
         // none of them hashes an empty stream.
-        return HashishedDirs
+        return HashedDirectories
             .Select(dirName => Path.Combine(modDirPath, dirName))
             .Where(dir => Directory.Exists(dir))
             .SelectMany(dir =>
@@ -168,7 +168,7 @@ public static class ModHashCalculator
     private static Stream GetShortHashStream(byte[] fullHash)
     {
         var stream = new MemoryStream();
-        byte[] reencodedHash = Reencode(fullHash);
+        byte[] reencodedHash = ToLowerHexAscii(fullHash);
         // A single length byte goes before the hex text. A 20-byte SHA1 becomes 40 hex bytes, so
         // the byte is 40, and the cast only holds for hashes under 128 bytes.
         stream.WriteByte((byte)reencodedHash.Length);
@@ -180,13 +180,13 @@ public static class ModHashCalculator
     /// <summary>
     /// Re-encodes a hash by converting each byte to two lowercase hex ASCII characters
     /// </summary>
-    private static byte[] Reencode(byte[] hash)
+    private static byte[] ToLowerHexAscii(byte[] hash)
     {
         byte[] reencodedHash = new byte[hash.Length * 2];
         for (int i = 0; i < hash.Length; i++)
         {
-            reencodedHash[2 * i] = Rebyte(hash[i] >> 4);
-            reencodedHash[(2 * i) + 1] = Rebyte(hash[i] & 0b1111);
+            reencodedHash[2 * i] = HexDigit(hash[i] >> 4);
+            reencodedHash[(2 * i) + 1] = HexDigit(hash[i] & 0b1111);
         }
 
         return reencodedHash;
@@ -195,10 +195,10 @@ public static class ModHashCalculator
     /// <summary>
     /// Converts a 4-bit value to an ASCII byte ('0'-'9' or 'a'-'f')
     /// </summary>
-    private static byte Rebyte(int hi)
+    private static byte HexDigit(int nibble)
     {
         // For example, 3 maps to '3' (0x33) and 11 maps to 'a' - 10 + 11, which is 'b'.
-        return (byte)((hi < 10 ? '0' : 'a' - 10) + hi);
+        return (byte)((nibble < 10 ? '0' : 'a' - 10) + nibble);
     }
 
     /// <summary>
