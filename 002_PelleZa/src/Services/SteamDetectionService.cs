@@ -104,7 +104,7 @@ public class SteamDetectionService
 
             foreach (var root in libraryRoots)
             {
-                var commonPlaths = new[]
+                var commonPaths = new[]
                 {
                     Path.Combine(root, "steamapps", "common", "DayZ"),
                     Path.Combine(root, "steamapps", "common", "DayZ Experimental"),
@@ -113,7 +113,7 @@ public class SteamDetectionService
 
                 // Folder order sets priority: the main game folder wins over Experimental and
                 // Server when more than one is installed.
-                foreach (var gamePath in commonPlaths)
+                foreach (var gamePath in commonPaths)
                 {
                     if (!Directory.Exists(gamePath))
                         continue;
@@ -232,14 +232,14 @@ public class SteamDetectionService
 
             foreach (var root in libraryRoots)
             {
-                var commonPlaths = new[]
+                var commonPaths = new[]
                 {
                     Path.Combine(root, "steamapps", "common", "DayZ"),
                     Path.Combine(root, "steamapps", "common", "DayZ Experimental"),
                     Path.Combine(root, "steamapps", "common", "DayZ Server")
                 };
 
-                foreach (var gamePath in commonPlaths)
+                foreach (var gamePath in commonPaths)
                 {
                     if (!Directory.Exists(gamePath))
                         continue;
