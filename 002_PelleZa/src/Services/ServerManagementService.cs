@@ -252,12 +252,11 @@ namespace PelleZa.Services
                         {
                             if (mod.WorkshopId != 0ul) // Only add if we have valid data
                             {
-                                var modHashInt = mod.ModHash;
                                 newServer.ServerMods.Add(new ServerMod
                                 {
                                     WorkshopId = (long)mod.WorkshopId,
                                     Name = mod.Name,
-                                    ModHash = modHashInt,
+                                    ModHash = mod.ModHash,
                                     LoadOrder = loadOrder++,
                                     CreatedAt = now,
                                     UpdatedAt = now,
@@ -520,7 +519,7 @@ namespace PelleZa.Services
                         {
                             if (mod.WorkshopId != 0ul) // Only add if we have valid data
                             {
-                                var modHashUint = mod.ModHash;
+                                var modHash = mod.ModHash;
 
                                 // Let the exception service drop hash/file exceptions for this
                                 // workshop ID that no longer match the server's current hash.
@@ -533,7 +532,7 @@ namespace PelleZa.Services
                                     try
                                     {
                                         await _hashExceptionService
-                                            .ClearExceptionsForServerHashChangeAsync(server.Id, (long)mod.WorkshopId, modHashUint);
+                                            .ClearExceptionsForServerHashChangeAsync(server.Id, (long)mod.WorkshopId, modHash);
                                     }
                                     catch (Exception ex)
                                     {
@@ -545,7 +544,7 @@ namespace PelleZa.Services
                                 {
                                     WorkshopId = (long)mod.WorkshopId,
                                     Name = mod.Name,
-                                    ModHash = modHashUint,
+                                    ModHash = modHash,
                                     LoadOrder = loadOrder++,
                                     CreatedAt = DateTime.UtcNow,
                                     UpdatedAt = DateTime.UtcNow,
@@ -1262,13 +1261,13 @@ namespace PelleZa.Services
                     // Also reached when the server no longer exists, which counts as success.
                     break; // Success, exit retry loop
                 }
-                catch (DbUpdateConcurrencyException dbcex)
+                catch (DbUpdateConcurrencyException ex)
                 {
                     retryCount++;
-                    _logger.LogWarning(dbcex, "Concurrency conflict updating ping for server ID {ServerId}, retry {RetryCount}/{MaxRetries}", serverId, retryCount, maxRetries);
+                    _logger.LogWarning(ex, "Concurrency conflict updating ping for server ID {ServerId}, retry {RetryCount}/{MaxRetries}", serverId, retryCount, maxRetries);
                     if (retryCount >= maxRetries)
                     {
-                        _logger.LogError(dbcex, "Failed to update ping for server ID {ServerId} after {MaxRetries} retries", serverId, maxRetries);
+                        _logger.LogError(ex, "Failed to update ping for server ID {ServerId} after {MaxRetries} retries", serverId, maxRetries);
                         throw;
                     }
                     // The wait grows linearly: 100 ms after the first conflict, 200 ms after the
@@ -1364,13 +1363,13 @@ namespace PelleZa.Services
                     }).ConfigureAwait(false);
                     break; // Success, exit retry loop
                 }
-                catch (DbUpdateConcurrencyException dbcex)
+                catch (DbUpdateConcurrencyException ex)
                 {
                     retryCount++;
-                    _logger.LogWarning(dbcex, "Concurrency conflict updating A2S data for server ID {ServerId}, retry {RetryCount}/{MaxRetries}", serverId, retryCount, maxRetries);
+                    _logger.LogWarning(ex, "Concurrency conflict updating A2S data for server ID {ServerId}, retry {RetryCount}/{MaxRetries}", serverId, retryCount, maxRetries);
                     if (retryCount >= maxRetries)
                     {
-                        _logger.LogError(dbcex, "Failed to update A2S data for server ID {ServerId} after {MaxRetries} retries", serverId, maxRetries);
+                        _logger.LogError(ex, "Failed to update A2S data for server ID {ServerId} after {MaxRetries} retries", serverId, maxRetries);
                         throw;
                     }
                     await Task.Delay(TimeSpan.FromMilliseconds(100 * retryCount)).ConfigureAwait(false);
