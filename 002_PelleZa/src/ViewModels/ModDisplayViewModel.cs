@@ -996,10 +996,10 @@ public class ModDisplayViewModel : INotifyPropertyChanged
             // Setting this environment variable to exactly "1" skips the watcher; the debounce
             // timer above is still created, _workshopWatcher stays null, and each later load
             // repeats this check.
-            const string bisectEnv = "WELVAREN_NO_WORKSHOP_WATCH";
-            if (Environment.GetEnvironmentVariable(bisectEnv) == "1")
+            const string disableWatcherEnvVar = "WELVAREN_NO_WORKSHOP_WATCH";
+            if (Environment.GetEnvironmentVariable(disableWatcherEnvVar) == "1")
             {
-                _logger.LogWarning("Workshop folder watcher DISABLED by " + bisectEnv + "=1");
+                _logger.LogWarning("Workshop folder watcher DISABLED by " + disableWatcherEnvVar + "=1");
                 return;
             }
 
@@ -1220,7 +1220,6 @@ public class ModDisplayViewModel : INotifyPropertyChanged
             IsLoading = true;
 
             StatusMessage = Localize("Status_ModDisplay_ValidatingAll", "Validating all mods...");
-            var modCount = Mods.Count;
 
             // Every row, including ones in uninstall or download states, is marked Validating; the
             // categorization in the LoadModsAsync that follows sets the final statuses.
