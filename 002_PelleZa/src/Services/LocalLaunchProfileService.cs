@@ -198,14 +198,14 @@ public class LocalLaunchProfileService
                     // something differs. A null ServerGroupId maps to group 1, here and in
                     // GetOrCreateLocalLaunchServerAsync, so a profile with no group matches a
                     // server in group 1.
-                    var needsPoke =
+                    var needsServerUpdate =
                         server.Name != expectedServerName ||
                         server.DayZVersionType != profile.DayZVersionType ||
                         server.GroupId != (profile.ServerGroupId ?? 1) ||
                         server.FixModsBehaviorOverride != profile.FixModsBehaviorOverride ||
                         server.AutoLaunchAfterFix != profile.AutoLaunchAfterFix;
 
-                    if (needsPoke)
+                    if (needsServerUpdate)
                     {
                         // Only the name, version type, group and fix-mods settings are mirrored.
                         // The server's address, ports and online state stay as they are.
