@@ -106,34 +106,34 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
 
                     // Fractional or out-of-range numbers fail TryGetInt64, so a bad camelCase
                     // value falls through to the PascalCase key, then to no id at all.
-                    if (modElement.TryGetProperty("workshopId", out var wsIdProp) && wsIdProp.ValueKind == JsonValueKind.Number && wsIdProp.TryGetInt64(out var wsId))
+                    if (modElement.TryGetProperty("workshopId", out var wsIdCamel) && wsIdCamel.ValueKind == JsonValueKind.Number && wsIdCamel.TryGetInt64(out var wsId))
                         workshopId = wsId;
-                    else if (modElement.TryGetProperty("WorkshopId", out var wsIdProp2) && wsIdProp2.ValueKind == JsonValueKind.Number && wsIdProp2.TryGetInt64(out var wsId2))
+                    else if (modElement.TryGetProperty("WorkshopId", out var wsIdPascal) && wsIdPascal.ValueKind == JsonValueKind.Number && wsIdPascal.TryGetInt64(out var wsId2))
                         workshopId = wsId2;
 
-                    if (modElement.TryGetProperty("isBase", out var isBaseProp) && isBaseProp.ValueKind is JsonValueKind.True or JsonValueKind.False)
-                        isBase = isBaseProp.GetBoolean();
-                    else if (modElement.TryGetProperty("IsBase", out var isBaseProp2) && isBaseProp2.ValueKind is JsonValueKind.True or JsonValueKind.False)
-                        isBase = isBaseProp2.GetBoolean();
+                    if (modElement.TryGetProperty("isBase", out var isBaseCamel) && isBaseCamel.ValueKind is JsonValueKind.True or JsonValueKind.False)
+                        isBase = isBaseCamel.GetBoolean();
+                    else if (modElement.TryGetProperty("IsBase", out var isBasePascal) && isBasePascal.ValueKind is JsonValueKind.True or JsonValueKind.False)
+                        isBase = isBasePascal.GetBoolean();
 
                     // GetInt32 throws FormatException for numbers that don't fit an Int32, such as
                     // 1.5 or 3000000000. That exception ends the whole parse.
-                    if (modElement.TryGetProperty("sortOrder", out var sortOrderProp) && sortOrderProp.ValueKind == JsonValueKind.Number)
-                        sortOrder = sortOrderProp.GetInt32();
-                    else if (modElement.TryGetProperty("SortOrder", out var sortOrderProp2) && sortOrderProp2.ValueKind == JsonValueKind.Number)
-                        sortOrder = sortOrderProp2.GetInt32();
+                    if (modElement.TryGetProperty("sortOrder", out var sortOrderCamel) && sortOrderCamel.ValueKind == JsonValueKind.Number)
+                        sortOrder = sortOrderCamel.GetInt32();
+                    else if (modElement.TryGetProperty("SortOrder", out var sortOrderPascal) && sortOrderPascal.ValueKind == JsonValueKind.Number)
+                        sortOrder = sortOrderPascal.GetInt32();
 
                     string? localModPath        = null;
                     string? localModDisplayName = null;
-                    if (modElement.TryGetProperty("localModPath", out var localPathProp) && localPathProp.ValueKind == JsonValueKind.String)
-                        localModPath = localPathProp.GetString();
-                    else if (modElement.TryGetProperty("LocalModPath", out var localPathProp2) && localPathProp2.ValueKind == JsonValueKind.String)
-                        localModPath = localPathProp2.GetString();
+                    if (modElement.TryGetProperty("localModPath", out var localPathCamel) && localPathCamel.ValueKind == JsonValueKind.String)
+                        localModPath = localPathCamel.GetString();
+                    else if (modElement.TryGetProperty("LocalModPath", out var localPathPascal) && localPathPascal.ValueKind == JsonValueKind.String)
+                        localModPath = localPathPascal.GetString();
 
-                    if (modElement.TryGetProperty("localModDisplayName", out var localNameProp) && localNameProp.ValueKind == JsonValueKind.String)
-                        localModDisplayName = localNameProp.GetString();
-                    else if (modElement.TryGetProperty("LocalModDisplayName", out var localNameProp2) && localNameProp2.ValueKind == JsonValueKind.String)
-                        localModDisplayName = localNameProp2.GetString();
+                    if (modElement.TryGetProperty("localModDisplayName", out var localNameCamel) && localNameCamel.ValueKind == JsonValueKind.String)
+                        localModDisplayName = localNameCamel.GetString();
+                    else if (modElement.TryGetProperty("LocalModDisplayName", out var localNamePascal) && localNamePascal.ValueKind == JsonValueKind.String)
+                        localModDisplayName = localNamePascal.GetString();
 
                     // A local path wins over a workshop id. Such a mod is stored with WorkshopId 0
                     // and its display name. A mod with neither a path nor a positive id, for
@@ -183,32 +183,32 @@ public class OfflineProfileImporter : IProfileImporter<LocalLaunchProfile>
                                 var isBase       = true;
                                 var sortOrder    = 0;
 
-                                if (modElement.TryGetProperty("workshopId", out var wsIdProp) && wsIdProp.ValueKind == JsonValueKind.Number && wsIdProp.TryGetInt64(out var wsId))
+                                if (modElement.TryGetProperty("workshopId", out var wsIdCamel) && wsIdCamel.ValueKind == JsonValueKind.Number && wsIdCamel.TryGetInt64(out var wsId))
                                     workshopId = wsId;
-                                else if (modElement.TryGetProperty("WorkshopId", out var wsIdProp2) && wsIdProp2.ValueKind == JsonValueKind.Number && wsIdProp2.TryGetInt64(out var wsId2))
+                                else if (modElement.TryGetProperty("WorkshopId", out var wsIdPascal) && wsIdPascal.ValueKind == JsonValueKind.Number && wsIdPascal.TryGetInt64(out var wsId2))
                                     workshopId = wsId2;
 
-                                if (modElement.TryGetProperty("isBase", out var isBaseProp) && isBaseProp.ValueKind is JsonValueKind.True or JsonValueKind.False)
-                                    isBase = isBaseProp.GetBoolean();
-                                else if (modElement.TryGetProperty("IsBase", out var isBaseProp2) && isBaseProp2.ValueKind is JsonValueKind.True or JsonValueKind.False)
-                                    isBase = isBaseProp2.GetBoolean();
+                                if (modElement.TryGetProperty("isBase", out var isBaseCamel) && isBaseCamel.ValueKind is JsonValueKind.True or JsonValueKind.False)
+                                    isBase = isBaseCamel.GetBoolean();
+                                else if (modElement.TryGetProperty("IsBase", out var isBasePascal) && isBasePascal.ValueKind is JsonValueKind.True or JsonValueKind.False)
+                                    isBase = isBasePascal.GetBoolean();
 
-                                if (modElement.TryGetProperty("sortOrder", out var sortOrderProp) && sortOrderProp.ValueKind == JsonValueKind.Number)
-                                    sortOrder = sortOrderProp.GetInt32();
-                                else if (modElement.TryGetProperty("SortOrder", out var sortOrderProp2) && sortOrderProp2.ValueKind == JsonValueKind.Number)
-                                    sortOrder = sortOrderProp2.GetInt32();
+                                if (modElement.TryGetProperty("sortOrder", out var sortOrderCamel) && sortOrderCamel.ValueKind == JsonValueKind.Number)
+                                    sortOrder = sortOrderCamel.GetInt32();
+                                else if (modElement.TryGetProperty("SortOrder", out var sortOrderPascal) && sortOrderPascal.ValueKind == JsonValueKind.Number)
+                                    sortOrder = sortOrderPascal.GetInt32();
 
                                 string? localModPath        = null;
                                 string? localModDisplayName = null;
-                                if (modElement.TryGetProperty("localModPath", out var localPathProp))
-                                    localModPath = localPathProp.GetString();
-                                else if (modElement.TryGetProperty("LocalModPath", out var localPathProp2))
-                                    localModPath = localPathProp2.GetString();
+                                if (modElement.TryGetProperty("localModPath", out var localPathCamel))
+                                    localModPath = localPathCamel.GetString();
+                                else if (modElement.TryGetProperty("LocalModPath", out var localPathPascal))
+                                    localModPath = localPathPascal.GetString();
 
-                                if (modElement.TryGetProperty("localModDisplayName", out var localNameProp))
-                                    localModDisplayName = localNameProp.GetString();
-                                else if (modElement.TryGetProperty("LocalModDisplayName", out var localNameProp2))
-                                    localModDisplayName = localNameProp2.GetString();
+                                if (modElement.TryGetProperty("localModDisplayName", out var localNameCamel))
+                                    localModDisplayName = localNameCamel.GetString();
+                                else if (modElement.TryGetProperty("LocalModDisplayName", out var localNamePascal))
+                                    localModDisplayName = localNamePascal.GetString();
 
                                 if (!string.IsNullOrEmpty(localModPath))
                                     childMods.Add((0L, isBase, sortOrder, localModPath, localModDisplayName));
