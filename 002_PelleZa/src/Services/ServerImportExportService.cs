@@ -256,8 +256,8 @@ public class ServerImportExportService
             GamePort = GetInt(serverData, "gamePort", "GamePort") ?? 2302,
             QueryPort = GetInt(serverData, "queryPort", "QueryPort") ?? 2303,
             Password = !string.IsNullOrEmpty(password) ? DecodePassword(password) : null,
-            DayZVersionType = Enum.TryParse<DayZVersionType>(dayZVersionTypeString, true, out var dvt) 
-                ? dvt 
+            DayZVersionType = Enum.TryParse<DayZVersionType>(dayZVersionTypeString, true, out var versionType) 
+                ? versionType 
                 : default,
             WebsiteUrl = GetString(serverData, "websiteUrl", "WebsiteUrl"),
             DiscordInvite = GetString(serverData, "discordInvite", "DiscordInvite"),
@@ -275,20 +275,20 @@ public class ServerImportExportService
         // The camelCase name wins when both spellings exist. A property of the wrong kind, such as
         // a number under name, counts as absent, and the PascalCase name is tried next. Lookups
         // are case-sensitive, so other spellings are not found.
-        if (element.TryGetProperty(camelCase, out var prop) && prop.ValueKind == JsonValueKind.String)
-            return prop.GetString();
-        if (element.TryGetProperty(pascalCase, out var prop2) && prop2.ValueKind == JsonValueKind.String)
-            return prop2.GetString();
+        if (element.TryGetProperty(camelCase, out var camelValue) && camelValue.ValueKind == JsonValueKind.String)
+            return camelValue.GetString();
+        if (element.TryGetProperty(pascalCase, out var pascalValue) && pascalValue.ValueKind == JsonValueKind.String)
+            return pascalValue.GetString();
         return null;
     }
 
     private static int? GetInt(JsonElement element, string camelCase, string pascalCase)
     {
         // Only JSON numbers are read, so a quoted "2302" counts as absent.
-        if (element.TryGetProperty(camelCase, out var prop) && prop.ValueKind == JsonValueKind.Number)
-            return prop.GetInt32();
-        if (element.TryGetProperty(pascalCase, out var prop2) && prop2.ValueKind == JsonValueKind.Number)
-            return prop2.GetInt32();
+        if (element.TryGetProperty(camelCase, out var camelValue) && camelValue.ValueKind == JsonValueKind.Number)
+            return camelValue.GetInt32();
+        if (element.TryGetProperty(pascalCase, out var pascalValue) && pascalValue.ValueKind == JsonValueKind.Number)
+            return pascalValue.GetInt32();
         return null;
     }
 
