@@ -106,7 +106,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
             catch (Exception ex)
             {
                 // Log error but don't fail - this is just for UI updates
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to update theme UI after theme change");
+                _logger.LogError(ex, "Failed to update theme UI after theme change");
             }
         });
     }
@@ -197,7 +197,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to initialize preferences view model");
+            _logger.LogError(ex, "Failed to initialize preferences view model");
         }
     }
 
@@ -282,7 +282,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
                         var hasTranslations = await HasLanguageTranslationsAsync(value.Name);
                         if (!hasTranslations)
                         {
-                            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, "Selected language {Language} does not have translations", value.Name);
+                            _logger.LogWarning("Selected language {Language} does not have translations", value.Name);
                             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                             {
                                 DialogHelper.ShowMessage(
@@ -724,7 +724,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to apply language and locale");
+            _logger.LogError(ex, "Failed to apply language and locale");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToApplySettings"), ex.Message) : $"Failed to apply settings: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -743,12 +743,12 @@ public class PreferencesViewModel : INotifyPropertyChanged
             {
                 systemLanguage = CultureInfo.CurrentUICulture.Name;
             }
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation((Microsoft.Extensions.Logging.ILogger)_logger, "Detected system language: {Language}", systemLanguage);
+            _logger.LogInformation("Detected system language: {Language}", systemLanguage);
             return systemLanguage;
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to detect system language, using CurrentUICulture");
+            _logger.LogWarning(ex, "Failed to detect system language, using CurrentUICulture");
             return CultureInfo.CurrentUICulture.Name;
         }
     }
@@ -855,7 +855,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to export translation");
+            _logger.LogError(ex, "Failed to export translation");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToExportTranslation"), ex.Message) : $"Failed to export translation: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -923,7 +923,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to import translation");
+            _logger.LogError(ex, "Failed to import translation");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_TranslationImportFailed"), ex.Message) : $"Failed to import translation: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -960,7 +960,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to open language editor");
+            _logger.LogError(ex, "Failed to open language editor");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToOpenLanguageEditor"), ex.Message) : $"Failed to open language editor: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -987,7 +987,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to apply theme");
+            _logger.LogError(ex, "Failed to apply theme");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToApplyTheme"), ex.Message) : $"Failed to apply theme: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -1024,7 +1024,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to export theme");
+            _logger.LogError(ex, "Failed to export theme");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToExportTheme"), ex.Message) : $"Failed to export theme: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -1055,7 +1055,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to create theme");
+            _logger.LogError(ex, "Failed to create theme");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToCreateTheme"), ex.Message) : $"Failed to create theme: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -1115,7 +1115,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to delete theme");
+            _logger.LogError(ex, "Failed to delete theme");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToDeleteTheme"), ex.Message) : $"Failed to delete theme: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -1182,7 +1182,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to delete translation");
+            _logger.LogError(ex, "Failed to delete translation");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToDeleteTranslation"), ex.Message) : $"Failed to delete translation: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -1234,7 +1234,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to edit theme");
+            _logger.LogError(ex, "Failed to edit theme");
             DialogHelper.ShowMessage($"Failed to edit theme: {ex.Message}", "Error",
                 System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
@@ -1295,7 +1295,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to import theme");
+            _logger.LogError(ex, "Failed to import theme");
             DialogHelper.ShowMessage(_localizationService != null ? string.Format(_localizationService.GetString("Message_FailedToImportTheme"), ex.Message) : $"Failed to import theme: {ex.Message}", "Common_Message_Error_Title", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
@@ -1321,7 +1321,7 @@ public class PreferencesViewModel : INotifyPropertyChanged
         }
         catch (Exception ex)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning((Microsoft.Extensions.Logging.ILogger)_logger, ex, "Failed to update format previews");
+            _logger.LogWarning(ex, "Failed to update format previews");
         }
     }
 
@@ -1388,14 +1388,14 @@ public class PreferencesViewModel : INotifyPropertyChanged
                     if (translations.Count > 0) sources.Add($"DB({translations.Count})");
                     if (hasResxTranslations) sources.Add("RESX");
                     if (hasJsonTranslation) sources.Add("JSON");
-                    LoggerExtensions.LogInformation((ILogger)_logger, 
+                    _logger.LogInformation(
                         "✅ Language {Language} ({DisplayName}) has translations: {Sources}", 
                         language.Name, language.DisplayName, string.Join(", ", sources));
                 }
                 else
                 {
                     excludedLanguages.Add($"{language.Name} ({language.DisplayName})");
-                    LoggerExtensions.LogWarning((ILogger)_logger, 
+                    _logger.LogWarning(
                         "❌ Excluding language {Language} ({DisplayName}) - no translations found in DB, RESX, or JSON", 
                         language.Name, language.DisplayName);
                 }
@@ -1404,18 +1404,18 @@ public class PreferencesViewModel : INotifyPropertyChanged
             {
                 // If we can't check, exclude it to be safe
                 excludedLanguages.Add($"{language.Name} ({language.DisplayName})");
-                LoggerExtensions.LogError((ILogger)_logger, ex, 
+                _logger.LogError(ex, 
                     "❌ Failed to check translations for language {Language}, excluding it", language.Name);
             }
         }
         
-        LoggerExtensions.LogInformation((ILogger)_logger, 
+        _logger.LogInformation(
             "Language filtering complete: {Included} languages with translations, {Excluded} excluded", 
             languagesWithTranslations.Count, excludedLanguages.Count);
         
         if (excludedLanguages.Count > 0)
         {
-            LoggerExtensions.LogWarning((ILogger)_logger, 
+            _logger.LogWarning(
                 "Excluded languages (no translations): {Excluded}", 
                 string.Join(", ", excludedLanguages));
         }
