@@ -1553,7 +1553,7 @@ namespace PelleZa.ViewModels
                                 }
 
                                 serverDto.ServerVersion = serverData.Version;
-                                serverDto.QueryLatencyMs = (int)serverData.QueryLatencyMs;
+                                serverDto.QueryLatencyMs = serverData.QueryLatencyMs;
                                 serverDto.IsOnline = isOnline;
                                 var pingHalfSeconds = (double)serverData.QueryLatencyMs / 1000.0;
                                 // LastSeen is the result's timestamp minus half the query latency.
@@ -2096,7 +2096,7 @@ namespace PelleZa.ViewModels
                         var customSteamworksService = _serviceProvider.GetRequiredService<CustomSteamworksService>();
                         var steamAccountService = _serviceProvider.GetRequiredService<SteamAccountService>();
                         SteamAccount? currentSteamAccount = null;
-                        var steamId = (ulong)(await customSteamworksService.InitializeAsync() ? customSteamworksService.GetCurrentUserSteamID64() : 0);
+                        var steamId = await customSteamworksService.InitializeAsync() ? customSteamworksService.GetCurrentUserSteamID64() : 0;
                         if (steamId > 0)
                         {
                             currentSteamAccount = await steamAccountService.GetSteamAccountBySteamIdAsync(steamId);
@@ -2932,7 +2932,7 @@ namespace PelleZa.ViewModels
                                 serverDto.MapName = e.ServerData.Map;
                                 serverDto.ServerVersion = e.ServerData.Version;
                                 
-                                serverDto.QueryLatencyMs = (int)e.ServerData.QueryLatencyMs;
+                                serverDto.QueryLatencyMs = e.ServerData.QueryLatencyMs;
 
                                 var isOnline = string.IsNullOrEmpty(e.ServerData.Error);
                                 if (isOnline)
@@ -2998,7 +2998,7 @@ namespace PelleZa.ViewModels
                                 SelectedServer.MapName = e.ServerData.Map;
                                 SelectedServer.ServerVersion = e.ServerData.Version;
                                 
-                                SelectedServer.QueryLatencyMs = (int)e.ServerData.QueryLatencyMs;
+                                SelectedServer.QueryLatencyMs = e.ServerData.QueryLatencyMs;
 
                                 var isOnline = string.IsNullOrEmpty(e.ServerData.Error);
                                 if (isOnline)
@@ -3218,7 +3218,7 @@ namespace PelleZa.ViewModels
                 var steamDetectionService = _serviceProvider.GetRequiredService<SteamDetectionService>();
 
                 // A failed initialization gives 0, which selects the cached-account path below.
-                var steamId = (ulong)(await customSteamworksService.InitializeAsync() ? customSteamworksService.GetCurrentUserSteamID64() : 0);
+                var steamId = await customSteamworksService.InitializeAsync() ? customSteamworksService.GetCurrentUserSteamID64() : 0;
                 
                 SteamAccount? currentSteamAccount;
                 
