@@ -338,8 +338,8 @@ public sealed class SteamHelperClient : IDisposable
             return null;
 
         bool downloading = reply["downloading"]?.GetValue<bool>() ?? false;
-        ulong downloaded = (ulong)(reply["bytesDownloaded"]?.GetValue<ulong>() ?? 0);
-        ulong total = (ulong)(reply["bytesTotal"]?.GetValue<ulong>() ?? 0);
+        ulong downloaded = reply["bytesDownloaded"]?.GetValue<ulong>() ?? 0;
+        ulong total = reply["bytesTotal"]?.GetValue<ulong>() ?? 0;
         return (downloading, downloaded, total);
     }
 
@@ -433,7 +433,7 @@ public sealed class SteamHelperClient : IDisposable
         if (string.IsNullOrEmpty(folder))
             return null;
 
-        return (folder, (ulong)(reply["sizeOnDisk"]?.GetValue<ulong>() ?? 0));
+        return (folder, reply["sizeOnDisk"]?.GetValue<ulong>() ?? 0);
     }
 
     /// <summary>Subscribes to a workshop item; Steam keeps it updated.</summary>
