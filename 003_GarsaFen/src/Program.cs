@@ -1489,7 +1489,7 @@ static class Program
         string command = request["cmd"]?.GetValue<string>() ?? "";
         // id must be a JSON number that fits a ulong. A missing id means 0, while a string or
         // negative value throws.
-        ulong id = (ulong)(request["id"]?.GetValue<ulong>() ?? 0UL);
+        ulong id = request["id"]?.GetValue<ulong>() ?? 0UL;
 
         // A session whose Steam has gone away is dead; drop it so the next
         // command can start a fresh one.
@@ -1761,7 +1761,7 @@ static class Program
                 JsonArray? wanted = request["appIds"]?.AsArray();
                 foreach (JsonNode? node in wanted ?? new JsonArray())
                 {
-                    uint appOwnId = node == null ? 0 : (uint)node.GetValue<uint>();
+                    uint appOwnId = node == null ? 0 : node.GetValue<uint>();
                     if (appOwnId == 0)
                     {
                         continue;
