@@ -280,10 +280,9 @@ public class ServerDiscoveryService
         _logger.LogDebug("Steam API response: {Response}", jsonContent);
                 
         // Parse JSON response
-        var jsonText = jsonContent;
         // Property names match ignoring case. A missing response or servers object yields an empty
         // list instead of null, so callers can iterate without checks.
-        var result = JsonSerializer.Deserialize<SteamServersResponse>(jsonText, new JsonSerializerOptions
+        var result = JsonSerializer.Deserialize<SteamServersResponse>(jsonContent, new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true
         });
@@ -354,7 +353,7 @@ public class ServerDiscoveryService
             Version = version,
             Players = server.Players,
             MaxPlayers = server.MaxPlayers,
-            SteamId = ulong.TryParse(server.SteamId, out var id) ? (ulong)id : 0,
+            SteamId = ulong.TryParse(server.SteamId, out var id) ? id : 0,
             AppId = server.AppId,
             Map = server.Map,
             IsPasswordProtected = false, // Steam API doesn't provide password info
