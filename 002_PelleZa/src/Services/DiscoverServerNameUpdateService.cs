@@ -189,10 +189,9 @@ namespace PelleZa.Services
                     }
 
                     // Queue server update
-                    var serverToUpdate = server;
                     // Started without awaiting so queries overlap; the task now owns the slot
                     // taken above and releases it when done.
-                    var task = UpdateSingleServerNameAsync(serverToUpdate);
+                    var task = UpdateSingleServerNameAsync(server);
                     updateTasks.Add(task);
 
                     // Small delay between starting new updates (don't block waiting for all)
