@@ -342,9 +342,7 @@ namespace PelleZa.Services
             string modFolder = modName.StartsWith("@", StringComparison.Ordinal) ? modName : "@" + modName;
             // The name gets an @ prefix only when it lacks one, so "PelleZa" and "@PelleZa" both
             // map to <install>/@PelleZa. The path is built without checking that it exists.
-            string modPath = Path.Combine(dayZPath, modFolder);
-
-            return modPath;
+            return Path.Combine(dayZPath, modFolder);
         }
 
         /// <summary>
@@ -502,7 +500,7 @@ namespace PelleZa.Services
         {
             return versionType switch
             {
-                DayZVersionType.Retail        => 221100,
+                DayZVersionType.Retail        => DayZRetailInstallAppId,
                 DayZVersionType.Experimental  => 221100,
                 DayZVersionType.Internal      => 221100,
                 _ => throw new ArgumentException($"Unsupported DayZ version type: {versionType}", nameof(versionType))
