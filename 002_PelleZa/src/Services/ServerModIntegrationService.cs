@@ -260,12 +260,11 @@ public class ServerModIntegrationService
             {
                 // SelectMany over the matched server returns its ServerMods rows, so an unknown
                 // serverId just yields an empty list.
-                var mods = await db.Servers
+                return await db.Servers
                     .Where(s => s.Id == serverId)
                     .SelectMany(s => s.ServerMods)
                     .AsNoTracking()
                     .ToListAsync().ConfigureAwait(false);
-                return mods;
             });
 
             // A server with no mods returns early and skips the workshop and installed-mod
