@@ -190,7 +190,6 @@ namespace PelleZa.Shared.Application.State
 		{
 			await UpdateStateAsync(state =>
 			{
-				var previousServer = state.SelectedServer;
 				state.SelectedServer = server;
 
 				if (server != null)
