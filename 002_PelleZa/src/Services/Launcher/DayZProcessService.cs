@@ -307,7 +307,7 @@ public class DayZProcessService
         {
             2 or 3 => "the DayZ executable could not be found - verify the DayZ install path in Welvaren",
             5 => "Windows denied access to the DayZ executable - antivirus or permissions are blocking it",
-            740 => "DayZ is set to always run as administrator and the elevation prompt could not be shown - untick 'Run this program as an administrator' in the DayZ executable's Properties, Compatibility tab",
+            ElevationRequired => "DayZ is set to always run as administrator and the elevation prompt could not be shown - untick 'Run this program as an administrator' in the DayZ executable's Properties, Compatibility tab",
             1223 => "the Windows elevation prompt was cancelled",
             206 => "the launch command line was too long for Windows",
             _ => "Windows refused to start the DayZ process",
