@@ -74,7 +74,7 @@ public class ChannelConfigService
         }
 
         var trimmed = token.Trim();
-        if (!IsValidToken(trimmed, out var error))
+        if (!IsValidToken(trimmed, out _))
         {
             _logger.LogWarning("Rejected invalid channel token");
             return;
