@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
-"""Stand-in for a DayZ game server's A2S query port, which can't be had here (queried by 001
-SteamServerQuery, its example and 002 PelleZa).
+"""Stand-in for a DayZ game server's A2S query port, which can't be had here (queried by
+SteamServerQuery, its example and PelleZa).
 
 usage: a2s_server.py SERVER_JSON [PORT]
   Listens on UDP 127.0.0.1:PORT (none: 27016; 0: a free port) and prints the port as its first

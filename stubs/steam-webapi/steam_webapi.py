@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for Steam's Web API server list (IGameServersService/GetServerList), which can't be
-had here (asked by 002 PelleZa's ServerDiscoveryService when a server is added by address).
+had here (asked by PelleZa's ServerDiscoveryService when a server is added by address).
 
 usage: steam_webapi.py SERVERS_JSON [PORT]
   Listens on HTTP 127.0.0.1:PORT (none or 0: a free port) and prints the port as its first line.

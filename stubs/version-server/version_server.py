@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
-"""Stand-in for the Welvaren version server, which can't be had here (used by 004 QuasaNex's
-UpdaterService and 002 PelleZa's UpdateCheckerService; point them at it with the environment
+"""Stand-in for the Welvaren version server, which can't be had here (used by QuasaNex's
+UpdaterService and PelleZa's UpdateCheckerService; point them at it with the environment
 variable UpdateCheck__ApiBaseUrl=http://127.0.0.1:<port>).
 
 usage: version_server.py RELEASES_JSON [PORT]

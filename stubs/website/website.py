@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the discovery website, which can't be had here (asked by 002 PelleZa's
+"""Stand-in for the discovery website, which can't be had here (asked by PelleZa's
 WebsiteServerDiscoveryService for the Discover tab). It keeps listings, their mods and editors,
 groups, shared lists, the blacklist and reports in memory, starting from a JSON file.
 

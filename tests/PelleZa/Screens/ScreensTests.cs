@@ -17,7 +17,7 @@ namespace Tests.PelleZa.Screens;
 /// <summary>
 /// The view models under the settings tab and the activity status bar. The settings view model
 /// runs over a temp SQLite database registered as AddDatabaseModule registers it (see
-/// tests/002/Data); the status bar over a mod-fix session whose downloader and mod check are fakes.
+/// tests/PelleZa/Data); the status bar over a mod-fix session whose downloader and mod check are fakes.
 /// </summary>
 public sealed class ScreensTests : IDisposable
 {
