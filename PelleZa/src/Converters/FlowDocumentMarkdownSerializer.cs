@@ -2,10 +2,10 @@
  * Walks a FlowDocument's top-level blocks and turns each one into Markdown. Paragraphs are chosen
  * by their string Tag (hr, codeblock, blockquote, heading) or else written as plain paragraphs.
  * Lists recurse to handle nesting, and tables become pipe tables. Inline content goes through
- * SerializeInlines, which maps runs to escaped text with emphasis markers and images to image
- * syntax, and flattens spans and hyperlinks. Code blocks and table cells take a separate
- * plain-text path that skips escaping and styling. Each block returns its own trailing blank line,
- * so Serialize only joins the pieces and trims the end.
+ * SerializeInlines, which maps runs to escaped text with emphasis markers, images to image
+ * syntax and hyperlinks to link syntax, and flattens spans. Code blocks and table cells take a
+ * separate plain-text path that skips escaping and styling. Each block returns its own trailing
+ * blank line, so Serialize only joins the pieces and trims the end.
  */
 using System;
 using System.Windows;
@@ -218,7 +218,12 @@ public static class FlowDocumentMarkdownSerializer
         }
         else if (inline is Hyperlink hyperlink)
         {
-            // Only the hyperlink's inner content is written.
+            // A link with a target is written as [text](uri). The text stays unescaped, because
+            // MarkdownEditorParser reads link text back as it stands.
+            if (hyperlink.NavigateUri is not null)
+            {
+                return $"[{ExtractInlinePlainText(hyperlink)}]({hyperlink.NavigateUri})";
+            }
             return SerializeInlines(hyperlink.Inlines);
         }
         else if (inline is LineBreak)
