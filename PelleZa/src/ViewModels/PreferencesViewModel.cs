@@ -1439,8 +1439,11 @@ public class PreferencesViewModel : INotifyPropertyChanged
             // reported as no RESX.
             var culture = new System.Globalization.CultureInfo(cultureCode);
             
-            // Try a common resource key
-            var testValue = resourceManager.GetString("Common_Button_AddServer", culture);
+            // Try a common resource key in the culture's own resources only; the neutral resources
+            // are the en-GB source text, so only en-GB may read them.
+            var testValue = culture.Name == "en-GB"
+                ? resourceManager.GetString("Common_Button_AddServer", culture)
+                : resourceManager.GetResourceSet(culture, true, false)?.GetString("Common_Button_AddServer");
             var hasResx = testValue != null;
             
             if (hasResx)
