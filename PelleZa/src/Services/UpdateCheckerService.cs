@@ -607,7 +607,7 @@ public class UpdateCheckerService
                     }
                     catch { }
                 }).ConfigureAwait(false);
-                try { if (updateProcess.HasExited) _ = updateProcess.ExitCode; } catch { }
+                if (!updateProcess.HasExited || updateProcess.ExitCode != 0) return false;
             }
             catch (Exception)
             {
