@@ -315,8 +315,8 @@ public static class ModHashCalculator
         private void InitializeState()
         {
             _hash = 0;
-            _b = 63689;
-            _a = 378551;
+            _b = 378551;
+            _a = 63689;
         }
 
         protected override void HashCore(byte[] array, int ibStart, int cbSize)

@@ -286,6 +286,13 @@ public sealed class SteamJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public void Mod_hash_is_the_standard_RS_hash_a_server_lists()
+    {
+        // data.pbo ends in 20 dots: RS (a = 63689, b = 378551) over 40 and the hex SHA1 of their hex text.
+        Assert.Equal(2709076546u, ModHashCalculator.CalculateModHash(AddMod(_root, 101, "x")));
+    }
+
+    [Fact]
     public async Task Server_mod_list_marks_an_installed_mod_whose_hash_differs_from_the_server()
     {
         string mods = Directory.CreateDirectory(Path.Combine(_root, "mods")).FullName;
