@@ -192,6 +192,12 @@ public class SettingsService(IDatabaseContextRunner databaseRunner, ILogger<Sett
 
             // Atualiza o cache
             _settingsCache[GetCacheKey(key, steamAccountId)] = value;
+            if (!steamAccountId.HasValue)
+            {
+                // Account entries holding the old global fallback are dropped, so they are read again.
+                foreach (var staleKey in _settingsCache.Keys.Where(k => k.EndsWith("::" + key, StringComparison.Ordinal) && !k.StartsWith("global::", StringComparison.Ordinal)).ToList())
+                    _settingsCache.Remove(staleKey);
+            }
 
             _logger.LogInformation("Setting '{Key}' updated to '{Value}' (SteamAccountId={SteamAccountId})", key, value, steamAccountId?.ToString() ?? "null");
         }
