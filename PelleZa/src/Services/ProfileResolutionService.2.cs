@@ -298,7 +298,8 @@ public class ProfileResolutionService
         {
             _logger.LogDebug("Server override has ProfilePathOverride: {ProfilePathOverride}", serverOverride.ProfilePathOverride);
             var resolvedOverride = ResolveProfilePathOverride(serverOverride.ProfilePathOverride, server);
-            // The SteamId prefix keeps one account's override folders apart from another's.
+            // The SteamId prefix keeps one account's override folders apart from another's; a
+            // rooted override is used as it is.
             // Without the navigation the override is dropped in favour of DefaultProfilePath,
             // which is returned unprefixed.
             var steamAccount = steamAccountProfile.SteamAccount;
@@ -307,7 +308,7 @@ public class ProfileResolutionService
                 _logger.LogWarning("SteamAccountProfile is missing SteamAccount navigation for SteamAccountId={SteamAccountId}. Using DefaultProfilePath.", steamAccountProfile.SteamAccountId);
                 return steamAccountProfile.DefaultProfilePath;
             }
-            var resolvedPath = $"{steamAccount.SteamId}\\{resolvedOverride}";
+            var resolvedPath = Path.IsPathRooted(resolvedOverride) ? resolvedOverride : $"{steamAccount.SteamId}\\{resolvedOverride}";
             _logger.LogDebug("Resolved server override profile path: {ResolvedPath} (from override: {ProfilePathOverride})", resolvedPath, serverOverride.ProfilePathOverride);
             return resolvedPath;
         }
@@ -331,7 +332,7 @@ public class ProfileResolutionService
                 _logger.LogWarning("SteamAccountProfile is missing SteamAccount navigation for SteamAccountId={SteamAccountId}. Using DefaultProfilePath.", steamAccountProfile.SteamAccountId);
                 return steamAccountProfile.DefaultProfilePath;
             }
-            var resolvedPath = $"{steamAccount.SteamId}\\{resolvedOverride}";
+            var resolvedPath = Path.IsPathRooted(resolvedOverride) ? resolvedOverride : $"{steamAccount.SteamId}\\{resolvedOverride}";
             _logger.LogDebug("Resolved group override profile path: {ResolvedPath} (from override: {ProfilePathOverride})", resolvedPath, groupOverride.ProfilePathOverride);
             return resolvedPath;
         }

@@ -345,7 +345,8 @@ public class ProfileResolutionService
     private string ResolveProfilePath(ServerProfileOverride serverOverride, SteamAccountProfile steamAccountProfile, Server server)
     {
         // An override is placed under the account's SteamId folder: for example, SteamId 123 with
-        // "Enhanced" on server 42 gives "123\Server\42", and "Group:Raid" gives "123\Raid".
+        // "Enhanced" on server 42 gives "123\Server\42", and "Group:Raid" gives "123\Raid". A
+        // rooted override is used as it is.
         if (!string.IsNullOrEmpty(serverOverride.ProfilePathOverride))
         {
             _logger.LogDebug("Server override has ProfilePathOverride: {ProfilePathOverride}", serverOverride.ProfilePathOverride);
@@ -361,7 +362,7 @@ public class ProfileResolutionService
                 return steamAccountProfile.DefaultProfilePath;
             }
 
-            var resolvedPath = $"{steamAccount.SteamId}\\{effectiveProfilePath}";
+            var resolvedPath = Path.IsPathRooted(effectiveProfilePath) ? effectiveProfilePath : $"{steamAccount.SteamId}\\{effectiveProfilePath}";
             _logger.LogDebug("Resolved server override profile path: {ResolvedPath} (from override: {ProfilePathOverride})", 
                 resolvedPath, serverOverride.ProfilePathOverride);
             return resolvedPath; // Use override
@@ -395,7 +396,7 @@ public class ProfileResolutionService
                 return steamAccountProfile.DefaultProfilePath;
             }
 
-            var resolvedPath = $"{steamAccount.SteamId}\\{effectiveProfilePath}";
+            var resolvedPath = Path.IsPathRooted(effectiveProfilePath) ? effectiveProfilePath : $"{steamAccount.SteamId}\\{effectiveProfilePath}";
             _logger.LogDebug("Resolved group override profile path: {ResolvedPath} (from override: {ProfilePathOverride})", 
                 resolvedPath, groupOverride.ProfilePathOverride);
             return resolvedPath; // Use override
@@ -426,8 +427,8 @@ public class ProfileResolutionService
             return $@"Server\{server.Id}"; // Auto-generate path for server
         }
         
-        // Any other text, including a rooted path, is returned unchanged and still gets the
-        // SteamId prefix from the caller.
+        // Any other text is returned unchanged; the caller prefixes it with the SteamId unless it
+        // is a rooted path.
         return profilePathOverride; // Use as-is for custom paths
     }
 

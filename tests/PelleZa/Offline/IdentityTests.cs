@@ -52,6 +52,29 @@ public sealed class IdentityTests
     }
 
     [Fact]
+    public async Task An_override_set_to_an_absolute_folder_is_that_folder()
+    {
+        using var m = new OfflineMachine();
+        var account = await m.Get<SteamAccountService>().GetOrCreateSteamAccountAsync(76561190000000001, "one");
+        await m.Get<SteamAccountService>().GetOrCreateSteamAccountProfileAsync(account.Id);
+        var (lone, grouped) = await m.Db(async db =>
+        {
+            var a = new Server { Name = "Lone", IpAddress = "127.0.0.1", GamePort = 2302, QueryPort = 2303, GroupId = 1 };
+            var b = new Server { Name = "Pine", IpAddress = "127.0.0.1", GamePort = 2402, QueryPort = 2403, GroupId = 2 };
+            db.Servers.AddRange(a, b);
+            await db.SaveChangesAsync();
+            return (a.Id, b.Id);
+        });
+        var overrides = m.Get<ServerProfileOverrideService>();
+        Assert.True(await overrides.SaveOverrideAsync(account.Id, lone, null, m.Root, null, ProfileTarget.Specific));
+        Assert.True(await overrides.SaveGroupOverrideAsync(account.Id, 2, null, m.Root, null));
+        var resolve = m.Get<ProfileResolutionService>();
+
+        Assert.Equal(m.Root, (await resolve.ResolveProfileSettingsAsync(account.Id, lone)).ProfilePath);
+        Assert.Equal(m.Root, (await resolve.ResolveProfileSettingsAsync(account.Id, grouped)).ProfilePath);
+    }
+
+    [Fact]
     public async Task A_player_name_typed_with_surrounding_spaces_is_the_saved_one()
     {
         using var m = new OfflineMachine();
