@@ -297,7 +297,7 @@ namespace PelleZa.Services
             k_EResultOK = 1,
             k_EResultFail = 2,
             k_EResultNoConnection = 3,
-            k_EResultTimeout = 5,
+            k_EResultTimeout = 16,
             k_EResultInvalidParam = 8,
             k_EResultFileNotFound = 9,
             k_EResultAccessDenied = 10,

@@ -329,6 +329,16 @@ public sealed class SteamJobsTests : IAsyncLifetime
         Assert.Equal(LaunchArguments.MaxLength / 9 * 9 - 1, LaunchArguments.SanitiseImported(string.Join(" ", Enumerable.Repeat("-abcdefg", 300))).Length);
     }
 
+    [Fact]
+    public void Steam_result_codes_read_as_the_library_numbers_them()
+    {
+        // The library's codes: 5 invalid password, 16 timeout. The enum is reached through the
+        // result's type, since GarsaFen builds its own SteamworksNative.
+        Type codes = typeof(UnsubscriptionResult).GetProperty(nameof(UnsubscriptionResult.SteamResult))!.PropertyType;
+        Assert.Equal("5", Enum.ToObject(codes, 5).ToString());
+        Assert.Equal("k_EResultTimeout", Enum.ToObject(codes, 16).ToString());
+    }
+
     /// <summary>Reports on the caller's thread, in order (Progress&lt;T&gt; would post them later).</summary>
     private sealed class Recorder<T>(List<T> items) : IProgress<T>
     {
