@@ -300,7 +300,7 @@ namespace PelleZa.Services
             k_EResultTimeout = 16,
             k_EResultInvalidParam = 8,
             k_EResultFileNotFound = 9,
-            k_EResultAccessDenied = 10,
+            k_EResultAccessDenied = 15,
         }
 
         // EItemState flags

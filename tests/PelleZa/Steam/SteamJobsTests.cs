@@ -332,11 +332,13 @@ public sealed class SteamJobsTests : IAsyncLifetime
     [Fact]
     public void Steam_result_codes_read_as_the_library_numbers_them()
     {
-        // The library's codes: 5 invalid password, 16 timeout. The enum is reached through the
-        // result's type, since GarsaFen builds its own SteamworksNative.
+        // The library's codes: 5 invalid password, 10 busy, 15 access denied, 16 timeout. The enum
+        // is reached through the result's type, since GarsaFen builds its own SteamworksNative.
         Type codes = typeof(UnsubscriptionResult).GetProperty(nameof(UnsubscriptionResult.SteamResult))!.PropertyType;
         Assert.Equal("5", Enum.ToObject(codes, 5).ToString());
         Assert.Equal("k_EResultTimeout", Enum.ToObject(codes, 16).ToString());
+        Assert.Equal("10", Enum.ToObject(codes, 10).ToString());
+        Assert.Equal("k_EResultAccessDenied", Enum.ToObject(codes, 15).ToString());
     }
 
     /// <summary>Reports on the caller's thread, in order (Progress&lt;T&gt; would post them later).</summary>
