@@ -85,7 +85,7 @@ namespace PelleZa.Services
 
         /// <summary>
         /// pCallback must point to a buffer of cubCallback bytes sized with Marshal.SizeOf of the
-        /// result struct. iCallbackExpected must be that struct's k_iCallback, e.g. 1309 for a
+        /// result struct. iCallbackExpected must be that struct's k_iCallback, e.g. 1313 for a
         /// subscribe result, or the call fails.
         /// </summary>
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
@@ -271,7 +271,7 @@ namespace PelleZa.Services
             /// Matches CallbackMsg_t.m_iCallback and is passed as iCallbackExpected to
             /// GetAPICallResult.
             /// </summary>
-            public const int k_iCallback = 1309;
+            public const int k_iCallback = 1313;
             /// <summary>
             /// EResult is 4 bytes, so the ulong after it is aligned to offset 8, making the struct
             /// 16 bytes.
