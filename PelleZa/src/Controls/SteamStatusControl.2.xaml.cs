@@ -496,8 +496,9 @@ public partial class SteamStatusControl : UserControl
             }
         }
 
-        // Log appropriate message based on whether a specific account was targeted (from app) or user selected via Steam
-        if (targetAccount != null)
+        // Logged as completed to the targeted account only when detection found it signed in;
+        // otherwise the account is the one Steam signed in, as chosen in its picker
+        if (targetAccount != null && targetAccount.SteamId == _currentSteamId)
         {
             _logger?.LogInformation("Steam account switch completed to account: {DisplayName} ({SteamId})",
                 targetAccount.DisplayName, targetAccount.SteamId);

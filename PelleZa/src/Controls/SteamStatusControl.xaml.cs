@@ -725,10 +725,10 @@ namespace PelleZa.Controls
             }
 
             // Log the account switch for debugging
-            if (targetAccount != null)
+            if (targetAccount != null && targetAccount.SteamId == _currentSteamId)
             {
-                // The target account feeds only this log line. The steps above never pass it on,
-                // so the recorded account is whatever detection found.
+                // The steps above never pass the target account on to Steam, so the switch is
+                // logged as completed to it only when detection found that account signed in.
                 _logger?.LogInformation("Steam account switch completed to account: {DisplayName} ({SteamId})", 
                     targetAccount.DisplayName, targetAccount.SteamId);
             }
