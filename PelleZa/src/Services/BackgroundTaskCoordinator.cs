@@ -17,6 +17,10 @@ namespace PelleZa.Services
         /// removes its own name when it finishes.
         /// </summary>
         private readonly ConcurrentDictionary<string, Task> _runningTasks = new();
+        /// <summary>
+        /// The linked source of the last started task for each name; CancelTask cancels it.
+        /// </summary>
+        private readonly ConcurrentDictionary<string, CancellationTokenSource> _taskTokenSources = new();
         private readonly CancellationTokenSource _cancellationTokenSource = new();
         private readonly ILogger<BackgroundTaskCoordinator> _logger;
         private bool _disposed;
@@ -58,9 +62,11 @@ namespace PelleZa.Services
 
             // Cancelling either the coordinator or the caller's token cancels the task. The linked
             // source is never disposed, so it stays registered on both tokens.
-            var combinedToken = CancellationTokenSource.CreateLinkedTokenSource(
+            var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(
                 _cancellationTokenSource.Token,
-                cancellationToken).Token;
+                cancellationToken);
+            _taskTokenSources[taskName] = linkedSource;
+            var combinedToken = linkedSource.Token;
 
             // Passing combinedToken to Task.Run means an already-cancelled token stops the
             // delegate from ever starting, so the finally block never runs for it.
@@ -119,9 +125,11 @@ namespace PelleZa.Services
                 var _ = Task.Run(() => existingTask);
             }
 
-            var combinedToken = CancellationTokenSource.CreateLinkedTokenSource(
+            var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(
                 _cancellationTokenSource.Token,
-                cancellationToken).Token;
+                cancellationToken);
+            _taskTokenSources[taskName] = linkedSource;
+            var combinedToken = linkedSource.Token;
 
             var startedTask = Task.Run(async () =>
             {
@@ -167,11 +175,9 @@ namespace PelleZa.Services
                 return;
             }
 
-            if (_runningTasks.TryGetValue(taskName, out var task))
+            if (_taskTokenSources.TryGetValue(taskName, out var source))
             {
-                // Like the duplicate-name case in StartTaskAsync, this does not cancel the task;
-                // only the coordinator-wide token or the caller's token can stop it.
-                var _ = Task.Run(() => task);
+                source.Cancel();
             }
         }
 

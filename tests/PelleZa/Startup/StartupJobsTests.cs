@@ -214,4 +214,25 @@ public sealed class StartupJobsTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => files.LoadFromFileAsync(big));
         Assert.Equal("File too large", (await Get<ITranslationImportExportService>().ImportTranslationFromZmbAsync(big)).ErrorMessage);
     }
+
+    [Fact]
+    public async Task Cancelling_a_named_background_task_stops_that_task_alone()
+    {
+        using var coordinator = new BackgroundTaskCoordinator(Microsoft.Extensions.Logging.Abstractions.NullLogger<BackgroundTaskCoordinator>.Instance);
+        var started = new TaskCompletionSource();
+        var stopped = new TaskCompletionSource();
+        await coordinator.StartTaskAsync("PeriodicPing", async ct =>
+        {
+            started.SetResult();
+            try { await Task.Delay(Timeout.Infinite, ct); }
+            finally { stopped.SetResult(); }
+        });
+        await coordinator.StartTaskAsync("ImmediatePing", ct => Task.Delay(Timeout.Infinite, ct));
+        await started.Task;
+
+        coordinator.CancelTask("PeriodicPing");
+
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(coordinator.IsTaskRunning("ImmediatePing"));
+    }
 }
