@@ -21,7 +21,7 @@ namespace PelleZa.Services
         /// The linked source of the last started task for each name; CancelTask cancels it.
         /// </summary>
         private readonly ConcurrentDictionary<string, CancellationTokenSource> _taskTokenSources = new();
-        private readonly CancellationTokenSource _cancellationTokenSource = new();
+        private CancellationTokenSource _cancellationTokenSource = new();
         private readonly ILogger<BackgroundTaskCoordinator> _logger;
         private bool _disposed;
 
@@ -191,9 +191,8 @@ namespace PelleZa.Services
                 return;
             }
 
-            // Cancels every task started so far, and the source cannot be reset, so later tasks
-            // see a cancelled token and are cancelled before they start.
-            _cancellationTokenSource.Cancel();
+            // Cancels every task started so far; later tasks link to the fresh source put in its place.
+            Interlocked.Exchange(ref _cancellationTokenSource, new CancellationTokenSource()).Cancel();
         }
 
         /// <summary>

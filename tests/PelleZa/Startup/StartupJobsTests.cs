@@ -235,4 +235,30 @@ public sealed class StartupJobsTests : IDisposable
         await stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.True(coordinator.IsTaskRunning("ImmediatePing"));
     }
+
+    [Fact]
+    public async Task Background_tasks_started_after_CancelAllTasks_still_run()
+    {
+        using var coordinator = new BackgroundTaskCoordinator(Microsoft.Extensions.Logging.Abstractions.NullLogger<BackgroundTaskCoordinator>.Instance);
+        var started = new TaskCompletionSource();
+        var stopped = new TaskCompletionSource();
+        await coordinator.StartTaskAsync("PeriodicPing", async ct =>
+        {
+            started.SetResult();
+            try { await Task.Delay(Timeout.Infinite, ct); }
+            finally { stopped.SetResult(); }
+        });
+        await started.Task;
+
+        coordinator.CancelAllTasks();
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        var ran = new TaskCompletionSource();
+        await coordinator.StartTaskAsync("steam-status-refresh", ct =>
+        {
+            ran.SetResult();
+            return Task.CompletedTask;
+        });
+        await ran.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
 }
