@@ -2368,6 +2368,7 @@ public class MainViewModelNew : INotifyPropertyChanged, IDisposable
             // This cancels the ping loops registered in InitializeAsync.
             _taskCoordinator.CancelAllTasks();
             _serverClockTimer.Stop();
+            _serverRefreshCountdownTimer?.Stop();
 
             _logger.LogInformation("MainViewModelNew disposed");
         }
