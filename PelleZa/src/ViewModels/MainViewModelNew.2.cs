@@ -751,7 +751,7 @@ public class MainViewModelNew : INotifyPropertyChanged, IDisposable
                             await modFixDbContext.SaveChangesAsync();
                         }
 
-                        if (newServer.GroupId > 1)
+                        if (newServer.GroupId > 1 && newServer.GroupId != group?.Id)
                         {
                             var serverGroup = await modFixDbContext.ServerGroups.FirstOrDefaultAsync(g => g.Id == newServer.GroupId);
                             if (serverGroup != null)
