@@ -1537,9 +1537,9 @@ namespace PelleZa.ViewModels
                                 // so an unreachable server keeps its last known numbers.
                                 var isOnline = string.IsNullOrEmpty(serverData.Error);
 
-                                // Here the name is replaced whenever the result has one, whatever
-                                // the row's name-override settings are.
-                                if (!string.IsNullOrEmpty(serverData.ServerName))
+                                // As in the live update path, the name is replaced only when the
+                                // row allows name overrides and does not use the directory name.
+                                if (!serverDto.UseDiscoverName && serverDto.AllowNameOverride && !string.IsNullOrEmpty(serverData.ServerName))
                                 {
                                     serverDto.Name = serverData.ServerName;
                                 }
