@@ -17,6 +17,8 @@ public class ServerModsFlyoutViewModel : INotifyPropertyChanged
     public ServerModsFlyoutViewModel(DiscoveredServerViewModel serverViewModel)
     {
         _serverViewModel = serverViewModel ?? throw new ArgumentNullException(nameof(serverViewModel));
+        // The row fills its collection when its mod query finishes, possibly after the flyout opened.
+        Mods.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasMods));
     }
 
     public string WindowTitle => $"Mods for {_serverViewModel.ServerName}";
@@ -24,8 +26,7 @@ public class ServerModsFlyoutViewModel : INotifyPropertyChanged
     public ObservableCollection<ServerModViewModel> Mods => _serverViewModel.Mods;
 
     /// <summary>
-    /// Computed on read, with no PropertyChanged raised when Mods changes, so a binding to it only
-    /// sees the count at the time it binds.
+    /// Computed on read; PropertyChanged is raised for it whenever Mods changes.
     /// </summary>
     public bool HasMods => Mods.Count > 0;
 

@@ -1,6 +1,6 @@
 /*
  * Exposes a mod list for binding. When built from a server row, it shares that row's collection
- * instance as it is at construction. When built from model objects, it wraps each one in a new
+ * instance and follows its changes. When built from model objects, it wraps each one in a new
  * ServerModViewModel.
  */
 using System;
@@ -20,8 +20,8 @@ namespace PelleZa.Dialogs
         public ObservableCollection<ServerModViewModel> Mods { get; }
 
         /// <summary>
-        /// Evaluated from the collection count on each read; nothing in this class raises a change
-        /// notification for it.
+        /// Evaluated from the collection count on each read; a row's collection raises its change
+        /// when the row's mods arrive.
         /// </summary>
         public bool HasMods => Mods.Count > 0;
 
@@ -29,6 +29,8 @@ namespace PelleZa.Dialogs
         {
             if (serverViewModel == null) throw new ArgumentNullException(nameof(serverViewModel));
             Mods = serverViewModel.Mods;
+            // The row fills this same collection when its mod query finishes, possibly after the flyout opened.
+            Mods.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasMods));
         }
 
         public ServerModsFlyoutViewModel(IEnumerable<ServerMod> mods)
